@@ -1394,6 +1394,11 @@ namespace Rogue.Sim
         /// </summary>
         public static List<BiomeDef> Route(int stage) => Biomes.Where(b => b.stage == stage).ToList();
         /// <summary>
+        /// A biome's place along the trail, its stage. "home" and other unknown keys stand before
+        /// the first stop, at -1.
+        /// </summary>
+        public static int Ordinal(string biomeKey) => Biomes.FirstOrDefault(b => b.key == biomeKey)?.stage ?? -1;
+        /// <summary>
         /// Cleared means either boss has been beaten. Mastered means both have, or the only one
         /// when there is no second boss.
         /// </summary>

@@ -152,26 +152,26 @@ namespace Rogue.Sim
             if (d.executeLow) l.Add("Kills enemies below 25% health");
             switch (d.special)
             {
-                case Rogue.WeaponSpecial.Gatling: l.Add("Fires faster the longer you hold"); break;
-                case Rogue.WeaponSpecial.Widowmaker: l.Add("First and last bullet: x3 damage, jumps to 3 enemies"); break;
-                case Rogue.WeaponSpecial.DeadMansHand: l.Add("Every 5th shot is an exploding poker hand"); break;
-                case Rogue.WeaponSpecial.Undertaker: l.Add("Goes through walls and cover"); l.Add("Kills leave a tombstone you can use as cover"); break;
-                case Rogue.WeaponSpecial.Preacher: l.Add("Kills explode"); break;
-                case Rogue.WeaponSpecial.LeMat: l.Add("Every 5th shot is a shotgun blast"); break;
-                case Rogue.WeaponSpecial.Explosive: l.Add("Explodes on impact"); break;
-                case Rogue.WeaponSpecial.Dragon: l.Add("Sets enemies on fire"); break;
-                case Rogue.WeaponSpecial.LadyLuck: l.Add("Each shot rolls a die for its damage"); break;
-                case Rogue.WeaponSpecial.Mule: l.Add("Throws enemies into walls and stuns them"); break;
-                case Rogue.WeaponSpecial.Spike: l.Add("Pierces everything and pins enemies"); break;
-                case Rogue.WeaponSpecial.Twins: l.Add("Alternates poison and fire"); break;
-                case Rogue.WeaponSpecial.Boomerang: l.Add("Returns to your hand"); break;
-                case Rogue.WeaponSpecial.Sabre: l.Add("Blocks enemy bullets"); break;
-                case Rogue.WeaponSpecial.Hook: l.Add("Pulls enemies to you"); break;
-                case Rogue.WeaponSpecial.Cannon: l.Add("Explodes on impact"); break;
-                case Rogue.WeaponSpecial.Harpoon: l.Add("Pulls the enemy back to you"); break;
-                case Rogue.WeaponSpecial.Melee: l.Add("Blocks enemy bullets"); break;
-                case Rogue.WeaponSpecial.Ramp: l.Add("Each shot is faster than the last"); break;
-                case Rogue.WeaponSpecial.TrapShot: l.Add("Places a bear trap in front of you"); break;
+                case Rogue.Sim.WeaponSpecial.Gatling: l.Add("Fires faster the longer you hold"); break;
+                case Rogue.Sim.WeaponSpecial.Widowmaker: l.Add("First and last bullet: x3 damage, jumps to 3 enemies"); break;
+                case Rogue.Sim.WeaponSpecial.DeadMansHand: l.Add("Every 5th shot is an exploding poker hand"); break;
+                case Rogue.Sim.WeaponSpecial.Undertaker: l.Add("Goes through walls and cover"); l.Add("Kills leave a tombstone you can use as cover"); break;
+                case Rogue.Sim.WeaponSpecial.Preacher: l.Add("Kills explode"); break;
+                case Rogue.Sim.WeaponSpecial.LeMat: l.Add("Every 5th shot is a shotgun blast"); break;
+                case Rogue.Sim.WeaponSpecial.Explosive: l.Add("Explodes on impact"); break;
+                case Rogue.Sim.WeaponSpecial.Dragon: l.Add("Sets enemies on fire"); break;
+                case Rogue.Sim.WeaponSpecial.LadyLuck: l.Add("Each shot rolls a die for its damage"); break;
+                case Rogue.Sim.WeaponSpecial.Mule: l.Add("Throws enemies into walls and stuns them"); break;
+                case Rogue.Sim.WeaponSpecial.Spike: l.Add("Pierces everything and pins enemies"); break;
+                case Rogue.Sim.WeaponSpecial.Twins: l.Add("Alternates poison and fire"); break;
+                case Rogue.Sim.WeaponSpecial.Boomerang: l.Add("Returns to your hand"); break;
+                case Rogue.Sim.WeaponSpecial.Sabre: l.Add("Blocks enemy bullets"); break;
+                case Rogue.Sim.WeaponSpecial.Hook: l.Add("Pulls enemies to you"); break;
+                case Rogue.Sim.WeaponSpecial.Cannon: l.Add("Explodes on impact"); break;
+                case Rogue.Sim.WeaponSpecial.Harpoon: l.Add("Pulls the enemy back to you"); break;
+                case Rogue.Sim.WeaponSpecial.Melee: l.Add("Blocks enemy bullets"); break;
+                case Rogue.Sim.WeaponSpecial.Ramp: l.Add("Each shot is faster than the last"); break;
+                case Rogue.Sim.WeaponSpecial.TrapShot: l.Add("Places a bear trap in front of you"); break;
             }
             // A line break and a space around each one.
             var sb = new System.Text.StringBuilder();

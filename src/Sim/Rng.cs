@@ -46,6 +46,7 @@ namespace Rogue.Sim
             for (int i = 0; i < w.Count; i++) { r -= w[i]; if (r < 0) return i; }
             return w.Count - 1;
         }
+        public int Weighted(params float[] w) => Weighted((IList<float>)w);
 
         public void Shuffle<T>(IList<T> l)
         {

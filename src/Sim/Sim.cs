@@ -84,6 +84,8 @@ namespace Rogue.Sim
         /// </summary>
         public BossPhase(string title, float speed, params int[] moves)
         { this.title = title; this.speed = speed; this.moves = moves; }
+        /// <summary>An untitled phase at normal speed.</summary>
+        public BossPhase(params int[] moves) : this(null, 1f, moves) { }
     }
 
     public struct InputState

@@ -531,7 +531,7 @@ namespace Rogue.Sim
             var p = player;
             // The weights 30, 30, 30 and 10 give heart, key and bomb 30% each and armor 10%.
             int which = rng.Weighted(30, 30, 30, 10);
-            var pk = which == 3 ? PickupKind.Armor : which == 2 ? PickupKind.Bomb : which == 1 ? PickupKind.Key : PickupKind.Heart;
+            var pk = which == 3 ? PickupKind.Armor : which == 2 ? PickupKind.Dynamite : which == 1 ? PickupKind.Key : PickupKind.Heart;
             SpawnPickup(pk, ClosestFree(p.pos + p.aim * 1.2f, 0.35f), 1, true);
             string w = which == 3 ? "A steel plate!" : which == 2 ? "Dynamite!" : which == 1 ? "A key!" : "Whiskey!";
             Emit(Ev.Text, p.pos + Vector2.up * 2f, default, 1.2f, w, 0xFFFFE0A0u);
@@ -568,7 +568,7 @@ namespace Rogue.Sim
         {
             var c = r.Center;
             var rare = RollRarity(2);
-            if (rare == Rarity.None) rare = Rarity.Rare;
+            if (rare == Rarity.Common) rare = Rarity.Rare;
             var gear = RandomItem(rare);
             // Up to 40 rerolls look for a relic of the rolled rarity; if none turns up, the last
             // roll is kept.

@@ -395,7 +395,7 @@ namespace Rogue.Sim
             LayRailway(r);
           }
           tut0 = props.Count;
-          if (!run.tutorial && (biome.biome == Rogue.Sim.Biome.Town || biome.biome == Rogue.Sim.Biome.Plantation || biome.biome == Rogue.Sim.Biome.City || biome.biome == Rogue.Sim.Biome.Fort || biome.biome == Rogue.Sim.Biome.Mine || biome.biome == Rogue.Sim.Biome.Turnpike))
+          if (!run.tutorial && (biome.biome == Rogue.Sim.Biome.Town || biome.biome == Rogue.Sim.Biome.Plantation || biome.biome == Rogue.Sim.Biome.City || biome.biome == Rogue.Sim.Biome.Fort || biome.biome == Rogue.Sim.Biome.Mine))
           {
             Partitions(r);
           }
@@ -666,8 +666,8 @@ namespace Rogue.Sim
     // taken back out.
     private void Partitions(Room r)
     {
-      // Turnpike and mine rooms get one wall run per cell; other biomes get one more.
-      int walls = (Biome.biome == Rogue.Sim.Biome.Turnpike || Biome.biome == Rogue.Sim.Biome.Mine ? 0 : 1) + r.cells.Count;
+      // City and mine rooms get one wall run per cell; other biomes get one more.
+      int walls = (Biome.biome == Rogue.Sim.Biome.City || Biome.biome == Rogue.Sim.Biome.Mine ? 0 : 1) + r.cells.Count;
       for (int w = 0; w < walls; w++)
       {
         // Checked every pass, so a room under 10 by 9 gets no partitions at all.

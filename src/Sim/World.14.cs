@@ -32,7 +32,7 @@ namespace Rogue.Sim
                 // Getting up restores 2 health, or maxHp if that is lower.
                 p.hp = Mathf.Min(p.maxHp, 2);
                 p.iframes = 1.5f;
-                Emit(Ev.St, p.pos, Vector2.zero, 0f, "St. Christopher");
+                Emit(Ev.Revive, p.pos, Vector2.zero, 0f, "St. Christopher");
                 return;
             }
 
@@ -54,7 +54,7 @@ namespace Rogue.Sim
                 p.iframes = 0f;
                 HurtPlayer(1, p.pos + Vector2.up, "pit");
                 p.iframes = Mathf.Max(p.iframes, 0.8f);
-                Emit(Ev.Truncheon, p.pos, Vector2.zero, 1f);
+                Emit(Ev.Fall, p.pos, Vector2.zero, 1f);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace Rogue.Sim
                     {
                         FinishReload();
                         p.perfectBuff = true;
-                        Emit(Ev.Perfect, p.pos);
+                        Emit(Ev.PerfectReload, p.pos);
                         if (p.st.powder) p.powderReady = true;
                         // A fire button still held from the click does not shoot straight away
                         if (inp.firePressed) { p.holdFire = true; p.holdFireT = 0.35f; }
@@ -266,7 +266,7 @@ namespace Rogue.Sim
                         // A miss stretches the total rather than resetting progress, so a click at
                         // 0.9s of 1.2s still finishes at 1.55s.
                         p.reloadTotal += 0.35f; // missed the window: the reload takes longer
-                        Emit(Ev.Cross, p.pos);
+                        Emit(Ev.ReloadFail, p.pos);
                     }
                 }
                 // While a boomerang from this weapon is still in flight the timed finish waits,
@@ -413,7 +413,7 @@ namespace Rogue.Sim
             {
                 // The utility needs at least `rooms` charge to be used.
                 if (p.utilCharge >= p.utility.rooms) UseUtility(inp.aim);
-                else Emit(Ev.Hammer, p.pos, Vector2.zero, 0f, "Not charged");
+                else Emit(Ev.Denied, p.pos, Vector2.zero, 0f, "Not charged");
             }
 
             // Rattle Boots: any still foe inside the ring picks up a light poison - a slow, readable tax on standing still

@@ -11,7 +11,7 @@ namespace Rogue.Sim
         /// full). The fire cooldown is set and ammo is spent before any branch returns, so trap,
         /// melee and ranged shots all pay the same cost.
         /// </summary>
-        void Shoot(WeaponInst w, float ch)
+        void Shoot(WeaponInst w, float ch = 0f)
         {
             var p = player;
             var d = w.def;
@@ -269,7 +269,7 @@ namespace Rogue.Sim
             hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Trap, pos = pos, r = 0.4f, byPlayer = true, life = 20,
                 bite = w.def.damage * p.st.dmg * w.forge });
             Emit(Ev.Shot, p.pos + Vector2.up * 0.5f + dir * 0.55f, dir, 1, w.def.id);
-            Emit(Ev.Trap, pos, Vector2.zero, 1, "set");
+            Emit(Ev.Bite, pos, Vector2.zero, 1, "set");
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Rogue.Sim
                     Emit(Ev.Throw, p.pos, p.aim, 0, "trap"); break;
                 case UtilityKind.Smoke:
                     foreach (var e in enemies) if (!e.dead && e.room == curRoom) e.blind = 4;
-                    Emit(Ev.Stampede, p.pos, default, 4); break;
+                    Emit(Ev.Smoke, p.pos, default, 4); break;
                 case UtilityKind.DynaBundle:
                     bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = p.pos + Vector2.up * .5f,
                         to = Lob(7), pos = p.pos, dur = .6f, fuse = TrapArmTime, byPlayer = true, radius = 3.5f,
@@ -44,14 +44,14 @@ namespace Rogue.Sim
                     var e = NearestEnemy(p.pos, 9);
                     // With nobody in reach the charge is refilled to full and the method returns
                     // early, so the cast costs nothing and the closing name banner is not emitted.
-                    if (e == null) { p.utilCharge = b.rooms; Emit(Ev.FanHammer, p.pos, default, 0, "Nobody in reach"); return; }
+                    if (e == null) { p.utilCharge = b.rooms; Emit(Ev.Denied, p.pos, default, 0, "Nobody in reach"); return; }
                     // Rope time grows with distance at 45 units per second and is clamped to
                     // between .07 and .2 seconds; an enemy 4.5 away gets .1.
                     e.ropeDur = e.ropeT = Mathf.Clamp((e.pos - p.pos).magnitude / 45f, .07f, .2f);
                     Emit(Ev.Lasso, p.pos, e.pos - p.pos, 1); break;
                 }
                 case UtilityKind.Tonic: p.tonicT = 6; break;
-                case UtilityKind.Plate: p.armor = Mathf.Min(4, p.armor + 1); Emit(Ev.UtilitySlam, p.pos + Vector2.up * 1.9f, default, 1, "+1 armor", 0xFFC0C8E0); break;
+                case UtilityKind.Plate: p.armor = Mathf.Min(4, p.armor + 1); Emit(Ev.Text, p.pos + Vector2.up * 1.9f, default, 1, "+1 armor", 0xFFC0C8E0); break;
                 case UtilityKind.Horn:
                     // Horn aims at the cursor unless the cursor sits almost on the player, where
                     // normalizing would be unstable, and then it falls back to the facing.
@@ -75,7 +75,7 @@ namespace Rogue.Sim
                     foreach (var e in RoomEnemies()) if (!e.hidden) { anyone = true; break; }
                     // As with the lasso, an empty room refunds the full charge and returns before
                     // the banner.
-                    if (!anyone) { p.utilCharge = b.rooms; Emit(Ev.FanHammer, p.pos, default, 0, "Nobody to deal to"); return; }
+                    if (!anyone) { p.utilCharge = b.rooms; Emit(Ev.Denied, p.pos, default, 0, "Nobody to deal to"); return; }
                     DealMarkedDeck();
                     break;
                 }
@@ -91,17 +91,17 @@ namespace Rogue.Sim
                 case UtilityKind.MedWagon: CookThrows(); break;
                 case UtilityKind.Stampede:
                     // Stampede cannot be called from a cart or a boat; the charge is refunded.
-                    if (p.cart != null || p.boat != null) { p.utilCharge = b.rooms; Emit(Ev.FanHammer, p.pos, default, 0, "Not from in here"); return; }
+                    if (p.cart != null || p.boat != null) { p.utilCharge = b.rooms; Emit(Ev.Denied, p.pos, default, 0, "Not from in here"); return; }
                     p.horseWait = .55f; p.horseT = 0;
                     Emit(Ev.Mount, p.pos, p.aim, 1);
                     break;
-                case UtilityKind.PocketWatch: slowT = 3; Emit(Ev.BanditSting, p.pos, default, 3); break;
+                case UtilityKind.PocketWatch: slowT = 3; Emit(Ev.SlowTime, p.pos, default, 3); break;
                 case UtilityKind.FlashPowder:
                     // Bosses are exempt from the flash. Stun is raised to CampTime, never
                     // shortened, and any windup telegraph is cancelled.
                     foreach (var e in enemies) if (!e.dead && e.room == curRoom && !e.def.boss) { e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; }
                     foreach (var bb in bullets) if (bb.enemy) bb.dead = true;
-                    Emit(Ev.BanditRoll, p.pos, default); break;
+                    Emit(Ev.Flash, p.pos, default); break;
                 case UtilityKind.Kerosene:
                     bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, from = p.pos + Vector2.up * .5f,
                         to = Lob(7), dur = .6f, byPlayer = true, radius = 1.6f });
@@ -110,7 +110,7 @@ namespace Rogue.Sim
                     var rm = Room;
                     // Without a current room there is no rectangle to line riders up in, so the
                     // cast is refunded.
-                    if (rm == null) { p.utilCharge = b.rooms; Emit(Ev.FanHammer, p.pos, default, 0, "No room to charge"); return; }
+                    if (rm == null) { p.utilCharge = b.rooms; Emit(Ev.Denied, p.pos, default, 0, "No room to charge"); return; }
                     for (int i = 0; i < 4; i++)
                     {
                         // Four riders spread evenly from one unit inside the bottom edge to one
@@ -121,12 +121,12 @@ namespace Rogue.Sim
                         // for 3 seconds, 36 units in all.
                         riders.Add(new Rider { id = NewId(), pos = new Vector2(rm.rect.xMin - 2, yy), vel = new Vector2(12, 0), life = 3, r = .6f });
                     }
-                    Emit(Ev.TumblerCheck, p.pos, default);
+                    Emit(Ev.Bugle, p.pos, default);
                     break;
             }
             // Reached only when the cast went through; every refund path returns before this
             // banner.
-            Emit(Ev.UtilitySlam, p.pos + Vector2.up * 1.6f, default, 1, b.name, Content.RarityColor(b.rarity));
+            Emit(Ev.Text, p.pos + Vector2.up * 1.6f, default, 1, b.name, Content.RarityColor(b.rarity));
         }
 
         private void UpdateRiders(float dt)
@@ -214,12 +214,12 @@ namespace Rogue.Sim
             // Any hit clears the bounty and apron stacks.
             p.bounty = 0;
             p.apronStacks = 0;
-            if (s.mourning) { slowT = Mathf.Max(slowT, 2.5f); Emit(Ev.BanditSting, p.pos, default, 2.5f); }
+            if (s.mourning) { slowT = Mathf.Max(slowT, 2.5f); Emit(Ev.SlowTime, p.pos, default, 2.5f); }
             if (s.calmHand) p.calmT = 3f;
             if (s.vengeance && who != null && !who.dead)
             {
                 who.vengeT = time + 2;
-                Emit(Ev.UtilitySlam, Torso(who, who.def.scale) + Vector2.up * .9f, default, 1, "MARKED", 0xFFD0A0E0);
+                Emit(Ev.Text, Torso(who, who.def.scale) + Vector2.up * .9f, default, 1, "MARKED", 0xFFD0A0E0);
             }
             Emit(Ev.PlayerHurt, p.pos, (p.pos - from).normalized, halves);
             foreach (var b in bullets)
@@ -243,7 +243,7 @@ namespace Rogue.Sim
                 {
                     p.prayerUsed = true;
                     Heal(2);
-                    Emit(Ev.UtilitySlam, p.pos + Vector2.up * 2, default, 1.4f, "Last prayer", 0xFFFFF0C0);
+                    Emit(Ev.Text, p.pos + Vector2.up * 2, default, 1.4f, "Last prayer", 0xFFFFF0C0);
                 }
                 return;
             }
@@ -261,7 +261,7 @@ namespace Rogue.Sim
                     else { en.transT = 0; if (en.phase >= 2) Kill(en); else { en.hp = Mathf.Min(en.hp, en.maxHp / 3f); while (en.phase < 2) BeginPhase(en); } }
                 }
                 foreach (var b in bullets) if (b.enemy) b.dead = true;
-                Emit(Ev.Relic, p.pos, default, 9f, "Grandmother's Locket");
+                Emit(Ev.Revive, p.pos, default, 9f, "Grandmother's Locket");
                 return;
             }
             if (run.services.Contains("c_rites") && !run.ritesUsed)
@@ -269,7 +269,7 @@ namespace Rogue.Sim
                 run.ritesUsed = true;
                 p.hp = 2; p.iframes = 2.5f;
                 foreach (var b in bullets) if (b.enemy) b.dead = true;
-                Emit(Ev.Relic, p.pos, default, 0, "Last Rites");
+                Emit(Ev.Revive, p.pos, default, 0, "Last Rites");
                 return;
             }
             if (s.medal && !p.medalUsed)
@@ -285,7 +285,7 @@ namespace Rogue.Sim
             {
                 p.hp = 0;
                 playerDead = true;
-                Emit(Ev.Death, p.pos, default);
+                Emit(Ev.PlayerDie, p.pos, default);
             }
         }
 
@@ -320,7 +320,7 @@ namespace Rogue.Sim
                 foreach (var k in pickups) if (k.flyT <= 0 && (k.kind == PickupKind.Item || k.price > 0)) Consider(k.pos, k);
             }
             foreach (var n in npcs)
-                if (!n.used && n.kind != Interact.Shopkeeper && n.kind != Interact.Arms && n.kind != Interact.Door
+                if (!n.used && n.kind != Interact.Shopkeeper && n.kind != Interact.None && n.kind != Interact.Door
                     && (n.Arrived || n.roam))
                 {
                     // Townsfolk count 1.2 units closer, and NPCs get an extra .4 of slack, so they
@@ -354,7 +354,7 @@ namespace Rogue.Sim
                     p.keys--;
                     OpenChest(c);
                 }
-                else Emit(Ev.FanHammer, c.pos, default, 0, "Locked");
+                else Emit(Ev.Denied, c.pos, default, 0, "Locked");
             }
             else if (best is Pickup k)
             {
@@ -381,7 +381,7 @@ namespace Rogue.Sim
                     }
                     if (!press || p.interactCd > 0) return;
                     p.interactCd = EnterGrace;
-                    if (wasted) Emit(Ev.FanHammer, k.pos, default, 0, "You are not hurt");
+                    if (wasted) Emit(Ev.Denied, k.pos, default, 0, "You are not hurt");
                     else if (p.gold >= price)
                     {
                         p.gold -= price;
@@ -390,10 +390,10 @@ namespace Rogue.Sim
                         k.price = 0;
                         run.shopBuys++;
                         if (k.kind == PickupKind.Item) run.shopItems++;
-                        Emit(Ev.Warrant, k.pos, default, price);
+                        Emit(Ev.Buy, k.pos, default, price);
                         Collect(k);
                     }
-                    else Emit(Ev.FanHammer, k.pos, default, 0, "Not enough money");
+                    else Emit(Ev.Denied, k.pos, default, 0, "Not enough money");
                 }
                 else
                 {

@@ -125,11 +125,11 @@ namespace Rogue.Sim
                 case Interact.Widow:
                     if (!Pay(Scaled(30))) break;
                     n.used = true;
-                    var gift = RandomItem(rng.Chance(0.35f) ? Rarity.Uncommon : Rarity.Common);
+                    var gift = RandomItem(rng.Chance(0.35f) ? Rarity.Rare : Rarity.Common);
                     // Rerolls up to 30 times for a weapon; if none turns up, the last roll is
                     // spawned whatever its kind.
                     for (int r2 = 0; r2 < 30 && gift.kind != ItemKind.Weapon; r2++)
-                        gift = RandomItem(rng.Chance(0.35f) ? Rarity.Uncommon : Rarity.Common);
+                        gift = RandomItem(rng.Chance(0.35f) ? Rarity.Rare : Rarity.Common);
                     SpawnItem(gift, n.pos + Vector2.down * 1.2f);
                     Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.8f, "He never missed with it. Until he did.", 0xFFF0E0C0);
                     break;
@@ -519,7 +519,7 @@ namespace Rogue.Sim
                 if (d.sqrMagnitude < 30f)
                 {
                     room.markUsed = true;
-                    Emit(Ev.Danger, player.pos + Vector2.up * 2.3f, default, 2.6f, "DANGER", 0xFFFF4030);
+                    Emit(Ev.Text, player.pos + Vector2.up * 2.3f, default, 2.6f, "DANGER", 0xFFFF4030);
                     return;
                 }
             }

@@ -51,7 +51,7 @@ namespace Rogue.Sim {
 			e.t -= dt; e.t2 -= dt; e.t3 -= dt;
 			if (e.t3 <= 0) {
 				e.t3 = rng.Range(4f, 6.5f);
-				Emit(Ev.Voice, e.pos + Vector2.up * 2.4f, default, 1.8f, rng.Pick(KeeperLines), 0xFFFF9070u);
+				Emit(Ev.Text, e.pos + Vector2.up * 2.4f, default, 1.8f, rng.Pick(KeeperLines), 0xFFFF9070u);
 			}
 			float hp = Mathf.Clamp01(e.hp / e.maxHp);
 			// Rage rises in thirds of health. Above 67% it is 0, from 34% to 67% it is 1, and

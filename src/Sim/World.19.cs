@@ -350,19 +350,19 @@ namespace Rogue.Sim
         private void UseTownNpc(Npc n)
         {
             if (n.kind == Interact.Door) { Warp(n); return; }
-            if (n.kind == Interact.Graves) { Emit(Ev.ShopOpen, player.pos, Vector2.zero, 0, "graveyard"); return; }
+            if (n.kind == Interact.Graves) { Emit(Ev.TownMenu, player.pos, Vector2.zero, 0, "graveyard"); return; }
             if (n.kind == Interact.Hero)
             {
                 if (!Town.BarLine.TryGetValue(n.talk, out string[] line)) line = new[] { "Let's ride." };
                 if (Town.Met.Add("hero:" + n.talk) && Town.HeroMeet.TryGetValue(n.talk, out string meet))
-                    Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, n.name + "|" + meet);
+                    Emit(Ev.Talk, n.pos, Vector2.zero, n.id, n.name + "|" + meet);
                 else if (TownTalk.Remark("hero:" + n.talk) is string c0)
-                    Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, n.name + "|" + c0);
+                    Emit(Ev.Talk, n.pos, Vector2.zero, n.id, n.name + "|" + c0);
                 else
                 {
                     // Plain hero lines cycle through the list by use count, so they repeat in
                     // order.
-                    Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, n.name + "|" + line[n.uses % line.Length]);
+                    Emit(Ev.Talk, n.pos, Vector2.zero, n.id, n.name + "|" + line[n.uses % line.Length]);
                     n.uses++;
                 }
                 n.talked = true;
@@ -376,7 +376,7 @@ namespace Rogue.Sim
             // The sheriff's welcome comes before any other business.
             if (b.id == "sheriff" && Town.SheriffTask && escort == null) { n.talked = true; StartSheriffWelcome(); return; }
             if (Town.SheriffTask && Town.WayToSheriff.TryGetValue(b.id, out string talk))
-            { Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, b.owner + "|" + talk); return; }
+            { Emit(Ev.Talk, n.pos, Vector2.zero, n.id, b.owner + "|" + talk); return; }
             if (b.id == "sheriff" && Town.PendingReward > 0)
             {
                 EnemyDef e = Content.Enemy(Town.PendingBoss);
@@ -387,9 +387,9 @@ namespace Rogue.Sim
                 Town.Papers += paid;
                 Town.PendingReward = 0; Town.PendingBoss = null;
                 n.talked = true;
-                Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id,
+                Emit(Ev.Talk, n.pos, Vector2.zero, n.id,
                     b.owner + "|" + $"Well, I'll be. {(e != null ? e.name : "That one")} won't trouble decent folk again. The county owes you, and the county pays: {paid} paper dollar{(paid == 1 ? "" : "s")}, as promised.");
-                if (!SheriffNews()) Emit(Ev.ShopOpen, n.pos, Vector2.zero, n.index, b.id);     // no news left: open the shop
+                if (!SheriffNews()) Emit(Ev.TownMenu, n.pos, Vector2.zero, n.index, b.id);     // no news left: open the shop
                 return;
             }
             if (b.id == "sheriff" && Town.MissedWarn && Town.StillOpen != null)
@@ -398,8 +398,8 @@ namespace Rogue.Sim
                 // The sheriff's pending remark is dropped so it does not repeat after the
                 // missed-warning speech.
                 TownTalk.Remarks.Remove("sheriff");
-                Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, b.owner + "|" + TownTalk.OnMissed(Town.StillOpen));
-                if (!SheriffNews()) Emit(Ev.ShopOpen, n.pos, Vector2.zero, n.index, b.id);
+                Emit(Ev.Talk, n.pos, Vector2.zero, n.id, b.owner + "|" + TownTalk.OnMissed(Town.StillOpen));
+                if (!SheriffNews()) Emit(Ev.TownMenu, n.pos, Vector2.zero, n.index, b.id);
                 return;
             }
             if (b.id == "sheriff" && SheriffNews()) { n.talked = true; return; }
@@ -411,17 +411,17 @@ namespace Rogue.Sim
                 if (news != null)
                 {
                     n.talked = true; Town.Met.Add(b.id);
-                    Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, b.owner + "|" + news);
-                    Emit(Ev.ShopOpen, n.pos, Vector2.zero, n.index, b.id);
+                    Emit(Ev.Talk, n.pos, Vector2.zero, n.id, b.owner + "|" + news);
+                    Emit(Ev.TownMenu, n.pos, Vector2.zero, n.index, b.id);
                     return;
                 }
             }
             if (!n.talked)
             {
                 n.talked = true;
-                Emit(Ev.ShopSpeak, n.pos, Vector2.zero, n.id, b.owner + "|" + Town.Greeting(b, player.hero));
+                Emit(Ev.Talk, n.pos, Vector2.zero, n.id, b.owner + "|" + Town.Greeting(b, player.hero));
             }
-            Emit(Ev.ShopOpen, n.pos, Vector2.zero, n.index, b.id);
+            Emit(Ev.TownMenu, n.pos, Vector2.zero, n.index, b.id);
         }
 
         private void UpdateTownFolk()

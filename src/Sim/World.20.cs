@@ -409,7 +409,7 @@ namespace Rogue.Sim
                         // below removes.
                         foreach (var d in r.doors) lockedDoors.Add(d.y * map.w + d.x);
                         // No effect in the first second, so a room gated at spawn stays quiet.
-                        if (time > 1) Emit(Ev.TailSpin, r.Center);
+                        if (time > 1) Emit(Ev.DoorsLock, r.Center);
                     }
                     else gateDone.Add(r.id);
                 }
@@ -439,7 +439,7 @@ namespace Rogue.Sim
                 foreach (var d in room.doors) lockedDoors.Remove(d.y * map.w + d.x);
                 // Gates the room for good once its lesson is done, so leaving and coming back
                 // won't lock it again.
-                Emit(Ev.Submerge, room.Center, default, 0f, null);
+                Emit(Ev.DoorsOpen, room.Center, default, 0f, null);
                 gateDone.Add(gateRoom);
                 gateRoom = -1;
             }
@@ -611,16 +611,16 @@ namespace Rogue.Sim
                 {
                     var a = v.posse[v.line++];
                     // A hero with no line of its own in PosseLines says the stock one.
-                    Emit(Ev.ParasolSpin, a.pos, default, a.id, $"{a.title}|{(PosseLines.TryGetValue(a.heroId ?? "", out var l) ? l : "I'm with you.")}");
+                    Emit(Ev.Talk, a.pos, default, a.id, $"{a.title}|{(PosseLines.TryGetValue(a.heroId ?? "", out var l) ? l : "I'm with you.")}");
                     v.wait = 0.15f;
                 }
                 else { v.scene = 4; v.wait = 0.2f; }
             }
             else if (v.scene == 4) // Voss, in his own voice
             {
-                Emit(Ev.ParasolSpin, b.pos, default, b.id,
+                Emit(Ev.Talk, b.pos, default, b.id,
                     $"Harlan Voss|{(v.posse.Count > 0 ? VossHello : VossAlone)}");
-                Emit(Ev.HerdCall, b.pos);           // and the fight starts
+                Emit(Ev.PosseRide, b.pos);           // and the fight starts
                 // The scene ends here; b.t at 0.8 starts the boss's timer.
                 v.scene = 5; introT = 0.45f; b.t = 0.8f;
             }

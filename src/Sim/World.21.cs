@@ -180,7 +180,7 @@ namespace Rogue.Sim
 
             var b = Biome;
             floorBoss = PickFloorBoss();
-            FloorGen.BossShape = floorBoss != null && Arenas.TryGetValue(floorBoss, out var ar) ? ar.shape : RoomShape.Big;
+            FloorGen.BossShape = floorBoss != null && Arenas.TryGetValue(floorBoss, out var ar) ? ar.shape : RoomShape.Round;
             bool shopEnc = false;
             if (!run.town && !run.tutorial)
             {
@@ -252,7 +252,7 @@ namespace Rogue.Sim
             // completed.
             if (run.tutorial)
             {
-                foreach (var c in chests) c.tier = c.free ? Rarity.Uncommon : Rarity.Common;
+                foreach (var c in chests) c.tier = c.free ? Rarity.Rare : Rarity.Common;
                 player.freeChestLeft = false;
                 player.keys = Mathf.Max(1, player.keys);
                 player.dynamite = Mathf.Max(2, player.dynamite);
@@ -591,7 +591,7 @@ namespace Rogue.Sim
             sweepGold -= dt;
             if (sweepGold > 0f) return;
             foreach (var p in pickups)
-                if (p.kind == PickupKind.Gold && p.price == 0 && p.flyT <= 0f && map.RoomAt(p.pos) == sweepRoom)
+                if (p.kind == PickupKind.Coin && p.price == 0 && p.flyT <= 0f && map.RoomAt(p.pos) == sweepRoom)
                     { p.magnet = true; p.age = Mathf.Max(p.age, 0.35f); p.vel = Vector2.zero; }
         }
 

@@ -250,7 +250,7 @@ namespace Rogue.Sim
             // comes from S, and each piece from P(name, x, y), with x and y as offsets. The "open"
             // themes pass an empty piece array, so code that reads these must handle a theme with
             // no sets.
-            themes.Add(Biome.Desert, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Desert, new World.Theme[]
                 {
                     new World.Theme("camp", new World.Piece[][]{S(P("campfire", 0f, 0f), P("tent", 0f, 1.6f), P("bedroll", 1.6f, -0.1f), P("crate", -1.6f, 0.2f))},
                         new string[] { "barrel", "crate" }, new string[] { "cactus", "scrub" }) { clumps = 1 },
@@ -264,7 +264,7 @@ namespace Rogue.Sim
                         new string[] { "crate", "barrel" }, new string[] { "deadtree", "cactus" }) { clumps = 1 },
                     new World.Theme("open", new World.Piece[0][], new string[] { "rock" }, new string[] { "cactus", "scrub", "barrelcactus" }) { clumps = 1, open = 1f },
                 });
-            themes.Add(Biome.Town, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Town, new World.Theme[]
                 {
                     new World.Theme("saloon", new World.Piece[][]{S(P("pokertable", -1.6f, 0f), P("pokertable", 1.6f, 0f), P("stool", 0f, -0.6f)), S(P("piano", -0.9f, 0.8f), P("pianist", -0.9f, 0.1f), P("dancer", 1.2f, 0.2f), P("dancer", 2.3f, 0.2f)), S(P("barcounter", 0f, 0.5f), P("stool", -1f, -0.3f), P("stool", 0f, -0.3f), P("stool", 1f, -0.3f))},
                         new string[] { "table", "stool" }, new string[] { "bottleshelf", "barrel" }) { clumps = 1 },
@@ -275,7 +275,7 @@ namespace Rogue.Sim
                     new World.Theme("bunkroom", new World.Piece[][]{S(P("cot", -1.6f, EnterGrace), P("cot", 0f, EnterGrace), P("cot", 1.6f, EnterGrace)), S(P("cot", -1f, EnterGrace), P("cot", 1f, EnterGrace), P("luggage", 0f, -0.7f))},
                         new string[] { "crate", "table" }, new string[] { "barrel", "bench" }) { clumps = 1, open = EnterGrace },
                 });
-            themes.Add(Biome.Forest, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Forest, new World.Theme[]
                 {
                     new World.Theme("grove", new World.Piece[][]{S(P("pine", -1.2f, 0.5f), P("pine", 0.9f, 0.9f), P("pine", 0f, -0.6f), P("fern", 1.6f, -0.3f)), S(P("birch", -0.8f, 0.4f), P("birch", 0.6f, TrapArmTime), P("bush", 0f, -0.4f), P("fern", -1.5f, -0.4f))},
                         new string[] { "bush", "fern", "stump" }, new string[] { "pine", "birch" }) { clumps = 3 },
@@ -286,7 +286,7 @@ namespace Rogue.Sim
                     new World.Theme("rocks", new World.Piece[][]{S(P("boulder", 0f, 0f), P("rock", CampTime, -0.3f), P("fern", -1.2f, EnterGrace), P("birch", 0.9f, 0.9f))},
                         new string[] { "rock", "boulder" }, new string[] { "fern", "pine" }) { clumps = 3 },
                 });
-            themes.Add(Biome.Plantation, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Plantation, new World.Theme[]
                 {
                     new World.Theme("garden", new World.Piece[][]{S(P("fountain", 0f, 0f), P("statue", -2.3f, EnterGrace), P("statue", 2.3f, EnterGrace)), S(P("hedge", -1f, 0f), P("hedge", 0f, 0f), P("hedge", 1f, 0f), P("statue", 0f, 1f))},
                         new string[] { "hedge", "magnolia" }, new string[] { "magnolia", "column" }),
@@ -297,7 +297,7 @@ namespace Rogue.Sim
                     new World.Theme("hall", new World.Piece[][]{S(P("longtable", 0f, 0f), P("column", -2.4f, 0.6f), P("column", 2.4f, 0.6f))},
                         new string[] { "table" }, new string[] { "column", "statue" }) { clumps = 1 },
                 });
-            themes.Add(Biome.City, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.City, new World.Theme[]
                 {
                     new World.Theme("railyard", new World.Piece[][]{S(P("boxcar", 0f, 0.6f), P("luggage", 2.4f, -0.2f), P("signal", -2.2f, 0.2f)), S(P("coalpile", -1f, 0.2f), P("coalpile", TrapArmTime, 0.4f), P("cratestack", 2.2f, 0.1f))},
                         new string[] { "crate", "barrel" }, new string[] { "signal", "lanternpost" }) { rails = true, clumps = 1 },
@@ -306,7 +306,7 @@ namespace Rogue.Sim
                     new World.Theme("warehouse", new World.Piece[][]{S(P("cratestack", -0.9f, 0.2f), P("cratestack", 0.9f, 0.2f), P("barrelrow", 0f, 1.1f)), S(P("luggage", -1.2f, 0f), P("luggage", 0f, 0.1f), P("cratestack", 1.6f, 0.1f))},
                         new string[] { "crate", "cratestack" }, new string[] { "barrel", "hydrant" }) { clumps = 3 },
                 });
-            themes.Add(Biome.Mine, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Mine, new World.Theme[]
                 {
                     new World.Theme("tracks", new World.Piece[][]{S(P("orepile", -1.7f, 1.3f), P("orepile", -0.8f, CampTime), P("pickrack", 1.6f, CampTime))},
                         new string[] { "orepile", "rock" }, new string[] { "beam", "lanternpost" }) { rails = true, clumps = 1 },
@@ -317,7 +317,7 @@ namespace Rogue.Sim
                     new World.Theme("magazine", new World.Piece[][]{S(P("powderkeg", -0.8f, 0.2f), P("powderkeg", 0f, 0.4f), P("powderkeg", 0.8f, 0.2f), P("cratestack", 0f, 1.3f))},
                         new string[] { "crate", "powderkeg" }, new string[] { "beam", "lanternpost" }) { clumps = 1 },
                 });
-            themes.Add(Biome.Canyon, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Canyon, new World.Theme[]
                 {
                     new World.Theme("pen", new World.Piece[][]{S(P("ropefence", -1.5f, 1.2f), P("ropefence", -0.5f, 1.2f), P("ropefence", 0.5f, 1.2f), P("ropefence", CampTime, 1.2f), P("cow", -0.8f, 0.2f), P("cow", 0.9f, 0.4f)), S(P("cow", -1.2f, 0f), P("cow", 0.2f, 0.5f), P("cow", 1.4f, -0.2f), P("trough", 0f, -1.1f))},
                         new string[] { "cow", "hay" }, new string[] { "ropefence", "scrub" }),
@@ -327,7 +327,7 @@ namespace Rogue.Sim
                         new string[] { "boulder", "rock" }, new string[] { "cactus", "scrub" }) { clumps = 3 },
                     new World.Theme("open", new World.Piece[0][], new string[] { "boulder" }, new string[] { "cactus", "scrub", "cowskull" }) { clumps = 1, open = 1f },
                 });
-            themes.Add(Biome.Bayou, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Bayou, new World.Theme[]
                 {
                     new World.Theme("swamp", new World.Piece[][]{S(P("mangrove", -1f, 0.6f), P("mangrove", 1.1f, EnterGrace), P("reeds", 0f, -0.6f)), S(P("cypress", 0f, 0.4f), P("reeds", 1.3f, -0.3f), P("reeds", -1.2f, -0.4f))},
                         new string[] { "reeds", "lilypads" }, new string[] { "cypress", "reeds" }) { pools = 4, clumps = 3 },
@@ -338,7 +338,7 @@ namespace Rogue.Sim
                     new World.Theme("grove", new World.Piece[][]{S(P("cypress", -1.1f, 0.5f), P("cypress", 1f, TrapArmTime), P("log", 0f, -0.5f), P("fern", RattleRing, -0.4f))},
                         new string[] { "stump", "fern" }, new string[] { "cypress", "mangrove" }) { pools = 2, clumps = 3 },
                 });
-            themes.Add(Biome.Fort, new World.Theme[]
+            themes.Add(Rogue.Sim.Biome.Fort, new World.Theme[]
                 {
                     new World.Theme("tents", new World.Piece[][]{S(P("tentarmy", -1.1f, 0.4f), P("tentarmy", 1.1f, 0.4f), P("flagpole", 0f, -0.8f)), S(P("tentarmy", -1.1f, 0f), P("tentarmy", 1.1f, 0f), P("campfire", 0f, -1.2f))},
                         new string[] { "crate", "barrel" }, new string[] { "riflerack", "barrel" }) { clumps = 1 },

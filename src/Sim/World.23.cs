@@ -12,9 +12,9 @@ namespace Rogue.Sim
             public string[] cover; public string edge;
             public int pools;
             public Arena(RoomShape shape, string layout,
-                         string[] cover, string edge = null, int pools = 0)
+                         string[] cover, string edge = null, float pools = 0)
             { this.shape = shape; this.layout = layout;
-              this.cover = cover; this.edge = edge; this.pools = pools; }
+              this.cover = cover; this.edge = edge; this.pools = (int)pools; }
         }
 
         class Arrival
@@ -53,6 +53,7 @@ namespace Rogue.Sim
             public float left;
             public System.Action setup;
             public float speed = 1.3f;
+            public R8[] col;
         }
 
         class Reveal

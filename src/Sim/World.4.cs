@@ -21,6 +21,7 @@ namespace Rogue.Sim
             chores.Clear();
             var shuffle = new System.Random();
             List<Chore> all = new List<Chore>();
+            dealing = new ChoreList { all = all, world = this };
 
             // The sweeper's spot is a coin flip between two buildings. If the chosen one is
             // unbuilt, the chore is dropped.
@@ -97,13 +98,13 @@ namespace Rogue.Sim
             Add("fiddle", "Wanda won't have me inside since the piano player complained. Out here the horses don't mind.", At("saloon", 1.9f, -0.9f), Vector2.down);
             { var c = Add("laundry", "Hang it out clean, take it in brown. This town launders backwards.", kg(109.9f, 30.9f), Vector2.left, 2.4f, kg(112f, 30.1f), Vector2.up, 2.6f);
                 c.sex = +1; c.speed = 1.1f;
-                c.setup = () => { c.col = new[] { R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.CREAM, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.TEMPER, R8.TEMPER }; }; }
+                c.setup = () => { c.col = new[] { R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.CREAM, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.TEMPER, R8.TEMPER }; Cast(c); }; }
             { var c = Add("saw", "The Reverend wants a new step for the chapel. The old one went the way of the congregation.", At("church", 5.5f, -1.7f), Vector2.right); c.sex = -1;
                 c.setup = () => Cast(c, "NW:saw49", "NW:axe47", "TN1:sidelogs", "TN1:stump"); }
             { var paintC = Add("paint", "Whitewash. Missus Finch wants the fence white. In this dust. I am paid by the coat, so God bless her.", kg(110.1f, 7.95f), Vector2.up);
                 paintC.setup = () => Cast(paintC, "NW:brush54", "NW:croaker55", "TN1:stump"); }
             { var c = Add("hoe", "Beans. I planted beans. What came up, I couldn't tell you. I hoe it anyway.", kg(50.1f, 62.5f), Vector2.right);
-                c.setup = () => { c.col = new[] { R8.TEMPER, R8.TEMPER, R8.DIRT }; }; }
+                c.setup = () => { c.col = new[] { R8.TEMPER, R8.TEMPER, R8.DIRT }; Cast(c); }; }
             // The paper seller walks the foot lane up one side of the road and back down the other.
             var news = new Chore { id = "news", line = "Territorial Gazette! Three weeks old and still the newest thing in town! Five cents!",
                 speed = 1.15f, walkAct = true, sex = -1,

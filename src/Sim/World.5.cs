@@ -64,7 +64,7 @@ namespace Rogue.Sim
                     if (b.enemy && ((b.pos - pTorso).magnitude < .2f + b.r) && !p.Invulnerable(god))
                     {
                         b.dead = true;
-                        if (b.root) { p.rootT = 1.1f; Emit(Ev.MaulEcho, p.pos); }
+                        if (b.root) { p.rootT = 1.1f; Emit(Ev.Root, p.pos); }
                         else { actingE = b.owner; HurtPlayer(1, b.pos, b.src); actingE = null; }
                     }
                     continue;
@@ -243,7 +243,7 @@ namespace Rogue.Sim
                                 if (p.reloading) FinishReload();
                                 else if (sw.Infinite) sw.mag = sw.Cap;
                                 else { int f = Mathf.Min(sw.Cap - sw.mag, sw.ammo); sw.mag += f; sw.ammo -= f; }
-                                Emit(Ev.Trick, p.pos, default, 0, "The Stranger");
+                                Emit(Ev.Graze, p.pos, default, 0, "The Stranger");
                             }
                         }
                         if ((pd < .2f + b.r) && !p.Invulnerable(god))
@@ -255,7 +255,7 @@ namespace Rogue.Sim
                                 var c = boss.pos; var dir = ((Vector2)p.pos - c).sqrMagnitude > .01f ? ((Vector2)p.pos - c).normalized : Vector2.down;
                                 p.pullT = .32f; p.pullTo = c + dir * 1.5f; p.rollT = 0; Emit(Ev.Hooked, c, p.pos - c, 1);
                             }
-                            else if (b.root) { p.rootT = 1.1f; Emit(Ev.MaulEcho, p.pos); }
+                            else if (b.root) { p.rootT = 1.1f; Emit(Ev.Root, p.pos); }
                             else { actingE = b.owner; HurtPlayer(b.hurt, b.pos - b.vel.normalized, b.src); actingE = null; }
                             b.dead = true; break;
                         }
@@ -368,7 +368,7 @@ namespace Rogue.Sim
             {
                 HurtEnemy(e, 15f, default, false, null);
                 if (!e.dead && !e.def.boss) { e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; }
-                Emit(Ev.Cards, e.pos, default, 0, "trap");
+                Emit(Ev.Bite, e.pos, default, 0, "trap");
                 // A trap kill ends the shot here, so it can't pierce or chain from a dead target.
                 if (e.dead) { b.dead = true; return; }
             }

@@ -5,7 +5,7 @@ namespace Rogue.Sim
 {
     public partial class World
     {
-        public void Kill(Enemy e, Bullet src)
+        public void Kill(Enemy e, Bullet src = null)
         {
             // Re-entry guard: later steps can kill more enemies (explosions, frag, judgement
             // shots), so a second call on the same enemy must be a no-op before any reward is
@@ -18,7 +18,7 @@ namespace Rogue.Sim
             var p = player;
             // With no bullet the death flings away from the player; the int picks the death style:
             // 1 for bosses, 2 for flying, else 0.
-            Emit(Ev.Death, e.pos, src == null ? (e.pos - player.pos).normalized : src.vel.normalized,
+            Emit(Ev.EnemyDie, e.pos, src == null ? (e.pos - player.pos).normalized : src.vel.normalized,
                 e.def.boss ? 1 : e.def.flying ? 2 : 0, e.def.sprite, e.def.tint);
             if (e.def.brain == Brain.Shopkeeper) ShopkeeperDown(e);
 
@@ -172,7 +172,7 @@ namespace Rogue.Sim
                 if (!other.dead && other != e && other.room == e.room)
                 {
                     other.dead = true;
-                    Emit(Ev.Death, other.pos, (other.pos - e.pos).normalized,
+                    Emit(Ev.EnemyDie, other.pos, (other.pos - e.pos).normalized,
                         other.def.flying ? 2 : 0, other.def.sprite, other.def.tint);
                 }
             var room = map.rooms[e.room]; room.wavesLeft = 0;
@@ -248,9 +248,9 @@ namespace Rogue.Sim
                     if (At(0.6f + k * (n > 3 ? 0.35f : ReloadSweetStart)))
                     {
                         float r = rng.Range(0f, 1f);
-                        // Rolls under 3% are Legendary; the rest are split into Common, Uncommon
-                        // and Rare by the thresholds.
-                        var rare = r < 0.03f ? Rarity.Legendary : r < ReloadSweetStart ? Rarity.Common : r < 0.8f ? Rarity.Uncommon : Rarity.Rare;
+                        // Rolls under 3% are Legendary; the rest are split into Common and Rare
+                        // by the threshold.
+                        var rare = r < 0.03f ? Rarity.Legendary : r < ReloadSweetStart ? Rarity.Common : Rarity.Rare;
                         if (rare == Rarity.Legendary) SawUnique();
                         // Prizes are centered on the room in a row, 2.6 apart: with n = 3 the
                         // offsets are -2.6, 0 and 2.6.

@@ -164,7 +164,7 @@ namespace Rogue.Sim
                     if (pp.magnitude > 4.5f) break;
                 }
                 var sp = SpawnEnemy(def, pos, r.id, later ? CampTime : 0.9f);
-                if (later) Emit(Ev.TheHelp, pos, default, CampTime);
+                if (later) Emit(Ev.SpawnMark, pos, default, CampTime);
                 // Only the highest-hp spawn of this wave keeps the mark; ties keep the first one
                 // picked.
                 if (player.st.notice && (loadi == null || def.hp > loadi.def.hp)) loadi = sp;
@@ -178,7 +178,7 @@ namespace Rogue.Sim
             }
         }
 
-        public Enemy SpawnEnemy(EnemyDef def, Vector2 pos, int room, float delay)
+        public Enemy SpawnEnemy(EnemyDef def, Vector2 pos, int room, float delay = 0f)
         {
             // This returns before the enemy is counted or sized; whatever BeastFriend makes
             // replaces it, which includes tutorial and floor scaling.
@@ -381,7 +381,7 @@ namespace Rogue.Sim
             if (!e.telegraph) e.aim = toP.normalized;      // freeze the aim once you've telegraphed, so you can sidestep
             if (e.alert > 0)                               // NPC reaction: a little "aew" / blade sound before the swing
             {
-                if (!e.alerted) { e.alerted = true; Emit(Ev.Ambush, Torso(e, e.def.scale), default, e.alert, e.def.brain == Brain.Kamikaze ? "fuse" : (e.def.sprite.StartsWith("an_") ? "growl" : "blade")); }
+                if (!e.alerted) { e.alerted = true; Emit(Ev.Alert, Torso(e, e.def.scale), default, e.alert, e.def.brain == Brain.Kamikaze ? "fuse" : (e.def.sprite.StartsWith("an_") ? "growl" : "blade")); }
                 // The ambush cue plays once; the enemy waits out the whole alert before its brain
                 // runs.
                 e.alert -= dt; return;
@@ -478,9 +478,9 @@ namespace Rogue.Sim
         {
             foreach (var h in hazards)
             {
-                // The first hazard in the list that matches wins; dust halves speed, water uses
+                // The first hazard in the list that matches wins; quicksand halves speed, water uses
                 // TrapArmTime.
-                if (h.kind == HazardKind.Dust && (h.pos - pos).magnitude < 0.75f) return 0.5f;
+                if (h.kind == HazardKind.Quicksand && (h.pos - pos).magnitude < 0.75f) return 0.5f;
                 if (h.kind == HazardKind.Water && Mathf.Abs(h.pos.x - pos.x) < 0.5f && Mathf.Abs(h.pos.y - pos.y) < 0.5f) return TrapArmTime;
             }
             return 1f;

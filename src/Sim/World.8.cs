@@ -391,7 +391,7 @@ namespace Rogue.Sim
                     if (e.t <= 0)
                     {
                         e.telegraph = false;
-                        Emit(Ev.Stomp, e.pos, Vector2.zero);
+                        Emit(Ev.Slam, e.pos, Vector2.zero);
                         RingBurst(Torso(e, 1), 14, 1, true, 6f, 0);
                         // Uses d from the start of this tick, so the close hit depends on where
                         // the player stood as the slam lands.

@@ -205,7 +205,7 @@ namespace Rogue.Sim
             r.encState = 2;
             if (fast)
             {
-                SpawnItem(RandomItem(rng.Chance(0.3f) ? Rarity.Rare : Rarity.Uncommon, false),
+                SpawnItem(RandomItem(Rarity.Rare, false),
                           ClosestFree(r.Center + Vector2.down * 1.2f, 0.3f), false);
                 Emit(Ev.Text, r.Center + Vector2.up * 2f, default, 2.2f, "Challenge won!", 0xFFFFD080);
             }
@@ -397,7 +397,7 @@ namespace Rogue.Sim
                         if (Clear(c + off)) AddProp("tnt", c + off);
                     break;
             }
-            Emit(Ev.Cannon, c, default, 0f);
+            Emit(Ev.Slam, c, default, 0f);
             Emit(Ev.Text, c + Vector2.up * 4.2f, default, 2.4f, msg, 0xFFFFD080);
         }
 

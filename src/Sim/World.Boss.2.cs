@@ -196,7 +196,7 @@ namespace Rogue.Sim
                             if (Is(st - .18f))
                             {
                                 voss.at = MarkPos(voss.mark);
-                                Emit(Ev.Ember, MarkFeet(voss.mark), Vector2.zero, .5f);
+                                Emit(Ev.Target, MarkFeet(voss.mark), Vector2.zero, .5f);
                             }
                             if (Is(st))
                             {
@@ -456,7 +456,7 @@ namespace Rogue.Sim
                     }
                 case VFetch: // walk over and pick the knife back up
                     {
-                        if (Is(.01f)) Emit(Ev.Ember, voss.at, Vector2.zero, 1.2f);
+                        if (Is(.01f)) Emit(Ev.Target, voss.at, Vector2.zero, 1.2f);
                         var to = voss.at - e.pos;
                         // The walk gives up after 2.6 s so that a pickup point he cannot reach
                         // never stalls the fight.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Rogue.Data;
 
 namespace Rogue.Sim
 {
@@ -12,7 +11,7 @@ namespace Rogue.Sim
         bool BossMove(Enemy e, float dt, float pt, int ph, Vector2 torso, Vector2 aimP, Room room)
         {
             Vector2 P = player.pos;
-            Vector2 Torso = this.Torso(player, 1f);
+            Vector2 Torso = World.Torso(player, 1f);
             // When the boss stands on the player, normalizing a near-zero vector would give a
             // meaningless direction, so toward-player falls back to straight down.
             Vector2 toP = (P - e.pos).sqrMagnitude > .01f ? (P - e.pos).normalized : Vector2.down;
@@ -53,7 +52,7 @@ namespace Rogue.Sim
                             // A true result from Move ends the charge in the stunned branch.
                             if (Move(ref e.pos, e.aim * (9.5f + ph) * dt, e.r))
                             {
-                                Emit(Ev.Cannonade, e.pos);
+                                Emit(Ev.Slam, e.pos);
                                 Emit(Ev.Slam, e.pos + Vector2.up * 3, Vector2.zero, 1.4f, "*sees stars*", 0xFFFFE080);
                                 // The clock jumps to 10, so the return below counts 1.5 s of stun
                                 // from here. Counter 2 selects that check.
@@ -157,7 +156,7 @@ namespace Rogue.Sim
                         // Phase 2 and up adds 8 diagonal cells at 0.8 scale, 17 cells in all.
                         if (ph >= 2) for (int ring = 1; ring <= 2; ring++) { cells.Add(P + new Vector2(ring, ring) * .8f); cells.Add(P + new Vector2(-ring, ring) * .8f); cells.Add(P + new Vector2(ring, -ring) * .8f); cells.Add(P + new Vector2(-ring, -ring) * .8f); }
                         // Cells outside the room margin or on solid ground are skipped.
-                        foreach (var c in cells) if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = 1, fire = true }); Emit(Ev.Hazard, c, Vector2.zero, 1); }
+                        foreach (var c in cells) if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = 1, fire = true }); Emit(Ev.Target, c, Vector2.zero, 1); }
                     }
                     return e.t > 1.6f;
                 }
@@ -185,7 +184,7 @@ namespace Rogue.Sim
                 case 47:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Cheer, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Deputies! Earn your pay!");
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Deputies! Earn your pay!");
                         var ds = room.doors;
                         // Helpers come in through the room doors, cycling by index. With no doors
                         // they appear 1.5 units to either side of the boss.
@@ -200,9 +199,9 @@ namespace Rogue.Sim
                     {
                         e.target = P;
                         e.t3 -= dt;
-                        if (e.t3 <= 0) { e.t3 = EnterGrace; Emit(Ev.Hazard, P, Vector2.zero, .35f); }
+                        if (e.t3 <= 0) { e.t3 = EnterGrace; Emit(Ev.Target, P, Vector2.zero, .35f); }
                     }
-                    if (AtT(1.25f)) Emit(Ev.Hazard, e.target, Vector2.zero, ReloadSweetStart);
+                    if (AtT(1.25f)) Emit(Ev.Target, e.target, Vector2.zero, ReloadSweetStart);
                     for (int i = 0; i < 3; i++)
                         if (AtT(RattleRing + i * .12f))
                         {
@@ -291,7 +290,7 @@ namespace Rogue.Sim
                     if (AtT(ReloadSweetStart))
                     {
                         e.telegraph = false;
-                        Emit(Ev.Cannonade, e.pos);
+                        Emit(Ev.Slam, e.pos);
                         int n = 8 + 2 * ph;
                         float baseDir = rng.Range(0f, 360f);
                         for (int i = 0; i < n; i++)
@@ -326,7 +325,7 @@ namespace Rogue.Sim
                         {
                             e.telegraph = false;
                             e.air = 0;
-                            Emit(Ev.Cannonade, e.pos);
+                            Emit(Ev.Slam, e.pos);
                             for (int i = 0; i < 4; i++)
                             {
                                 // Four lines; the second landing rotates them by PillarFire.
@@ -378,11 +377,11 @@ namespace Rogue.Sim
                 case 61:
                     // The boss is hidden while it tunnels toward a point 1.6 units short of the
                     // player.
-                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Cannonade, e.pos); }
+                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Slam, e.pos); }
                     if (e.counter == 1)
                     {
                         Walk(e, P - toP * 1.6f, 8.5f, dt);
-                        if (e.t > .95f) { e.counter = 2; Emit(Ev.Hazard, e.pos, Vector2.zero, ReloadSweetStart); }
+                        if (e.t > .95f) { e.counter = 2; Emit(Ev.Target, e.pos, Vector2.zero, ReloadSweetStart); }
                     }
                     if (e.counter == 2 && e.t > 1.4f) { e.counter = 3; e.hidden = false; MeleeArc(e, toP, 2.2f, 90); }
                     // Hidden is cleared again on exit, so the boss can never leave this pattern
@@ -418,7 +417,7 @@ namespace Rogue.Sim
                 case 64:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Cheer, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Loose the dogs!");
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Loose the dogs!");
                         CallIn(e, "hound", 2, i => e.pos + perp * (i == 0 ? 1.5f : -1.5f));
                     }
                     return e.t > 1;
@@ -433,7 +432,7 @@ namespace Rogue.Sim
                         {
                             if (i == gap || i == (gap + 1) % Leap) continue;
                             Vector2 c = P + Rot(Vector2.right, i * 360f / 14f) * 3f;
-                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .8f, fire = true }); Emit(Ev.Hazard, c, Vector2.zero, .8f); }
+                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .8f, fire = true }); Emit(Ev.Target, c, Vector2.zero, .8f); }
                         }
                     }
                     if (AtT(1.25f)) EnemyFire(e, aimP, 3, 20, 8.5f, true);
@@ -472,7 +471,7 @@ namespace Rogue.Sim
                 case 68:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Cheer, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Hobbs! See this gentleman out.");
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Hobbs! See this gentleman out.");
                         CallIn(e, "butler", 2, i => e.pos - toP * 1.5f + perp * (i == 0 ? 1f : -1f));
                     }
                     return e.t > 1;
@@ -522,7 +521,7 @@ namespace Rogue.Sim
                 case 72:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Cheer, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Gentlemen, earn your wages.");
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Gentlemen, earn your wages.");
                         CallIn(e, "pinkerton", 2, i => e.pos + Rot(toP, i == 0 ? 60 : -60) * 1.8f);
                     }
                     return e.t > 1.1f;
@@ -573,7 +572,7 @@ namespace Rogue.Sim
                                 b.wait = 1 + i * .25f;
                                 b.life += b.wait;
                                 b.split = 8;
-                                Emit(Ev.Hazard, c, Vector2.zero, b.wait);
+                                Emit(Ev.Target, c, Vector2.zero, b.wait);
                             }
                         }
                     }
@@ -633,7 +632,7 @@ namespace Rogue.Sim
                             // The first impact lands on the player. The others are scattered at
                             // 1.6 to 2.8 units with jitter.
                             Vector2 c = i == 0 ? P : P + Rot(Vector2.right, i * HiredGuns + rng.Range(-15f, 15f)) * rng.Range(1.6f, 2.8f);
-                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .12f, ring = 4 }); Emit(Ev.Hazard, c, Vector2.zero, .9f + i * .12f); }
+                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .12f, ring = 4 }); Emit(Ev.Target, c, Vector2.zero, .9f + i * .12f); }
                         }
                     }
                     return e.t > 1.9f;
@@ -660,20 +659,20 @@ namespace Rogue.Sim
                             // Six fire cells in a ring of radius RattleRing around the thrown
                             // bottle.
                             Vector2 c = e.target + Rot(Vector2.right, i * ThrowNet) * RattleRing;
-                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = 1.3f, fire = true }); Emit(Ev.Hazard, c, Vector2.zero, 1.3f); }
+                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = 1.3f, fire = true }); Emit(Ev.Target, c, Vector2.zero, 1.3f); }
                         }
                     }
                     return e.t > 1.8f;
                 case 83:
-                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Cannonade, e.pos); }
+                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Slam, e.pos); }
                     if (e.counter == 1)
                     {
                         Walk(e, P, 7, dt);
-                        if (e.t > 1.1f) { e.counter = 2; Emit(Ev.Hazard, e.pos, Vector2.zero, .5f); }
+                        if (e.t > 1.1f) { e.counter = 2; Emit(Ev.Target, e.pos, Vector2.zero, .5f); }
                     }
                     if (e.counter == 2 && e.t > 1.6f)
                     {
-                        e.counter = 3; e.hidden = false; Emit(Ev.Cannonade, e.pos);
+                        e.counter = 3; e.hidden = false; Emit(Ev.Slam, e.pos);
                         MeleeArc(e, toP, 1.8f, 180);
                         for (int i = 0; i < 10; i++) Bul(torso, Rot(Vector2.right, i * 36 + FishHook), 6.5f, 3, "rock");
                     }
@@ -685,7 +684,7 @@ namespace Rogue.Sim
                     if (AtT(.5f))
                     {
                         e.telegraph = false;
-                        Emit(Ev.Cannonade, e.pos);
+                        Emit(Ev.Slam, e.pos);
                         for (int s = -1; s <= 1; s++)
                         {
                             Vector2 d = Rot(e.aim, s * Akimbo);
@@ -763,7 +762,7 @@ namespace Rogue.Sim
                         e.counter = 1; e.target = e.pos;
                         Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.4f, "Run, dearie.", 0xFFFF9070);
                         Emit(Ev.Lane, e.target, Vector2.zero, FootLane);
-                        Emit(Ev.Hazard, e.target, Vector2.zero, FootLane);
+                        Emit(Ev.Target, e.target, Vector2.zero, FootLane);
                         // A charge with a fuse of 99 serves as a visual marker that never goes off
                         // by itself.
                         bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = e.pos + Vector2.up * .2f, to = e.pos, dur = .05f, fuse = 99, radius = .1f, dmg = 0 });
@@ -818,7 +817,7 @@ namespace Rogue.Sim
                     {
                         e.counter = 1; Tele(e, .5f, false);
                         Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, .9f, "*the rope starts to sing*", 0xFFFFC080);
-                        Emit(Ev.Hazard, e.pos, Vector2.zero, .5f);
+                        Emit(Ev.Target, e.pos, Vector2.zero, .5f);
                     }
                     if (e.t > .5f && e.t < 2f)
                     {
@@ -882,7 +881,7 @@ namespace Rogue.Sim
                         if (AtT(.6f + i * .5f))
                         {
                             e.telegraph = false;
-                            Emit(Ev.Cannonade, e.pos);
+                            Emit(Ev.Slam, e.pos);
                             Shockwave(e.pos, 3.5f + i * 1.6f, 7, .55f);
                         }
                     return e.t > 2.6f;
@@ -950,7 +949,7 @@ namespace Rogue.Sim
                         for (int i = 0; i < 1 + ph; i++)
                         {
                             Vector2 c = i == 0 ? P : P + Rot(Vector2.right, rng.Range(0f, 360f)) * 2.2f;
-                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .2f, ring = 8 }); Emit(Ev.Hazard, c, Vector2.zero, .9f + i * .2f); }
+                            if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .2f, ring = 8 }); Emit(Ev.Target, c, Vector2.zero, .9f + i * .2f); }
                         }
                     }
                     return e.t > RattleRing;
@@ -1036,11 +1035,11 @@ namespace Rogue.Sim
                             Bul(e.pos + Vector2.up * EnterGrace, -side, 5, 2.5f, "pellet");
                         }
                         // A wall hit jumps the clock to the end of the dash window.
-                        if (hit) { e.t = CampTime; Emit(Ev.Cannonade, e.pos); }
+                        if (hit) { e.t = CampTime; Emit(Ev.Slam, e.pos); }
                     }
                     return e.t > 1.8f;
                 case 103:
-                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Cannonade, e.pos); }
+                    if (e.counter == 0) { e.counter = 1; e.hidden = true; Emit(Ev.Slam, e.pos); }
                     if (e.counter == 1)
                     {
                         // The target sways ±60 degrees around a point half a unit from the player.
@@ -1055,11 +1054,11 @@ namespace Rogue.Sim
                             b.wait = .9f;
                             b.life += b.wait;
                             b.split = 4;
-                            Emit(Ev.Hazard, e.pos, Vector2.zero, .9f);
+                            Emit(Ev.Target, e.pos, Vector2.zero, .9f);
                         }
                         if (e.t > RattleRing)
                         {
-                            e.counter = 2; e.hidden = false; Emit(Ev.Cannonade, e.pos);
+                            e.counter = 2; e.hidden = false; Emit(Ev.Slam, e.pos);
                             MeleeArc(e, toP, 2.3f, 120);
                         }
                     }
@@ -1077,7 +1076,7 @@ namespace Rogue.Sim
                 case 106:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Cheer, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "FORM A LINE!");
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "FORM A LINE!");
                         CallIn(e, "trooper", 3, i => e.pos + perp * ((i - 1) * 1.4f));
                     }
                     return e.t > 1.2f;

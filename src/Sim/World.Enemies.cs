@@ -152,7 +152,7 @@ namespace Rogue.Sim
                             // wall hit produces the shockwave.
                             if (hit || e.t > lock_t + CampTime)
                             {
-                                if (hit) { Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); Shockwave(e.pos, 4f + p, 7f, 1.3f); }
+                                if (hit) { Emit(Ev.Slam, e.pos, Vector2.zero, 0); Shockwave(e.pos, 4f + p, 7f, 1.3f); }
                                 // Only phase 2 and above chains a second charge, by jumping the
                                 // clock to 1.6 and starting again.
                                 if (e.counter == 1 && p >= 2) { e.counter = 2; e.t = 1.6f; }
@@ -240,7 +240,7 @@ namespace Rogue.Sim
                     break;
 
                 case 8: // slam + henchmen
-                    if (At(0.1f)) { Emit(Ev.Slam, e.pos + Vector2.up * 3, Vector2.zero, 1.2f, "ROOAAARRR", 0xFFFF7050u); Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); }
+                    if (At(0.1f)) { Emit(Ev.Slam, e.pos + Vector2.up * 3, Vector2.zero, 1.2f, "ROOAAARRR", 0xFFFF7050u); Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
                     if (At(0.4f))
                     {
                         Shockwave(e.pos, 6f, 7f, 1.3f);
@@ -306,13 +306,13 @@ namespace Rogue.Sim
                         if (hit)
                         {
                             e.t3 = 1f;
-                            Emit(Ev.Cannonade, e.pos, Vector2.zero, 0);
+                            Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                             for (int i = 0; i < 2 + p; i++) DropRock(i == 0 ? player.pos + player.vel * 0.4f : RandomFloorIn(rm2, CampTime), 0.75f + i * 0.16f);
                         }
                     }
                     // After the lunges the boss is left stunned; the stun shrinks with phase: 2.3,
                     // 1.95, 1.6.
-                    if (e.t > 2.46f) { done = true; e.stun = 2.3f - p * 0.35f; Emit(Ev.SabreSweep, e.pos, Vector2.zero, e.stun); }
+                    if (e.t > 2.46f) { done = true; e.stun = 2.3f - p * 0.35f; Emit(Ev.Daze, e.pos, Vector2.zero, e.stun); }
                     break;
                 }
 
@@ -334,7 +334,7 @@ namespace Rogue.Sim
                     {
                         e.counter = 1; e.from = e.pos; e.target = player.pos;
                         Tele(e, 0.55f);
-                        Emit(Ev.Toss, e.target, Vector2.zero, 1.1f);
+                        Emit(Ev.Target, e.target, Vector2.zero, 1.1f);
                     }
                     if (e.t > 0.55f && e.counter == 1)
                     {
@@ -349,7 +349,7 @@ namespace Rogue.Sim
                             // The landing spot was chosen at the start; if a wall now overlaps it,
                             // the boss is pushed to the nearest free spot.
                             e.counter = 2; e.air = 0; if (CircleBlocked(e.pos, e.r, false)) e.pos = ClosestFree(e.pos, e.r);
-                            Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); Shockwave(e.pos, 5f + p, 7f, 1.3f);
+                            Emit(Ev.Slam, e.pos, Vector2.zero, 0); Shockwave(e.pos, 5f + p, 7f, 1.3f);
                             if ((player.pos - e.pos).magnitude < 1.6f) HurtPlayer(1, e.pos);
                             // ToArray copies the list because DamageProp may change props while it
                             // is being iterated.
@@ -364,7 +364,7 @@ namespace Rogue.Sim
                     if (At(ReloadSweetStart))
                     {
                         e.telegraph = false;
-                        Emit(Ev.Cannonade, e.pos, Vector2.zero, 0);
+                        Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                         for (int i = 0; i < 5 + 2 * p; i++)
                         {
                             Vector2 to = i == 0 ? player.pos : i == 1 ? player.pos + player.vel * 0.8f : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(CampTime, 4.5f);
@@ -377,20 +377,20 @@ namespace Rogue.Sim
                     break;
 
                 case 26: // spin slam
-                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.55f); Emit(Ev.Toss, e.pos, Vector2.zero, 0.55f); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.55f); Emit(Ev.Target, e.pos, Vector2.zero, 0.55f); }
                     if (At(0.55f)) { e.telegraph = false; MeleeArc(e, e.aim, MonteShuffle, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
                     if (p >= 2 && At(1.05f)) { MeleeArc(e, e.aim, MonteShuffle, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
                     done = e.t > (p >= 2 ? 1.6f : 1.2f);
                     break;
 
                 case 27: // hidden ambush
-                    if (e.counter == 0) { e.counter = 1; e.hidden = true; e.telegraph = false; Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); }
+                    if (e.counter == 0) { e.counter = 1; e.hidden = true; e.telegraph = false; Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
                     if (e.counter == 1)
                     {
                         // While hidden, the boss walks toward the player faster each phase; phase
                         // 2 surfaces EnterGrace sooner.
                         Walk(e, player.pos, 6.5f + p, dt);
-                        if (e.t > 1.1f + (p >= 2 ? 0 : EnterGrace)) { e.counter = 2; e.t2 = 0; e.t3 = 0.5f; Emit(Ev.Toss, e.pos, Vector2.zero, 0.5f); }
+                        if (e.t > 1.1f + (p >= 2 ? 0 : EnterGrace)) { e.counter = 2; e.t2 = 0; e.t3 = 0.5f; Emit(Ev.Target, e.pos, Vector2.zero, 0.5f); }
                     }
                     else if (e.counter == 2)
                     {
@@ -399,7 +399,7 @@ namespace Rogue.Sim
                         e.t3 -= dt;
                         if (e.t3 <= 0)
                         {
-                            e.counter = 3; e.hidden = false; Emit(Ev.Cannonade, e.pos, Vector2.zero, 0);
+                            e.counter = 3; e.hidden = false; Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                             MeleeArc(e, e.aim, 2.3f, 180); Shockwave(e.pos, 4f + p, 7.5f, 1.3f);
                         }
                     }
@@ -493,7 +493,7 @@ namespace Rogue.Sim
                 case 32: // rally and recruits
                     if (At(EnterGrace))
                     {
-                        Emit(Ev.NetThrow, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f,
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f,
                             e.def.brain == Brain.BossChief ? "*a long blast on the whistle*" :
                             e.def.brain == Brain.BossBaron ? "DOUBLE PAY! GET HIM!" : "FORWARD, YOU DOGS!");
                         int cap = 0;
@@ -511,9 +511,9 @@ namespace Rogue.Sim
                     // The shockwave is started alongside the telegraph; Cannonade at 1.3 only
                     // marks the impact.
                     if (e.counter == 0) { e.counter = 1; Tele(e, 1.3f, false); e.vel = Vector2.zero; Shockwave(e.pos, 6.5f + p, 6.5f, 1.3f); }
-                    if (At(1.3f)) { e.telegraph = false; Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); }
+                    if (At(1.3f)) { e.telegraph = false; Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
                     if (p >= 1 && At(1.6f)) { Tele(e, 1.3f, false); Shockwave(e.pos, 6.5f + p, 6.5f, 1.3f); }
-                    if (p >= 1 && At(2.9f)) { e.telegraph = false; Emit(Ev.Cannonade, e.pos, Vector2.zero, 0); }
+                    if (p >= 1 && At(2.9f)) { e.telegraph = false; Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
                     done = e.t > (p >= 1 ? 3.4f : 1.8f);
                     break;
                 }
@@ -548,7 +548,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; Tele(e, 0.5f);
-                        Emit(Ev.NetThrow, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f,
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f,
                             rng.Chance(0.5f) ? "BATTERY... FIRE!" : "GUNNERS! ON MY MARK!");
                         int shots = 2 + p;
                         for (int i = 0; i < shots; i++)
@@ -612,7 +612,7 @@ namespace Rogue.Sim
                             Vector2 f = tor + aimV * 0.5f;
                             // Flight time grows with distance and is clamped to 0.5..0.85.
                             bombs.Add(new Bomb { id = NewId(), kind = BombKind.Trap, from = f, to = spot, pos = f, dur = Mathf.Clamp(0.4f + (spot - f).magnitude * 0.05f, 0.5f, 0.85f), byPlayer = false, src = e.def.id });
-                            Emit(Ev.TripleCharge, tor, (spot - tor).normalized, 0, "trap");
+                            Emit(Ev.Throw, tor, (spot - tor).normalized, 0, "trap");
                         }
                     }
                     done = e.t > 1.3f + n * 0.09f;
@@ -684,7 +684,7 @@ namespace Rogue.Sim
                     {
                         e.counter = 1; e.from = e.pos; e.target = player.pos;
                         Tele(e, 0.55f);
-                        Emit(Ev.Toss, e.target, Vector2.zero, 1.1f);
+                        Emit(Ev.Target, e.target, Vector2.zero, 1.1f);
                     }
                     if (e.t > 0.55f && e.counter == 1)
                     {
@@ -695,7 +695,7 @@ namespace Rogue.Sim
                         if (f >= 1)
                         {
                             e.counter = 2; e.air = 0; if (CircleBlocked(e.pos, e.r, false)) e.pos = ClosestFree(e.pos, e.r);
-                            Emit(Ev.Cannonade, e.pos, Vector2.zero, 0);
+                            Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                             Shockwave(e.pos, 5f + p, 7f, 1.3f);
                             if ((player.pos - e.pos).magnitude < 1.6f) HurtPlayer(1, e.pos);
                             foreach (var pr in props.ToArray()) if (pr.destructible && pr.Overlaps(e.pos, 1.2f)) DamageProp(pr, 999);

@@ -54,17 +54,17 @@ namespace Rogue.Sim
         /// </summary>
         static readonly Dictionary<Brain, BossPhase[]> Kits = new Dictionary<Brain, BossPhase[]>
         {
-            { Brain.TwoBit, new[] { new BossPhase(BanditSting), new BossPhase(BanditBundle, BanditSting), new BossPhase(BanditBundle, BanditPinwheel, BanditSting) } },
-            { Brain.Slayer, new[] { new BossPhase(LongRifle), new BossPhase(LongRifle, FireLine), new BossPhase(FireLine, Suppress, LongRifle) } },
-            { Brain.Brigand, new[] { new BossPhase(GatlingSweep), new BossPhase(GatlingSweep, FishHook), new BossPhase(FishHook, Knives, GatlingSweep) } },
-            { Brain.Beetle, new[] { new BossPhase(Pounce, LongRifle), new BossPhase(Pounce, LongRifle, Slam), new BossPhase(FireLine, Hatchets, LongRifle) } },
-            { Brain.Reed, new[] { new BossPhase(Deadeye), new BossPhase(Deadeye, TrickShot), new BossPhase(Deadeye, TrickShot, Earthshaker) } },
-            { Brain.Parasol, new[] { new BossPhase(Faint), new BossPhase(Faint, ParasolSpin), new BossPhase(ParasolSpin, Hounds, TenPaces) } },
-            { Brain.Milkmaid, new[] { new BossPhase(GoldRain), new BossPhase(GoldRain, Express), new BossPhase(Express, LastBelt, GoldRain) } },
-            { Brain.Bull, new[] { new BossPhase(Express, WarningShots), new BossPhase(Express, LastBelt, Tunnel), new BossPhase(Tunnel, Express, StrikeVein, WarningShots) } },
-            { Brain.Voss, new[] { new BossPhase(VBuffalo, VLeftRight, Suppress), new BossPhase(VCrossfire, VBuffalo, VFan), new BossPhase(VClose, VWaltz, VFan) } },
-            { Brain.Wrangler, new[] { new BossPhase(LineWhip), new BossPhase(LineWhip, Stampede), new BossPhase(Gumbo, LineWhip, BigCharge) } },
-            { Brain.Croc, new[] { new BossPhase(Jaws), new BossPhase(Jaws, Grapeshot), new BossPhase(Grapeshot, Wake, BaitBall) } },
+            { Brain.BossTutor, new[] { new BossPhase(BanditSting), new BossPhase(BanditBundle, BanditSting), new BossPhase(BanditBundle, BanditPinwheel, BanditSting) } },
+            { Brain.BossSergeant, new[] { new BossPhase(LongRifle), new BossPhase(LongRifle, FireLine), new BossPhase(FireLine, Suppress, LongRifle) } },
+            { Brain.BossBandit, new[] { new BossPhase(GatlingSweep), new BossPhase(GatlingSweep, FishHook), new BossPhase(FishHook, Knives, GatlingSweep) } },
+            { Brain.BossTrapper, new[] { new BossPhase(Pounce, LongRifle), new BossPhase(Pounce, LongRifle, Slam), new BossPhase(FireLine, Hatchets, LongRifle) } },
+            { Brain.BossMarshal, new[] { new BossPhase(Deadeye), new BossPhase(Deadeye, TrickShot), new BossPhase(Deadeye, TrickShot, Earthshaker) } },
+            { Brain.BossLady, new[] { new BossPhase(Faint), new BossPhase(Faint, ParasolSpin), new BossPhase(ParasolSpin, Hounds, TenPaces) } },
+            { Brain.BossBaron, new[] { new BossPhase(GoldRain), new BossPhase(GoldRain, Express), new BossPhase(Express, LastBelt, GoldRain) } },
+            { Brain.BossBison, new[] { new BossPhase(Express, WarningShots), new BossPhase(Express, LastBelt, Tunnel), new BossPhase(Tunnel, Express, StrikeVein, WarningShots) } },
+            { Brain.BossVoss, new[] { new BossPhase(VBuffalo, VLeftRight, Suppress), new BossPhase(VCrossfire, VBuffalo, VFan), new BossPhase(VClose, VWaltz, VFan) } },
+            { Brain.BossRustler, new[] { new BossPhase(LineWhip), new BossPhase(LineWhip, Stampede), new BossPhase(Gumbo, LineWhip, BigCharge) } },
+            { Brain.BossGator, new[] { new BossPhase(Jaws), new BossPhase(Jaws, Grapeshot), new BossPhase(Grapeshot, Wake, BaitBall) } },
         };
 
         public const float PhaseTime = 2.6f;
@@ -155,7 +155,7 @@ namespace Rogue.Sim
         int badgeRoom;
         int derbyFx;
 
-        readonly List<(Vector2 pos, float at)> chain;
+        readonly List<(Vector2 p, float t)> chain;
         public float floorClock;
         public bool clockLost;
         public bool clockWon;

@@ -49,7 +49,7 @@ namespace Rogue.Sim
                 if (f.fire)
                 {
                     hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Fire, pos = f.pos, life = 3.2f, r = 0.5f });
-                    Emit(Ev.Ignite, f.pos);
+                    Emit(Ev.Fire, f.pos);
                 }
                 else if (f.ring > 0)   // a slam: a hit on the spot, then a ring of bullets out of it
                 {
@@ -61,7 +61,7 @@ namespace Rogue.Sim
                 }
                 else
                 {
-                    Emit(Ev.Rockfall, f.pos);
+                    Emit(Ev.RockFall, f.pos);
                     if ((player.pos - f.pos).magnitude < 0.95f) HurtPlayer(1, f.pos + Vector2.up, boss != null ? boss.def.id : "rockfall");
                     foreach (Enemy o in enemies)   // and on anything else under it
                     {
@@ -103,7 +103,7 @@ namespace Rogue.Sim
         }
 
         // windup before an attack
-        void Tele(Enemy e, float time, bool line)
+        void Tele(Enemy e, float time, bool line = false)
         {
             e.telegraph = true;
             e.flash = 0.12f;

@@ -5,6 +5,12 @@ namespace Rogue.Sim
 {
     public partial class World
     {
+        /// The kind an Ev.Cart event carries in its value, numbered as the emit sites write it:
+        /// boarding a cart (0), a heave against something or the rail's end (2), a push that sets
+        /// a cart going (3), a cart running an enemy down (4), boarding a boat (10) and a boat
+        /// bumping the shore (CartMax).
+        public enum CartEv { Board = 0, Bang = 2, Bump = 3, SpellSplit = 4, Splash = 10, SpellExplode = (int)CartMax }
+
         /// Can a rail go here: an open floor tile, not over a pit, and clear of a door (clearing
         /// the doorway itself matters — a cart parked in it would strand the next room people walk
         /// into). `apart` keeps it that many tiles away from any rail already laid.
@@ -218,7 +224,7 @@ namespace Rogue.Sim
         }
 
         /// Whether a box of half-size `hx`×`hy` around `p` touches any rail tile.
-        bool OnRails(Vector2 p, float hx, float hy)
+        bool OnRails(Vector2 p, float hx = 0.5f, float hy = 0.5f)
         {
             if (railTiles.Count == 0) return false;
             // Covers every cell the box touches, including cells it only partly overlaps.

@@ -1,0 +1,12 @@
+// Stand-in for the Unity engine: UnityEngine.Debug writes its messages to standard output / error.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static void Log(object message) => Console.Out.WriteLine(message);
+        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+    }
+}
