@@ -135,7 +135,7 @@ namespace Rogue.Sim
                 if (p.st.gator && p.stillT >= 1f && !p.ambush)
                 {
                     p.ambush = true;
-                    Emit(Ev.Slam, p.pos + Vector2.up * 1.8f, Vector2.zero, 0.8f, "Ambush ready", 0xFFB8E0A0u);
+                    Emit(Ev.Text, p.pos + Vector2.up * 1.8f, Vector2.zero, 0.8f, "Ambush ready", 0xFFB8E0A0u);
                 }
             }
             else { p.stillT = 0f; p.ambush = false; }
@@ -407,7 +407,7 @@ namespace Rogue.Sim
                 // The throw target is clamped to 6.5 units from the player.
                 Vector2 to = p.pos + Vector2.ClampMagnitude(inp.aim - p.pos, 6.5f);
                 bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = p.pos + Vector2.up * 0.5f, to = to, pos = p.pos, dur = 0.55f, fuse = 0.8f, byPlayer = true, radius = 2.3f, dmg = 28 + run.floor * 4 });
-                Emit(Ev.Slam, p.pos + Vector2.up * 1.6f, Vector2.zero, 1f, "Fire in the hole!", 0xFFFFB070u);
+                Emit(Ev.Text, p.pos + Vector2.up * 1.6f, Vector2.zero, 1f, "Fire in the hole!", 0xFFFFB070u);
             }
             if (inp.utility && p.utility != null)
             {

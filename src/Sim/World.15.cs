@@ -380,7 +380,7 @@ namespace Rogue.Sim
             var r = Room;
             // The mark is applied once per room, to the first non-boss enemy hit. It does not
             // change the multiplier returned.
-            if (st.markFirst && r != null && !r.markUsed && !e.def.boss) { r.markUsed = true; e.marked = true; Emit(Ev.Slam, Torso(e, e.def.scale) + Vector2.up * 0.9f, Vector2.zero, 1, "WANTED", 0xFFFFD060); }
+            if (st.markFirst && r != null && !r.markUsed && !e.def.boss) { r.markUsed = true; e.marked = true; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * 0.9f, Vector2.zero, 1, "WANTED", 0xFFFFD060); }
             return mul;
         }
 

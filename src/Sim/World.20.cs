@@ -426,7 +426,7 @@ namespace Rogue.Sim
                 if (run.secretsFound == 0 && player.dynamite <= 0 && bombs.Count == 0)
                 {
                     player.dynamite = 1;
-                    Emit(Ev.Slam, player.pos + Vector2.up * 1.8f, default, 1.6f, "One more stick of dynamite.", 0xFFFFE0A0);
+                    Emit(Ev.Text, player.pos + Vector2.up * 1.8f, default, 1.6f, "One more stick of dynamite.", 0xFFFFE0A0);
                 }
                 if (player.keys <= 0)
                 {

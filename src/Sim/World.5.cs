@@ -315,7 +315,7 @@ namespace Rogue.Sim
                 { b.crit = true; dmg *= player.st.critMult; }
                 else if (wd.bossCrit >= 0f) b.crit = false;
                 // Overture: a ring goes up at the third strike, and lands big
-                if (wd.bell) { if (++e.bellHits % 3 == 0) { knock += CartMax; Emit(Ev.Slam, Torso(e, e.def.scale) + Vector2.up * .8f, default, .7f, "DING!", 0xFFFFE070u); } }
+                if (wd.bell) { if (++e.bellHits % 3 == 0) { knock += CartMax; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .7f, "DING!", 0xFFFFE070u); } }
             }
             // Back Porch "Measured for the box": a shot that leaves a mark under a quarter of the bar ends the man
             if (wd != null && wd.executeLow && e.hp - dmg < e.maxHp * .25f)
@@ -323,14 +323,14 @@ namespace Rogue.Sim
                 // Bosses can't be executed outright. A hit that takes them under a quarter of max
                 // health deals triple instead.
                 if (e.def.boss) dmg *= 3f;
-                else { dmg = e.hp + 1f; Emit(Ev.Slam, Torso(e, e.def.scale) + Vector2.up * .8f, default, .9f, "Measured for the box", 0xFFD0D0D0u); }
+                else { dmg = e.hp + 1f; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .9f, "Measured for the box", 0xFFD0D0D0u); }
             }
             // Verdictum PIN: a ball that lands where the man can't go takes him off his feet
             if (wd != null && wd.pin && !e.def.boss)
             {
                 var bp = e.pos + b.vel.normalized * 1.2f;
                 // The spot checked is 1.2 units past the enemy along the shot's path.
-                if (SolidAt(bp) || CircleBlocked(bp, e.r, true, false)) { dmg *= CampTime; e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; Emit(Ev.Slam, Torso(e, e.def.scale) + Vector2.up * .8f, default, .8f, "Pinned!", 0xFFE0C090u); }
+                if (SolidAt(bp) || CircleBlocked(bp, e.r, true, false)) { dmg *= CampTime; e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .8f, "Pinned!", 0xFFE0C090u); }
             }
             HurtEnemy(e, dmg, b.vel.normalized * knock, b.crit, b);
             if (b.sureBlast && (b.special == WeaponSpecial.Boomerang || b.special == WeaponSpecial.Harpoon || b.special == WeaponSpecial.Hook || b.special == WeaponSpecial.TrapShot))

@@ -174,7 +174,7 @@ namespace Rogue.Sim
             if (loadi != null)                                          // deputy notice: highlights the biggest
             {
                 loadi.noticed = true;
-                Emit(Ev.Slam, loadi.pos + Vector2.up * 2f, default, 1.4f, "WANTED", 0xFFFFD060u);
+                Emit(Ev.Text, loadi.pos + Vector2.up * 2f, default, 1.4f, "WANTED", 0xFFFFD060u);
             }
         }
 

@@ -53,7 +53,7 @@ namespace Rogue.Sim
                             if (Move(ref e.pos, e.aim * (9.5f + ph) * dt, e.r))
                             {
                                 Emit(Ev.Slam, e.pos);
-                                Emit(Ev.Slam, e.pos + Vector2.up * 3, Vector2.zero, 1.4f, "*sees stars*", 0xFFFFE080);
+                                Emit(Ev.Text, e.pos + Vector2.up * 3, Vector2.zero, 1.4f, "*sees stars*", 0xFFFFE080);
                                 // The clock jumps to 10, so the return below counts 1.5 s of stun
                                 // from here. Counter 2 selects that check.
                                 e.counter = 2; e.t = 10;
@@ -133,7 +133,7 @@ namespace Rogue.Sim
                     }
                     return e.t > 2.7f;
                 case 44:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, .5f, false); Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "And the locusts came.", 0xFFFFC080); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .5f, false); Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "And the locusts came.", 0xFFFFC080); }
                     if (AtT(.5f))
                     {
                         e.telegraph = false;
@@ -161,7 +161,7 @@ namespace Rogue.Sim
                     return e.t > 1.6f;
                 }
                 case 46:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, .6f, false); Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "The waters part for the righteous.", 0xFFFFC080); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .6f, false); Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "The waters part for the righteous.", 0xFFFFC080); }
                     if (AtT(.6f) || (ph >= 2 && AtT(1.9f)))
                     {
                         e.telegraph = false;
@@ -356,7 +356,7 @@ namespace Rogue.Sim
                 case 59:
                     if (AtT(EnterGrace))
                     {
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "*a sharp whistle*", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "*a sharp whistle*", 0xFFFFC080);
                         CallIn(e, "wolf", 2, i => P + Rot(toP, i == 0 ? 90 : -90) * 3f);
                     }
                     return e.t > 1;
@@ -438,9 +438,9 @@ namespace Rogue.Sim
                     if (AtT(1.25f)) EnemyFire(e, aimP, 3, 20, 8.5f, true);
                     return e.t > 1.8f;
                 case 66:
-                    if (AtT(.2f)) Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "ONE...", 0xFFFFC080);
-                    if (AtT(.8f)) Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "TWO...", 0xFFFFC080);
-                    if (AtT(1.4f)) { Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "THREE!", 0xFFFF7050); Tele(e, .2f, true); }
+                    if (AtT(.2f)) Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "ONE...", 0xFFFFC080);
+                    if (AtT(.8f)) Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "TWO...", 0xFFFFC080);
+                    if (AtT(1.4f)) { Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, .6f, "THREE!", 0xFFFF7050); Tele(e, .2f, true); }
                     // The boss backs away from the player during the countdown.
                     if (e.t < 1.4f) Move(ref e.pos, -toP * 2.6f * dt, e.r);
                     for (int i = 0; i < 3; i++)
@@ -488,7 +488,7 @@ namespace Rogue.Sim
                     }
                     return e.t > 2.4f;
                 case 70:
-                    if (AtT(.1f)) Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1, "Oh! I feel quite faint...", 0xFFFFC080);
+                    if (AtT(.1f)) Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1, "Oh! I feel quite faint...", 0xFFFFC080);
                     if (e.t < 1.1f) e.air = 0;
                     // Two rings; the second is turned 11.25 degrees so its bullets fill the gaps
                     // of the first.
@@ -526,7 +526,7 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.1f;
                 case 73:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, .4f, false); Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Have some money, friend!", 0xFFFFC080); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .4f, false); Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Have some money, friend!", 0xFFFFC080); }
                     if (AtT(.4f) || (ph >= 2 && AtT(RattleRing)))
                     {
                         e.telegraph = false;
@@ -551,7 +551,7 @@ namespace Rogue.Sim
                         e.target = Inward(new Vector2(fromLeft ? room.rect.xMin + .6f : room.rect.xMax - .6f, Mathf.Clamp(P.y, room.rect.yMin + 1, room.rect.yMax - 1)), fromLeft ? Vector2.right : Vector2.left);
                         e.from = fromLeft ? Vector2.right : Vector2.left;
                         Emit(Ev.Lane, e.target, e.from, 1.3f);
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "*a train whistle*", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "*a train whistle*", 0xFFFFC080);
                     }
                     for (int i = 0; i < 9; i++)
                         if (AtT(1.3f + i * .07f)) Bul(e.target, e.from, 12, 3, "cannonball").r = .4f;
@@ -626,7 +626,7 @@ namespace Rogue.Sim
                     {
                         e.counter = 1;
                         Emit(Ev.EnemyShot, torso, Vector2.up, 5);
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1, "Warning shots!", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1, "Warning shots!", 0xFFFFC080);
                         for (int i = 0; i < 5; i++)
                         {
                             // The first impact lands on the player. The others are scattered at
@@ -760,7 +760,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; e.target = e.pos;
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.4f, "Run, dearie.", 0xFFFF9070);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.4f, "Run, dearie.", 0xFFFF9070);
                         Emit(Ev.Lane, e.target, Vector2.zero, FootLane);
                         Emit(Ev.Target, e.target, Vector2.zero, FootLane);
                         // A charge with a fuse of 99 serves as a visual marker that never goes off
@@ -797,7 +797,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; e.target = P; e.t3 = Mathf.Atan2(e.pos.y - P.y, e.pos.x - P.x) * Mathf.Rad2Deg;
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1, "Yee-haw!", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1, "Yee-haw!", 0xFFFFC080);
                     }
                     if (e.t < 2.2f)
                     {
@@ -816,7 +816,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; Tele(e, .5f, false);
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, .9f, "*the rope starts to sing*", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, .9f, "*the rope starts to sing*", 0xFFFFC080);
                         Emit(Ev.Target, e.pos, Vector2.zero, .5f);
                     }
                     if (e.t > .5f && e.t < 2f)
@@ -839,7 +839,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; Tele(e, .4f, false);
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "Git along, little dogie!", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "Git along, little dogie!", 0xFFFFC080);
                         Vector2 at = e.pos + toP * 1.2f;
                         // The bison spawns only if its circle is free; otherwise nothing spawns
                         // and no bomb follows.
@@ -888,7 +888,7 @@ namespace Rogue.Sim
                 case 96:
                     if (AtT(.2f))
                     {
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "*a bellow, and the herd answers*", 0xFFFFC080);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "*a bellow, and the herd answers*", 0xFFFFC080);
                         for (int i = 0; i < 2; i++)
                         {
                             // The first bison crosses horizontally from the wall opposite the
@@ -1081,7 +1081,7 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.2f;
                 case 107:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, .6f, true); Emit(Ev.Slam, e.pos + Vector2.up * 2.8f, Vector2.zero, 1, "*a bugle sounds the charge*", 0xFFFFC080); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .6f, true); Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1, "*a bugle sounds the charge*", 0xFFFFC080); }
                     if (e.t < .5f) e.aim = toP;
                     if (e.t > .6f && e.t < 1.4f)
                     {
@@ -1152,7 +1152,7 @@ namespace Rogue.Sim
                                 // Calls alternate LEFT, RIGHT, LEFT, RIGHT. The sign flips the
                                 // side the row flies toward.
                                 int f = i % 2 == 0 ? 1 : -1;
-                                Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, .5f, f > 0 ? "LEFT!" : "RIGHT!", 0xFFFFC080);
+                                Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, .5f, f > 0 ? "LEFT!" : "RIGHT!", 0xFFFFC080);
                                 Vector2 dir = new Vector2(-toP.y, toP.x) * f;
                                 // Five bullets in a row along the player line, sent sideways.
                                 for (int k = 0; k < 5; k++) Bul(torso + toP * ((k - 2) * ReloadSweetStart), dir, 6, 3, null);

@@ -172,7 +172,7 @@ namespace Rogue.Sim
                         // negative, in which case the loop spawns nothing and no shout plays.
                         int n = Mathf.Min(2 + p, 5 - cap);
                         for (int i = 0; i < n; i++) SpawnEnemy(Content.Enemy(Minion(e)), RandomFloorIn(rm2, CampTime), e.room, 0.8f);
-                        if (n > 0) Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f,
+                        if (n > 0) Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f,
                             e.def.brain == Brain.BossBison ? "*a bellow, and the herd answers*" :
                             e.def.brain == Brain.BossGator ? "*a hiss; the reeds start to move*" :
                             Animal(e) ? "*a roar that brings the pack*" : "Get in here!", 0xFFFFC080u);
@@ -240,7 +240,7 @@ namespace Rogue.Sim
                     break;
 
                 case 8: // slam + henchmen
-                    if (At(0.1f)) { Emit(Ev.Slam, e.pos + Vector2.up * 3, Vector2.zero, 1.2f, "ROOAAARRR", 0xFFFF7050u); Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
+                    if (At(0.1f)) { Emit(Ev.Text, e.pos + Vector2.up * 3, Vector2.zero, 1.2f, "ROOAAARRR", 0xFFFF7050u); Emit(Ev.Slam, e.pos, Vector2.zero, 0); }
                     if (At(0.4f))
                     {
                         Shockwave(e.pos, 6f, 7f, 1.3f);
@@ -720,7 +720,7 @@ namespace Rogue.Sim
                     if (e.counter == 0)
                     {
                         e.counter = 1; Tele(e, 0.4f);
-                        Emit(Ev.Slam, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "STAMPEDE!", 0xFFFFC080u);
+                        Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "STAMPEDE!", 0xFFFFC080u);
                         int n = 2 + p;
                         bool lr = rng.Chance(0.5f);
                         for (int i = 0; i < n; i++)
