@@ -166,7 +166,8 @@ namespace Rogue.View
         /// </summary>
         public static Sprite[] SeqOpt(string prefix, int n)
         {
-            var k = prefix + "*" + n;
+            // Its own key, apart from Seq's: a null cached here must not reach Seq's callers.
+            var k = prefix + "?" + n;
             if (seqs.TryGetValue(k, out var l)) return l;
             // Caches a null result as well, so later calls skip the probe and return null.
             if (TryGet(prefix + "_0") == null) { seqs[k] = null; return null; }

@@ -421,7 +421,7 @@ namespace Rogue.View
         }
 
         public void Small(string s) { smallT.text = s; smallT0 = Clock.Now; }
-        public void Banner(string s, string sub, Color c, float life)
+        public void Banner(string s, string sub, Color c, float life = 2.2f)
         {
             bannerT.text = s; bannerT.color = c; bannerSubT.text = sub;
             bannerT0 = Clock.Now; bannerLife = life;
@@ -517,6 +517,16 @@ namespace Rogue.View
             name = r.name; type = Content.RarityName(r.rarity) + " " + r.slot.ToString().ToLower() + "  ·  passive";
             desc = r.desc; rarity = r.rarity; sprite = r.Sprite;
         }
+        /// <summary>One field of Describe each: the name (localised when asked), the type line,
+        /// the sprite key and the description text.</summary>
+        public static string ItemName(ItemKind kind, string id, bool local)
+        {
+            Describe(kind, id, out var name, out _, out _, out _, out _, out _);
+            return local ? Loc.T(name) : name;
+        }
+        public static string KindName(ItemKind kind, string id) { Describe(kind, id, out _, out var type, out _, out _, out _, out _); return type; }
+        public static string ItemSprite(ItemKind kind, string id) { Describe(kind, id, out _, out _, out _, out _, out _, out var sprite); return sprite; }
+        public static string Describe(ItemKind kind, string id) { Describe(kind, id, out _, out _, out _, out var desc, out _, out _); return desc; }
 
         public void Update(Camera cam, Vector2 mouse, bool debugGod, bool debugBot, bool debugOneShot)
         {
@@ -1457,7 +1467,7 @@ namespace Rogue.View
                         bubbles.Add(nb);
                     }
                     var b = bubbles[used++];
-                    var t = b.GetComponentInChildren<Text>();
+                    var t = b.GetComponentInChildren<Text>(true);
                     // The bubble's object name holds the text it last showed, so the text and its
                     // width are reset only when the line changes.
                     if (b.name != line)
@@ -1478,10 +1488,12 @@ namespace Rogue.View
                     t.enabled = true;
                 }
             }
+            // The labels are looked up with inactive ones included, since this also runs while
+            // the HUD canvas is hidden.
             for (int i = used; i < bubbles.Count; i++)
             {
                 bubbles[i].enabled = false;
-                bubbles[i].GetComponentInChildren<Text>().enabled = false;
+                bubbles[i].GetComponentInChildren<Text>(true).enabled = false;
             }
         }
 

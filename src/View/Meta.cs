@@ -20,6 +20,20 @@ public static class Meta {
         PlayerPrefs.SetString("meta.seen", string.Join(",", seen));
     }
 
+    /// <summary>
+    /// Ids opened outside the deed and biome rules, such as the blue key the Settings title gives
+    /// to five quick taps. Kept in "meta.unlocked" by RefreshLocks.
+    /// </summary>
+    public static readonly HashSet<string> Unlocked = new HashSet<string>();
+    public static void RefreshLocks() {
+        if (dryRun || Content.DevMode) return;
+        PlayerPrefs.SetString("meta.unlocked", string.Join(",", Unlocked));
+    }
+    /// <summary>
+    /// A utility counts as owned once its rules open it, or once it is among the Unlocked ids.
+    /// </summary>
+    public static bool HasUtility(string id) => Unlocked.Contains(id) || !Content.Locked(id);
+
     // The just-learned lines (yellow) — the run they were learned in, shown once
     // more on the main menu before fading to the ordinary kind
     static readonly HashSet<string> fresh = new HashSet<string>();
@@ -144,6 +158,8 @@ public static class Meta {
         // An empty board gets fresh offers at once. After ResetAll this is what posts the first
         // offers.
         if (Town.Offers.Count == 0) Town.RollOffers(new System.Random());
+        Unlocked.Clear();
+        foreach (string s in PlayerPrefs.GetString("meta.unlocked", "").Split(',')) if (s.Length > 0) Unlocked.Add(s);
         foreach (string p in PlayerPrefs.GetString("town.deaths", "").Split(';')) {
             string[] kv = p.Split('=');
             if (kv.Length == 2 && int.TryParse(kv[1], out int n)) Town.Deaths[kv[0]] = n;
@@ -228,7 +244,7 @@ public static class Meta {
     public static void ResetAll() {
         // "difficulty" and "dev.mode" are not in this list, so they survive a reset. A new key
         // written by Save has to be added here to be wiped.
-        foreach (string k in new[] { "meta.beaten", "meta.herowins", "meta.deeds", "meta.stats", "best", "bestSeed", "hero", "tutorial.done", "meta.log", "town.runs", "town.dollars", "town.spent", "town.deaths", "town.bought", "town.offers", "town.lastoffers", "town.accepted", "town.pendingboss", "town.pendingreward", "town.krell", "town.sheriffmet", "town.sheriffpaid", "town.met", "meta.enemykills", "town.place", "town.arrived", "quest.hailed", "town.built", "town.tier", "town.work", "town.newbuilt", "town.newtier", "town.ledger", "town.stillopen", "town.missed", "town.lastrun", "town.remarks", "meta.seen", "meta.fresh" })
+        foreach (string k in new[] { "meta.beaten", "meta.herowins", "meta.deeds", "meta.stats", "best", "bestSeed", "hero", "tutorial.done", "meta.log", "town.runs", "town.dollars", "town.spent", "town.deaths", "town.bought", "town.offers", "town.lastoffers", "town.accepted", "town.pendingboss", "town.pendingreward", "town.krell", "town.sheriffmet", "town.sheriffpaid", "town.met", "meta.enemykills", "town.place", "town.arrived", "quest.hailed", "town.built", "town.tier", "town.work", "town.newbuilt", "town.newtier", "town.ledger", "town.stillopen", "town.missed", "town.lastrun", "town.remarks", "meta.seen", "meta.fresh", "meta.unlocked" })
             PlayerPrefs.DeleteKey(k);
         foreach (var h in Content.Heroes) PlayerPrefs.DeleteKey("loadout." + h.id);
         PlayerPrefs.Save();

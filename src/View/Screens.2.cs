@@ -27,6 +27,7 @@ namespace Rogue.View
                 tarpButton.onClick.AddListener(() => ShowTown());
             }
             var TL = new Vector2(0, 1);
+            var gb = new br { wn = this, TL = TL };
 
             // the plat, with the latest on it
             var cardImg = UiKit.Img(town, "Card", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1240, 860), CardBg, Art.TryGet("ui_panel9"));
@@ -110,21 +111,22 @@ namespace Rogue.View
                     UiKit.FitFigure(UiKit.Img(kfig.transform, "Face", new Vector2(.5f, .5f), Vector2.zero, new Vector2(50, 50), Color.white, killerArt), new Vector2(52, 52));
                 }
                 float stat = 690;
-                Stat("ui_skull", r.kills.ToString(), 108);
+                var cs = new CStat { r = r, rt = rp, sx = stat, owner = gb };
+                cs.Stat("ui_skull", r.kills.ToString(), 108);
                 // A negative gold or score marks a value that was not recorded, so that stat is
                 // skipped.
-                if (r.gold >= 0) Stat("pk_coin", "$" + r.gold, 132);
+                if (r.gold >= 0) cs.Stat("pk_coin", "$" + r.gold, 132);
                 // This shows the run's seconds as m:ss. For example, 125 seconds shows as 2:05,
                 // and minutes are not wrapped into hours.
-                Stat(null, (r.secs / 60) + ":" + (r.secs % 60).ToString("00"), 118);
+                cs.Stat(null, (r.secs / 60) + ":" + (r.secs % 60).ToString("00"), 118);
                 if (r.score >= 0) T(rp, r.score.ToString("N0"), Art.Title, 22, Gold, new Vector2(1020, -14), new Vector2(128, 34), TextAnchor.MiddleRight);
             }
             if (pages > 1)
             {
-                var prev = UiKit.Btn(card, "<", TL, new Vector2(470, -784), new Vector2(64, 52), () => { gravesPage--; ShowGraves(); }, 28);
+                var prev = UiKit.Btn(card, "<", TL, new Vector2(470, -784), new Vector2(64, 52), gb.PageBack, 28);
                 ((RectTransform)prev.transform).pivot = TL; prev.interactable = gravesPage > 0;
                 T(card, (gravesPage + 1) + " / " + pages, Art.Title, 24, UiKit.Paper, new Vector2(550, -784), new Vector2(140, 52), TextAnchor.MiddleCenter);
-                var next = UiKit.Btn(card, ">", TL, new Vector2(706, -784), new Vector2(64, 52), () => { gravesPage++; ShowGraves(); }, 28);
+                var next = UiKit.Btn(card, ">", TL, new Vector2(706, -784), new Vector2(64, 52), gb.PageOn, 28);
                 ((RectTransform)next.transform).pivot = TL; next.interactable = gravesPage < pages - 1;
             }
         }
@@ -171,6 +173,7 @@ namespace Rogue.View
             var book = UiKit.Img(town, "Book", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1500, 860), Color.white, Art.TryGet("ui_ledger"));
             book.raycastTarget = true;
             var lb = book.rectTransform;
+            shop = new CShop { screens = this, TL = TL, c = lb };
             // open on the raisable work, not on the town: a town is walked into, but a line is something you pay for,
             // so a book that opens dealt to the square opens where all your money is
             if (ledgerPick == null || Town.Get(ledgerPick) == null)
@@ -246,7 +249,7 @@ namespace Rogue.View
                     // The id is copied per iteration so each click handler holds its own building
                     // id.
                     string slabId = id;
-                    slabHit.onClick.AddListener(() => { ledgerPick = slabId; ShowLedger(); });
+                    slabHit.onClick.AddListener(new CBox { id = slabId, shop = shop }.Pick);
                 }
             }
             string now = null;
@@ -312,6 +315,24 @@ namespace Rogue.View
                         ent(lb, Town.Work != null ? "One job at a time." : "Not enough money", Art.Body, 20, InkRed, new Vector2(1036, -756), new Vector2(400, 28), TextAnchor.MiddleCenter);
                 }
             }
+        }
+
+        // The graveyard's lines and tiles, and the ledger's ink, seals and ruled boxes, each from
+        // the helper that holds that panel's look.
+        Text T(Transform parent, string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a = TextAnchor.MiddleLeft) =>
+            new TownPanel { screens = this, TL = new Vector2(0, 1) }.Label(parent, text, f, size, c, pos, box, a);
+        Image UiTile(Transform parent, Vector2 at, Vector2 size, Color col) => new TownPanel { screens = this, TL = new Vector2(0, 1) }.Box(parent, at, size, col);
+        Text ent(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor al) => shop.Word(parent, text, f, size, c, at, box, al);
+        Image img(Transform parent, string sprite, Vector2 at, Color col) => shop.Seal(parent, sprite, at, col);
+        void ring(Vector2 at, Vector2 size, Color col, float th) => shop.Frame(at, size, col, th);
+        void Invest() => new CInvest { id = ledgerPick, shop = shop }.Invest();
+
+        // The graveyard's pager: the screens it turns and the corner its stats hang from.
+        private sealed partial class br
+        {
+            public Screens wn;
+            public Vector2 TL;
+            internal void wq(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor a) => wn.T(parent, text, f, size, c, at, box, a);
         }
 
         bool SettingsOpen => settings != null && settings.gameObject.activeSelf;

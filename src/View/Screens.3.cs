@@ -10,8 +10,9 @@ public partial class Screens {
         head.raycastTarget = true;
         // Each tap within 2 seconds of the previous one counts; a slower tap resets the count. The
         // fifth quick tap grants the key once, and only if it is not already unlocked.
-        head.gameObject.AddComponent<Button>().onClick.AddListener(() => { if (!Clock.Now.isPast(konamiT)) { konamiT = Clock.Now.AddSeconds(2); if (++konami == 5 && !Meta.Unlocked.Contains("bluekey")) { Meta.Unlocked.Add("bluekey"); Meta.RefreshLocks(); Notice("UNLOCKED: a blue key"); Meta.Save(); Snd.Play("Stab"); Burst(new Vector2(0, 1f), 40, 1f, 0.1f, 2.4f, 0f, 64, 54, 0.45f, 0.6f); TrackTip.Notify("bluekey"); } } else konami = 0; });
+        head.gameObject.AddComponent<Button>().onClick.AddListener(() => { cset.CountPress(); if (Clock.Now < konamiT) { konamiT = Clock.Now + 2; if (++konami == 5 && !Meta.Unlocked.Contains("bluekey")) { Meta.Unlocked.Add("bluekey"); Meta.RefreshLocks(); Notice("UNLOCKED: a blue key", ""); Meta.Save(); Snd.Play("Stab"); Burst(new Vector2(0, 1f), 40, 1f, 0.1f, 2.4f, 0f, 64, 54, 0.45f, 0.6f); TrackTip.Notify("bluekey"); } } else { konami = 0; konamiT = Clock.Now + 2; } });
         float y = 262;
+        cset = new CSet { screens = this, y = y };
         // The language flips between 0 and 1, and listeners are told so that localised text
         // redraws.
         Setting("Language", () => Settings.language == 1 ? "Türkçe" : "English", d => { Settings.language = 1-Settings.language; Loc.RaiseChanged(); });
@@ -33,14 +34,15 @@ public partial class Screens {
         // the last mode. Settings.AimNames needs three entries.
         if (TouchPad.On) Setting("Aiming", () => Settings.AimNames[Settings.aimMode], d => Settings.aimMode = (Settings.aimMode + d + 3) % 3);
         if (!TouchPad.On) Setting("Camera follows the cursor", () => On(Settings.lookAhead), d => Settings.lookAhead = !Settings.lookAhead);
-        UiKit.Btn(settings, "Back  [Esc]", new Vector2(.5f,0), new Vector2(0,110), new Vector2(420,80), () => settings.gameObject.SetActive(false), 34);
-        if (!TouchPad.On) UiKit.Btn(settings, "Controls", new Vector2(.5f,0), new Vector2(-225,214), new Vector2(420,64), () => { settings.gameObject.SetActive(false); ShowControls(Rogue.Sim.Sim.G != null && Rogue.Sim.Sim.G.Running); }, 26);
-        if (TouchPad.On) UiKit.Btn(settings, "Touch controls", new Vector2(.5f,0), new Vector2(-225,214), new Vector2(420,64), () => { settings.gameObject.SetActive(false); TouchPad.Open(); }, 26);
+        UiKit.Btn(settings, "Back  [Esc]", new Vector2(.5f,0), new Vector2(0,110), new Vector2(420,80), cset.Close, 34);
+        if (!TouchPad.On) UiKit.Btn(settings, "Controls", new Vector2(.5f,0), new Vector2(-225,214), new Vector2(420,64), () => { settings.gameObject.SetActive(false); cset.Controls(); }, 26);
+        if (TouchPad.On) UiKit.Btn(settings, "Touch controls", new Vector2(.5f,0), new Vector2(-225,214), new Vector2(420,64), () => { settings.gameObject.SetActive(false); cset.EditPad(); }, 26);
         // The time stored in confirmTop is set just before the prompt opens, so the prompt is
         // shown with this fresh time.
-        UiKit.Btn(settings, "Delete save file", new Vector2(.5f,0), new Vector2(225,214), new Vector2(420,64), () => { confirmTop = Clock.Now.AddSeconds(1.2); Prompt(Loc.T("DELETE your save, everything unlocked\nand runs +1 and up, and start over?"), Loc.T("Delete"), Delete);}, 26);
+        UiKit.Btn(settings, "Delete save file", new Vector2(.5f,0), new Vector2(225,214), new Vector2(420,64), () => { confirmTop = Clock.Now + 1.2f; cset.AskWipe(); }, 26);
         settings.gameObject.SetActive(false);
     }
+    void Setting(string label, System.Func<string> value, System.Action<int> change) => cset.Row(label, value, change);
     public bool SubMenuOpen => ConfirmOpen || SettingsOpen || ControlsOpen || LedgerOpen || DeedsOpen;
     public void ShowSettings(bool on) {
         // Raised above its siblings so it draws and takes clicks over whatever screen opened it.
@@ -130,7 +132,7 @@ public partial class Screens {
     }
     void SetDifficulty(int d) {
         Meta.Difficulty = d;
-        var txt = diffBtn.GetComponentInChildren<Text>();
+        var txt = diffBtn.GetComponentInChildren<Text>(true);
         txt.text = Rogue.Sim.World.DifficultyName[d];
         txt.color = d == 2 ? new Color(1, .5f, .4f) : d == 0 ? new Color(.66f, .95f, .58f) : UiKit.Paper;
         diffText.text = "";
@@ -146,7 +148,7 @@ public partial class Screens {
         diffBtn.gameObject.SetActive(!heroTown);
         diffHead.gameObject.SetActive(!heroTown);
         foreach (var card in heroCards) card.gameObject.SetActive(!heroTown);
-        rideBtn.GetComponentInChildren<Text>().text = Loc.T(heroTown ? "Choose  [Enter]" : "Ride Out  [Enter]");
+        rideBtn.GetComponentInChildren<Text>(true).text = Loc.T(heroTown ? "Choose  [Enter]" : "Ride Out  [Enter]");
         if (heroTown) {
             ShowTown(null);
             heroSeed = seed; heroT0 = Clock.Now;
@@ -179,7 +181,7 @@ public partial class Screens {
         heroKit.gameObject.SetActive(!locked);
         // Old hearts are cleared before a redraw. Destroy is deferred to the end of the frame, so
         // the children still exist during this loop.
-        foreach (Transform t in heroHearts) Destroy(t.gameObject);
+        foreach (Transform t in heroHearts) Object.Destroy(t.gameObject);
         // Difficulty 0 grants one extra heart. A locked hero shows no hearts at all.
         int hearts = locked ? 0 : h.hearts + (Meta.Difficulty == 0 ? 1 : 0), armor = locked ? 0 : h.armor, total = hearts + armor;
         for (int k = 0; k < total; k++)
@@ -201,7 +203,7 @@ public partial class Screens {
         kitTL = new Vector2(0,1);
         // Destroying children is deferred, so old cards remain until the frame ends. kitSlots is
         // cleared so tooltips no longer point at them.
-        foreach (Transform tr in heroKit) Destroy(tr.gameObject);
+        foreach (Transform tr in heroKit) Object.Destroy(tr.gameObject);
         kitSlots.Clear();
         var lines = new System.Text.StringBuilder();
         for (int slot = 0; slot < 3; slot++) { // the item's own pixel icon leading the row
@@ -213,9 +215,9 @@ public partial class Screens {
                 int oi = i, s = slot; string id = opts[i]; bool open = Content.LoadoutOpen(h, s, oi), keep = heroLoadout[s] == oi;
                 var b = UiKit.Btn(heroKit, "", kitTL, new Vector2(172 + i*298, y), new Vector2(286, KitCard), () => PickKit(s, oi));
                 ((RectTransform)b.transform).pivot = kitTL;
-                // Only slot 0 is tagged as a gun. The hat and amulet slots are both tagged as
-                // Amulet.
-                kitSlots.Add(((RectTransform)b.transform, slot == 0 ? ItemKind.Gun : ItemKind.Amulet, id));
+                // Only slot 0 is tagged as a weapon. The hat and amulet slots are both tagged as
+                // Relic.
+                kitSlots.Add(((RectTransform)b.transform, slot == 0 ? ItemKind.Weapon : ItemKind.Relic, id));
                 var frame = b.GetComponent<Outline>();
                 frame.effectColor = keep ? new Color(1, .82f, .4f) : new Color(.4f, .29f, LockEvery);
                 frame.effectDistance = keep ? new Vector2(5, 5) : new Vector2(2, 2);
@@ -257,6 +259,9 @@ public partial class Screens {
         // gives an x of 580 + 33 = 613.
         heroKit.anchoredPosition = new Vector2(580 + Mathf.Round((822 - kitW) * .5f), -136 - Mathf.Round((634 - kitH) * .5f));
     }
+    // The kit's own lines: top-left pinned, best fit, on the kit unless another parent is named.
+    Text Txt(string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a = TextAnchor.UpperLeft, Transform on = null) =>
+        new CLine { TL = kitTL, screens = this }.Line(on ?? heroKit, text, f, size, c, pos, box, a);
     void StartHero() {
         var h = Content.Heroes[heroSel];
         // A locked hero can never start a run or become the town hero.
@@ -267,7 +272,9 @@ public partial class Screens {
         // The loadout is passed as a clone, so later picks on this screen do not change the array
         // the run holds.
         if (heroTown) { GameRoot.I.SwitchTownHero(h, (int[])heroLoadout.Clone()); return; }
-        GameRoot.I.NewRun(heroSeed, h, (int[])heroLoadout.Clone());
+        // The hero and the loadout were just saved above, so the run the title was given
+        // starts with them.
+        onNewRun(heroSeed);
     }
 }
 }

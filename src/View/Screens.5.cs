@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Rogue.Sim;
 
 namespace Rogue.View
 {
@@ -59,8 +60,10 @@ namespace Rogue.View
             // Clicking a map destination is turned into the index of the matching option. A key
             // that matches no option does nothing.
             routeMap.onPick = k => { for (int i = 0; i < options.Count; i++) if (options[i].key == k) { PickOnRoute(i); return; } };
+            RouteView rv = new RouteView { st = st, screens = this };
             routeMap.onHover = k =>
             {
+                rv.HoverKey(k);
                 for (int i = 0; i < routeNotes.Count; i++)
                     if (i < options.Count) PaintNote(routeNotes[i], options[i], w, bb);
             };
@@ -98,7 +101,7 @@ namespace Rogue.View
                 Vector2 TC = new Vector2(0.5f, 1f);
                 Text NoteText(string s, Font f, int pt, Color c, float top, float h, float wRes, float hRes, TextAnchor a)
                 {
-                    return UiKit.Txt(t2, "N", s, f, pt, c, TC, new Vector2(0, top), new Vector2(NoteTextW, h), a, true, resW: wRes > 0 ? wRes : NoteTextW, resH: hRes);
+                    return UiKit.Txt(t2, "N", s, f, pt, c, TC, new Vector2(hRes, top), new Vector2(wRes > 0 ? wRes : NoteTextW, h), a, true);
                 }
                 NoteText(string.Format("[{0}]", i + 1), Art.Title, 30, TrailMap.RedInk, -22, 44, 70, -222, TextAnchor.MiddleCenter);
                 NoteText(b.name, Art.Title, 30, TrailMap.InkCol, -22, 44, 380, 26, TextAnchor.MiddleCenter);
@@ -136,6 +139,16 @@ namespace Rogue.View
                 routeNotes.Add(note.rectTransform);
             }
             rewardT0 = Clock.Now;
+        }
+
+        // The note of the trail lit on the map shows its paper full and the others a shade down;
+        // with none lit, every note shows full.
+        private void PaintNote(RectTransform note, Sim.BiomeDef b, Sim.World w, Sim.BiomeDef bounty)
+        {
+            Image paper = note.GetComponent<Image>();
+            Color full = paper.sprite != null ? Color.white : UiKit.Paper;
+            bool lit = routeSel < 0 || routeSel >= routeOpts.Count || routeOpts[routeSel] == b;
+            paper.color = lit ? full : new Color(full.r * 0.8f, full.g * 0.8f, full.b * 0.8f, full.a);
         }
 
         private void PickOnRoute(int i)

@@ -1,13 +1,14 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using Rogue.Sim;
 
 namespace Rogue.View
 {
     // The standing screens: Codex, scores, Wiki tabs and the How to play sheet.
     public partial class Screens
     {
-        public void ShowTown(string id)
+        public void ShowTown(string id = null)
         {
             // Nothing is drawn unless the card is marked on and the tick sprite exists.
             void Mark(Transform tt, bool on)
@@ -47,7 +48,7 @@ namespace Rogue.View
             if (id == "map") { ShowTownMap(); return; }
             // The sheriff's ledger: every notice about where you may spend what you carry.
             if (id == "ledger") { ShowLedger(); return; }
-            Rogue.Sim.Town vd = Rogue.Sim.Town.Get(id);
+            Rogue.Sim.Town.Building vd = Rogue.Sim.Town.Get(id);
             if (vd == null) return;
             town = Panel("Town", new Color(0.02f, 0.01f, 0.005f, 0.78f));
             town.SetAsLastSibling();
@@ -76,6 +77,7 @@ namespace Rogue.View
             // plain card.
             if (card.sprite != null) { card.type = Image.Type.Sliced; card.color = Color.white; }
             RectTransform cardRT = card.rectTransform;
+            desk = new TownDesk { screens = this, TL = TL, c = cardRT, id = id, b = vd };
             // Dead centre, as Codex and Wiki already were.
 
             // The name and the paper balance share the top edge, so the balance keeps
@@ -99,8 +101,8 @@ namespace Rogue.View
             // Four cards, or a carried bounty plus offers, need the narrow layout. Both layouts
             // come out the same width: 4*180 + 3*20 = 780 and 3*240 + 2*30 = 780.
             bool wide = Rogue.Sim.Town.ServicesOf(id).Count > 3 || carried != null;
-            tw = wide ? 180f : 240f;
-            gap = wide ? 20f : 30f;
+            desk.tw = tw = wide ? 180f : 240f;
+            desk.gap = gap = wide ? 20f : 30f;
             if (id == "sheriff")
             {
                 // The carried bounty always comes first, followed by at most three offers, so the
@@ -114,7 +116,7 @@ namespace Rogue.View
                     bool al = Rogue.Sim.Town.Accepted == boss;
                     // A pending pick decides which notice is highlighted. Until there is one, the
                     // notice already accepted is highlighted.
-                    Transform c = CardAt(i, townPick != null ? townPick == boss : al, () => townPick = boss).transform;
+                    Transform c = CardAt(i, townPick != null ? townPick == boss : al, new BountyPick { boss = boss, desk = desk }.Pick).transform;
                     Txt(c, boss == carried ? "STILL WANTED" : "WANTED", Art.Poster, 30, new Color(0.85f, 0.30f, 0.20f), new Vector2(14f, -10f), new Vector2(tw - 28f, 40f));
                     Killer(boss, out Sprite sp, out string loc, out string bio);
                     Image mask = Img(c, new Vector2((tw - 130f) * 0.5f, -52f), new Vector2(130f, 116f), new Color(0.07f, 0.045f, 0.03f, 1f));
@@ -141,6 +143,7 @@ namespace Rogue.View
             {
                 List<Rogue.Sim.Town.Service> vu = Rogue.Sim.Town.ServicesOf(id);
                 Rogue.Sim.Town.Service taken = Rogue.Sim.Town.TakenFrom(id);
+                var row = new ServiceRow { taken = taken, desk = desk };
                 // At most four services are drawn. Any beyond the fourth get no card.
                 for (int i = 0; i < vu.Count && i < 4; i++)
                 {
@@ -154,7 +157,7 @@ namespace Rogue.View
                     // Once something has been paid for here, the highlight stays on the taken
                     // service and picks are ignored. Otherwise a pick wins, and with no pick the
                     // service already on is highlighted.
-                    var on = CardAt(i, taken != null ? ro : townPick == yf.id || (townPick == null && ro), () => PickService(yf.id)).transform;
+                    var on = CardAt(i, taken != null ? ro : townPick == yf.id || (townPick == null && ro), new ServicePick { open = open, sv = yf, row = row }.Pick).transform;
                     if (!open)
                     {
                         // Somewhere to visit, not a reward: the shelf says what waits
@@ -179,6 +182,7 @@ namespace Rogue.View
             // Same worked numbers as above: 780 wide either way, so the row of cards spans the
             // same space whether three or four are shown.
             float cardsW = wide ? 4 * tw + 3 * gap : 3 * tw + 2 * gap;
+            desk.cardsW = cardsW;
             if (id == "sheriff" && Rogue.Sim.Town.LedgerSeen)
             {
                 // Once the ledger has been read, the sheriff keeps it to hand.
@@ -199,7 +203,7 @@ namespace Rogue.View
                 else
                 {
                     // The button is drawn but disabled while no notice is picked or accepted.
-                    Action("Take Bounty", them != null, TakeBounty);
+                    desk.ActionButton("Take Bounty", them != null, desk.Accept);
                 }
             }
             else
@@ -214,12 +218,25 @@ namespace Rogue.View
                     bool any = Rogue.Sim.Town.Papers >= what.cost;
                     string label = any ? ("Pay $" + what.cost) : "Not enough money";
                     // Progress is saved before the screen is rebuilt, so the purchase is on disk
-                    // before AfterChange runs.
-                    Action(label, any, () => { Rogue.Sim.Town.Set(id, what); Progress.Save(); AfterChange(); });
+                    // before the card is drawn again.
+                    desk.ActionButton(label, any, new ServiceBuy { sv = what, desk = desk }.Buy);
                 }
                 else Note("One service for each ride.");
             }
         }
+
+        // The town card's parts, as the desk lays them out on it.
+        void Hide() => desk.Close();
+        Text Txt(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor a = TextAnchor.UpperLeft) => desk.Label(parent, text, f, size, c, at, box, a);
+        Image Img(Transform parent, Vector2 at, Vector2 size, Color col) => desk.Box(parent, at, size, col);
+        Button CardAt(int i, bool on, System.Action click) => desk.Card(i, on, click);
+        void Note(string s) => desk.Note(s);
+
+        // The bestiary and the stops, as the ledger grid draws them.
+        void Header(string s, float x, float w, ref float y) => ColumnHead(s, x, w, new Vector2(0, 1), y);
+        void Card(Rogue.Sim.EnemyDef d, string where, ref float y, ref int col, float ch, float cw, float gw, float pad) => EnemyDossier(d, where, new Vector2(0, 1), y, ref col, cw, ch);
+        void WikiStop(Rogue.Sim.BiomeDef b, float x, float w, ref float y) { var wr = new W { TL = new Vector2(0, 1), y = y }; BiomeSection(b, x, w, ref wr); }
+        Text Text(string s, Font f, int size, Color c, float x, float y, float w, float h, TextAnchor a = TextAnchor.MiddleLeft) => GridText(s, f, size, c, x, y, w, h, new Vector2(0, 1), a);
 
         private static Sprite EnemyIcon(Rogue.Sim.EnemyDef d)
         {

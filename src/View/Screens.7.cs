@@ -14,7 +14,7 @@ namespace Rogue.View
         readonly List<Button> heroCards = new List<Button>();
         readonly List<Image> heroHeads = new List<Image>();
         readonly List<Image> heroLocks = new List<Image>();
-        readonly List<(RectTransform rt, ItemKind kind, string name)> kitSlots = new List<(RectTransform, ItemKind, string)>();
+        readonly List<(RectTransform rt, ItemKind kind, string id)> kitSlots = new List<(RectTransform, ItemKind, string)>();
         int[] heroLoadout = new int[3];
 
         readonly List<LedgerSlot> ledgerSlots = new List<LedgerSlot>();
@@ -40,7 +40,7 @@ namespace Rogue.View
         bool titleOpening = true;
         readonly List<Button> pauseButtons = new List<Button>();
         float bossOut = -1f;
-        readonly List<(RectTransform strip, float speed)> rideStrips = new List<(RectTransform, float)>();
+        readonly List<(RectTransform rect, float speed)> rideStrips = new List<(RectTransform, float)>();
         float rideHorseY = 150f;
         int rideCompany = -1;
         readonly List<Image> ridePosse = new List<Image>();
@@ -50,8 +50,105 @@ namespace Rogue.View
         readonly List<Spark> sparks = new List<Spark>();
         readonly List<RectTransform> endButtons = new List<RectTransform>();
 
+        // ---- the panels, and what each one keeps while it is up
+        Canvas canvas;
+        RectTransform root, title, pause, reward, ride, boss, end, thanks, settings, heroes, ledger, town, splash;
+        Action<ulong?> onNewRun;
+        public Action onContinue, onForfeit;
+        CSet cset;
+        TownDesk desk;
+        CShop shop;
+        // title
+        Image titleBack, titleSky, titleWeed, titleRider;
+        RectTransform titleSun;
+        Text titleName, titleName2, titleSub;
+        Vector2 titleHome1, titleHome2;
+        Button startBtn, continueBtn;
+        bool townArmed, titleLong;
+        float titleT0, titleKick;
+        // settings: the blue-key taps, the developer presses, the delete prompt's clock
+        float konamiT, confirmTop;
+        int konami, devPresses;
+        // pause
+        Button forfeitBtn;
+        World pauseWorld;
+        Text pauseHelp;
+        // hero board
+        GameObject heroHeadsBoard;
+        Text heroMeta, heroName, heroTag, heroLines, heroTipName, heroTipDesc, diffHead, diffText;
+        Image heroBig, heroTipIcon;
+        RectTransform heroHearts, heroKit, heroTip, heroTipGrid;
+        Button rideBtn, diffBtn;
+        int heroSel;
+        bool heroTown;
+        ulong? heroSeed;
+        float heroT0;
+        Vector2 kitTL;
+        // ledger
+        int ledgerTab;
+        RectTransform ledgerView, ledgerTip, ledgerHint, ledgerGrid, ledgerGrid2;
+        LedgerSlot ledgerHover;
+        float ledgerScroll, ledgerMax;
+        Image ledgerIcon;
+        Text ledgerName, ledgerKind, ledgerDesc, ledgerLock;
+        // the town's panels
+        string townId, townPick, ledgerPick, wikiBiome;
+        int gravesPage;
+        float lockNextAt;
+        TrailMap wikiMap;
+        RectTransform wikiSheet;
+        // the fork in the trail
+        Text rewardHeader, rewardSub;
+        float rewardT0, routeT0;
+        RectTransform routeRoot;
+        TrailMap routeMap;
+        CanvasGroup routeCg;
+        List<BiomeDef> routeOpts;
+        Action<int> routePick;
+        bool routeStick;
+        int routeSlots = 1;
+        // splash
+        RectTransform splashEmblem, splashLogo, splashNotice;
+        Action splashDone;
+        int splashStep;
+        float splashT0;
+        CanvasGroup logoGroup, noticeGroup;
+        Image splashVeil;
+        // the ride and the loading screen
+        Text rideT, rideSubT, rideStoryT;
+        Image rideHorse;
+        RectTransform rideStory, rideMap;
+        float rideT0, loadT0, loadAt;
+        Action loadThen;
+        // the boss card
+        Image bossTop, bossBot, bossFace;
+        Text bossName, bossSub, bossLine;
+        RectTransform bossSay;
+        float bossT0;
+        string bossWords;
+        int bossShown;
+        // the end, the iris and the thanks
+        ItemTip endTip;
+        RectTransform endIcons, endTitle, endTable;
+        Text endStats;
+        int endShown;
+        float endT0;
+        public Vector2? testPointer;
+        Image irisImg, thanksDim;
+        Material irisMat;
+        float thanksT0;
+
+        // Sizes in canvas units (the 1920 x 1080 design) and times in seconds. Several of them
+        // double as a colour channel, a volume or a pitch where the same number reads right.
+        const float KitRow = 150f, KitCard = 124f, StripW = 1920f;
+        const float EmblemTop = 400f, Horizon = -172f, NoticeTop = -170f, NoticeW = 1400f, NoticeBottom = -850f;
+        const float LogoHold = 2f, LogoOut = 0.6f, RiseFrom = 0.5f, RiseTime = 1.4f, NoticeMinRead = 1.2f;
+        const float LockEvery = 0.18f, LockShake = 0.2f, LockLift = 0.4f, LockEnd = 0.8f, ThanksBtnAt = 5f;
+        const string TutorialStory = "The south road to Dusty Hollow runs through Two-Bit Krell's hills, and he robs every coach that passes. Ride careful, shoot straight, and learn the trail before it learns you.";
+
         public Screens(Action<ulong?> onNewRun, Action onResume, Action onQuitToTitle, Action onQuit)
         {
+            this.onNewRun = onNewRun;
             canvas = UiKit.Canvas("Screens", 20);
             root = (RectTransform)canvas.transform;
             BuildIris();
@@ -443,6 +540,134 @@ namespace Rogue.View
             var then = loadThen; loadThen = null;
             if (rideStory != null) rideStory.gameObject.SetActive(false);
             then();
+        }
+
+        /// -------- Run over: the verdict, the rider's tale row by row, then what the rider carried --------
+        void BuildEnd(Action leave, Action toTitle)
+        {
+            end = Panel("End", new Color(0.07f, 0.035f, 0.02f, 0.95f));
+            endTitle = UiKit.Txt(end, "Title", "", Art.Poster, 120, new Color(0.98f, 0.86f, 0.6f), new Vector2(.5f, 1), new Vector2(0, -60), new Vector2(1700, 150), TextAnchor.MiddleCenter).rectTransform;
+            endStats = UiKit.Txt(end, "Verdict", "", Art.Body, 30, UiKit.Paper, new Vector2(.5f, 1), new Vector2(0, -214), new Vector2(1600, 80), TextAnchor.MiddleCenter);
+            endButtons.Add((RectTransform)UiKit.Btn(end, "Back to Dusty Hollow  [R]", new Vector2(.5f, 0), new Vector2(-240, 48), new Vector2(460, 80), leave, 30).transform);
+            endButtons.Add((RectTransform)UiKit.Btn(end, "Main Menu", new Vector2(.5f, 0), new Vector2(240, 48), new Vector2(460, 80), toTitle, 30).transform);
+            endTip = new ItemTip(end);
+        }
+
+        public void ShowEnd(World w, bool won, bool best)
+        {
+            HideAll(); ClearFireworks();
+            end.gameObject.SetActive(true); end.SetAsLastSibling();
+            // Update stamps the rows in from endT0 and then brings up the icons.
+            endT0 = Clock.Now; endShown = 0; endLines.Clear();
+            if (endTable != null) UnityEngine.Object.Destroy(endTable.gameObject);
+            if (endIcons != null) UnityEngine.Object.Destroy(endIcons.gameObject);
+            endRows.Clear(); endSlots.Clear(); endTip.Hide();
+            var run = w.run; var p = w.player;
+            // Who did it, named as the graveyard names him, with the line that goes with him.
+            string who = null, line = null;
+            if (!won && !string.IsNullOrEmpty(w.killedBy)) Killer(w.killedBy, out _, out who, out line);
+            endTitle.GetComponent<Text>().text = won ? "TRAIL'S END" : "DEAD ON THE TRAIL";
+            endStats.text = won ? "You rode the whole trail and came home." : who != null ? "Killed by " + who.Split(',')[0] + ". " + line : "Your ride ends here.";
+            int secs = (int)run.time;
+            var rows = new List<(string key, string value)>
+            {
+                ("Rider", p.hero.name),
+                ("Furthest stop", "Stop " + (run.floor + 1) + ": " + w.Biome.name),
+                ("Time on the trail", secs / 60 + ":" + (secs % 60).ToString("00")),
+                ("Enemies put down", run.kills.ToString()),
+                ("Bosses brought in", run.bossKills.ToString()),
+                ("Rooms cleared", run.roomsCleared.ToString()),
+                ("Gold earned", "$" + run.goldEarned),
+                ("Paper dollars for the town", "$" + GameRoot.I.lastPapers),
+                ("SCORE", run.Score.ToString("N0") + (best ? "   NEW BEST" : "")),
+            };
+            endTable = UiKit.Rect(end, "Table", new Vector2(.5f, 1), new Vector2(0, -290), new Vector2(1000, rows.Count * 52));
+            for (int i = 0; i < rows.Count; i++)
+            {
+                var row = UiKit.Rect(endTable, "Row" + i, new Vector2(.5f, 1), new Vector2(0, -i * 52), new Vector2(1000, 48));
+                bool score = rows[i].key == "SCORE";
+                UiKit.Txt(row, "K", rows[i].key, score ? Art.Title : Art.Body, 30, score ? Gold : Muted, new Vector2(0, .5f), Vector2.zero, new Vector2(600, 48), TextAnchor.MiddleLeft);
+                UiKit.Txt(row, "V", rows[i].value, Art.Title, 30, score ? Gold : UiKit.Paper, new Vector2(1, .5f), Vector2.zero, new Vector2(520, 48), TextAnchor.MiddleRight);
+                row.gameObject.SetActive(false);
+                endRows.Add(row);
+            }
+            // What the rider carried, each with its tip under the pointer (UpdateEndTip).
+            var carried = new List<(ItemKind kind, string id, float forge)>();
+            foreach (var wi in p.weapons) carried.Add((ItemKind.Weapon, wi.def.id, wi.forge));
+            if (p.utility != null) carried.Add((ItemKind.Utility, p.utility.id, 1f));
+            foreach (var r in p.relics) carried.Add((ItemKind.Relic, r.id, 1f));
+            endIcons = UiKit.Rect(end, "Icons", new Vector2(.5f, 0), new Vector2(0, 150), new Vector2(1400, 80));
+            for (int i = 0; i < carried.Count; i++)
+            {
+                var ic = UiKit.Img(endIcons, "Item", new Vector2(.5f, .5f), new Vector2((i - (carried.Count - 1) * .5f) * 84, 0), new Vector2(72, 72), Color.white, Art.TryGet(Content.ItemIcon(carried[i].id)) ?? Art.TryGet("ui_slot"));
+                ic.preserveAspect = true;
+                endSlots.Add((ic.rectTransform, carried[i].kind, carried[i].id, carried[i].forge));
+            }
+            endIcons.gameObject.SetActive(false);
+            foreach (var b in endButtons) b.SetAsLastSibling();
+            // A won trail gets its fireworks: rockets up from the bottom edge, one after another.
+            if (won) for (int i = 0; i < 6; i++)
+            {
+                var im = UiKit.Img(root, "Rocket", new Vector2(.5f, .5f), new Vector2(0, -540), new Vector2(14, 14), Color.white, Art.TryGet("fx_disc"));
+                im.enabled = false;
+                sparks.Add(new Spark { im = im, pos = new Vector2(UnityEngine.Random.Range(-.7f, .7f), -1f), vel = new Vector2(UnityEngine.Random.Range(-.15f, .15f), UnityEngine.Random.Range(1.5f, 1.8f)),
+                    t = -.6f - i * .5f, life = UnityEngine.Random.Range(.9f, 1.1f), rocket = true, col = new Color(1f, .9f, .7f) });
+            }
+        }
+
+        /// -------- Fireworks: sparks over every screen, and rockets that burst into more --------
+
+        /// <summary>n sparks thrown from `at`, in half-screens from the centre ((0, 1) is the middle
+        /// of the top edge), at `speed` half-screens a second give or take `spread` of it, fanned
+        /// over `arc` radians about straight down (a full turn throws them all round), starting
+        /// `delay` seconds from now, between size0 and size1 pixels across, each living lifeMin
+        /// to lifeMax seconds. One colour of the fireworks' own per burst.</summary>
+        void Burst(Vector2 at, int n, float speed, float spread, float arc, float delay, int size0, int size1, float lifeMin, float lifeMax)
+        {
+            Color col = FwCols[UnityEngine.Random.Range(0, FwCols.Length)];
+            for (int i = 0; i < n; i++)
+            {
+                float a = -Mathf.PI * .5f + (UnityEngine.Random.value - .5f) * arc;
+                float v = speed * (1f + UnityEngine.Random.Range(-spread, spread));
+                float sz = Mathf.Lerp(size0, size1, UnityEngine.Random.value);
+                var im = UiKit.Img(root, "Spark", new Vector2(.5f, .5f), new Vector2(at.x * 960, at.y * 540), new Vector2(sz, sz), col, Art.TryGet("fx_disc"));
+                im.enabled = delay <= 0;
+                sparks.Add(new Spark { im = im, pos = at, vel = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * v, t = -delay, life = UnityEngine.Random.Range(lifeMin, lifeMax), col = col });
+            }
+        }
+
+        /// <summary>Sparks fly, fall and fade; a rocket whose fuse has burnt bursts into sparks of
+        /// its own. Rockets not yet burst go with the end screen when it closes.</summary>
+        void UpdateFireworks(float dt, float now)
+        {
+            // Backwards, so a spark removed or a burst added does not upset the walk.
+            for (int i = sparks.Count - 1; i >= 0; i--)
+            {
+                Spark s = sparks[i];
+                s.t += dt;
+                bool gone = s.im == null || (s.rocket && !end.gameObject.activeSelf);
+                if (!gone && s.t < 0f) continue;
+                if (!gone && s.t < s.life)
+                {
+                    s.im.enabled = true;
+                    // Rockets coast up on their own push; sparks drop harder.
+                    s.vel.y -= (s.rocket ? .5f : 1.6f) * dt;
+                    s.pos += s.vel * dt;
+                    s.im.rectTransform.anchoredPosition = new Vector2(s.pos.x * 960, s.pos.y * 540);
+                    float k = s.t / s.life;
+                    s.im.color = new Color(s.col.r, s.col.g, s.col.b, s.rocket ? 1f : 1f - k * k);
+                    continue;
+                }
+                if (!gone && s.rocket) Burst(s.pos, 36, .6f, .35f, Mathf.PI * 2f, 0f, 26, 18, .9f, 1.4f);
+                if (s.im != null) UnityEngine.Object.Destroy(s.im.gameObject);
+                sparks.RemoveAt(i);
+            }
+        }
+
+        void ClearFireworks()
+        {
+            foreach (var s in sparks) if (s.im != null) UnityEngine.Object.Destroy(s.im.gameObject);
+            sparks.Clear();
         }
     }
 

@@ -43,8 +43,8 @@ namespace Rogue.View
             bossTop.rectTransform.pivot = new Vector2(0.5f, 1f);
             bossBot = UiKit.Img(boss, "BarBot", new Vector2(0.5f, 0f), Vector2.zero, new Vector2(4000, 170), Color.black);
             bossBot.rectTransform.pivot = new Vector2(0.5f, 0f);
-            bossName = UiKit.Txt(boss, "Name", "", Art.Poster, 84, new Color(1f, 0.85f, 0.5f), new Vector2(0.5f, 0f), new Vector2(0, 70), new Vector2(1900, 110), alignment: TextAnchor.MiddleCenter, autoSize: true);
-            bossSub = UiKit.Txt(boss, "Sub", "", Art.Body, 32, UiKit.Paper, new Vector2(0.5f, 1f), new Vector2(0, -85), new Vector2(1600, 60), alignment: TextAnchor.MiddleCenter, autoSize: true);
+            bossName = UiKit.Txt(boss, "Name", "", Art.Poster, 84, new Color(1f, 0.85f, 0.5f), new Vector2(0.5f, 0f), new Vector2(0, 70), new Vector2(1900, 110), TextAnchor.MiddleCenter); if (bossName is LText bn) bn.oneLine = true;
+            bossSub = UiKit.Txt(boss, "Sub", "", Art.Body, 32, UiKit.Paper, new Vector2(0.5f, 1f), new Vector2(0, -85), new Vector2(1600, 60), TextAnchor.MiddleCenter); if (bossSub is LText bs) bs.oneLine = true;
             // what he says: a box, a fixed-size frame and a face, and the text filling its side
             var say = UiKit.Img(boss, "Say", new Vector2(0.5f, 0f), new Vector2(0, 196), new Vector2(1180, 128), new Color(0.1f, 0.06f, 0.04f, 0.94f), Art.TryGet("ui_panel9"));
             say.rectTransform.pivot = new Vector2(0.5f, 0f); say.preserveAspect = false;
@@ -58,7 +58,7 @@ namespace Rogue.View
             fr.gameObject.AddComponent<RectMask2D>();
             fr.gameObject.AddComponent<Outline>().effectColor = UiKit.Brass;
             bossFace = UiKit.Img(fr.transform, "Face", new Vector2(0.5f, 0.5f), new Vector2(0, -14), new Vector2(200, 200), Color.white); bossFace.preserveAspect = true;
-            bossLine = UiKit.Txt(bossSay, "Line", "", Art.Body, 30, UiKit.Paper, new Vector2(0, 0.5f), new Vector2(144, 0), new Vector2(1000, 100), alignment: TextAnchor.MiddleLeft);
+            bossLine = UiKit.Txt(bossSay, "Line", "", Art.Body, 30, UiKit.Paper, new Vector2(0, 0.5f), new Vector2(144, 0), new Vector2(1000, 100), TextAnchor.MiddleLeft);
             bossLine.horizontalOverflow = HorizontalWrapMode.Wrap; bossLine.verticalOverflow = VerticalWrapMode.Truncate;
             bossLine.resizeTextForBestFit = true; bossLine.resizeTextMinSize = 18; bossLine.resizeTextMaxSize = 30;
             if (bossLine is LText lt) lt.manual = true;
@@ -299,7 +299,7 @@ namespace Rogue.View
             if (t is LText lt) { lt.oneLine = true; lt.Refit(); }
             return t;
         }
-        internal static string OnOff(bool b)
+        internal static string On(bool b)
         {
             if (!b) return "Off";
             return "On";
@@ -338,7 +338,7 @@ namespace Rogue.View
             DossierLine(d.name, Art.Title, 26, UiKit.Paper, xx, -14, w, TextAnchor.MiddleLeft, tl, card);
             // An enemy that never killed you has no entry and counts as 0.
             int kills = Content.KillsOf(d.id), deaths = Town.Deaths.TryGetValue(d.id, out int n) ? n : 0;
-            var dark = new Color(LockEnd, 0.7f, 0.58f), num = new Color(1f, 0.86f, 0.5f);
+            Color dark = new Color(LockEnd, 0.7f, 0.58f), num = new Color(1f, 0.86f, 0.5f);
             // 'Put down' counts who you gunned down, 'Killed you' how often it got you.
             DossierLine("Put down", Art.Body, 22, dark, xx, -54, w * 0.66f, TextAnchor.MiddleLeft, tl, card); DossierLine(kills.ToString(), Art.Title, 22, num, xx + w * 0.66f, -54, w * 0.34f, TextAnchor.MiddleRight, tl, card);
             DossierLine("Killed you", Art.Body, 22, dark, xx, -86, w * 0.66f, TextAnchor.MiddleLeft, tl, card); DossierLine(deaths.ToString(), Art.Title, 22, deaths > 0 ? new Color(1, .5f, .4f) : num, xx + w * 0.66f, -86, w * 0.34f, TextAnchor.MiddleRight, tl, card);
@@ -356,6 +356,6 @@ namespace Rogue.View
             return t;
         }
         // Next bestiary row: just below the last row of cards.
-        private void NextDossierRow(ref float y, ref int col, float ch) { y -= (col + 3 - 1) / 3 * (ch + 12) + 22; col = 0; }
+        private void WikiCut(ref float y, ref int col, float ch) { y -= (col + 3 - 1) / 3 * (ch + 12) + 22; col = 0; }
     }
 }

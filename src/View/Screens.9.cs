@@ -70,6 +70,7 @@ namespace Rogue.View
             for (int i = 0; i < bosses.Count; i++) BoardCard(Content.Enemy(bosses[i]), b, group + i * 328, ref wr);
             wr.y = top;
         }
+        void Head(string s, float x, float w, ref W wr) => ColumnHead(s, x, w, wr.TL, wr.y);
         Text Label(string s, Font f, int size, Color c, float x, float y, float w, float h, TextAnchor a, ref WA t)
         {
             var o = UiKit.Txt(wikiSheet, "T", s, f, size, c, t.TL, new Vector2(x, y), new Vector2(w, h), a, false);
@@ -121,6 +122,11 @@ namespace Rogue.View
         class LockAnim { public RectTransform rt; public Image icon, padlock; public Color from, to; public string key; public System.Action opened;
             public UnityEngine.UI.Graphic[] reveal; public float t = -1; }
         class Spark { public Image im; public Vector2 pos, vel; public float t, life; public bool rocket; public Color col; }
+        // Cursors for the wiki pages: where a section is pinned and how far down it has come;
+        // the sheet's also carry its inner width and inks. A poster is its back and top centre.
+        struct W { public Vector2 TL; public float y; }
+        struct WA { public Vector2 TL; public float y; public float IW; public Color red, ink; }
+        struct Poster { public Image back; public Vector2 TC; }
         // the ledger item grid. `y` walks the page as each section lays down;
         // total/open count every entry and the unlocked ones.
         class LoreGrid {

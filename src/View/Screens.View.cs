@@ -40,7 +40,7 @@ namespace Rogue.View
             // The same save, worded honestly: a run means Continue, the tutorial means Start Game
             bool resume = !has && Meta.TutorialDone && Town.LastPlace != null;
             startBtn.GetComponentInChildren<Text>().text = has || resume ? "Continue" : "Start Game";
-            var cl = continueBtn.GetComponentInChildren<Text>();
+            var cl = continueBtn.GetComponentInChildren<Text>(true);
             cl.text = has ? "Return to Town" : "Continue";
             continueBtn.gameObject.SetActive(has);
             // With no run to resume, Start Game takes the middle slot, where the eye
@@ -91,7 +91,7 @@ namespace Rogue.View
             // Forfeit is shown only for a world that exists and is not a town; with a null world
             // it stays hidden.
             forfeitBtn.gameObject.SetActive(w != null && !w.run.town);
-            forfeitBtn.GetComponentInChildren<Text>().text = Loc.T(w != null && w.run.tutorial ? "Retry Tutorial" : "Forfeit");
+            forfeitBtn.GetComponentInChildren<Text>(true).text = Loc.T(w != null && w.run.tutorial ? "Retry Tutorial" : "Forfeit");
             pauseHelp.gameObject.SetActive(Content.DevMode);
             float y = 190;
             // Hidden buttons are skipped, so the visible ones stack 90 units apart downward from y
@@ -204,6 +204,31 @@ namespace Rogue.View
         {
             HideAll(); ride.gameObject.SetActive(true);
             SetupRide(to, tagline, sunset, biomeKey, toStage, path);
+        }
+
+        /// <summary>Dress the ride for this ride: the words over it, its clock, the horse's coat,
+        /// who rides along, the biome's own far range and the trail map.</summary>
+        void SetupRide(string to, string tagline, bool sunset, string biomeKey, int toStage = -1, List<string> path = null)
+        {
+            rideT.text = to; rideSubT.text = tagline;
+            // The thanks fade the words out through their groups; a new ride shows them again.
+            Group(rideT).alpha = 1f; Group(rideSubT).alpha = 1f;
+            rideT0 = Clock.Now;
+            rideCoat = CoatNow();
+            SetupCompany(sunset);
+            // The far range rolls behind the land in two copies side by side, so rolling it by
+            // StripW never shows a seam.
+            foreach (var s in rideStrips) UnityEngine.Object.Destroy(s.rect.gameObject);
+            rideStrips.Clear();
+            var far = Art.TryGet("ride_" + (biomeKey ?? "desert") + "_far");
+            if (far != null)
+            {
+                var strip = UiKit.Rect(ride, "Far", new Vector2(0.5f, 0), Vector2.zero, new Vector2(StripW * 2, 560), new Vector2(0.25f, 0));
+                for (int k = 0; k < 2; k++) UiKit.Img(strip, "Far" + k, Vector2.zero, new Vector2(k * StripW, 0), new Vector2(StripW, 560), Color.white, far).preserveAspect = false;
+                strip.SetSiblingIndex(rideLayers[0].GetSiblingIndex());
+                rideStrips.Add((strip, 60f));
+            }
+            BuildRideMap(toStage, path, to);
         }
 
         /// <summary>Decide, before anything is built, whether Voss rides with you.</summary>

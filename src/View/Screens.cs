@@ -202,7 +202,7 @@ namespace Rogue.View
                     bool fresh = got && Meta.IsFresh("deed:" + d.id);
                     // The displayed count is capped at the goal, so overshooting stat values never
                     // read past it, for example 12 / 10.
-                    int have = Mathf.Min(d.goal, Content.DeedValue(d));
+                    int have = Mathf.Min(d.goal, Content.DeedValue(d, null, null));
                     // Two to a row.
                     var row = UiKit.Img(deedList, "Row", top, new Vector2((i % 2) * 900, y - (i / 2) * 94), new Vector2(880, 84),
                         got ? new Color(0.2f, 0.15f, 0.07f, 1f) : new Color(0.13f, 0.08f, 0.05f, 1f), null);
@@ -264,6 +264,9 @@ namespace Rogue.View
             deedMax = Mathf.Max(0, -y - 800);
             deedCount = hg(deeds, done + " / " + Content.Deeds.Count, Art.Title, 30, gold, new Vector2(1550, -54), new Vector2(300, 40), TextAnchor.MiddleRight, ref top);
         }
+
+        // One line of the page, anchored and pinned at `tl`, kept to one line.
+        Text hg(Transform parent, string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a, ref Vector2 tl) => OneLine(parent, text, f, size, c, pos, box, tl, a);
 
         /// <summary>Wheel scrolls the deed list on the page.</summary>
         void UpdateDeeds()

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using UnityEngine.InputSystem.EnhancedTouch;
+using Rogue.Sim;
 
 namespace Rogue.View
 {

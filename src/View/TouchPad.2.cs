@@ -83,7 +83,7 @@ namespace Rogue.View
                 var rt = Disc("B_" + id, anchor, pos, size, disc, new Color(.12f, .07f, .04f, .62f));
                 UiKit.Img(rt, "Edge", new Vector2(.5f, .5f), Vector2.zero, new Vector2(size, size), new Color(.86f, .66f, .32f, .8f), ring).raycastTarget = false;
                 var t = UiKit.Txt(rt, "T", label, Art.Title, Mathf.RoundToInt(size * .22f), new Color(1f, .93f, .78f),
-                    new Vector2(.5f, .5f), Vector2.zero, new Vector2(size * .86f, size * .5f), TextAnchor.MiddleCenter, bold: true);
+                    new Vector2(.5f, .5f), Vector2.zero, new Vector2(size * .86f, size * .5f), TextAnchor.MiddleCenter);
                 t.raycastTarget = false;
                 t.resizeTextForBestFit = true; t.resizeTextMinSize = 10; t.resizeTextMaxSize = Mathf.RoundToInt(size * .22f);
                 btns.Add(new Btn { rt = rt, im = rt.GetComponent<Image>(), id = id });
@@ -166,6 +166,8 @@ namespace Rogue.View
         Part picked;
         Text editHint;
         Action editDone;
+        /// <summary>The layout editor of the game's own pad, from Settings; done runs when it closes.</summary>
+        public static void Open(Action done = null) => GameRoot.I.Pad?.BeginEdit(done);
         public void BeginEdit(Action done)
         {
             editDone = done; Editing = true; picked = null;

@@ -308,6 +308,19 @@ namespace Rogue.View
             return t;
         }
 
+        /// A section head on one line: the text in f1, centred at `at` under a top-centre anchor,
+        /// between two short rules set in f2. halfWidth is half the width the head takes up.
+        public static void Txt2(Transform parent, string text, Font f1, Font f2, int size, Color c, Vector2 at, out float halfWidth)
+        {
+            var t = Txt(parent, "Head", text, f1, size, c, new Vector2(0.5f, 1f), at, new Vector2(1400f, size + 12f));
+            if (t is LText lt) { lt.oneLine = true; lt.Refit(); }
+            halfWidth = t.preferredWidth * 0.5f;
+            var rule = new Color(c.r, c.g, c.b, c.a * 0.6f);
+            for (int s = -1; s <= 1; s += 2)
+                Txt(parent, "Rule", "———", f2, size, rule, new Vector2(0.5f, 1f), at + new Vector2(s * (halfWidth + 70f), 0f),
+                    new Vector2(120f, size + 12f), TextAnchor.MiddleCenter, false);
+        }
+
         /// Leather button (parchment frame where available) with hover/press feedback and a click sound
         public static Button Btn(Transform parent, string label, Vector2 anchor, Vector2 pos, Vector2 size, System.Action onClick, int fontSize = 34)
         {

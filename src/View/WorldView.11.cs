@@ -267,8 +267,8 @@ namespace Rogue.View
                             var sv = s.b - s.a;
                             float tp = Mathf.Clamp01(Vector2.Dot(tc - s.a, sv) / Mathf.Max(1e-4f, sv.sqrMagnitude));
                             // Keeps a segment when the gap from this tile's centre to the segment,
-                            // minus its width c, is under 2.5.
-                            if ((s.a + sv * tp - tc).magnitude - s.c >= 2.5f) continue;
+                            // minus its width, is under 2.5.
+                            if ((s.a + sv * tp - tc).magnitude - s.wid >= 2.5f) continue;
                             mudNearby.Add(s);
                         }
                         mudLocal = mudNearby;

@@ -300,7 +300,7 @@ namespace Rogue.View
             }
         }
 
-        static List<Color32[]> PixSet(string prefix, int from, int to, int size, int[] skip = null)
+        static List<Color32[]> PixSet(string prefix, int from, int to, int size = 32, int[] skip = null)
         {
             var set = new List<Color32[]>();
             for (int i = from; i < to; i++)

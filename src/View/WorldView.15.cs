@@ -352,7 +352,7 @@ namespace Rogue.View
                 // wobbles by ±0.2.
                 float glow = (c.tier == Rarity.Legendary ? 3.4f : c.supply ? 2.0f : 2.6f) + Mathf.Sin(time * 3f) * 0.2f;
                 Light(a, c.pos + Vector2.down * 0.05f, glow,
-                      new Color(lc.r, lc.g, lc.b, c.supply ? 0.3f : c.tier <= Rarity.Uncommon ? 0.42f : 0.6f), a.sr.sortingOrder - 1);
+                      new Color(lc.r, lc.g, lc.b, c.supply ? 0.3f : c.tier <= Rarity.Rare ? 0.42f : 0.6f), a.sr.sortingOrder - 1);
 
                 a.emitT -= dt;
                 if (a.emitT <= 0f)

@@ -127,7 +127,7 @@ namespace Rogue.View
                     a.glow.enabled = false;
                 return;
             }
-            if (n.kind == Interact.Beast)
+            if (n.kind == Interact.None)
             {
                 // The "tr_" prefix decides train handling before the general beast path is
                 // reached.
@@ -243,7 +243,7 @@ namespace Rogue.View
             // a dark translucent plate stretched to the text's bounds plus a small margin
             var bg = a.label.GetComponent<MeshRenderer>().bounds;
             a.tag.enabled = true;
-            a.tag.sprite = Art.Get("px");
+            a.tag.sprite = Art.Get("px") ?? Art.White;
             a.tag.color = new Color(0, 0, 0, 0.5f);
             a.tag.transform.position = new Vector3(bg.center.x, bg.center.y, 0);
             var ui = a.tag.sprite.bounds.size;

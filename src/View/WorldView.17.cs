@@ -159,7 +159,7 @@ namespace Rogue.View
             /// </summary>
             public float flashSet = -1f;
         }
-        enum CritterKind { Lizard, Chicken, Rat, Butterfly, Crow }
+        enum CritterKind { Lizard, Chicken, Rat, Butterfly, Crow, Dog, Squirrel }
         struct FloorLook
         {
             public float r, g, b, sat, blot, scale, ax, ay, ox, oy, cx, cy, rad;

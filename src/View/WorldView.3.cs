@@ -1,6 +1,5 @@
 using UnityEngine;
 using Rogue.Sim;
-using Rogue.Data;
 
 namespace Rogue.View {
   public partial class WorldView : MonoBehaviour {
@@ -10,26 +9,26 @@ namespace Rogue.View {
       // zero at 15.6 units. At 6 units it is 1.3 - 0.5 = 0.8.
       float near = Mathf.Clamp01(1.3f - (ev.pos - w.player.pos).magnitude / 12f);
       // The event value carries the kind as a float, so it goes through int before the cast to
-      // World.Ev; values outside the enum match no case and do nothing.
-      var p = (World.Ev)(int)ev.value;
+      // World.CartEv; values outside the enum match no case and do nothing.
+      var p = (World.CartEv)(int)ev.value;
       switch (p) {
-        case World.Ev.Board:
+        case World.CartEv.Board:
           Snd.Play("Cart_board", 0.8f, 1f, 0.05f); Dust(ev.pos, 4, 0.8f); root.Shake(0.06f); break;
-        case World.Ev.Bang:
+        case World.CartEv.Bang:
           Snd.Play("Cart_bang", 0.9f * near, 1f, 0.06f);
           Debris(ev.pos + ev.dir * 0.6f, "px", new Color(1f, 0.8f, 0.4f), 10, 3f);
           root.Shake(0.16f * near); break;
-        case World.Ev.Bump:
+        case World.CartEv.Bump:
           Snd.Play("Cart_push", 0.6f, 1f, 0.08f); Dust(ev.pos, 3, 0.7f); break;
-        case World.Ev.SpellSplit:
+        case World.CartEv.SpellSplit:
           Snd.Play("HitThud", 0.9f, 0.8f, 0.06f); Dust(ev.pos, 5, 1.2f, ev.dir); root.Shake(0.14f); break;
-        case World.Ev.SpellExplode:
+        case World.CartEv.SpellExplode:
           Snd.Play("HitThud", 0.5f * near, 1.2f, 0.06f);
           for (int i = 0; i < 3; i++)
             Puff(ev.pos + ev.dir * 0.7f + Random.insideUnitCircle * 0.3f, "fx_ring",
                  new Color(0.8f, 0.95f, 1f, 0.6f), 0.5f, Vector2.zero, 0.3f, 1.4f, GroundFx);
           break;
-        case World.Ev.Splash:
+        case World.CartEv.Splash:
           // Falls back to the board sound when no splash clip is loaded.
           Snd.Play(Snd.Has("Splash") ? "Splash" : "Cart_board", 0.7f, 0.9f, 0.05f);
           for (int i = 0; i < 4; i++)

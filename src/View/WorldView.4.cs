@@ -2,15 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Rogue.Feat;
-using Rogue.World;
-using Rogue.Entity;
-using Rogue.Meta;
-using Rogue.Prog;
-using Rogue.Command;
-using Rogue.Gen;
-using Rogue.Input;
-using Rogue.UI;
 namespace Rogue.View
 {
     public partial class WorldView : MonoBehaviour
@@ -132,7 +123,7 @@ namespace Rogue.View
         }
         /// <summary>Kick up a few dust motes at `p` (landing, melee, sprint, impacts) - a short sequence if
         /// the dust set is present, else the soft single puff. `size` scales them; `drift` pushes them.</summary>
-        private void Dust(Vector2 p, int n, float size, Vector2 drift)
+        private void Dust(Vector2 p, int n, float size, Vector2 drift = default)
         {
             var seq = Art.SeqOpt(size > 0.9f ? "fx_dust_m" : "fx_dust_s", 6);
             // bits is the integer scale for the sequence sprites. It is also passed to the landing

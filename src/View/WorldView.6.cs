@@ -373,10 +373,10 @@ namespace Rogue.View
                     break;
                 case Sim.Ev.Pickup:
                     {
-                        // Value carries the pickup kind as its enum number. Cash skips the text
+                        // Value carries the pickup kind as its enum number. Coin skips the text
                         // and flash, and items also show a toast.
                         var kind = (Sim.PickupKind)ev.value;
-                        if (kind == Sim.PickupKind.Cash)
+                        if (kind == Sim.PickupKind.Coin)
                         {
                             if (Snd.Has("Coin")) Snd.Play("Coin", 0.5f, 1, TagGap, 0.03f);
                             else Snd.Play("TypeTick", 0.6f, 1.8f, 0.1f);

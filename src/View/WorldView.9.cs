@@ -88,12 +88,12 @@ namespace Rogue.View
         void MarkedCard(Vector2 p, int card)
         {
             Snd.Play(Snd.Has("Card") ? "Card" : "TypeTick",
-                volume: 0.5f, pitch: 1.1f, variation: 0.1f);
+                vol: 0.5f, pitch: 1.1f, pitchVar: 0.1f);
             Vector2 at = p + Vector2.up * 0.35f;
             // Only the low two bits choose the card sprite, so card 5 uses the same art as card 1;
             // when that art is missing the glint is used.
             var fx = NewFx(at, Art.TryGet("pj_card_" + (card & 3))
-                ?? Art.Get("fx_glint"), life: 0.9f, order: 24000, world: false);
+                ?? Art.Get("fx_glint"), life: 0.9f, order: 24000, additive: false);
             fx.s0 = 2.2f;
             fx.s1 = 1.6f;
             fx.vel = Vector3.up * 0.7f;

@@ -188,9 +188,9 @@ namespace Rogue.View {
             t = teleT;
             if (!HumanBoss(e)) return e.telegraph;
             var arm = World.ArmOf(e);
-            if (arm.hold == ArmHold.Normal) return e.telegraph;
+            if (arm.hold == ArmHold.None) return e.telegraph;
             // Human bosses show casting only while raising an arm in a settled state. Their own
-            // timer is then used instead of teleT. Bosses in the Normal hold and non-human bosses
+            // timer is then used instead of teleT. Bosses with no arm hold and non-human bosses
             // fall back to the regular telegraph flag.
             if (arm.hold != ArmHold.Raise || e.state < 0 || e.transT > 0f) return false;
             t = e.t; return true;

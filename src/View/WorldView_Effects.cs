@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Rogue.Sim;
-using Rogue.UI;
 using UnityEngine;
 
 namespace Rogue.View

@@ -163,7 +163,7 @@ namespace UnityEngine
         public static void SetKey(Key key, bool down) => Keyboard.current?[key].Set(down);
         public static Key ParseKey(string keyName)
         {
-            if (Enum.TryParse<Key>(keyName, true, out var k) && k != Key.None) return k;
+            if (!char.IsDigit(keyName[0]) && Enum.TryParse<Key>(keyName, true, out var k) && k != Key.None) return k;
             switch (keyName.ToLowerInvariant())
             {
                 case "return": return Key.Enter;
@@ -199,23 +199,40 @@ namespace UnityEngine
 
         // ---- what is on the screen, for the host ----
 
-        /// <summary>The active, visible UI Texts with their screen rects, top of the screen first (then left to right).</summary>
+        /// <summary>
+        /// The active, visible UI Texts with their screen rects, top of the screen first (then left to right). A text is left out
+        /// when an opaque Image drawn after it (a later canvas, or later in the hierarchy) covers it whole.
+        /// </summary>
         public static List<(Text text, string shown, Rect rect)> VisibleTexts()
         {
-            var list = new List<(Text, string, Rect, int)>();
+            var drawn = new List<(Graphic g, Rect r, Rect clip, float alpha, int order, int n)>();
             int n = 0;
-            foreach (var t in InHierarchyOrder<Text>())
+            foreach (var g in InHierarchyOrder<Graphic>())
             {
                 n++;
-                if (!t.enabled || string.IsNullOrEmpty(t.text) || t.color.a <= 0.01f) continue;
+                if (!g.enabled || !Shown(g.rectTransform, out var r, out var clip, out float alpha)) continue;
+                drawn.Add((g, r, clip, alpha, g.GetComponentInParent<Canvas>().rootSortingOrder, n));
+            }
+            drawn.Sort((a, b) => a.order != b.order ? a.order.CompareTo(b.order) : a.n.CompareTo(b.n));
+            var list = new List<(Text, string, Rect, int)>();
+            for (int i = 0; i < drawn.Count; i++)
+            {
+                if (!(drawn[i].g is Text t) || string.IsNullOrEmpty(t.text) || t.color.a * drawn[i].alpha <= 0.01f) continue;
                 string shown = t.supportRichText ? Regex.Replace(t.text, "</?(b|i|size|color|material|quad)(=[^>]*)?>", "") : t.text;
                 if (string.IsNullOrWhiteSpace(shown)) continue;
-                if (!Shown(t.rectTransform, out var r)) continue;
-                list.Add((t, shown, r, n));
+                bool covered = false;
+                for (int j = i + 1; j < drawn.Count && !covered; j++)
+                    covered = drawn[j].g is Image im && Opaque(im, drawn[j].alpha) && Contains(drawn[j].clip, drawn[i].clip);
+                if (!covered) list.Add((t, shown, drawn[i].r, i));
             }
             return list.OrderByDescending(e => Mathf.Round(e.Item3.yMax)).ThenBy(e => e.Item3.xMin).ThenBy(e => e.Item4)
                 .Select(e => (e.Item1, e.Item2, e.Item3)).ToList();
         }
+        /// <summary>An image that paints its whole rect solid: near-full alpha, not a partial fill, not an aspect-kept sprite.</summary>
+        static bool Opaque(Image im, float groupAlpha)
+            => im.color.a * groupAlpha >= 0.95f && (im.type != Image.Type.Filled || im.fillAmount >= 1f) && (im.sprite == null || !im.preserveAspect);
+        static bool Contains(Rect outer, Rect inner)
+            => inner.xMin >= outer.xMin - 0.5f && inner.xMax <= outer.xMax + 0.5f && inner.yMin >= outer.yMin - 0.5f && inner.yMax <= outer.yMax + 0.5f;
 
         /// <summary>The visible texts, one a line, top of the screen first (the player's `screen` command).</summary>
         public static string ScreenText() => string.Join("\n", VisibleTexts().Select(e => e.shown.Replace("\n", " / ")));
@@ -223,22 +240,36 @@ namespace UnityEngine
         /// <summary>The screen rect (pixels, bottom-left origin) of a UI element.</summary>
         public static Rect ScreenRect(RectTransform rt) => rt.ScreenRect();
 
-        /// <summary>The topmost active, interactable, on-screen Button whose label contains the text (case ignored), or null.</summary>
+        /// <summary>
+        /// The active, interactable Button whose label contains the text (case ignored) and that a pointer at its centre
+        /// would hit (no raycast target drawn over it), the topmost when several; null when there is none.
+        /// </summary>
         public static Button FindButton(string label)
         {
+            var targets = EventSystem.RaycastTargets();
             Button best = null; int bestOrder = int.MinValue;
             foreach (var b in InHierarchyOrder<Button>())
             {
-                if (!b.enabled || !b.IsInteractable() || !Shown((RectTransform)b.transform, out _)) continue;
-                bool hit = false;
+                if (!b.enabled || !b.IsInteractable() || !Shown((RectTransform)b.transform, out _, out var clip, out _)) continue;
+                bool named = false;
                 foreach (var t in b.GetComponentsInChildren<Text>())
-                    if (t.enabled && t.text != null && t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) { hit = true; break; }
-                if (!hit) continue;
-                var c = b.GetComponentInParent<Canvas>();
-                int order = c != null ? c.rootSortingOrder : 0;
+                    if (t.enabled && t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) { named = true; break; }
+                if (!named || !HitAt(targets, clip.center, b.transform)) continue;
+                int order = b.GetComponentInParent<Canvas>().rootSortingOrder;
                 if (best == null || order >= bestOrder) { best = b; bestOrder = order; }
             }
             return best;
+        }
+        /// <summary>Whether the topmost raycast target at p is <paramref name="under"/> or one of its children.</summary>
+        static bool HitAt(List<(Graphic g, Rect r)> targets, Vector2 p, Transform under)
+        {
+            for (int i = targets.Count - 1; i >= 0; i--)
+                if (targets[i].r.Contains(p))
+                {
+                    for (var t = targets[i].g.transform; t != null; t = t.parent) if (t == under) return true;
+                    return false;
+                }
+            return false;
         }
 
         /// <summary>Clicks the button FindButton gives, as a pointer click would; false when there is none.</summary>
@@ -266,11 +297,14 @@ namespace UnityEngine
         }
 
         /// <summary>On screen: inside an enabled canvas, not faded out by a CanvasGroup, not clipped away by a RectMask2D.</summary>
-        internal static bool Shown(RectTransform rt, out Rect r)
+        internal static bool Shown(RectTransform rt, out Rect r) => Shown(rt, out r, out _, out _);
+        /// <summary>As Shown, also giving the part left after RectMask2D clipping and the CanvasGroup alpha.</summary>
+        internal static bool Shown(RectTransform rt, out Rect r, out Rect clipped, out float alpha)
         {
             r = rt.ScreenRect();
+            clipped = r;
             bool inCanvas = false;
-            float alpha = 1f;
+            alpha = 1f;
             for (var t = (Transform)rt; t != null; t = t.parent)
             {
                 var go = t.gameObject;
@@ -284,6 +318,7 @@ namespace UnityEngine
                 {
                     var clip = mr.ScreenRect();
                     if (!Overlap(r, clip)) return false;
+                    clipped = Rect.MinMaxRect(Mathf.Max(clipped.xMin, clip.xMin), Mathf.Max(clipped.yMin, clip.yMin), Mathf.Min(clipped.xMax, clip.xMax), Mathf.Min(clipped.yMax, clip.yMax));
                 }
             }
             if (!inCanvas || alpha <= 0.01f) return false;

@@ -114,7 +114,7 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Raycast targets on screen, bottom-most first (canvas sorting order, then drawing order).</summary>
-        static List<(Graphic g, Rect r)> RaycastTargets()
+        internal static List<(Graphic g, Rect r)> RaycastTargets()
         {
             var l = new List<(Graphic g, Rect r, int order, int n)>();
             int n = 0;
@@ -126,7 +126,7 @@ namespace UnityEngine.EventSystems
                 if (canvas == null) continue;
                 var ray = canvas.rootCanvas.GetComponent<GraphicRaycaster>();
                 if (ray == null || !ray.enabled || !Blocks(g.transform)) continue;
-                if (!PlayerLoopHost.Shown(g.rectTransform, out var r)) continue;
+                if (!PlayerLoopHost.Shown(g.rectTransform, out _, out var r, out _)) continue;
                 l.Add((g, r, canvas.rootSortingOrder, n));
             }
             l.Sort((a, b) => a.order != b.order ? a.order.CompareTo(b.order) : a.n.CompareTo(b.n));
