@@ -70,6 +70,15 @@ namespace Rogue.View
         /// </summary>
         public bool MenuOver => screens != null && (screens.TownOpen || screens.HeroSelectOpen);
 
+        /// <summary>
+        /// The game's start: with no scene object carrying GameRoot, one is made once the first scene is loaded.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Boot()
+        {
+            if (FindAnyObjectByType<GameRoot>() == null) new GameObject("GameRoot", typeof(GameRoot));
+        }
+
         void Awake()
         {
             I = this;
