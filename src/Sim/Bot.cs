@@ -282,6 +282,8 @@ namespace Rogue.Sim
                 catch (System.Exception ex) { log.AppendLine($"EXCEPTION on floor {w.run.floor + 1} ({w.Biome.key}) at {w.run.time:0}s in {w.Room?.type.ToString() ?? "corridor"}: {ex}"); return log.ToString(); }
                 // Events are cleared every tick because nothing reads them in this headless run.
                 w.events.Clear();
+                // Nor is there a boss card to read and close, so the intro does not wait for a key.
+                w.introWait = false;
                 if (w.playerDead) { log.AppendLine($"DIED on floor {w.run.floor + 1} ({w.Biome.key}) after {w.run.time:0}s, kills {w.run.kills}, in {w.Room?.type.ToString() ?? "corridor"}{(w.boss != null ? " vs " + w.boss.def.id + " at " + ((int)(w.boss.Hurt * 100)).ToString() + "%" : "")}"); break; }
                 if (w.floorDone)
                 {

@@ -532,7 +532,7 @@ namespace Rogue.Sim
                     v.rides.Add((pause, dest, ReloadSweetStart * i));
                 }
                 v.scene = 2; v.t = 0; VossGate(true);
-                Emit(Ev.PosseRide, v.door, v.inward);
+                Emit(Ev.PosseRide, v.door, v.inward, 1f);
                 return;
             }
 

@@ -14,21 +14,21 @@ namespace Rogue.Sim
         public readonly RunState run;
         public FloorMap map;
         public Rng rng;
-        public Player player;
+        public Player player = new Player();
 
         int deedTick;
         public static readonly Dictionary<string, Arena> Arenas;
         public string floorBoss;
         Arrival arrival;
         public static readonly string[] ArrivalLines;
-        public readonly List<Prop> boats;
+        public readonly List<Prop> boats = new List<Prop>();
         public const float BoatMax = 6.4f;
         const float BoatReach = 1.2f;
         bool boatRoll;
         Vector2 boatLanding;
         Prop boatLeft;
-        readonly HashSet<int> wetTiles;
-        readonly HashSet<int> deepTiles;
+        readonly HashSet<int> wetTiles = new HashSet<int>();
+        readonly HashSet<int> deepTiles = new HashSet<int>();
         int wetCount;
         bool waterOpen;
 
@@ -79,13 +79,13 @@ namespace Rogue.Sim
                   FireLine = 28, Lunge = 29, Akimbo = 30, Deadeye = 31, Rally = 32, Slam = 33;
         int lastMove;
 
-        readonly List<Falling> falling;
-        public readonly List<Shock> shocks;
-        readonly List<CannonShot> cannonShots;
+        readonly List<Falling> falling = new List<Falling>();
+        public readonly List<Shock> shocks = new List<Shock>();
+        readonly List<CannonShot> cannonShots = new List<CannonShot>();
 
         public const float CartMax = 11f;
-        public readonly Dictionary<int, string> railTiles;
-        public readonly List<Prop> carts;
+        public readonly Dictionary<int, string> railTiles = new Dictionary<int, string>();
+        public readonly List<Prop> carts = new List<Prop>();
         readonly List<Chore> chores = new List<Chore>();
         static readonly string[][] Hands = {
             new[]{ "b2c", "bp", "bike", "redhand" }, new[]{ "con_spray", "redhand" },
@@ -140,13 +140,13 @@ namespace Rogue.Sim
         public UnityEngine.Vector2 vossCrate;
 
         public const int HutW = 10, HutH = 9;
-        public readonly Dictionary<int, RectInt> huts;
-        public readonly HashSet<int> hutsShut;
+        public readonly Dictionary<int, RectInt> huts = new Dictionary<int, RectInt>();
+        public readonly HashSet<int> hutsShut = new HashSet<int>();
         FloorMap hutsOf;
-        readonly List<Round> rounds;
-        readonly List<Waltz> waltzes;
-        public readonly List<Ally> allies;
-        public readonly List<Bouncer> bouncers;
+        readonly List<Round> rounds = new List<Round>();
+        readonly List<Waltz> waltzes = new List<Waltz>();
+        public readonly List<Ally> allies = new List<Ally>();
+        public readonly List<Bouncer> bouncers = new List<Bouncer>();
         Enemy actingE;
         Ally swapAlly, bossAggro, swapNow;
         int aggroState;
@@ -155,7 +155,7 @@ namespace Rogue.Sim
         int badgeRoom;
         int derbyFx;
 
-        readonly List<(Vector2 p, float t)> chain;
+        readonly List<(Vector2 p, float t)> chain = new List<(Vector2 p, float t)>();
         public float floorClock;
         public bool clockLost;
         public bool clockWon;
@@ -191,8 +191,8 @@ namespace Rogue.Sim
         int navHeapN;
         static readonly int[] NavDx;
         static readonly int[] NavDy;
-        readonly List<int> navTrail;
-        readonly List<Vector2> navScratch;
+        readonly List<int> navTrail = new List<int>();
+        readonly List<Vector2> navScratch = new List<Vector2>();
         static readonly HashSet<string> OneOff;
         public const int ArmorPrice = 50;
         public float monteReady;
@@ -200,28 +200,28 @@ namespace Rogue.Sim
         public const float RattleRing = 1.7f;
         bool glideMove;
         public const int MaxWeapons = 99;
-        readonly HashSet<Enemy> trampled;
+        readonly HashSet<Enemy> trampled = new HashSet<Enemy>();
         public const float ReloadSweetStart = 0.45f;
         public const float ReloadSweetEnd = 0.65f;
         public const float RodeoTime = 5f;
         public const float RodeoSpeed = 12.5f;
         Enemy bullLegs;
         public Enemy miniBoss;
-        readonly List<Pickup> robbed;
+        readonly List<Pickup> robbed = new List<Pickup>();
         float shopCalm;
         static readonly string[] KeeperLines;
-        public readonly List<Vector2> chainedDoors;
+        public readonly List<Vector2> chainedDoors = new List<Vector2>();
         static readonly string[][] Builders;
         float townWarpCd;
         static readonly Vector2 Nowhere;
         Action<Vector2, float> Horse_;
-        readonly List<Pen> penned;
-        readonly List<Traveler> traffic;
+        readonly List<Pen> penned = new List<Pen>();
+        readonly List<Traveler> traffic = new List<Traveler>();
         static readonly string[][] Regulars;
         bool trailArmed;
-        readonly List<Errand> errands;
-        readonly List<Rect> lifeWalks;
-        readonly List<Vector2> lifeBays;
+        readonly List<Errand> errands = new List<Errand>();
+        readonly List<Rect> lifeWalks = new List<Rect>();
+        readonly List<Vector2> lifeBays = new List<Vector2>();
         Npc graves;
         Rect graveYardA, graveYardB;
         static readonly string[][] Walkers;
@@ -229,7 +229,7 @@ namespace Rogue.Sim
         [NonSerialized] public bool gearSeen;
         [NonSerialized] public bool tutorialFree;
         int gateRoom;
-        readonly HashSet<int> gateDone;
+        readonly HashSet<int> gateDone = new HashSet<int>();
         int tutRoom;
         int tutShots0;
         int tutReloads;
@@ -621,7 +621,7 @@ namespace Rogue.Sim
         public Pickup nearItem;
         public string prompt;
 
-        readonly HashSet<int> lockedDoors;
+        readonly HashSet<int> lockedDoors = new HashSet<int>();
         int nextId;
         public bool god;
         public bool oneShot;
@@ -649,21 +649,21 @@ namespace Rogue.Sim
         const float EnterGrace = 0.3f;
         float sweepGold; int sweepRoom;
 
-        public readonly HashSet<int> pits;
+        public readonly HashSet<int> pits = new HashSet<int>();
         bool pitsOpen;
 
         static readonly HashSet<string> BlastProof = new() { "sanchez", "cindy", "wrangler_home" };
         static readonly HashSet<string> StoneArt = new() { "corn_home", "priest_beat" };
 
-        public readonly List<Enemy> enemies;
-        public readonly List<Bullet> bullets;
-        public readonly List<Prop> props;
-        public readonly List<Pickup> pickups;
-        public readonly List<Chest> chests;
-        public readonly List<Hazard> hazards;
-        public readonly List<Bomb> bombs;
-        public readonly List<Npc> npcs;
-        public readonly List<Rider> riders;
-        public readonly List<SimEvent> events;
+        public readonly List<Enemy> enemies = new List<Enemy>();
+        public readonly List<Bullet> bullets = new List<Bullet>();
+        public readonly List<Prop> props = new List<Prop>();
+        public readonly List<Pickup> pickups = new List<Pickup>();
+        public readonly List<Chest> chests = new List<Chest>();
+        public readonly List<Hazard> hazards = new List<Hazard>();
+        public readonly List<Bomb> bombs = new List<Bomb>();
+        public readonly List<Npc> npcs = new List<Npc>();
+        public readonly List<Rider> riders = new List<Rider>();
+        public readonly List<SimEvent> events = new List<SimEvent>();
     }
 }
