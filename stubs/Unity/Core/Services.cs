@@ -52,8 +52,8 @@ namespace UnityEngine
         }
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        /// <summary>A desktop player.</summary>
-        public static bool isMobilePlatform => false;
+        /// <summary>A desktop player, or a phone's when the environment variable MOBILE_PLATFORM is 1.</summary>
+        public static bool isMobilePlatform => Environment.GetEnvironmentVariable("MOBILE_PLATFORM") == "1";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
