@@ -258,9 +258,9 @@ namespace Rogue.View
             hud.Show(true);
             screens.HideAll();
             camPos = (Vector3)world.player.pos + new Vector3(0, 0.5f, -10);
-            // Every per-run timer and flag is reset, so effects from the last world cannot carry
-            // into this one.
-            acc = 0; hitStop = 0; slowT = 0; endT = -1; bossCardT = 0; focusT = 0; trauma = 0; huntMusic = false;
+            // Every per-run timer and flag is reset, and an E press still queued is dropped, so
+            // effects from the last world cannot carry into this one.
+            acc = 0; hitStop = 0; slowT = 0; endT = -1; bossCardT = 0; focusT = 0; trauma = 0; huntMusic = false; qInteract = false;
             state = State.Play;
             PostFx.SetBiome(world.Biome.biome, true, world.run.town);
             screens.Iris(5f, 1f, new Vector2(0.5f, 0.5f), 0f);
@@ -682,6 +682,7 @@ namespace Rogue.View
             // An identical id and kind pair already waiting is dropped, so repeats show only once.
             foreach (var q in unlockQ) if (q.item == id && q.kind == kind) return;
             unlockQ.Add((id, kind));
+            if (state == State.Play) hud.Unlocked(id, kind);     // earned in play: its card drops in on the HUD at once
         }
         void ShowUnlocks(float udt)
         {
@@ -1012,6 +1013,9 @@ namespace Rogue.View
             if (!victory) screens.Iris(0f, 0.35f); else screens.Iris(5f, 0.1f);
             state = State.End;
             endShownAt = Clock.Now; endLeaving = false;
+            // The world ticks no more, so the unlocks CheckDeeds found at the end reach the view here.
+            foreach (var e in world.events) view.Handle(e);
+            world.events.Clear();
             Snd.Music(null);   // let the fanfare / last tune breathe
             Snd.Ambience(null);
             // Those failure and victory fades are now funeral and Marshal's

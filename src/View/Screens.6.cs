@@ -48,6 +48,8 @@ namespace Rogue.View
             if (id == "map") { ShowTownMap(); return; }
             // The sheriff's ledger: every notice about where you may spend what you carry.
             if (id == "ledger") { ShowLedger(); return; }
+            // A rider in the street or at the bar: hero select on that one hero, swapped in for the next ride.
+            if (id.StartsWith("hero:")) { ShowHeroSelect(null, Content.Heroes.FindIndex(h => h.id == id.Substring(5))); return; }
             Rogue.Sim.Town.Building vd = Rogue.Sim.Town.Get(id);
             if (vd == null) return;
             town = Panel("Town", new Color(0.02f, 0.01f, 0.005f, 0.78f));

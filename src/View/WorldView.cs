@@ -47,7 +47,7 @@ namespace Rogue.View {
         const int MaxDecals = 280;
         float ambT;
         static readonly int[][] Scales = {
-            new[] {17, 0}, new[] {18, 1}, new[] {18, 2}, new[] {23, 3}, new[] {52, 10}, new[] {60, 20}, new[] {95, 40}
+            new[] {0, 2, 4, 5, 7, 9, 11}, new[] {0, 2, 4, 5, 7, 9, 10}, new[] {0, 2, 3, 5, 7, 8, 10}
         };
         static readonly Color Beer = new Color(0f, 0f, 0f, 0.5f), Rye = new Color(0.33f, 0.62f, 0f, 0.5f),
             Water = new Color(0.22f, 0f, 0.74f, 0.5f), Straw = new Color(0.24f, 0.18f, 0.11f, 0.75f);

@@ -1,0 +1,451 @@
+using System.IO;
+using System.Linq;
+using Rogue.Sim;
+using Rogue.View;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Rogue.Tests
+{
+    /// <summary>The run (JOBS.md J20–J26, J29, J30) played through GameRoot with the keys, the mouse and a pad.</summary>
+    public class RunTests
+    {
+        // J20: WASD walks and a wall stops the walk; the mouse turns the aim; a pad's sticks walk and aim over the mouse.
+        [Fact]
+        public void KeysMouseAndPadMoveAndAim()
+        {
+            Play.Boot();
+            Play.ToTitle();
+            var w = Tutorial();
+            var p = w.player;
+            Vector2 at = p.pos;
+            Hold("d", 30);
+            Assert.True(p.pos.x > at.x + 1f, "D walks right");
+            Hold("d", 60);   // out of the camp, into the passage east
+            Hold("w", 60);
+            float stop = p.pos.y;
+            Hold("w", 30);
+            Assert.Equal(stop, p.pos.y);
+            Assert.True(w.SolidAt(p.pos + Vector2.up * (p.r + 0.1f)), "the walk ends at the passage's wall");
+
+            PlayerLoopHost.SetMousePosition(Camera.main.WorldToScreenPoint(p.pos + new Vector2(0, -4)));
+            Play.Frames(2);
+            Assert.True(p.aim.y < -0.9f, "the mouse below turns the aim down: " + p.aim);
+
+            var pad = PlayerLoopHost.AddGamepad();
+            at = p.pos;
+            pad.SetSticks(new Vector2(0, -1), new Vector2(1, 0));
+            Play.Frames(20);
+            pad.SetSticks(Vector2.zero, Vector2.zero);
+            Assert.True(p.pos.y < at.y - 1f, "the left stick walks down");
+            Assert.True(p.aim.x > 0.9f, "the right stick aims right over the mouse: " + p.aim);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J21: LMB fires a round, R reloads and R again on the mark makes it perfect, the number keys and the wheel switch guns.
+        [Fact]
+        public void MouseAndKeysFireReloadAndSwitchGuns()
+        {
+            var w = DevRun();
+            var p = w.player;
+            Panel("Give weapon", "Next >", "Harmonica Rifle");   // its shots play notes in the view
+            Assert.Equal("Harmonica Rifle", p.W.def.name);
+            Play.Frames(10);   // the swap's short hold on the trigger
+            int mag = p.W.mag, shots = w.run.shotsFired;
+            Click(0);
+            Play.Frames(5);
+            Assert.Equal((mag - 1, shots + 1), (p.W.mag, w.run.shotsFired));
+            Assert.Contains(p.W.mag + " / " + p.W.ammo, Play.Screen);
+            Play.Press("r");
+            Assert.True(p.reloading);
+            while (p.reloadT < p.reloadTotal * (World.ReloadSweetStart + World.ReloadSweetEnd) / 2) Play.Frames(1);
+            Play.Press("r");
+            Assert.True(p.perfectBuff, "R on the mark is a perfect reload");
+            Assert.Equal((false, p.W.Cap), (p.reloading, p.W.mag));
+            Play.Press("digit1");
+            Play.Frames(1);
+            Assert.Equal("Peacemaker", p.W.def.name);
+            PlayerLoopHost.SetScroll(new Vector2(0, -1));
+            Play.Frames(2);
+            Assert.Equal("Harmonica Rifle", p.W.def.name);
+            Assert.Contains("Harmonica Rifle", Play.Screen);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J22: RMB while walking rolls, Q throws a stick of dynamite that lands and bursts, Space uses the charged item.
+        [Fact]
+        public void RollDynamiteAndUtilityFromTheirKeys()
+        {
+            var w = DevRun();
+            var p = w.player;
+            PlayerLoopHost.SetKey("d", true);
+            Play.Frames(2);
+            Click(1);
+            PlayerLoopHost.SetKey("d", false);
+            Assert.True(p.rollT > 0, "RMB rolls");
+            Play.Frames(60);
+            int sticks = p.dynamite;
+            Play.Press("q");
+            var bomb = w.bombs.Single(b => b.byPlayer);
+            Assert.Equal(sticks - 1, p.dynamite);
+            Play.Frames(120);
+            Assert.True(bomb.dead, "the stick bursts");
+            Panel("Give item", "Boiler Plate");
+            int armor = p.armor;
+            Play.Press("space");
+            Play.Frames(1);
+            Assert.Equal(armor + 1, p.armor);
+            Assert.Equal(0, p.utilCharge);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J23: E at a chest spends the key and opens it, E takes the item it throws out, E at a ware pays for it.
+        [Fact]
+        public void EOpensAChestTakesTheItemAndBuysAWare()
+        {
+            var w = DevRun();
+            var p = w.player;
+            Panel("Go to place", "Chest room");
+            var chest = w.chests.OrderBy(c => (c.pos - p.pos).sqrMagnitude).First();
+            Assert.True(WalkTo(chest.pos, () => Prompt(w, "[E] Unlock chest")));
+            int keys = p.keys;
+            PressE();
+            Play.Frames(60);
+            Assert.True(chest.opened);
+            Assert.Equal(keys - 1, p.keys);
+            var item = w.pickups.Where(k => k.kind == PickupKind.Item && k.price == 0).OrderBy(k => (k.pos - chest.pos).sqrMagnitude).First();
+            Assert.True(WalkTo(item.pos, () => Prompt(w, "[E] Take")));
+            int owned = Owned(p);
+            PressE();
+            Play.Frames(2);
+            Assert.True(item.dead);
+            Assert.Equal(owned + 1, Owned(p));
+
+            Panel("Refill", "Go to place", "General Store");
+            var ware = w.pickups.Where(k => k.price > 0 && k.kind != PickupKind.Heart).OrderBy(k => (k.pos - p.pos).sqrMagnitude).First();
+            Assert.True(WalkTo(ware.pos, () => Prompt(w, "[E] Buy")));
+            int gold = p.gold, wares = w.pickups.Count(k => k.price > 0);
+            PressE();
+            Play.Frames(2);
+            Assert.Equal(wares - 1, w.pickups.Count(k => k.price > 0));
+            Assert.True(p.gold < gold, "the ware is paid for");
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J24: walking into a fight locks its doors until the waves are shot down, then they open and the room counts as
+        // cleared; dynamite thrown at a cracked wall opens the sealed secret room behind it.
+        [Fact]
+        public void ARoomLocksUntilClearedAndDynamiteOpensTheSecretRoom()
+        {
+            var w = DevRun();
+            var p = w.player;
+            Panel("One shot", "God mode", "Go to place", "Next fight");
+            var room = w.map.rooms.First(r => r.type == RoomType.Combat && !r.cleared);   // the panel's next fight
+            var door = room.doors.OrderBy(d => (new Vector2(d.x + .5f, d.y + .5f) - p.pos).sqrMagnitude).First();
+            Enter(room);
+            Assert.True(room.locked, "the room locks behind the rider");
+            Assert.True(w.Solid(door.x, door.y), "its door is barred");
+            int cleared = w.run.roomsCleared;
+            Fight(() => room.cleared);
+            Assert.True(room.cleared, "the waves are shot down");
+            Assert.Equal(cleared + 1, w.run.roomsCleared);
+            Assert.False(room.locked || w.Solid(door.x, door.y), "the doors open");
+
+            Panel("Go to place", "Secret room");
+            var link = w.map.links.Where(l => l.sealedShut && !l.vault).OrderBy(l => (Mid(l) - p.pos).sqrMagnitude).First();
+            var secret = w.map.rooms[w.map.rooms[link.b].secret ? link.b : link.a];
+            PlayerLoopHost.SetMousePosition(Camera.main.WorldToScreenPoint(Mid(link)));
+            Play.Frames(2);
+            Play.Press("q");
+            Play.Frames(90);
+            Assert.Equal(1, w.run.secretsFound);
+            Assert.True(secret.opened);
+            Assert.All(link.tiles, t => Assert.False(w.Solid(t.x, t.y)));
+            Assert.Contains("SECRET ROOM", Play.Screen);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J26: Tab holds the map open (the sim waits under it); once the boss is down, a click on a visited room there
+        // rides the player back to it.
+        [Fact]
+        public void TabShowsTheMapAndAfterTheBossAClickTravels()
+        {
+            var w = DevRun();
+            var p = w.player;
+            Panel("One shot", "God mode");
+            PlayerLoopHost.SetKey("tab", true);
+            Play.Frames(10);
+            float t = w.time;
+            Play.Frames(10);
+            Assert.True(GameRoot.I.hud.MapOpen);
+            Assert.Contains("GUNS", Play.Screen);   // the gear board beside the map
+            Assert.Equal(t, w.time);
+            Assert.DoesNotContain("CLICK A ROOM", Play.Screen);
+            PlayerLoopHost.SetKey("tab", false);
+            Play.Frames(2);
+            Assert.False(GameRoot.I.hud.MapOpen);
+
+            Enter(w.map.rooms[w.map.boss]);
+            Play.Frames(90);
+            Play.Press("e");   // the wanted card read
+            Fight(() => w.run.bossDead);
+            Assert.True(w.run.bossDead, "the boss is shot down");
+            Play.Frames(120);
+            var start = w.map.rooms[w.map.start];
+            Assert.True(start.visited && w.curRoom != start.id);
+            PlayerLoopHost.SetKey("tab", true);
+            Play.Frames(30);
+            Assert.Contains("CLICK A ROOM TO GO THERE", Play.Screen);
+            PlayerLoopHost.SetMousePosition(PlayerLoopHost.ScreenRect(MapTile(start.id).rectTransform).center);
+            Click(0);
+            PlayerLoopHost.SetKey("tab", false);
+            Play.Frames(2);
+            Assert.Equal(start.id, w.curRoom);
+            Assert.Equal(start.id, w.map.RoomAt(p.pos));
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        // J29: Esc pauses (the ride stands still under the menu) and Esc resumes; Forfeit, confirmed, banks the ride in the
+        // log and rides back to town.
+        [Fact]
+        public void EscPausesAndResumesAndForfeitBanksTheRideInTown()
+        {
+            Play.Boot(() =>
+            {
+                InTown();
+                Meta.SaveRun(new World(4242, Content.Hero("poncho")).floorSave);   // a ride that made camp
+            });
+            Play.ToTitle();
+            Play.Button("Continue");
+            Play.Frames(150);
+            var w = GameRoot.I.world;
+            var p = w.player;
+            Play.Press("escape");
+            Assert.Equal(GameRoot.State.Pause, GameRoot.I.state);
+            Assert.Contains("PAUSED", Play.Screen);
+            Vector2 at = p.pos;
+            float t = w.run.time;
+            Hold("d", 30);
+            Assert.Equal((at, t), (p.pos, w.run.time));
+            Play.Press("escape");
+            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
+            Hold("d", 30);
+            Assert.True(p.pos.x > at.x + 1f, "the ride goes on");
+
+            Play.Press("escape");
+            Play.Button("Forfeit");
+            Assert.Contains("FORFEIT?", Play.Screen);
+            Play.Button("Forfeit");
+            for (int i = 0; i < 400 && !GameRoot.I.world.run.town; i++) Play.Frames(1);
+            Play.Frames(1);
+            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
+            Assert.True(GameRoot.I.world.run.town);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+            PlayerLoopHost.Reset();   // what the next start reads
+            Assert.EndsWith("Forfeited", PlayerPrefs.GetString("meta.log"));
+        }
+
+        // J30 (J25): E at the camp's tent saves the ride ("RUN SAVED", run.json); after quitting to the title, Continue
+        // puts the rider back on that stop, on the same floor built again from the ride's seed.
+        [Fact]
+        public void TheTentSavesTheRideAndContinueBuildsTheSameFloor()
+        {
+            string dir = null;
+            var w = RideOut(d => dir = d);
+            var tent = w.npcs.Single(n => n.kind == Interact.SaveTent);
+            Assert.True(WalkTo(tent.pos, () => Prompt(w, "[E] Make camp")));
+            Play.Press("e");
+            Play.Frames(95);
+            Assert.Contains("RUN SAVED", Play.Screen);
+            Assert.True(File.Exists(Path.Combine(dir, "run.json")));
+            var ride = (w.run.seed, w.run.floor, w.run.biomeKey);
+            var floor = Floor(w);
+
+            Play.Press("escape");
+            Play.Button("Quit to Main Menu");
+            Play.Button("Quit");
+            Play.Frames(120);
+            Assert.Equal(GameRoot.State.Title, GameRoot.I.state);
+            Play.Button("Continue");
+            Play.Frames(150);
+            w = GameRoot.I.world;
+            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
+            Assert.Equal(ride, (w.run.seed, w.run.floor, w.run.biomeKey));
+            Assert.Equal(floor, Floor(w));
+            Assert.Equal(w.map.start, w.curRoom);
+            Assert.Empty(PlayerLoopHost.Exceptions);
+        }
+
+        /// <summary>A floor's rooms and links as text.</summary>
+        private static string Floor(World w) =>
+            string.Join(";", w.map.rooms.Select(r => r.type + "@" + r.rect)) + "|" + string.Join(";", w.map.links.Select(l => l.a + "-" + l.b));
+
+        /// <summary>The open map's tile for the room: an Image named Room{id} on the canvas that shows the map's travel line.</summary>
+        private static Image MapTile(int room)
+        {
+            var t = PlayerLoopHost.VisibleTexts().First(v => v.shown.StartsWith("CLICK A ROOM")).text.transform;
+            while (t.parent != null) t = t.parent;
+            var open = new System.Collections.Generic.Stack<Transform>();
+            open.Push(t);
+            while (open.Count > 0)
+            {
+                var n = open.Pop();
+                var img = n.GetComponent<Image>();
+                if (n.name == "Room" + room && img != null && img.enabled) return img;
+                for (int i = 0; i < n.childCount; i++) open.Push(n.GetChild(i));
+            }
+            return null;
+        }
+
+        private static Vector2 Mid(Link l) => new Vector2(l.tiles[l.tiles.Length / 2].x + .5f, l.tiles[l.tiles.Length / 2].y + .5f);
+
+        private static bool Prompt(World w, string start) => w.prompt != null && w.prompt.StartsWith(start);
+
+        private static int Owned(Player p) => p.weapons.Count + p.relics.Count + (p.utility != null ? 1 : 0);
+
+        /// <summary>E, a third of a second on: a step into a room or the last use holds E back that long.</summary>
+        private static void PressE()
+        {
+            Play.Frames(20);
+            Play.Press("e");
+        }
+
+        private static void Hold(string key, int frames)
+        {
+            PlayerLoopHost.SetKey(key, true);
+            Play.Frames(frames);
+            PlayerLoopHost.SetKey(key, false);
+        }
+
+        /// <summary>Walks with a pad's left stick to the spot, around walls and props, or until <paramref name="there"/>; false when stopped short.</summary>
+        private static bool WalkTo(Vector2 to, System.Func<bool> there = null)
+        {
+            var pad = PlayerLoopHost.AddGamepad();
+            var w = GameRoot.I.world;
+            there ??= () => (to - w.player.pos).magnitude <= 0.2f;
+            for (int i = 0; i < 900 && !there(); i++)
+            {
+                pad.SetSticks(Vector2.ClampMagnitude(Step(w, to) - w.player.pos, 1f), Vector2.zero);
+                Play.Frames(1);
+            }
+            pad.SetSticks(Vector2.zero, Vector2.zero);
+            Play.Frames(1);
+            return there() || (to - w.player.pos).magnitude < 0.4f;
+        }
+
+        /// <summary>The next tile centre on a shortest walk to the spot (the spot itself on its own tile).</summary>
+        private static Vector2 Step(World w, Vector2 to)
+        {
+            Vector2Int from = new Vector2Int(Mathf.FloorToInt(w.player.pos.x), Mathf.FloorToInt(w.player.pos.y)), goal = new Vector2Int(Mathf.FloorToInt(to.x), Mathf.FloorToInt(to.y));
+            var blocked = new System.Collections.Generic.HashSet<Vector2Int>();
+            foreach (var pr in w.props)
+                if (!pr.dead && pr.blocksMove)
+                    for (int x = Mathf.FloorToInt(pr.pos.x - pr.half.x - .4f); x <= Mathf.FloorToInt(pr.pos.x + pr.half.x + .4f); x++)
+                        for (int y = Mathf.FloorToInt(pr.pos.y - pr.half.y - .4f); y <= Mathf.FloorToInt(pr.pos.y + pr.half.y + .4f); y++)
+                            blocked.Add(new Vector2Int(x, y));
+            var back = new System.Collections.Generic.Dictionary<Vector2Int, Vector2Int> { [from] = from };
+            var open = new System.Collections.Generic.Queue<Vector2Int>();
+            open.Enqueue(from);
+            while (open.Count > 0 && !back.ContainsKey(goal))
+            {
+                var c = open.Dequeue();
+                foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
+                    if (!back.ContainsKey(n) && (n == goal || !w.Solid(n.x, n.y) && !blocked.Contains(n))) { back[n] = c; open.Enqueue(n); }
+            }
+            if (!back.ContainsKey(goal)) goal = back.Keys.OrderBy(k => ((Vector2)(k - goal)).sqrMagnitude).First();
+            if (back[goal] == from) return goal == from ? to : new Vector2(goal.x + .5f, goal.y + .5f);
+            var at = goal;
+            while (back[at] != from) at = back[at];
+            return new Vector2(at.x + .5f, at.y + .5f);
+        }
+
+        /// <summary>Walks toward the room's middle until the world counts him in it.</summary>
+        private static void Enter(Room room)
+        {
+            var w = GameRoot.I.world;
+            Assert.True(WalkTo(room.Center, () => w.curRoom == room.id), "walked into room " + room.id + ", stands at " + w.player.pos);
+        }
+
+        /// <summary>Closes in on the nearest foe with the pad and shoots him with the mouse, until <paramref name="won"/>.</summary>
+        private static void Fight(System.Func<bool> won)
+        {
+            var pad = PlayerLoopHost.AddGamepad();
+            var w = GameRoot.I.world;
+            for (int i = 0; i < 900 && !won(); i++)
+            {
+                var e = w.enemies.Where(x => !x.dead && x.spawnT <= 0 && !x.hidden).OrderBy(x => (x.pos - w.player.pos).sqrMagnitude).FirstOrDefault();
+                if (e != null) PlayerLoopHost.SetMousePosition(Camera.main.WorldToScreenPoint(e.pos + Vector2.up * 0.5f));
+                pad.SetSticks(e != null && (e.pos - w.player.pos).magnitude > 4f ? (Step(w, e.pos) - w.player.pos).normalized : Vector2.zero, Vector2.zero);
+                Click(0);
+                Play.Frames(3);
+            }
+            pad.SetSticks(Vector2.zero, Vector2.zero);
+        }
+
+        private static void Click(int button)
+        {
+            PlayerLoopHost.SetMouseButton(button, true);
+            Play.Frames(1);
+            PlayerLoopHost.SetMouseButton(button, false);
+        }
+
+        /// <summary>From the town (tutorial done, town met), down the road to the trailhead and Ride Out on a new ride.</summary>
+        private static World RideOut(System.Action<string> saveDir = null)
+        {
+            string dir = Play.Boot(InTown);
+            saveDir?.Invoke(dir);
+            Play.ToTitle();
+            Play.Button("Start Game");
+            Play.Frames(240);
+            PlayerLoopHost.SetKey("s", true);
+            for (int i = 0; i < 900 && !GameRoot.I.MenuOver; i++) Play.Frames(1);
+            PlayerLoopHost.SetKey("s", false);
+            Play.Button("Ride Out");
+            Play.Frames(240);
+            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
+            Assert.False(GameRoot.I.world.run.town);
+            return GameRoot.I.world;
+        }
+
+        /// <summary>Tutorial done, the town's arrival and the sheriff's welcome behind.</summary>
+        private static void InTown()
+        {
+            PlayerPrefs.SetInt("tutorial.done", 1);
+            PlayerPrefs.SetInt("town.arrived", 1);
+            PlayerPrefs.SetInt("town.sheriffmet", 1);
+        }
+
+        /// <summary>Start Game on a fresh save: the tutorial, its story skipped with Enter.</summary>
+        private static World Tutorial()
+        {
+            Play.Button("Start Game");
+            Play.Frames(60);
+            Play.Press("enter");
+            Play.Frames(60);
+            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
+            return GameRoot.I.world;
+        }
+
+        /// <summary>Developer mode kept on: from the tutorial, F10's panel jumps to the Muerto Desert boss's door.</summary>
+        private static World DevRun()
+        {
+            Play.Boot(() => PlayerPrefs.SetInt("dev.mode", 1));
+            Play.ToTitle();
+            Tutorial();
+            Panel("Jump to biome", "Muerto Desert: " + Content.Enemy(Content.Biomes[0].boss).name);
+            Play.Frames(30);
+            Assert.False(GameRoot.I.world.run.tutorial);
+            return GameRoot.I.world;
+        }
+
+        /// <summary>F10, then the panel's rows in turn; F10 again if the panel is still open.</summary>
+        private static void Panel(params string[] rows)
+        {
+            if (!GameRoot.I.devPanel.Open) Play.Press("f10");
+            foreach (var r in rows) { Play.Button(r); Play.Frames(1); }
+            if (GameRoot.I.devPanel.Open) Play.Press("f10");
+            Play.Frames(1);
+        }
+    }
+}
