@@ -53,21 +53,14 @@ namespace Rogue.Tests
         /// <summary>Boots with the tutorial done and the town met, starts the game (the town) and walks right a second.</summary>
         static Vector2 WalkInTown()
         {
-            Play.Boot(InTown);
+            Play.Boot(Play.InTown);
             Play.ToTitle();
             Play.Button("Start Game");
             Play.Frames(240);
             Assert.True(GameRoot.I.world.run.town);
             PlayerLoopHost.SetKey("d", true); Play.Frames(60); PlayerLoopHost.SetKey("d", false);
             return GameRoot.I.world.player.pos;
-        }
-        static void InTown()
-        {
-            PlayerPrefs.SetInt("tutorial.done", 1);
-            PlayerPrefs.SetInt("town.arrived", 1);
-            PlayerPrefs.SetInt("town.sheriffmet", 1);
-        }
-        static string Place(Vector2 p) => p.x.ToString("0.00", CultureInfo.InvariantCulture) + "," + p.y.ToString("0.00", CultureInfo.InvariantCulture);
+        }        static string Place(Vector2 p) => p.x.ToString("0.00", CultureInfo.InvariantCulture) + "," + p.y.ToString("0.00", CultureInfo.InvariantCulture);
         /// <summary>The town place as the next start reads it: PlayerPrefs from the file, not the cache.</summary>
         static string Kept()
         {

@@ -176,20 +176,13 @@ namespace Rogue.Tests
             Assert.Equal("doc", GameRoot.I.world.player.hero.id);
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
-
-        static void InTown()
-        {
-            PlayerPrefs.SetInt("tutorial.done", 1);
-            PlayerPrefs.SetInt("town.arrived", 1);
-            PlayerPrefs.SetInt("town.sheriffmet", 1);
-        }
         /// <summary>A boss of the city has fallen: the second trail is open.</summary>
         static void SecondTrailOpen() => PlayerPrefs.SetString("meta.beaten", "boss_baron");
 
         /// <summary>Boots to the title with the town met (and more prefs), then makes the F10 panel's jump to the biome's boss door.</summary>
         static World ToBossDoor(string biome, Action more = null)
         {
-            Play.Boot(() => { InTown(); more?.Invoke(); });
+            Play.Boot(() => { Play.InTown(); more?.Invoke(); });
             Play.ToTitle();
             GameRoot.I.DevJump(biome, null, false, "boss");
             Play.Frames(2);

@@ -27,6 +27,13 @@ namespace Rogue.Tests
         public static void Press(string key) { PlayerLoopHost.SetKey(key, true); PlayerLoopHost.Frame(); PlayerLoopHost.SetKey(key, false); }
         public static void Button(string label) => Assert.True(PlayerLoopHost.ClickButton(label), "no active button \"" + label + "\"\n" + Screen);
         public static string Screen => PlayerLoopHost.ScreenText();
+        /// <summary>Prefs for a save past the tutorial, the town's arrival and the sheriff's welcome.</summary>
+        public static void InTown()
+        {
+            PlayerPrefs.SetInt("tutorial.done", 1);
+            PlayerPrefs.SetInt("town.arrived", 1);
+            PlayerPrefs.SetInt("town.sheriffmet", 1);
+        }
         /// <summary>Skips the logo and the notices with Enter, then waits for the title menu to fade in.</summary>
         public static void ToTitle() { Frames(60); Press("enter"); Frames(90); Press("enter"); Frames(240); }
     }

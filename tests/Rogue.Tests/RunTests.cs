@@ -213,7 +213,7 @@ namespace Rogue.Tests
         {
             Play.Boot(() =>
             {
-                InTown();
+                Play.InTown();
                 Meta.SaveRun(new World(4242, Content.Hero("poncho")).floorSave);   // a ride that made camp
             });
             Play.ToTitle();
@@ -393,7 +393,7 @@ namespace Rogue.Tests
         /// <summary>From the town (tutorial done, town met), down the road to the trailhead and Ride Out on a new ride.</summary>
         private static World RideOut(System.Action<string> saveDir = null)
         {
-            string dir = Play.Boot(InTown);
+            string dir = Play.Boot(Play.InTown);
             saveDir?.Invoke(dir);
             Play.ToTitle();
             Play.Button("Start Game");
@@ -406,14 +406,6 @@ namespace Rogue.Tests
             Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
             Assert.False(GameRoot.I.world.run.town);
             return GameRoot.I.world;
-        }
-
-        /// <summary>Tutorial done, the town's arrival and the sheriff's welcome behind.</summary>
-        private static void InTown()
-        {
-            PlayerPrefs.SetInt("tutorial.done", 1);
-            PlayerPrefs.SetInt("town.arrived", 1);
-            PlayerPrefs.SetInt("town.sheriffmet", 1);
         }
 
         /// <summary>Start Game on a fresh save: the tutorial, its story skipped with Enter.</summary>
