@@ -114,11 +114,6 @@ namespace Rogue.Sim
 
         public static Service ServiceById(string id) => Services.Find(s => s.id == id);
         public static Service TakenFrom(string building) => Services.Find(o => o.building == building && Bought.Contains(o.id));
-        /// <summary>
-        /// Buys the service at its building; false when the service is another building's or
-        /// BuyService refuses it.
-        /// </summary>
-        public static bool Set(string building, Service what) => what.building == building && BuyService(what.id);
         public static bool BuyService(string id)
         {
             Service s = ServiceById(id);

@@ -106,11 +106,7 @@ namespace Rogue.Sim
         /// Stands a horse at the stable, taking the next of the town's coats.
         /// </summary>
         void StableHorse(float x, float y, float look, List<string> coats, ref int coat)
-        {
-            var h = new Herd { world = this, coats = coats, coat = coat };
-            h.Horse(x, y, look);
-            coat = h.coat;
-        }
+            => TownHorse(new Vector2(x, y), look, coats, ref coat);
 
         void TownHorse(Vector2 at, float look, List<string> coats, ref int coat)
         {

@@ -508,7 +508,7 @@ namespace Rogue.Sim
 
                 case 33: // shockwave ×1/2
                 {
-                    // The shockwave is started alongside the telegraph; Cannonade at 1.3 only
+                    // The shockwave is started alongside the telegraph; the Slam at 1.3 only
                     // marks the impact.
                     if (e.counter == 0) { e.counter = 1; Tele(e, 1.3f, false); e.vel = Vector2.zero; Shockwave(e.pos, 6.5f + p, 6.5f, 1.3f); }
                     if (At(1.3f)) { e.telegraph = false; Emit(Ev.Slam, e.pos, Vector2.zero, 0); }

@@ -230,9 +230,10 @@ namespace Rogue.Sim
         }
 
         /// <summary>
-        /// Keeps the nav state in step with the floor: new arrays for a new map, and, once a tick,
-        /// the walls dropped when locked doors, pits or deep water change and the props redone when
-        /// the set of blocking props changes. Either change bumps navVer.
+        /// Keeps the nav state in step with the floor: new arrays for a new map (or a blown-open
+        /// wall, which drops navMap), and, once a tick, the walls dropped when locked doors, pits or
+        /// deep water change and the props redone when the set of blocking props changes. Either
+        /// change bumps navVer.
         /// </summary>
         void NavSync()
         {
@@ -272,17 +273,8 @@ namespace Rogue.Sim
         {
             if (navWall[k] != null) return navWall[k];
             var wall = navWall[k] = new byte[navW * navH];
-            float r = NavR[k];
             for (int n = 0; n < wall.Length; n++)
-            {
-                Vector2 p = NavAt(n);
-                for (int y = Mathf.FloorToInt(p.y - r); y <= Mathf.FloorToInt(p.y + r) && wall[n] == 0; y++)
-                    for (int x = Mathf.FloorToInt(p.x - r); x <= Mathf.FloorToInt(p.x + r); x++)
-                    {
-                        float dx = Mathf.Clamp(p.x, x, x + 1) - p.x, dy = Mathf.Clamp(p.y, y, y + 1) - p.y;
-                        if (dx * dx + dy * dy < r * r && Ground(x, y, false)) { wall[n] = 1; break; }
-                    }
-            }
+                if (CircleBlocked(NavAt(n), NavR[k], false)) wall[n] = 1;
             return wall;
         }
 

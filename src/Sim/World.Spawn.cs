@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Rogue.Sim
@@ -65,7 +64,8 @@ namespace Rogue.Sim
                     if (map.Get(t.x, t.y) != Tile.Cracked || (new Vector2(t.x + 0.5f, t.y + 0.5f) - p).magnitude > radius + 0.5f) continue;
                     var room = FloorGen.OpenSecret(map, l);
                     run.secretsFound++;
-                    navVer++;
+                    // The nav grid is built again, without the wall that just came down.
+                    navMap = null;
                     var mid = l.tiles[l.tiles.Length / 2];
                     Emit(Ev.SecretOpen, new Vector2(mid.x + 0.5f, mid.y + 0.5f), default, 0f, room.vault ? "The vault" : null);
                     if (room.vault) { FillVault(room); Emit(Ev.Vault, room.Center); }

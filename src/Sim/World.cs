@@ -191,8 +191,8 @@ namespace Rogue.Sim
         int navHeapN;
         static readonly int[] NavDx;
         static readonly int[] NavDy;
-        readonly List<int> navTrail = new List<int>();
-        readonly List<Vector2> navScratch = new List<Vector2>();
+        readonly List<int> navTrail;
+        readonly List<Vector2> navScratch;
         static readonly HashSet<string> OneOff;
         public const int ArmorPrice = 50;
         public float monteReady;

@@ -66,9 +66,9 @@ namespace Rogue.View
                 ("Clear room", () => { w.ForceClearRoom(); status.text = "Room cleared."; }),
                 ("Papers +5", () => { w.DevPapers(5); status.text = "Five papers dropped beside you."; }),
                 ("Bounty on this boss", () => { string s = w.DevBounty(); status.text = s != null ? "Bounty: " + s : "No boss on this floor."; }),
-                ("God mode: " + OnOff(root.god), () => { root.god = !root.god; Main(); }),
-                ("One shot: " + OnOff(root.oneShot), () => { root.oneShot = !root.oneShot; Main(); }),
-                ("Autoplay: " + OnOff(root.autoplay), () => { root.autoplay = !root.autoplay; Main(); }),
+                ("God mode: " + Screens.On(root.god), () => { root.god = !root.god; Main(); }),
+                ("One shot: " + Screens.On(root.oneShot), () => { root.oneShot = !root.oneShot; Main(); }),
+                ("Autoplay: " + Screens.On(root.autoplay), () => { root.autoplay = !root.autoplay; Main(); }),
                 ("Give weapon", () => Give(ItemKind.Weapon)),
                 ("Give relic", () => Give(ItemKind.Relic)),
                 ("Give item", () => Give(ItemKind.Utility)),
@@ -126,8 +126,6 @@ namespace Rogue.View
             }
             Page("JUMP TO", rows, 0, true);
         }
-
-        static string OnOff(bool on) => on ? "on" : "off";
 
         // Lays the rows out as buttons, four across; a long list goes over pages.
         void Page(string title, List<(string label, Action act)> rows, int from, bool back)

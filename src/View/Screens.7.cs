@@ -129,8 +129,8 @@ namespace Rogue.View
         int bossShown;
         // the end, the iris and the thanks
         ItemTip endTip;
-        RectTransform endIcons, endTitle, endTable;
-        Text endStats;
+        RectTransform endIcons, endTable;
+        Text endTitle, endStats;
         int endShown;
         float endT0;
         public Vector2? testPointer;
@@ -546,7 +546,7 @@ namespace Rogue.View
         void BuildEnd(Action leave, Action toTitle)
         {
             end = Panel("End", new Color(0.07f, 0.035f, 0.02f, 0.95f));
-            endTitle = UiKit.Txt(end, "Title", "", Art.Poster, 120, new Color(0.98f, 0.86f, 0.6f), new Vector2(.5f, 1), new Vector2(0, -60), new Vector2(1700, 150), TextAnchor.MiddleCenter).rectTransform;
+            endTitle = UiKit.Txt(end, "Title", "", Art.Poster, 120, new Color(0.98f, 0.86f, 0.6f), new Vector2(.5f, 1), new Vector2(0, -60), new Vector2(1700, 150), TextAnchor.MiddleCenter);
             endStats = UiKit.Txt(end, "Verdict", "", Art.Body, 30, UiKit.Paper, new Vector2(.5f, 1), new Vector2(0, -214), new Vector2(1600, 80), TextAnchor.MiddleCenter);
             endButtons.Add((RectTransform)UiKit.Btn(end, "Back to Dusty Hollow  [R]", new Vector2(.5f, 0), new Vector2(-240, 48), new Vector2(460, 80), leave, 30).transform);
             endButtons.Add((RectTransform)UiKit.Btn(end, "Main Menu", new Vector2(.5f, 0), new Vector2(240, 48), new Vector2(460, 80), toTitle, 30).transform);
@@ -558,7 +558,7 @@ namespace Rogue.View
             HideAll(); ClearFireworks();
             end.gameObject.SetActive(true); end.SetAsLastSibling();
             // Update stamps the rows in from endT0 and then brings up the icons.
-            endT0 = Clock.Now; endShown = 0; endLines.Clear();
+            endT0 = Clock.Now;
             if (endTable != null) UnityEngine.Object.Destroy(endTable.gameObject);
             if (endIcons != null) UnityEngine.Object.Destroy(endIcons.gameObject);
             endRows.Clear(); endSlots.Clear(); endTip.Hide();
@@ -566,7 +566,7 @@ namespace Rogue.View
             // Who did it, named as the graveyard names him, with the line that goes with him.
             string who = null, line = null;
             if (!won && !string.IsNullOrEmpty(w.killedBy)) Killer(w.killedBy, out _, out who, out line);
-            endTitle.GetComponent<Text>().text = won ? "TRAIL'S END" : "DEAD ON THE TRAIL";
+            endTitle.text = won ? "TRAIL'S END" : "DEAD ON THE TRAIL";
             endStats.text = won ? "You rode the whole trail and came home." : who != null ? "Killed by " + who.Split(',')[0] + ". " + line : "Your ride ends here.";
             int secs = (int)run.time;
             var rows = new List<(string key, string value)>

@@ -166,8 +166,6 @@ namespace Rogue.View
         Part picked;
         Text editHint;
         Action editDone;
-        /// <summary>The layout editor of the game's own pad, from Settings; done runs when it closes.</summary>
-        public static void Open(Action done = null) => GameRoot.I.Pad?.BeginEdit(done);
         public void BeginEdit(Action done)
         {
             editDone = done; Editing = true; picked = null;

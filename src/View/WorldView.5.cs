@@ -13,6 +13,8 @@ namespace Rogue.View {
    // With no camera or a paused frame, no ambience timers advance.
    if (cam == null || dt <= 0f) return;
    float h = cam.orthographicSize, wd = h * cam.aspect;
+   // A random point of the camera's view, measured from its centre: where ambient motes start.
+   Vector2 ScreenPos() => new Vector2(Random.Range(-wd, wd), Random.Range(-h, h));
    var c = (Vector2)cam.transform.position;
    // ambT counts down to the next spawn; each biome case resets it to its own spawn interval.
    ambT -= dt;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.Random, a seedable xorshift128 generator like Unity's.
+// Stand-in for the Unity engine: UnityEngine.Random, an xorshift128 generator like Unity's, seeded from the clock at start.
 using System;
 
 namespace UnityEngine
@@ -7,12 +7,9 @@ namespace UnityEngine
     {
         static uint s0, s1, s2, s3;
 
-        static Random() { InitState(Environment.TickCount); }
-
-        /// <summary>Seeds the generator (same seed, same sequence).</summary>
-        public static void InitState(int seed)
+        static Random()
         {
-            s0 = (uint)seed;
+            s0 = (uint)Environment.TickCount;
             s1 = s0 * 1812433253u + 1u;
             s2 = s1 * 1812433253u + 1u;
             s3 = s2 * 1812433253u + 1u;

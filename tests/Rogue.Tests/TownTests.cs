@@ -416,7 +416,9 @@ namespace Rogue.Tests
 
         static void TalkTo(Npc n)
         {
-            Until(() => Near(n.pos, 1.1f), 1800, () => Path(n.pos), "beside " + n.name);
+            // The town's chores and riders wander, so E waits until the prompt names this one (one
+            // already talked to offers its service instead).
+            Until(() => Near(n.pos, 1.1f) && W.prompt != null && (n.talked || W.prompt.Contains(n.name)), 1800, () => Path(n.pos), "beside " + n.name);
             Use();
             Assert.True(GameRoot.I.talk.Open, "no talk from " + n.name);
         }

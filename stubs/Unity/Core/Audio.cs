@@ -21,7 +21,7 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
 
-        double Elapsed => (Time.unscaledD - startedAt) * Mathf.Abs(pitch);
+        double Elapsed => (Time.now - startedAt) * Mathf.Abs(pitch);
         public bool isPlaying
         {
             get
@@ -34,7 +34,7 @@ namespace UnityEngine
         float time
         {
             get => clip == null || clip.length <= 0 ? 0f : (float)(loop ? Elapsed % clip.length : System.Math.Min(Elapsed, clip.length));
-            set => startedAt = Time.unscaledD - value / Mathf.Max(0.0001f, Mathf.Abs(pitch));
+            set => startedAt = Time.now - value / Mathf.Max(0.0001f, Mathf.Abs(pitch));
         }
         public int timeSamples
         {
@@ -42,7 +42,7 @@ namespace UnityEngine
             set { if (clip != null) time = (float)value / clip.frequency; }
         }
 
-        public void Play() { playing = clip != null; startedAt = Time.unscaledD; }
+        public void Play() { playing = clip != null; startedAt = Time.now; }
         public void Stop() { playing = false; }
     }
 }

@@ -18,7 +18,7 @@ namespace UnityEngine
             bool rect = Array.Exists(components, t => typeof(RectTransform).IsAssignableFrom(t));
             tf = rect ? new RectTransform() : new Transform();
             Attach(tf);
-            PlayerLoopHost.Register(this);
+            PlayerLoopHost.AddRoot(tf);
             foreach (var t in components)
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
@@ -72,9 +72,6 @@ namespace UnityEngine
             foreach (var c in components) if (!c.destroyed && c is T t) l.Add(t);
             return l.ToArray();
         }
-        public T GetComponentInChildren<T>(bool includeInactive = false) => tf.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => tf.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => tf.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -86,11 +83,7 @@ namespace UnityEngine
         void TearDown()
         {
             for (int i = tf.childCount - 1; i >= 0; i--) if (!tf.GetChild(i).gameObject.destroyed) tf.GetChild(i).gameObject.TearDown();
-            foreach (var c in components.ToArray())
-            {
-                if (c is MonoBehaviour mb && mb.awoken && !c.destroyed) Lifecycle.Call(mb, "OnDestroy");
-                c.destroyed = true;
-            }
+            foreach (var c in components) c.destroyed = true;
             destroyed = true;
         }
     }
@@ -108,19 +101,40 @@ namespace UnityEngine
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
+        /// <summary>The first T on this GameObject or below it, depth first (active ones only unless includeInactive).</summary>
+        public T GetComponentInChildren<T>(bool includeInactive = false)
+        {
+            var all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default;
+        }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var l = new List<T>();
+            Gather(transform, l, includeInactive);
+            return l.ToArray();
+        }
+        static void Gather<T>(Transform t, List<T> l, bool includeInactive)
+        {
+            if (!includeInactive && !t.go.activeInHierarchy) return;
+            l.AddRange(t.go.GetComponents<T>());
+            foreach (var ch in t.children) Gather(ch, l, includeInactive);
+        }
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (var t = transform; t != null; t = t.parentTf)
+            {
+                if (!includeInactive && !t.go.activeInHierarchy) continue;
+                var c = t.go.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
 
         internal override void DestroyNow()
         {
             if (destroyed) return;
             if (this is Transform) { go.DestroyNow(); return; }
-            if (this is MonoBehaviour mb && mb.awoken)
-            {
-                if (mb.enabled && go.activeInHierarchy) Lifecycle.Call(mb, "OnDisable");
-                Lifecycle.Call(mb, "OnDestroy");
-            }
+            if (this is MonoBehaviour mb && mb.awoken && mb.enabled && go.activeInHierarchy) Lifecycle.Call(mb, "OnDisable");
             destroyed = true;
             go.components.Remove(this);
         }
@@ -156,12 +170,12 @@ namespace UnityEngine
         static readonly Dictionary<Type, Messages> perType = new Dictionary<Type, Messages>();
 
         /// <summary>The per-frame messages a behaviour's class declares (null where it has none).</summary>
-        internal sealed class Messages { public MethodInfo start, update, lateUpdate, fixedUpdate; }
+        internal sealed class Messages { public MethodInfo start, update, lateUpdate; }
 
         internal static MethodInfo Find(Type type, string message)
         {
             if (cache.TryGetValue((type, message), out var m)) return m;
-            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
+            for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (m != null) break;
@@ -183,7 +197,7 @@ namespace UnityEngine
         {
             var t = mb.GetType();
             if (!perType.TryGetValue(t, out mb.messages))
-                perType[t] = mb.messages = new Messages { start = Find(t, "Start"), update = Find(t, "Update"), lateUpdate = Find(t, "LateUpdate"), fixedUpdate = Find(t, "FixedUpdate") };
+                perType[t] = mb.messages = new Messages { start = Find(t, "Start"), update = Find(t, "Update"), lateUpdate = Find(t, "LateUpdate") };
             PlayerLoopHost.Track(mb);
             if (!mb.gameObject.activeInHierarchy) return;
             mb.awoken = true;

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.Object, ScriptableObject and the attributes the game uses.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -48,23 +47,15 @@ namespace UnityEngine
         /// <summary>Any live component of type T on an active GameObject, or null.</summary>
         public static T FindAnyObjectByType<T>() where T : Object
         {
-            foreach (var go in PlayerLoopHost.LiveObjects())
-                foreach (var c in go.components)
-                    if (!c.destroyed && c is T t && go.activeInHierarchy) return t;
-            return null;
+            var all = PlayerLoopHost.InHierarchyOrder<T>();
+            return all.Count > 0 ? all[0] : null;
         }
     }
 
-    /// <summary>A data asset; CreateInstance builds one (Awake and OnEnable run, as in Unity).</summary>
+    /// <summary>A data asset; CreateInstance builds one (the game's assets declare no Awake or OnEnable to run).</summary>
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject
-        {
-            var so = (T)Activator.CreateInstance(typeof(T), true);
-            Lifecycle.Call(so, "Awake");
-            Lifecycle.Call(so, "OnEnable");
-            return so;
-        }
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
@@ -72,7 +63,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         internal RuntimeInitializeLoadType loadType { get; }
     }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
@@ -17,7 +16,7 @@ namespace UnityEngine
     /// </summary>
     public static class PlayerLoopHost
     {
-        public const float FrameTime = 1f / 60f;
+        const float FrameTime = 1f / 60f;
 
         internal static readonly List<Transform> Roots = new List<Transform>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -28,22 +27,9 @@ namespace UnityEngine
         /// <summary>Set once Application.Quit has sent OnApplicationQuit: the host ends its loop.</summary>
         public static bool QuitRequested { get; private set; }
 
-        internal static void Register(GameObject go) { Roots.Add(go.transform); }
         internal static void AddRoot(Transform t) { if (!Roots.Contains(t)) Roots.Add(t); }
         internal static void RemoveRoot(Transform t) { Roots.Remove(t); }
         internal static void Track(MonoBehaviour mb) { behaviours.Add(mb); }
-        /// <summary>Every live GameObject, parents before children.</summary>
-        internal static IEnumerable<GameObject> LiveObjects()
-        {
-            var stack = new Stack<Transform>(Enumerable.Reverse(Roots));
-            while (stack.Count > 0)
-            {
-                var t = stack.Pop();
-                if (t.go.destroyed) continue;
-                yield return t.go;
-                for (int i = t.children.Count - 1; i >= 0; i--) stack.Push(t.children[i]);
-            }
-        }
         internal static void QueueDestroy(Object o) { doomed.Add(o); }
         internal static void Report(Exception e)
         {
@@ -73,20 +59,12 @@ namespace UnityEngine
                     }
         }
 
-        /// <summary>One frame of 1/60 s: time, input rollover, UI pointer events, Start, FixedUpdate, Update, LateUpdate, end-of-frame destroys.</summary>
+        /// <summary>One frame of 1/60 s: time, input rollover, UI pointer events, Start, Update, LateUpdate, end-of-frame destroys.</summary>
         public static void Frame()
         {
             Time.Advance(FrameTime);
             DeviceState.Update();
             EventSystem.current?.Process();
-            RunStarts();
-            Time.inFixedStep = true;
-            while (Time.fixedTimeD + Time.fixedDeltaTime <= Time.timeD + 1e-6)
-            {
-                Time.fixedTimeD += Time.fixedDeltaTime;
-                Send(m => m.fixedUpdate);
-            }
-            Time.inFixedStep = false;
             RunStarts();
             Send(m => m.update);
             Send(m => m.lateUpdate);
@@ -123,11 +101,10 @@ namespace UnityEngine
             doomed.Clear();
             foreach (var o in now)
                 if (o) o.DestroyNow();
-            DeviceState.EndFrame();
         }
 
         /// <summary>Application.Quit: OnApplicationQuit to every behaviour on an active GameObject, PlayerPrefs saved, then QuitRequested.</summary>
-        public static void Quit()
+        internal static void Quit()
         {
             if (QuitRequested) return;
             foreach (var mb in behaviours.ToArray())
@@ -159,25 +136,11 @@ namespace UnityEngine
         // ---- input, for the host ----
 
         /// <summary>Holds (down) or lets go of a key, by its Input System name ("enter", "escape", "w", "digit1", "f10" ...).</summary>
-        public static void SetKey(string keyName, bool down) => SetKey(ParseKey(keyName), down);
-        public static void SetKey(Key key, bool down) => Keyboard.current?[key].Set(down);
-        public static Key ParseKey(string keyName)
+        public static void SetKey(string keyName, bool down)
         {
-            if (!char.IsDigit(keyName[0]) && Enum.TryParse<Key>(keyName, true, out var k) && k != Key.None) return k;
-            switch (keyName.ToLowerInvariant())
-            {
-                case "return": return Key.Enter;
-                case "esc": return Key.Escape;
-                case "up": return Key.UpArrow;
-                case "down": return Key.DownArrow;
-                case "left": return Key.LeftArrow;
-                case "right": return Key.RightArrow;
-                case "ctrl": return Key.LeftCtrl;
-                case "shift": return Key.LeftShift;
-                case "alt": return Key.LeftAlt;
-            }
-            if (keyName.Length == 1 && char.IsDigit(keyName[0])) return keyName[0] == '0' ? Key.Digit0 : (Key)(Key.Digit1 + (keyName[0] - '1'));
-            throw new ArgumentException("unknown key: " + keyName);
+            string name = Array.Find(Enum.GetNames(typeof(Key)), n => n != nameof(Key.None) && string.Equals(n, keyName, StringComparison.OrdinalIgnoreCase));
+            if (name == null) throw new ArgumentException("unknown key: " + keyName);
+            Keyboard.current[Enum.Parse<Key>(name)].Set(down);
         }
         /// <summary>Moves the mouse pointer to a screen point in pixels (bottom-left origin).</summary>
         public static void SetMousePosition(Vector2 screen) => Mouse.current?.SetPosition(screen);
@@ -218,7 +181,7 @@ namespace UnityEngine
             for (int i = 0; i < drawn.Count; i++)
             {
                 if (!(drawn[i].g is Text t) || string.IsNullOrEmpty(t.text) || t.color.a * drawn[i].alpha <= 0.01f) continue;
-                string shown = t.supportRichText ? Regex.Replace(t.text, "</?(b|i|size|color|material|quad)(=[^>]*)?>", "") : t.text;
+                string shown = Text.Plain(t.text, t.supportRichText);
                 if (string.IsNullOrWhiteSpace(shown)) continue;
                 bool covered = false;
                 for (int j = i + 1; j < drawn.Count && !covered; j++)
@@ -244,7 +207,7 @@ namespace UnityEngine
         /// The active, interactable Button whose label contains the text (case ignored) and that a pointer at its centre
         /// would hit (no raycast target drawn over it), the topmost when several; null when there is none.
         /// </summary>
-        public static Button FindButton(string label)
+        static Button FindButton(string label)
         {
             var targets = EventSystem.RaycastTargets();
             Button best = null; int bestOrder = int.MinValue;
@@ -263,12 +226,7 @@ namespace UnityEngine
         /// <summary>Whether the topmost raycast target at p is <paramref name="under"/> or one of its children.</summary>
         static bool HitAt(List<(Graphic g, Rect r)> targets, Vector2 p, Transform under)
         {
-            for (int i = targets.Count - 1; i >= 0; i--)
-                if (targets[i].r.Contains(p))
-                {
-                    for (var t = targets[i].g.transform; t != null; t = t.parent) if (t == under) return true;
-                    return false;
-                }
+            for (var t = EventSystem.Hit(targets, p)?.transform; t != null; t = t.parent) if (t == under) return true;
             return false;
         }
 
@@ -277,28 +235,27 @@ namespace UnityEngine
         {
             var b = FindButton(label);
             if (b == null) return false;
-            try { b.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = b.ScreenCenter }); }
+            try { b.OnPointerClick(new PointerEventData()); }
             catch (Exception e) { Report(e); }
             return true;
         }
 
         /// <summary>Components of type T on active GameObjects, parents before children, siblings in order (later draws on top).</summary>
-        internal static List<T> InHierarchyOrder<T>() where T : Component
+        internal static List<T> InHierarchyOrder<T>()
         {
             var l = new List<T>();
             foreach (var r in Roots.ToArray()) Walk(r, l);
             return l;
         }
-        static void Walk<T>(Transform t, List<T> l) where T : Component
+        static void Walk<T>(Transform t, List<T> l)
         {
             if (!t || !t.gameObject.activeSelf) return;
             foreach (var c in t.gameObject.components) if (c is T x && !c.destroyed) l.Add(x);
             foreach (var ch in t.children.ToArray()) Walk(ch, l);
         }
 
-        /// <summary>On screen: inside an enabled canvas, not faded out by a CanvasGroup, not clipped away by a RectMask2D.</summary>
-        internal static bool Shown(RectTransform rt, out Rect r) => Shown(rt, out r, out _, out _);
-        /// <summary>As Shown, also giving the part left after RectMask2D clipping and the CanvasGroup alpha.</summary>
+        /// <summary>On screen: inside an enabled canvas, not faded out by a CanvasGroup, not clipped away by a RectMask2D; also
+        /// the part left after RectMask2D clipping and the CanvasGroup alpha.</summary>
         internal static bool Shown(RectTransform rt, out Rect r, out Rect clipped, out float alpha)
         {
             r = rt.ScreenRect();

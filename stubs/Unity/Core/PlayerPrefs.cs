@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -52,7 +51,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Store[key] = value ?? "";
         public static bool HasKey(string key) => Store.ContainsKey(key);
         public static void DeleteKey(string key) => Store.Remove(key);
-        public static void DeleteAll() => Store.Clear();
 
         public static void Save()
         {
@@ -68,15 +66,15 @@ namespace UnityEngine
         internal static void ResetState() { loadedFrom = null; values = new Dictionary<string, object>(); }
     }
 
-    /// <summary>Unity's field rules (public fields and [SerializeField] ones, not [NonSerialized], no properties), handed on to System.Text.Json.</summary>
+    /// <summary>
+    /// Unity's field rules (public fields and [SerializeField] ones, not [NonSerialized], no properties; a null string is
+    /// written as ""), handed on to System.Text.Json.
+    /// </summary>
     public static class JsonUtility
     {
-        static readonly JsonSerializerOptions plain = Options(false), pretty = Options(true);
-
-        static JsonSerializerOptions Options(bool indent) => new JsonSerializerOptions
+        static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
             IncludeFields = true,
-            WriteIndented = indent,
             NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { UnityFields } },
         };
@@ -92,24 +90,13 @@ namespace UnityEngine
                     if (!f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
                     var p = info.CreateJsonPropertyInfo(f.FieldType, f.Name);
                     var field = f;
-                    p.Get = o => field.GetValue(o);
+                    p.Get = f.FieldType == typeof(string) ? o => field.GetValue(o) ?? "" : o => field.GetValue(o);
                     p.Set = (o, v) => field.SetValue(o, v);
                     info.Properties.Add(p);
                 }
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : plain);
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, plain);
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            var fresh = FromJson(json, objectToOverwrite.GetType());
-            var doc = JsonNode.Parse(json) as JsonObject;
-            if (doc == null) return;
-            var info = plain.GetTypeInfo(objectToOverwrite.GetType());
-            foreach (var p in info.Properties)
-                if (doc.ContainsKey(p.Name)) p.Set(objectToOverwrite, p.Get(fresh));
-        }
+        public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);
+        public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, options);
     }
 }

@@ -50,12 +50,7 @@ namespace UnityEngine
                 else if (tm != null) tm.LocalBox(out lo, out hi);
                 else if (mf != null && mf.sharedMesh != null) { var b = mf.sharedMesh.bounds; lo = b.min; hi = b.max; }
                 else { var p = transform.position; return new Bounds(p, new Vector3(0, 0, 0)); }
-                Vector3 wlo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), whi = -wlo;
-                for (int i = 0; i < 8; i++)
-                {
-                    var c = transform.TransformPoint(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z));
-                    wlo = QMath.Min(wlo, c); whi = QMath.Max(whi, c);
-                }
+                transform.WorldBox(lo, hi, out var wlo, out var whi);
                 return new Bounds((wlo + whi) * 0.5f, whi - wlo);
             }
         }
@@ -107,8 +102,7 @@ namespace UnityEngine
         /// <summary>Local box of the text: a line is fontSize x characterSize / 10 units high, a character about 0.55 of that wide.</summary>
         internal void LocalBox(out Vector3 lo, out Vector3 hi)
         {
-            string plain = richText ? System.Text.RegularExpressions.Regex.Replace(text ?? "", "</?(b|i|size|color|material)(=[^>]*)?>", "") : text ?? "";
-            string[] lines = plain.Split('\n');
+            string[] lines = UI.Text.Plain(text ?? "", richText).Split('\n');
             int widest = 0;
             foreach (var l in lines) widest = Math.Max(widest, l.Length);
             float lh = (fontSize > 0 ? fontSize : 13) * characterSize * 0.1f;
@@ -164,9 +158,9 @@ namespace UnityEngine
         Vector3 ToLocal(Vector3 world)
         {
             var t = transform;
-            return QMath.Rotate(QMath.Inverse(t.rotation), world - t.position);
+            return QMath.Inverse(t.rotation) * (world - t.position);
         }
-        Vector3 ToWorld(Vector3 local) => transform.position + QMath.Rotate(transform.rotation, local);
+        Vector3 ToWorld(Vector3 local) => transform.position + transform.rotation * local;
 
         public Vector3 WorldToViewportPoint(Vector3 position) => LocalToViewport(ToLocal(position));
         public Vector3 WorldToScreenPoint(Vector3 position)

@@ -4,36 +4,24 @@ using System.IO;
 
 namespace UnityEngine
 {
-    /// <summary>Time from the host's frames: each frame is 1/60 s of unscaled time.</summary>
+    /// <summary>Time from the host's frames: each frame is 1/60 s. The game never sets a time scale, so scaled and unscaled time are one clock.</summary>
     public static class Time
     {
-        internal static double timeD, unscaledD, fixedTimeD;
-        internal static bool inFixedStep;
-        static float dt, udt;
+        internal static double now;
+        static float dt;
 
-        public static float time => (float)timeD;
-        public static float deltaTime => inFixedStep ? fixedDeltaTime : dt;
-        public static float unscaledTime => (float)unscaledD;
-        public static float unscaledDeltaTime => udt;
-        public static float realtimeSinceStartup => (float)unscaledD;
-        public static float fixedTime => (float)fixedTimeD;
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float timeScale { get; set; } = 1f;
+        public static float time => (float)now;
+        public static float unscaledTime => (float)now;
+        public static float unscaledDeltaTime => dt;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float frame)
         {
             frameCount++;
-            udt = frame;
-            unscaledD += frame;
-            dt = frame * timeScale;
-            timeD += dt;
+            dt = frame;
+            now += frame;
         }
-        internal static void ResetState()
-        {
-            timeD = unscaledD = fixedTimeD = 0; dt = udt = 0; frameCount = 0;
-            timeScale = 1f; fixedDeltaTime = 1f / 60f; inFixedStep = false;
-        }
+        internal static void ResetState() { now = 0; dt = 0; frameCount = 0; }
     }
 
     public static class Application

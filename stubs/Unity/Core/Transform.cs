@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using N = System.Numerics;
 
 namespace UnityEngine
 {
@@ -27,8 +26,8 @@ namespace UnityEngine
         }
         public Quaternion rotation
         {
-            get => parentTf == null ? localRot : QMath.Mul(parentTf.rotation, localRot);
-            set => localRot = parentTf == null ? value : QMath.Mul(QMath.Inverse(parentTf.rotation), value);
+            get => parentTf == null ? localRot : parentTf.rotation * localRot;
+            set => localRot = parentTf == null ? value : QMath.Inverse(parentTf.rotation) * value;
         }
         public Vector3 lossyScale
         {
@@ -44,19 +43,29 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p)
         {
             var s = localScale;
-            var l = localPosition + QMath.Rotate(localRot, new Vector3(p.x * s.x, p.y * s.y, p.z * s.z));
+            var l = localPosition + localRot * new Vector3(p.x * s.x, p.y * s.y, p.z * s.z);
             return parentTf == null ? l : parentTf.TransformPoint(l);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (parentTf != null) p = parentTf.InverseTransformPoint(p);
-            var r = QMath.Rotate(QMath.Inverse(localRot), p - localPosition);
+            var r = QMath.Inverse(localRot) * (p - localPosition);
             var s = localScale;
             return new Vector3(Div(r.x, s.x), Div(r.y, s.y), Div(r.z, s.z));
         }
+        /// <summary>The world-space box around the local box lo..hi (its eight corners through this transform).</summary>
+        internal void WorldBox(Vector3 lo, Vector3 hi, out Vector3 wlo, out Vector3 whi)
+        {
+            wlo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue); whi = -wlo;
+            for (int i = 0; i < 8; i++)
+            {
+                var c = TransformPoint(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z));
+                wlo = QMath.Min(wlo, c); whi = QMath.Max(whi, c);
+            }
+        }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
 
-        public void Rotate(float x, float y, float z) => localRot = QMath.Mul(localRot, Quaternion.Euler(x, y, z));
+        public void Rotate(float x, float y, float z) => localRot = localRot * Quaternion.Euler(x, y, z);
 
         public Transform parent { get => parentTf; set => SetParent(value, true); }
         public int childCount => children.Count;
@@ -97,44 +106,6 @@ namespace UnityEngine
             s.Insert(Mathf.Clamp(index, 0, s.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        internal T GetComponentInChildren<T>(bool includeInactive)
-        {
-            if (includeInactive || go.activeInHierarchy)
-            {
-                var c = go.GetComponent<T>();
-                if (c != null) return c;
-            }
-            foreach (var ch in children)
-            {
-                if (!includeInactive && !ch.go.activeSelf) continue;
-                var c = ch.GetComponentInChildren<T>(includeInactive);
-                if (c != null) return c;
-            }
-            return default;
-        }
-        internal T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            var l = new List<T>();
-            Gather(l, includeInactive);
-            return l.ToArray();
-        }
-        void Gather<T>(List<T> l, bool includeInactive)
-        {
-            if (!includeInactive && !go.activeInHierarchy) return;
-            l.AddRange(go.GetComponents<T>());
-            foreach (var ch in children) ch.Gather(l, includeInactive);
-        }
-        internal T GetComponentInParent<T>(bool includeInactive)
-        {
-            for (var t = this; t != null; t = t.parentTf)
-            {
-                if (!includeInactive && !t.go.activeInHierarchy) continue;
-                var c = t.go.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         /// <summary>Swaps this plain Transform for a RectTransform in place (a UI part was added).</summary>
         internal void BecomeRect(GameObject owner)
@@ -236,63 +207,32 @@ namespace UnityEngine
             set => localScl = value;
         }
 
-        internal void GetLocalCorners(Vector3[] corners)
+        /// <summary>The rect on the screen in pixels (bottom-left origin), from its world corners; overlay canvases put world units on screen pixels.</summary>
+        internal Rect ScreenRect()
         {
             var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0);
-        }
-        internal void GetWorldCorners(Vector3[] corners)
-        {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
-        }
-        /// <summary>The rect on the screen in pixels (bottom-left origin), from its world corners; overlay canvases put world units on screen pixels.</summary>
-        public Rect ScreenRect()
-        {
-            var c = new Vector3[4];
-            GetWorldCorners(c);
-            float x0 = Mathf.Min(Mathf.Min(c[0].x, c[1].x), Mathf.Min(c[2].x, c[3].x)), x1 = Mathf.Max(Mathf.Max(c[0].x, c[1].x), Mathf.Max(c[2].x, c[3].x));
-            float y0 = Mathf.Min(Mathf.Min(c[0].y, c[1].y), Mathf.Min(c[2].y, c[3].y)), y1 = Mathf.Max(Mathf.Max(c[0].y, c[1].y), Mathf.Max(c[2].y, c[3].y));
-            return new Rect(x0, y0, x1 - x0, y1 - y0);
+            WorldBox(new Vector3(r.xMin, r.yMin, 0), new Vector3(r.xMax, r.yMax, 0), out var lo, out var hi);
+            return Rect.MinMaxRect(lo.x, lo.y, hi.x, hi.y);
         }
     }
 
     public static class RectTransformUtility
     {
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+        /// <summary>Overlay canvases only (the game's): screen pixels are world units, so the camera plays no part.</summary>
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null) return false;
-            Vector2 local;
-            if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out local)) return false;
-            return rect.rect.Contains(local);
-        }
-        static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
-        {
             var p = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
-            localPoint = new Vector2(p.x, p.y);
-            return true;
+            return rect.rect.Contains(new Vector2(p.x, p.y));
         }
     }
 
-    /// <summary>Quaternion arithmetic for the hierarchy, on System.Numerics.</summary>
+    /// <summary>What the hierarchy needs beyond the game's own math calls: the inverse of a unit rotation, and per-axis min and max.</summary>
     static class QMath
     {
-        /// <summary>An all-zero (default) quaternion counts as no rotation.</summary>
-        static N.Quaternion ToN(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? N.Quaternion.Identity : new N.Quaternion(q.x, q.y, q.z, q.w);
-        static Quaternion U(N.Quaternion q) => new Quaternion(q.X, q.Y, q.Z, q.W);
-        internal static Quaternion Mul(Quaternion a, Quaternion b) => U(N.Quaternion.Multiply(ToN(a), ToN(b)));
-        internal static Quaternion Inverse(Quaternion a) => U(N.Quaternion.Inverse(ToN(a)));
+        internal static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
         internal static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         internal static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        internal static Vector3 Rotate(Quaternion q, Vector3 v)
-        {
-            if (q.x == 0 && q.y == 0 && q.z == 0) return v;
-            var r = N.Vector3.Transform(new N.Vector3(v.x, v.y, v.z), ToN(q));
-            return new Vector3(r.X, r.Y, r.Z);
-        }
     }
 }

@@ -12,24 +12,13 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton { Left = 0 }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position { get; set; }
-        public InputButton button { get; set; }
-    }
+    /// <summary>A left-button pointer event; the game's handlers read nothing from it.</summary>
+    public class PointerEventData { }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
         protected virtual void OnEnable() { }
         protected virtual void OnDisable() { }
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public abstract class BaseInputModule : UIBehaviour { }
@@ -71,10 +60,8 @@ namespace UnityEngine.EventSystems
         void Pointer(int id, Vector2 at, bool down, bool up, bool stays, List<(Graphic g, Rect r)> targets)
         {
             if (!pointers.TryGetValue(id, out var st)) pointers[id] = st = new PointerState();
-            var data = new PointerEventData(this) { position = at, button = PointerEventData.InputButton.Left };
-            GameObject hit = null;
-            for (int i = targets.Count - 1; i >= 0; i--)
-                if (targets[i].r.Contains(at) && targets[i].g) { hit = targets[i].g.gameObject; break; }
+            var data = new PointerEventData();
+            GameObject hit = Hit(targets, at);
 
             var now = new HashSet<GameObject>();
             if (stays) for (var t = hit != null ? hit.transform : null; t != null; t = t.parent) now.Add(t.gameObject);
@@ -94,6 +81,14 @@ namespace UnityEngine.EventSystems
                 }
                 st.press = null;
             }
+        }
+
+        /// <summary>The GameObject of the topmost live raycast target at p, or null.</summary>
+        internal static GameObject Hit(List<(Graphic g, Rect r)> targets, Vector2 p)
+        {
+            for (int i = targets.Count - 1; i >= 0; i--)
+                if (targets[i].r.Contains(p) && targets[i].g) return targets[i].g.gameObject;
+            return null;
         }
 
         /// <summary>The GameObject, from go up its parents, that handles T (as ExecuteEvents.GetEventHandler).</summary>

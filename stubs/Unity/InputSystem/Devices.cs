@@ -139,20 +139,6 @@ namespace UnityEngine.InputSystem
             buttons.Add(dpad.up); buttons.Add(dpad.down); buttons.Add(dpad.left); buttons.Add(dpad.right);
         }
 
-        /// <summary>Host side: a gamepad button by its control name (buttonSouth, start, leftTrigger, dpad/up ...).</summary>
-        public void SetButton(string control, bool down)
-        {
-            foreach (var b in buttons)
-                if (string.Equals(b.name, control, StringComparison.OrdinalIgnoreCase)) { b.Set(down); return; }
-            switch (control.ToLowerInvariant())
-            {
-                case "dpad/up": dpad.up.Set(down); return;
-                case "dpad/down": dpad.down.Set(down); return;
-                case "dpad/left": dpad.left.Set(down); return;
-                case "dpad/right": dpad.right.Set(down); return;
-            }
-            throw new ArgumentException("unknown gamepad control: " + control);
-        }
         /// <summary>Host side: stick tilts (each axis -1..1).</summary>
         public void SetSticks(Vector2 left, Vector2 right) { ls = left; rs = right; }
 

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: EnhancedTouch, ReadOnlyArray, the UI input module and the device state a host drives.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -7,13 +6,12 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    /// <summary>The game only walks it with foreach.</summary>
+    public struct ReadOnlyArray<TValue> : IEnumerable<TValue>
     {
         readonly TValue[] items;
-        public ReadOnlyArray(TValue[] array) { items = array; }
-        public int Count => items?.Length ?? 0;
-        public TValue this[int index] => items[index];
-        public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(items ?? new TValue[0])).GetEnumerator();
+        internal ReadOnlyArray(TValue[] array) { items = array; }
+        public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
@@ -93,8 +91,6 @@ namespace UnityEngine.InputSystem.LowLevel
                 touchscreen.Roll();
             }
         }
-
-        internal static void EndFrame() { }
 
         internal static void TouchDown(int finger, Vector2 p)
         {

@@ -14,8 +14,6 @@ namespace UnityEngine
         public float w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0F; }
-        public Vector4(float x, float y) { this.x = x; this.y = y; z = 0F; w = 0F; }
 
         public static bool operator ==(Vector4 lhs, Vector4 rhs)
         {
@@ -24,7 +22,6 @@ namespace UnityEngine
         }
         public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
 
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0.0F);
         public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0.0F, 0.0F);
 
         public override bool Equals(object other) => other is Vector4 v && Equals(v);

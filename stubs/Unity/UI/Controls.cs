@@ -46,14 +46,11 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        /// <summary>A left click on an active, interactable button invokes onClick.</summary>
+        /// <summary>A (left) click on an active, interactable button invokes onClick.</summary>
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
-            onClick.Invoke();
+            if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
         }
-
-        internal Vector2 ScreenCenter => ((RectTransform)transform).ScreenRect().center;
     }
 
     /// <summary>The scale a root canvas gets (Unity's formulas for each mode).</summary>

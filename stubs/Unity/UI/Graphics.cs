@@ -48,7 +48,8 @@ namespace UnityEngine.UI
         public bool supportRichText { get; set; } = true;
 
         const float CharWidth = 0.55f, LineHeight = 1.15f;
-        string Plain => supportRichText ? Regex.Replace(content, "</?(b|i|size|color|material|quad)(=[^>]*)?>", "") : content;
+        /// <summary>The text without its rich-text tags (when rich text is on), as it reads on the screen.</summary>
+        internal static string Plain(string text, bool richText) => richText ? Regex.Replace(text, "</?(b|i|size|color|material|quad)(=[^>]*)?>", "") : text;
 
         /// <summary>The widest line at about 0.55 of the font size a character.</summary>
         public float preferredWidth
@@ -56,7 +57,7 @@ namespace UnityEngine.UI
             get
             {
                 int widest = 0;
-                foreach (var line in Plain.Split('\n')) widest = Math.Max(widest, line.Length);
+                foreach (var line in Plain(content, supportRichText).Split('\n')) widest = Math.Max(widest, line.Length);
                 return widest * fontSize * CharWidth;
             }
         }
@@ -68,7 +69,7 @@ namespace UnityEngine.UI
                 float width = rectTransform.rect.width;
                 int perLine = horizontalOverflow == HorizontalWrapMode.Wrap && width > 0 ? Math.Max(1, (int)(width / (fontSize * CharWidth))) : int.MaxValue;
                 int lines = 0;
-                foreach (var line in Plain.Split('\n'))
+                foreach (var line in Plain(content, supportRichText).Split('\n'))
                 {
                     int n = 1, used = 0;
                     foreach (var word in line.Split(' '))
