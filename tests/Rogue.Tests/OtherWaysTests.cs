@@ -176,7 +176,8 @@ namespace Rogue.Tests
             Play.Button("Autoplay");
             Play.Button("Close");
             int kills = w.run.kills;
-            Play.Frames(360);
+            // The tutorial's camp is rolled afresh each start, so the fight is given up to 20 seconds.
+            for (int i = 0; i < 1200 && w.run.kills < kills + 3; i++) Play.Frames(1);
             Assert.True(GameRoot.I.autoplay);
             Assert.True(w.run.kills >= kills + 3, "autoplay killed " + (w.run.kills - kills));
             Assert.Empty(PlayerLoopHost.Exceptions);
