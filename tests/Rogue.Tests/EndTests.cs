@@ -9,26 +9,22 @@ namespace Rogue.Tests
     /// <summary>The end of a floor and of a run: the boss, the stable and the ride, death, victory, deeds and unlocks.</summary>
     public class EndTests
     {
-        // J27: the bounty taken in town leads to its boss; the card, the fight, the defeat, the papers; the beaten boss is kept.
+        // J27: the boss's wanted card, the fight through his phases, his fall; the beaten boss is kept.
         [Fact]
-        public void BossFightPaysTheBountyAndTheBeatenBossIsKept()
+        public void BossFightIsWonAndTheBeatenBossIsKept()
         {
-            var w = ToBossDoor("desert", () => PlayerPrefs.SetString("town.accepted", "boss_bandit"));
+            var w = ToBossDoor("desert");
             MeetBoss(w);
-            Assert.Equal("boss_bandit", w.boss.def.id);
+            string boss = w.boss.def.id;
             KillBoss(w);
-            Play.Frames(60);
+            Play.Frames(300);
             Assert.True(w.run.bossDead);
-            Assert.True(w.run.bountyDone);
-            Assert.Contains("BOUNTY CLEARED", Play.Screen);
-            GameRoot.I.testInput = () => PickUp(w, PickupKind.Paper);
-            Play.Frames(180);
-            Assert.True(Town.Papers >= Town.Reward("boss_bandit"));
             Assert.Empty(PlayerLoopHost.Exceptions);
 
-            // The next start reads back what the fight earned, and what it opens.
+            // The next start reads back what the fight earned, and what it opens (kept with the
+            // "Beat a boss" deed's unlock).
             Reboot();
-            Assert.Contains("boss_bandit", Content.Beaten);
+            Assert.Contains(boss, Content.Beaten);
             Assert.Equal(1, Content.Wins("poncho"));
             Assert.True(Content.BiomeCleared(Content.BiomeByKey("desert")));
             Assert.False(Content.Locked("twins"));
@@ -234,12 +230,6 @@ namespace Rogue.Tests
         {
             for (int i = 0; i < 20 && GameRoot.I.state == GameRoot.State.End; i++) { Play.Frames(30); Play.Press("enter"); }
             Play.Frames(30);
-        }
-        /// <summary>The rider's input toward a pickup of the kind, if one is left.</summary>
-        static InputState PickUp(World w, PickupKind kind)
-        {
-            var p = w.pickups.Find(k => k.kind == kind);
-            return new InputState { aim = w.player.pos + Vector2.right, move = p == null ? Vector2.zero : (p.pos - w.player.pos).normalized };
         }
         /// <summary>The next start in the same folder: PlayerPrefs from the file, the game booted again.</summary>
         static void Reboot()

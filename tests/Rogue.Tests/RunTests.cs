@@ -246,7 +246,7 @@ namespace Rogue.Tests
             Assert.EndsWith("Forfeited", PlayerPrefs.GetString("meta.log"));
         }
 
-        // J30 (J25): E at the camp's tent saves the ride ("RUN SAVED", run.json); after quitting to the title, Continue
+        // J30, J3 (J25): E at the camp's tent saves the ride ("RUN SAVED", run.json); after quitting to the title, Continue
         // puts the rider back on that stop, on the same floor built again from the ride's seed.
         [Fact]
         public void TheTentSavesTheRideAndContinueBuildsTheSameFloor()

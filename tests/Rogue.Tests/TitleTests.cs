@@ -36,26 +36,11 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J3: with a camp save on disk the title offers Continue, which puts the rider back on the saved stop of the same ride.
-        [Fact]
-        public void ContinueRidesOnFromTheSavedCamp()
-        {
-            SaveData saved = null;
-            Play.Boot(() => saved = CampSave());
-            Play.ToTitle();
-            Play.Button("Continue");
-            Play.Frames(150);
-            var run = GameRoot.I.world.run;
-            Assert.Equal(GameRoot.State.Play, GameRoot.I.state);
-            Assert.Equal((saved.seed, 1, saved.biomeKey), (run.seed.ToString(), run.floor, run.biomeKey));
-            Assert.Empty(PlayerLoopHost.Exceptions);
-        }
-
         // J4: the saved ride's second row asks once; the second click banks the ride as forfeited, deletes the save and goes to town.
         [Fact]
         public void ReturnToTownClickedTwiceGivesUpTheSave()
         {
-            string dir = Play.Boot(() => CampSave());
+            string dir = Play.Boot(CampSave);
             Play.ToTitle();
             Play.Button("Return to Town");
             Assert.True(File.Exists(Path.Combine(dir, "run.json")));
@@ -220,13 +205,12 @@ namespace Rogue.Tests
         }
 
         /// <summary>A ride that reached its second stop and made camp there: what the tent writes (Meta.SaveRun of the floor's save).</summary>
-        static SaveData CampSave()
+        static void CampSave()
         {
             PlayerPrefs.SetInt("tutorial.done", 1);
             var w = new World(4242, Content.Hero("poncho"));
             w.AdvanceFloor(null);
             Assert.True(Meta.SaveRun(w.floorSave));
-            return w.floorSave;
         }
         static void Progress()
         {

@@ -152,6 +152,8 @@ namespace Rogue.Tests
             Assert.Equal("boss_marshal", W.boss.def.id);
             W.ForceClearRoom();
             Until(() => W.run.bossDead, 60, Idle, "the boss down");
+            Play.Frames(60);
+            Assert.Contains("BOUNTY CLEARED", Play.Screen);
             Until(() => !W.pickups.Any(k => k.kind == PickupKind.Paper), 900,
                 () => Toward(W.pickups.Where(k => k.kind == PickupKind.Paper).OrderBy(k => (k.pos - W.player.pos).sqrMagnitude).First().pos), "the papers picked up");
             Assert.True(W.run.bountyDone);
