@@ -108,14 +108,14 @@ namespace Rogue.Tests
             var p = w.player;
             Panel("Go to place", "Chest room");
             var chest = w.chests.OrderBy(c => (c.pos - p.pos).sqrMagnitude).First();
-            Assert.True(WalkTo(chest.pos, () => Prompt(w, "[E] Unlock chest")));
+            WalkToPrompt(chest.pos, "[E] Unlock chest");
             int keys = p.keys;
             PressE();
             Play.Frames(60);
             Assert.True(chest.opened);
             Assert.Equal(keys - 1, p.keys);
             var item = w.pickups.Where(k => k.kind == PickupKind.Item && k.price == 0).OrderBy(k => (k.pos - chest.pos).sqrMagnitude).First();
-            Assert.True(WalkTo(item.pos, () => Prompt(w, "[E] Take")));
+            WalkToPrompt(item.pos, "[E] Take");
             int owned = Owned(p);
             PressE();
             Play.Frames(2);
@@ -124,7 +124,7 @@ namespace Rogue.Tests
 
             Panel("Refill", "Go to place", "General Store");
             var ware = w.pickups.Where(k => k.price > 0 && k.kind != PickupKind.Heart).OrderBy(k => (k.pos - p.pos).sqrMagnitude).First();
-            Assert.True(WalkTo(ware.pos, () => Prompt(w, "[E] Buy")));
+            WalkToPrompt(ware.pos, "[E] Buy");
             int gold = p.gold, wares = w.pickups.Count(k => k.price > 0);
             PressE();
             Play.Frames(2);
@@ -143,12 +143,11 @@ namespace Rogue.Tests
             Panel("One shot", "God mode", "Go to place", "Next fight");
             var room = w.map.rooms.First(r => r.type == RoomType.Combat && !r.cleared);   // the panel's next fight
             var door = room.doors.OrderBy(d => (new Vector2(d.x + .5f, d.y + .5f) - p.pos).sqrMagnitude).First();
-            Enter(room);
+            Play.WalkInto(room.id);
             Assert.True(room.locked, "the room locks behind the rider");
             Assert.True(w.Solid(door.x, door.y), "its door is barred");
             int cleared = w.run.roomsCleared;
-            Fight(() => room.cleared);
-            Assert.True(room.cleared, "the waves are shot down");
+            Play.Until(() => room.cleared, 2700, Play.Fight, "the waves shot down");
             Assert.Equal(cleared + 1, w.run.roomsCleared);
             Assert.False(room.locked || w.Solid(door.x, door.y), "the doors open");
 
@@ -186,11 +185,10 @@ namespace Rogue.Tests
             Play.Frames(2);
             Assert.False(GameRoot.I.hud.MapOpen);
 
-            Enter(w.map.rooms[w.map.boss]);
+            Play.WalkInto(w.map.boss);
             Play.Frames(90);
             Play.Press("e");   // the wanted card read
-            Fight(() => w.run.bossDead);
-            Assert.True(w.run.bossDead, "the boss is shot down");
+            Play.Until(() => w.run.bossDead, 2700, Play.Fight, "the boss shot down");
             Play.Frames(120);
             var start = w.map.rooms[w.map.start];
             Assert.True(start.visited && w.curRoom != start.id);
@@ -254,7 +252,7 @@ namespace Rogue.Tests
             string dir = null;
             var w = RideOut(d => dir = d);
             var tent = w.npcs.Single(n => n.kind == Interact.SaveTent);
-            Assert.True(WalkTo(tent.pos, () => Prompt(w, "[E] Make camp")));
+            WalkToPrompt(tent.pos, "[E] Make camp");
             Play.Press("e");
             Play.Frames(95);
             Assert.Contains("RUN SAVED", Play.Screen);
@@ -300,7 +298,12 @@ namespace Rogue.Tests
 
         private static Vector2 Mid(Link l) => new Vector2(l.tiles[l.tiles.Length / 2].x + .5f, l.tiles[l.tiles.Length / 2].y + .5f);
 
-        private static bool Prompt(World w, string start) => w.prompt != null && w.prompt.StartsWith(start);
+        /// <summary>Walks the route to the spot until the world offers the prompt; the keys have the rider back after.</summary>
+        private static void WalkToPrompt(Vector2 to, string prompt)
+        {
+            var w = GameRoot.I.world;
+            Play.Walk(to, () => w.prompt != null && w.prompt.StartsWith(prompt), prompt);
+        }
 
         private static int Owned(Player p) => p.weapons.Count + p.relics.Count + (p.utility != null ? 1 : 0);
 
@@ -316,71 +319,6 @@ namespace Rogue.Tests
             PlayerLoopHost.SetKey(key, true);
             Play.Frames(frames);
             PlayerLoopHost.SetKey(key, false);
-        }
-
-        /// <summary>Walks with a pad's left stick to the spot, around walls and props, or until <paramref name="there"/>; false when stopped short.</summary>
-        private static bool WalkTo(Vector2 to, System.Func<bool> there = null)
-        {
-            var pad = PlayerLoopHost.AddGamepad();
-            var w = GameRoot.I.world;
-            there ??= () => (to - w.player.pos).magnitude <= 0.2f;
-            for (int i = 0; i < 900 && !there(); i++)
-            {
-                pad.SetSticks(Vector2.ClampMagnitude(Step(w, to) - w.player.pos, 1f), Vector2.zero);
-                Play.Frames(1);
-            }
-            pad.SetSticks(Vector2.zero, Vector2.zero);
-            Play.Frames(1);
-            return there() || (to - w.player.pos).magnitude < 0.4f;
-        }
-
-        /// <summary>The next tile centre on a shortest walk to the spot (the spot itself on its own tile).</summary>
-        private static Vector2 Step(World w, Vector2 to)
-        {
-            Vector2Int from = new Vector2Int(Mathf.FloorToInt(w.player.pos.x), Mathf.FloorToInt(w.player.pos.y)), goal = new Vector2Int(Mathf.FloorToInt(to.x), Mathf.FloorToInt(to.y));
-            var blocked = new System.Collections.Generic.HashSet<Vector2Int>();
-            foreach (var pr in w.props)
-                if (!pr.dead && pr.blocksMove)
-                    for (int x = Mathf.FloorToInt(pr.pos.x - pr.half.x - .4f); x <= Mathf.FloorToInt(pr.pos.x + pr.half.x + .4f); x++)
-                        for (int y = Mathf.FloorToInt(pr.pos.y - pr.half.y - .4f); y <= Mathf.FloorToInt(pr.pos.y + pr.half.y + .4f); y++)
-                            blocked.Add(new Vector2Int(x, y));
-            var back = new System.Collections.Generic.Dictionary<Vector2Int, Vector2Int> { [from] = from };
-            var open = new System.Collections.Generic.Queue<Vector2Int>();
-            open.Enqueue(from);
-            while (open.Count > 0 && !back.ContainsKey(goal))
-            {
-                var c = open.Dequeue();
-                foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
-                    if (!back.ContainsKey(n) && (n == goal || !w.Solid(n.x, n.y) && !blocked.Contains(n))) { back[n] = c; open.Enqueue(n); }
-            }
-            if (!back.ContainsKey(goal)) goal = back.Keys.OrderBy(k => ((Vector2)(k - goal)).sqrMagnitude).First();
-            if (back[goal] == from) return goal == from ? to : new Vector2(goal.x + .5f, goal.y + .5f);
-            var at = goal;
-            while (back[at] != from) at = back[at];
-            return new Vector2(at.x + .5f, at.y + .5f);
-        }
-
-        /// <summary>Walks toward the room's middle until the world counts him in it.</summary>
-        private static void Enter(Room room)
-        {
-            var w = GameRoot.I.world;
-            Assert.True(WalkTo(room.Center, () => w.curRoom == room.id), "walked into room " + room.id + ", stands at " + w.player.pos);
-        }
-
-        /// <summary>Closes in on the nearest foe with the pad and shoots him with the mouse, until <paramref name="won"/>.</summary>
-        private static void Fight(System.Func<bool> won)
-        {
-            var pad = PlayerLoopHost.AddGamepad();
-            var w = GameRoot.I.world;
-            for (int i = 0; i < 900 && !won(); i++)
-            {
-                var e = w.enemies.Where(x => !x.dead && x.spawnT <= 0 && !x.hidden).OrderBy(x => (x.pos - w.player.pos).sqrMagnitude).FirstOrDefault();
-                if (e != null) PlayerLoopHost.SetMousePosition(Camera.main.WorldToScreenPoint(e.pos + Vector2.up * 0.5f));
-                pad.SetSticks(e != null && (e.pos - w.player.pos).magnitude > 4f ? (Step(w, e.pos) - w.player.pos).normalized : Vector2.zero, Vector2.zero);
-                Click(0);
-                Play.Frames(3);
-            }
-            pad.SetSticks(Vector2.zero, Vector2.zero);
         }
 
         private static void Click(int button)

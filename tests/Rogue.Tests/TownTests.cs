@@ -25,43 +25,42 @@ namespace Rogue.Tests
             Play.Press("enter");
             Play.Frames(30);
             Assert.True(W.run.tutorial);
-            route = null;
-            GameRoot.I.testInput = () => { tick++; return steer(); };
+            Play.Reins();
             Room R(int i) => W.map.rooms[i];
             bool Held(int i) => R(i).doors.Any(d => W.IsLockedDoor(d.x, d.y));
 
-            WalkInto(1);
-            Until(() => W.run.shotsFired > 0 && !R(1).locked, 2400, Fight, "room 1 cleared");
-            Until(() => !Held(1), 300, () => Roll(R(2).Center), "the roll lesson");
-            WalkInto(2);
-            Until(() => !R(2).locked, 2400, Fight, "room 2 cleared");
-            Until(() => !Held(2), 1200, ReloadLesson, "the reload lesson");
+            Play.WalkInto(1);
+            Play.Until(() => W.run.shotsFired > 0 && !R(1).locked, 2400, Play.Fight, "room 1 cleared");
+            Play.Until(() => !Held(1), 300, () => Roll(R(2).Center), "the roll lesson");
+            Play.WalkInto(2);
+            Play.Until(() => !R(2).locked, 2400, Play.Fight, "room 2 cleared");
+            Play.Until(() => !Held(2), 1200, ReloadLesson, "the reload lesson");
 
-            Walk(R(3).Center);
+            Play.Walk(R(3).Center);
             var chest = W.chests.First(c => !c.free && W.map.RoomAt(c.pos) == 3);
-            Until(() => chest.opened, 600, () => Near(chest.pos, 1.1f) ? Press() : Path(chest.pos), "the chest unlocked");
+            Play.Until(() => chest.opened, 600, () => Near(chest.pos, 1.1f) ? Press() : Play.Path(chest.pos), "the chest unlocked");
             var link = W.map.links.First(l => l.sealedShut && l.tiles != null && (l.a == 3 || l.b == 3));
             var mid = link.tiles[link.tiles.Length / 2];
             Vector2 wall = new Vector2(mid.x + 0.5f, mid.y + 0.5f), back = (R(3).Center - wall).normalized;
-            Walk(wall + back * 3f);
-            Until(() => W.bombs.Count > 0, 30, () => new InputState { aim = wall, dynamite = true }, "the dynamite thrown");
-            Walk(wall + back * 7f);
-            Until(() => W.run.secretsFound > 0, 300, Idle, "the secret room blown open");
+            Play.Walk(wall + back * 3f);
+            Play.Until(() => W.bombs.Count > 0, 30, () => new InputState { aim = wall, dynamite = true }, "the dynamite thrown");
+            Play.Walk(wall + back * 7f);
+            Play.Until(() => W.run.secretsFound > 0, 300, Play.Idle, "the secret room blown open");
             var hidden = W.chests.First(c => W.map.RoomAt(c.pos) == 6);
-            Until(() => hidden.opened, 600, () => Near(hidden.pos, 1.1f) ? Press() : Path(hidden.pos), "the secret chest opened");
-            Until(() => !Held(3), 120, Idle, "the treasure lesson");
+            Play.Until(() => hidden.opened, 600, () => Near(hidden.pos, 1.1f) ? Press() : Play.Path(hidden.pos), "the secret chest opened");
+            Play.Until(() => !Held(3), 120, Play.Idle, "the treasure lesson");
 
-            Walk(R(4).Center);
+            Play.Walk(R(4).Center);
             PlayerLoopHost.SetKey("tab", true); Play.Frames(20); PlayerLoopHost.SetKey("tab", false);
-            Until(() => !Held(4), 120, Idle, "the gear lesson");
+            Play.Until(() => !Held(4), 120, Play.Idle, "the gear lesson");
 
-            WalkInto(5);
-            Until(() => W.run.bossDead, 6000, Fight, "Two-Bit Krell down");
+            Play.WalkInto(5);
+            Play.Until(() => W.run.bossDead, 6000, Play.Fight, "Two-Bit Krell down");
             var coin = W.pickups.First(k => k.itemId == "krell_coin");
-            Until(() => !W.pickups.Contains(coin), 600, () => Near(coin.pos, 0.5f) ? Press() : Toward(coin.pos), "the coin picked up");
-            Until(() => W.npcs.Any(n => n.kind == Interact.Stable && n.Arrived), 600, Idle, "the stable horse");
+            Play.Until(() => !W.pickups.Contains(coin), 600, () => Near(coin.pos, 0.5f) ? Press() : Toward(coin.pos), "the coin picked up");
+            Play.Until(() => W.npcs.Any(n => n.kind == Interact.Stable && n.Arrived), 600, Play.Idle, "the stable horse");
             var horse = W.npcs.First(n => n.kind == Interact.Stable);
-            Walk(horse.pos + Vector2.down * 0.8f);
+            Play.Walk(horse.pos + Vector2.down * 0.8f);
             Use();
             Assert.True(W.floorDone);
             Assert.Equal(1, PlayerPrefs.GetInt("tutorial.done", 0));
@@ -147,14 +146,14 @@ namespace Rogue.Tests
 
             // The marshal waits at the second stop: the developer's jump takes the ride there, to the boss door.
             GameRoot.I.DevJump(Town.BiomeOfBoss("boss_marshal").key, null, false, "boss");
-            WalkInto(W.map.boss);
-            Until(() => W.boss != null, 300, Idle, "the boss");
+            Play.WalkInto(W.map.boss);
+            Play.Until(() => W.boss != null, 300, Play.Idle, "the boss");
             Assert.Equal("boss_marshal", W.boss.def.id);
             W.ForceClearRoom();
-            Until(() => W.run.bossDead, 60, Idle, "the boss down");
+            Play.Until(() => W.run.bossDead, 60, Play.Idle, "the boss down");
             Play.Frames(60);
             Assert.Contains("BOUNTY CLEARED", Play.Screen);
-            Until(() => !W.pickups.Any(k => k.kind == PickupKind.Paper), 900,
+            Play.Until(() => !W.pickups.Any(k => k.kind == PickupKind.Paper), 900,
                 () => Toward(W.pickups.Where(k => k.kind == PickupKind.Paper).OrderBy(k => (k.pos - W.player.pos).sqrMagnitude).First().pos), "the papers picked up");
             Assert.True(W.run.bountyDone);
             Assert.Null(Town.Accepted);
@@ -220,8 +219,8 @@ namespace Rogue.Tests
             });
             StartTown();
             var church = Town.LotOf("church");
-            Walk(new Vector2(church.x + 9f, church.feet + 3.8f));
-            Until(() => W.npcs.Any(n => n.kind == Interact.Graves && Near(n.pos, 1.3f)), 60, Idle, "the graveyard voice");
+            Play.Walk(new Vector2(church.x + 9f, church.feet + 3.8f));
+            Play.Until(() => W.npcs.Any(n => n.kind == Interact.Graves && Near(n.pos, 1.3f)), 60, Play.Idle, "the graveyard voice");
             Use();
             string page = Play.Screen;
             Assert.Contains("The Graveyard", page);
@@ -261,8 +260,8 @@ namespace Rogue.Tests
         {
             Play.Boot(() => { Settled(); PlayerPrefs.SetString("meta.herowins", "poncho=1;"); });
             StartTown();
-            Walk(Town.TrailHead + Vector2.up * 4f);
-            Until(() => GameRoot.I.MenuOver, 300, () => Path(Town.TrailHead), "hero select at the trailhead");
+            Play.Walk(Town.TrailHead + Vector2.up * 4f);
+            Play.Until(() => GameRoot.I.MenuOver, 300, () => Play.Path(Town.TrailHead), "hero select at the trailhead");
             Assert.Contains("WHO RIDES OUT?", Play.Screen);
             Play.Button("NORMAL");
             Play.Button("Long Tom");
@@ -369,8 +368,6 @@ namespace Rogue.Tests
         // ------------------------------------------------------------------ driving the rider
 
         static World W => GameRoot.I.world;
-        static Func<InputState> steer = Idle;
-        static int tick;
 
         /// <summary>Past the tutorial, the wagon, the sheriff's welcome and the first ride.</summary>
         static void Settled()
@@ -389,21 +386,9 @@ namespace Rogue.Tests
             Play.Button(start);
             Play.Frames(150);
             Assert.True(W.run.town);
-            route = null;
-            GameRoot.I.testInput = () => { tick++; return steer(); };
+            Play.Reins();
         }
 
-        /// <summary>Runs frames with the given input until done holds; fails after max frames.</summary>
-        static void Until(Func<bool> done, int max, Func<InputState> input, string what)
-        {
-            steer = input;
-            for (int i = 0; i < max && !done(); i++) PlayerLoopHost.Frame();
-            steer = Idle;
-            Assert.True(done(), "not reached: " + what + " at " + W.player.pos + "\n" + Play.Screen);
-            Assert.Empty(PlayerLoopHost.Exceptions);
-        }
-
-        static InputState Idle() => new InputState { aim = W.player.pos + W.player.aim * 3f };
         static InputState Press() => new InputState { aim = W.player.pos + W.player.aim * 3f, interact = true };
         static bool Near(Vector2 at, float d) => (at - W.player.pos).magnitude < d;
         static InputState Toward(Vector2 at) => new InputState { aim = at, move = (at - W.player.pos).normalized };
@@ -411,8 +396,8 @@ namespace Rogue.Tests
         /// <summary>One tick with E pressed, then half a second.</summary>
         static void Use()
         {
-            int t0 = tick;
-            Until(() => tick > t0, 10, Press, "a tick");
+            int t0 = Play.tick;
+            Play.Until(() => Play.tick > t0, 10, Press, "a tick");
             Play.Frames(30);
         }
 
@@ -420,7 +405,7 @@ namespace Rogue.Tests
         {
             // The town's chores and riders wander, so E waits until the prompt names this one (one
             // already talked to offers its service instead).
-            Until(() => Near(n.pos, 1.1f) && W.prompt != null && (n.talked || W.prompt.Contains(n.name)), 1800, () => Path(n.pos), "beside " + n.name);
+            Play.Until(() => Near(n.pos, 1.1f) && W.prompt != null && (n.talked || W.prompt.Contains(n.name)), 1800, () => Play.Path(n.pos), "beside " + n.name);
             Use();
             Assert.True(GameRoot.I.talk.Open, "no talk from " + n.name);
         }
@@ -435,26 +420,26 @@ namespace Rogue.Tests
         static void EnterBuilding(string id)
         {
             var door = W.npcs.First(n => n.kind == Interact.Door && n.talk == id && n.index == 0);
-            Walk(door.pos + Vector2.down * 0.6f);
+            Play.Walk(door.pos + Vector2.down * 0.6f);
             int outside = W.curRoom;
-            Until(() => W.curRoom != outside, 120, () => new InputState { aim = door.pos, move = Vector2.up }, "inside " + id);
+            Play.Until(() => W.curRoom != outside, 120, () => new InputState { aim = door.pos, move = Vector2.up }, "inside " + id);
             Play.Frames(30);
         }
 
         static void LeaveBuilding(string id)
         {
             var door = W.npcs.First(n => n.kind == Interact.Door && n.talk == id && n.index == 1);
-            Walk(door.pos + Vector2.up * 1.2f);
+            Play.Walk(door.pos + Vector2.up * 1.2f);
             int inside = W.curRoom;
-            Until(() => W.curRoom != inside, 120, () => new InputState { aim = door.pos, move = Vector2.down }, "out of " + id);
+            Play.Until(() => W.curRoom != inside, 120, () => new InputState { aim = door.pos, move = Vector2.down }, "out of " + id);
             Play.Frames(30);
         }
 
         /// <summary>From the town to the trailhead, hero select, Enter: a ride on floor 0.</summary>
         static void RideOut()
         {
-            Walk(Town.TrailHead + Vector2.up * 4f);
-            Until(() => GameRoot.I.MenuOver, 300, () => Path(Town.TrailHead), "hero select at the trailhead");
+            Play.Walk(Town.TrailHead + Vector2.up * 4f);
+            Play.Until(() => GameRoot.I.MenuOver, 300, () => Play.Path(Town.TrailHead), "hero select at the trailhead");
             Play.Press("enter");
             Play.Frames(10);
             Assert.False(W.run.town);
@@ -472,91 +457,14 @@ namespace Rogue.Tests
             Assert.True(W.run.town);
         }
 
-        static void Walk(Vector2 to) => Until(() => Near(to, 0.45f), 2400, () => Path(to), "walked to " + to);
-        static void WalkInto(int room) => Until(() => W.curRoom == room, 2400, () => Path(W.map.rooms[room].Center), "into room " + room);
-
-        static List<Vector2> route;
-        static Vector2 routeTo;
-        static Vector2 lastPos;
-        static int stuck;
-
-        /// <summary>A step along a breadth-first route over free half-tiles, re-planned when the goal moves or the rider sticks.</summary>
-        static InputState Path(Vector2 to)
-        {
-            var p = W.player.pos;
-            stuck = (p - lastPos).magnitude < 0.01f ? stuck + 1 : 0;
-            lastPos = p;
-            if (route == null || (to - routeTo).magnitude > 0.5f || stuck > 20) { route = Route(p, to); routeTo = to; stuck = 0; }
-            while (route.Count > 1 && (route[0] - p).magnitude < 0.3f) route.RemoveAt(0);
-            Vector2 d = (route.Count > 0 ? route[0] : to) - p;
-            if (route.Count == 1 && d.magnitude < 0.1f) return Idle();
-            return new InputState { aim = to, move = d.normalized };
-        }
-
-        static List<Vector2> Route(Vector2 from, Vector2 to)
-        {
-            var w = W;
-            const float S = 0.5f;
-            Vector2Int K(Vector2 v) => new Vector2Int(Mathf.RoundToInt(v.x / S), Mathf.RoundToInt(v.y / S));
-            Vector2 P(Vector2Int k) => new Vector2(k.x * S, k.y * S);
-            var free = new Dictionary<Vector2Int, bool>();
-            bool Free(Vector2Int k) => free.TryGetValue(k, out bool f) ? f : free[k] = !w.CircleBlocked(P(k), 0.36f, true);
-            Vector2Int a = K(from), b = K(to);
-            var prev = new Dictionary<Vector2Int, Vector2Int> { [a] = a };
-            var q = new Queue<Vector2Int>();
-            q.Enqueue(a);
-            int span = Math.Max(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y)) + 40;
-            bool found = false;
-            while (q.Count > 0 && !found)
-            {
-                var c = q.Dequeue();
-                for (int dx = -1; dx <= 1 && !found; dx++)
-                    for (int dy = -1; dy <= 1 && !found; dy++)
-                    {
-                        var n = new Vector2Int(c.x + dx, c.y + dy);
-                        if (prev.ContainsKey(n) || Math.Abs(n.x - a.x) > span || Math.Abs(n.y - a.y) > span) continue;
-                        if (n != b && !Free(n)) continue;
-                        if (dx != 0 && dy != 0 && (!Free(new Vector2Int(c.x + dx, c.y)) || !Free(new Vector2Int(c.x, c.y + dy)))) continue;
-                        prev[n] = c;
-                        if (n == b) found = true; else q.Enqueue(n);
-                    }
-            }
-            var r = new List<Vector2> { to };
-            if (!found) return r;
-            for (var k = prev[b]; k != a; k = prev[k]) r.Insert(0, P(k));
-            return r;
-        }
-
-        /// <summary>Shoots the nearest foe in the room, circling it at a few steps and rolling through close shots.</summary>
-        static InputState Fight()
-        {
-            var p = W.player;
-            var foe = W.enemies.Where(e => !e.dead && !e.hidden && e.room == W.curRoom).OrderBy(e => (e.pos - p.pos).sqrMagnitude).FirstOrDefault();
-            var inp = Idle();
-            if (foe != null)
-            {
-                Vector2 d = foe.pos - p.pos, mv = new Vector2(-d.y, d.x).normalized * ((tick / 120) % 2 == 0 ? 1 : -1);
-                if (d.magnitude < 4f) mv -= d.normalized; else if (d.magnitude > 8f) mv += d.normalized;
-                Vector2 c = W.Room != null ? W.Room.Center - p.pos : Vector2.zero;
-                if (c.magnitude > 4f) mv += c.normalized * 0.7f;
-                inp.move = mv.normalized;
-                inp.aim = foe.pos + Vector2.up * 0.4f;
-                inp.fire = true;
-                inp.firePressed = tick % 2 == 0;
-                inp.dodge = tick % 40 == 0 && W.bullets.Any(b => b.enemy && (b.pos - p.pos).magnitude < 2f);
-            }
-            inp.reload = p.W.mag == 0 && !p.reloading;
-            return inp;
-        }
-
-        static InputState Roll(Vector2 toward) => new InputState { aim = toward, move = (toward - W.player.pos).normalized, dodge = tick % 30 == 0 };
+        static InputState Roll(Vector2 toward) => new InputState { aim = toward, move = (toward - W.player.pos).normalized, dodge = Play.tick % 30 == 0 };
 
         /// <summary>One shot, then a reload with the second press on the mark.</summary>
         static InputState ReloadLesson()
         {
             var p = W.player;
-            var inp = Idle();
-            if (!p.reloading && p.W.mag == p.W.Cap) { inp.fire = inp.firePressed = tick % 2 == 0; return inp; }
+            var inp = Play.Idle();
+            if (!p.reloading && p.W.mag == p.W.Cap) { inp.fire = inp.firePressed = Play.tick % 2 == 0; return inp; }
             if (!p.reloading) { inp.reload = true; return inp; }
             float f = p.reloadT / p.reloadTotal;
             inp.reload = !p.perfectTried && f > W.SweetStart + 0.02f && f < W.SweetEnd - 0.02f;
