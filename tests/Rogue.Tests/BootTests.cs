@@ -60,7 +60,9 @@ namespace Rogue.Tests
             Assert.True(GameRoot.I.world.run.town);
             PlayerLoopHost.SetKey("d", true); Play.Frames(60); PlayerLoopHost.SetKey("d", false);
             return GameRoot.I.world.player.pos;
-        }        static string Place(Vector2 p) => p.x.ToString("0.00", CultureInfo.InvariantCulture) + "," + p.y.ToString("0.00", CultureInfo.InvariantCulture);
+        }
+
+        static string Place(Vector2 p) => p.x.ToString("0.00", CultureInfo.InvariantCulture) + "," + p.y.ToString("0.00", CultureInfo.InvariantCulture);
         /// <summary>The town place as the next start reads it: PlayerPrefs from the file, not the cache.</summary>
         static string Kept()
         {

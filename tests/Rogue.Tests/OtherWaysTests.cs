@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Rogue.Tests
 {
-    /// <summary>The other ways in (JOBS.md J34–J36): touch controls, developer mode and its panel, scripted play.</summary>
+    /// <summary>The other ways in: touch controls and their layout editor, developer mode and its panel, scripted play.</summary>
     public class OtherWaysTests
     {
         // J34: with the pad on (TouchPad.force: nothing but code sets it off mobile), fingers walk, aim, fire and roll.
@@ -187,7 +187,7 @@ namespace Rogue.Tests
         [Fact]
         public void TestInputDrivesThePlayerAndFilmCamGetsEachFrame()
         {
-            Play.Boot(() => { PlayerPrefs.SetInt("tutorial.done", 1); PlayerPrefs.SetInt("town.arrived", 1); PlayerPrefs.SetInt("town.sheriffmet", 1); });
+            Play.Boot(Play.InTown);
             Play.ToTitle();
             Play.Button("Start Game");
             Play.Frames(240);

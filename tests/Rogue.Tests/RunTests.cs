@@ -8,7 +8,8 @@ using Xunit;
 
 namespace Rogue.Tests
 {
-    /// <summary>The run (JOBS.md J20–J26, J29, J30) played through GameRoot with the keys, the mouse and a pad.</summary>
+    /// <summary>The run's jobs (move and aim; fire, reload and switch; roll, dynamite and utility; interact; room fights; the
+    /// map; pause and forfeit; camp and continue) played through GameRoot with the keys, the mouse and a pad.</summary>
     public class RunTests
     {
         // J20: WASD walks and a wall stops the walk; the mouse turns the aim; a pad's sticks walk and aim over the mouse.

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Rogue.Tests
 {
-    /// <summary>The title menu's jobs (JOBS.md J2–J10), each run from the title as a player runs it.</summary>
+    /// <summary>The title menu's jobs (start, give up the saved ride, settings, language, delete the save, controls, ledger,
+    /// deeds), each run from the title as a player runs it; continuing a saved ride is the camp tent's test in RunTests.</summary>
     public class TitleTests
     {
         // J2: on a fresh save Start Game tells the tutorial's story and rides into it; once the tutorial is done it goes to town.

@@ -372,9 +372,7 @@ namespace Rogue.Tests
         /// <summary>Past the tutorial, the wagon, the sheriff's welcome and the first ride.</summary>
         static void Settled()
         {
-            PlayerPrefs.SetInt("tutorial.done", 1);
-            PlayerPrefs.SetInt("town.arrived", 1);
-            PlayerPrefs.SetInt("town.sheriffmet", 1);
+            Play.InTown();
             PlayerPrefs.SetInt("town.ledger", 1);
             PlayerPrefs.SetString("town.built", "sheriff,saloon,church");
             PlayerPrefs.SetString("meta.stats", "runs=1");
