@@ -1554,8 +1554,8 @@ namespace Rogue.Sim
                 // Floor is a highest-reached value, not a sum. run.floor is zero-based, so floor 1
                 // means the second biome.
                 case "floor": return Math.Max(saved, run.floor + 1);
-                // The current run counts as a ride even before it is banked.
-                case "runs": return saved + 1;
+                // The current run counts as a ride even before it is banked; the town is no ride.
+                case "runs": return saved + (run.town ? 0 : 1);
                 case "wins": return saved + (run.victory ? 1 : 0);
                 // Difficulty 2 counts as Hard, matching BankRun.
                 case "hardWins": return saved + (run.victory && run.difficulty == 2 ? 1 : 0);

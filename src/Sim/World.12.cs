@@ -666,8 +666,8 @@ namespace Rogue.Sim
     // taken back out.
     private void Partitions(Room r)
     {
-      // City and mine rooms get one wall run per cell; other biomes get one more.
-      int walls = (Biome.biome == Rogue.Sim.Biome.City || Biome.biome == Rogue.Sim.Biome.Mine ? 0 : 1) + r.cells.Count;
+      // Mine rooms get one wall run per cell; other biomes get one more.
+      int walls = (Biome.biome == Rogue.Sim.Biome.Mine ? 0 : 1) + r.cells.Count;
       for (int w = 0; w < walls; w++)
       {
         // Checked every pass, so a room under 10 by 9 gets no partitions at all.

@@ -504,7 +504,7 @@ namespace Rogue.Sim
                 if (x.burnT <= 0f)
                 {
                     x.dead = true;
-                    Emit(Ev.Text, x.pos, Vector2.zero, (float)x.kind, "ash", 0xFFFFFFFF);
+                    Emit(Ev.PropBreak, x.pos, Vector2.zero, (float)x.kind, "ash", 0xFFFFFFFF);
                     // As a prop burns out, nearby unlit flammable props each have an even chance
                     // to catch, giving a spreading fire.
                     foreach (var y in props)

@@ -54,7 +54,7 @@ namespace Rogue.Sim
                 if (!pr.dead && !BlastProof.Contains(pr.art) && pr.Overlaps(p, radius)) DamageProp(pr, Mathf.Max(damage, 10f) * Fall(pr.pos));
             if (blastBy == "self_dynamite")
                 foreach (var c in chests.ToArray())
-                    if (!c.opened && (c.pos - p).magnitude < radius + c.r) { c.supply = true; OpenChest(c); }
+                    if (!c.opened && !c.free && (c.pos - p).magnitude < radius + c.r) { c.supply = true; OpenChest(c); }
             if (!byPlayer || run.town) return;
             foreach (var l in map.links)
             {
@@ -419,7 +419,7 @@ namespace Rogue.Sim
         /// Starts a dodge roll along dir: 0.36 s × rollTime, then a recovery of 0.35 s × rollCd
         /// (2 s with the Duelist's Glove). The Wolf Tooth's first roll in a room goes back from
         /// the aim and sets a wolf on the nearest enemy for half the gun's damage; the Bowler
-        /// thumbs a round in. Emits Ev.Roll with the direction.
+        /// thumbs a round in and Poncho loads two, from the reserve. Emits Ev.Roll with the direction.
         /// </summary>
         void StartRoll(Vector2 dir)
         {
@@ -435,7 +435,7 @@ namespace Rogue.Sim
             p.rollCd = p.st.glove ? 2f : p.rollTotal + 0.35f * p.st.rollCd;
             trampled.Clear();
             var w = p.W;
-            if (p.st.bowler && !w.def.HandToHand && w.mag < w.Cap && (w.Infinite || w.ammo > 0)) { w.mag++; if (!w.Infinite) w.ammo--; }
+            for (int n = (p.st.bowler ? 1 : 0) + (p.hero != null && p.hero.id == "poncho" ? 2 : 0); n > 0 && !w.def.HandToHand && w.mag < w.Cap && (w.Infinite || w.ammo > 0); n--) { w.mag++; if (!w.Infinite) w.ammo--; }
             Emit(Ev.Roll, p.pos, dir);
         }
 

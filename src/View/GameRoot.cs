@@ -834,7 +834,8 @@ namespace Rogue.View
             {
                 // Runs once: Loading stays true while the loading screen is up, which keeps this
                 // from firing again on later frames.
-                if (!screens.Loading) { hud.Show(false); state = State.Title; Meta.TutorialDone = true; Meta.ClearRun(); Meta.Save(); screens.ShowLoading("Dusty Hollow", EnterTown, 3f, "You finally made it."); }
+                // The coin Krell dropped is the sheriff's proof of the tutorial's boss.
+                if (!screens.Loading) { hud.Show(false); state = State.Title; Meta.TutorialDone = true; Town.KrellProof |= world.HasRelic("krell_coin"); Meta.ClearRun(); Meta.Save(); screens.ShowLoading("Dusty Hollow", EnterTown, 3f, "You finally made it."); }
             }
             else if (world.floorDone)
             {

@@ -272,9 +272,7 @@ public partial class Screens {
         // The loadout is passed as a clone, so later picks on this screen do not change the array
         // the run holds.
         if (heroTown) { GameRoot.I.SwitchTownHero(h, (int[])heroLoadout.Clone()); return; }
-        // The hero and the loadout were just saved above, so the run the title was given
-        // starts with them.
-        onNewRun(heroSeed);
+        GameRoot.I.NewRun(heroSeed, h, (int[])heroLoadout.Clone());
     }
 }
 }

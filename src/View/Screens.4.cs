@@ -378,7 +378,8 @@ namespace Rogue.View
             }
             else
             {
-                if (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame) { StartHero(); return; }
+                // The Enter that closed the rider's talk opened this select in the same frame: wait for a fresh one.
+                if (Clock.Now > heroT0 && (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame)) { StartHero(); return; }
             }
 
             float tIdle = Clock.Now - heroT0;

@@ -53,7 +53,6 @@ namespace Rogue.View
         // ---- the panels, and what each one keeps while it is up
         Canvas canvas;
         RectTransform root, title, pause, reward, ride, boss, end, thanks, settings, heroes, ledger, town, splash;
-        Action<ulong?> onNewRun;
         public Action onContinue, onForfeit;
         CSet cset;
         TownDesk desk;
@@ -148,7 +147,6 @@ namespace Rogue.View
 
         public Screens(Action<ulong?> onNewRun, Action onResume, Action onQuitToTitle, Action onQuit)
         {
-            this.onNewRun = onNewRun;
             canvas = UiKit.Canvas("Screens", 20);
             root = (RectTransform)canvas.transform;
             BuildIris();

@@ -51,14 +51,15 @@ namespace Rogue.View
             sheet.preserveAspect = false;
             // The sheet takes the clicks that miss a stop, so they do not fall through the map.
             sheet.raycastTarget = true;
-            int last = 0;
-            foreach (var b in Content.Biomes) last = Mathf.Max(last, b.stage);
+            // Stops past the last stage are not on the trail yet and stay off the map.
+            int last = Content.LastStage;
             // Home is column 0 and stage s column s + 1, spread over the sheet less a margin.
             Vector2 Spot(int stage, int row) => new Vector2(
                 Mathf.Lerp(-Size.x * 0.5f + 110f, Size.x * 0.5f - 110f, (stage + 1) / (float)(last + 1)), row * 190f);
             m.at["home"] = Spot(-1, 0); m.lane["home"] = 0;
             foreach (var b in Content.Biomes)
             {
+                if (b.stage > last) continue;
                 int row = Content.Route(b.stage).Count < 2 ? 0 : Content.OnSecondTrail(b.key) ? -1 : 1;
                 m.at[b.key] = Spot(b.stage, row); m.lane[b.key] = row;
             }
@@ -76,9 +77,10 @@ namespace Rogue.View
             // the same trail, or to and from a stop both trails share.
             foreach (var b in Content.Biomes)
             {
+                if (!at.ContainsKey(b.key)) continue;
                 if (b.stage == 0) Road("home", b.key, FadedInk, 4f);
                 foreach (var c in Content.Route(b.stage + 1))
-                    if (lane[b.key] == 0 || lane[c.key] == 0 || lane[b.key] == lane[c.key]) Road(b.key, c.key, FadedInk, 4f);
+                    if (at.ContainsKey(c.key) && (lane[b.key] == 0 || lane[c.key] == 0 || lane[b.key] == lane[c.key])) Road(b.key, c.key, FadedInk, 4f);
             }
             // The road ridden so far, over it in red.
             string from = "home";

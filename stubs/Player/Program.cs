@@ -1,6 +1,6 @@
 // The player program standing in for Unity's player: boots the game on the engine stand-in (stubs/Unity) and
 // runs the play command's script, one command a line, from the file named by the first argument or from
-// standard input (DESIGN.md, "The play command"). Exit code 1 when a command failed or the game threw.
+// standard input (README.md, "Play"). Exit code 1 when a command failed or the game threw.
 using System;
 using System.Globalization;
 using System.IO;

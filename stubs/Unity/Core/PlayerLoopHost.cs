@@ -204,8 +204,9 @@ namespace UnityEngine
         public static Rect ScreenRect(RectTransform rt) => rt.ScreenRect();
 
         /// <summary>
-        /// The active, interactable Button whose label contains the text (case ignored) and that a pointer at its centre
-        /// would hit (no raycast target drawn over it), the topmost when several; null when there is none.
+        /// The active, interactable Button whose own label (a text whose nearest button it is) contains the text (case
+        /// ignored) and that a pointer at its centre would hit (no raycast target drawn over it), the topmost when several;
+        /// null when there is none.
         /// </summary>
         static Button FindButton(string label)
         {
@@ -216,7 +217,7 @@ namespace UnityEngine
                 if (!b.enabled || !b.IsInteractable() || !Shown((RectTransform)b.transform, out _, out var clip, out _)) continue;
                 bool named = false;
                 foreach (var t in b.GetComponentsInChildren<Text>())
-                    if (t.enabled && t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) { named = true; break; }
+                    if (t.enabled && t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0 && t.GetComponentInParent<Button>() == b) { named = true; break; }
                 if (!named || !HitAt(targets, clip.center, b.transform)) continue;
                 int order = b.GetComponentInParent<Canvas>().rootSortingOrder;
                 if (best == null || order >= bestOrder) { best = b; bestOrder = order; }
