@@ -44,7 +44,8 @@ namespace Rogue.Tests
         }
 
         // A hit takes its damage off an enemy and the last one kills it, counted and announced; a
-        // stick of dynamite bursts where it lands and hurts who stands there; a boss hit that
+        // stick of dynamite bursts where it lands, hurts who stands there and breaks a locked chest
+        // into supplies, never a free one; a boss hit that
         // crosses a third of his health stops on it and starts his next phase, and he takes
         // nothing until the change is over.
         [Fact]
@@ -62,10 +63,15 @@ namespace Rogue.Tests
             Assert.DoesNotContain(e, w.enemies);
 
             var target = Drive.Dummy(w, 4f, "gunslinger");
+            var locked = w.SpawnChest(w.ClosestFree(target.pos + Vector2.up, 0.35f), Rarity.Common);
+            var free = w.SpawnChest(w.ClosestFree(target.pos + Vector2.down, 0.35f), Rarity.Common);
+            free.free = true;
             Drive.Frames(w, 1, new InputState { aim = target.pos, dynamite = true });
             ev = Drive.Seconds(w, 2f, Drive.Aim(target.pos));
             Assert.Contains(ev, x => x.type == Ev.Explosion);
             Assert.True(target.dead || target.hp < target.maxHp, "the burst hurts");
+            Assert.True(locked.opened && locked.supply, "a locked chest bursts into supplies");
+            Assert.False(free.opened, "a free chest keeps its item");
 
             var boss = w.SpawnEnemy(Content.Enemy(w.Biome.boss), w.ClosestFree(w.player.pos + Vector2.left * 3f, 0.6f), w.curRoom);
             w.HurtEnemy(boss, boss.maxHp * 0.5f, default);
@@ -183,8 +189,8 @@ namespace Rogue.Tests
             Assert.True(p.reloading);
         }
 
-        // The dodge roll carries the player further than a walk, shields him in its middle and
-        // cannot be repeated before its cooldown.
+        // The dodge roll carries the player further than a walk, shields him in its middle, loads
+        // Poncho's gun with two rounds and cannot be repeated before its cooldown.
         [Fact]
         public void DodgeRollIsFastSafeAndCoolsDown()
         {
@@ -194,8 +200,11 @@ namespace Rogue.Tests
             var right = new InputState { move = Vector2.right, aim = p.pos + Vector2.right * 5f };
             var roll = new InputState { move = Vector2.right, aim = right.aim, dodge = true };
             var from = p.pos;
+            p.W.mag -= 3;
+            int mag = p.W.mag;
             Drive.Frames(w, 1, roll);
             Assert.True(p.Rolling);
+            Assert.Equal(mag + 2, p.W.mag);
             Drive.Frames(w, 6, right);
             int hp = p.hp;
             w.HurtPlayer(1, p.pos + Vector2.left);
@@ -282,6 +291,7 @@ namespace Rogue.Tests
         }
 
         // A deed is met during the run: its reward is unlocked with one Ev.Unlock, and only once.
+        // The run counts as a ride, the town does not.
         [Fact]
         public void ADeedMetUnlocksItsRewardOnce()
         {
@@ -305,6 +315,11 @@ namespace Rogue.Tests
             Assert.Single(ev, x => x.type == Ev.Unlock && x.text == "amulet_compass");
             Assert.Contains("chests1", Content.DeedsDone);
             Assert.False(Content.Locked("amulet_compass"));
+            Content.Stats["runs"] = 4;
+            var rides = Content.Deeds.First(d => d.id == "runs_g1");
+            Assert.Equal(5, Content.DeedValue(rides, w.run, p.hero));
+            Assert.Equal(4, Content.DeedValue(rides, new RunState(1) { town = true }, p.hero));
+            Content.Stats.Remove("runs");
         }
     }
 

@@ -64,6 +64,7 @@ namespace Rogue.Tests
             Use();
             Assert.True(W.floorDone);
             Assert.Equal(1, PlayerPrefs.GetInt("tutorial.done", 0));
+            Assert.Equal(1, PlayerPrefs.GetInt("town.krell", 0));   // the coin is the sheriff's proof
             Play.Frames(240);
             Assert.True(W.run.town);
             Assert.True(W.Arriving);
@@ -295,7 +296,7 @@ namespace Rogue.Tests
             Play.Frames(30);
             Assert.True(GameRoot.I.talk.Open);
             Assert.Contains("Swifthand Jim", Play.Screen);
-            CloseTalk();
+            for (int i = 0; i < 6 && GameRoot.I.talk.Open; i++) { Play.Press("enter"); Play.Frames(15); }   // the Enter that closes the talk chooses nobody
             Assert.Contains("Choose  [Enter]", Play.Screen);
             Play.Press("enter");
             Play.Frames(5);
