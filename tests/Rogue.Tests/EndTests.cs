@@ -23,7 +23,7 @@ namespace Rogue.Tests
 
             // The next start reads back what the fight earned, and what it opens (kept with the
             // "Beat a boss" deed's unlock).
-            Reboot();
+            Play.Reboot();
             Assert.Contains(boss, Content.Beaten);
             Assert.Equal(1, Content.Wins("poncho"));
             Assert.True(Content.BiomeCleared(Content.BiomeByKey("desert")));
@@ -230,12 +230,6 @@ namespace Rogue.Tests
         {
             for (int i = 0; i < 20 && GameRoot.I.state == GameRoot.State.End; i++) { Play.Frames(30); Play.Press("enter"); }
             Play.Frames(30);
-        }
-        /// <summary>The next start in the same folder: PlayerPrefs from the file, the game booted again.</summary>
-        static void Reboot()
-        {
-            PlayerLoopHost.Reset();
-            PlayerLoopHost.Boot(typeof(World).Assembly, typeof(GameRoot).Assembly);
         }
     }
 }

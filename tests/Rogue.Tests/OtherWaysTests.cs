@@ -60,8 +60,7 @@ namespace Rogue.Tests
                 Assert.Contains("SETTINGS", Play.Screen);
                 Assert.Empty(PlayerLoopHost.Exceptions);
 
-                PlayerLoopHost.Reset();   // the next start, same save folder
-                PlayerLoopHost.Boot(typeof(World).Assembly, typeof(GameRoot).Assembly);
+                Play.Reboot();   // the next start, same save folder
                 Assert.Contains("dodge:-238:208:1.1;", PlayerPrefs.GetString("touch.layout", ""));
                 Play.ToTitle();
                 Play.Button("Settings");

@@ -36,6 +36,12 @@ namespace Rogue.Tests
             PlayerPrefs.SetInt("town.arrived", 1);
             PlayerPrefs.SetInt("town.sheriffmet", 1);
         }
+        /// <summary>The next start in the same save folder: PlayerPrefs from the file, the game booted again.</summary>
+        public static void Reboot()
+        {
+            PlayerLoopHost.Reset();
+            PlayerLoopHost.Boot(typeof(World).Assembly, typeof(GameRoot).Assembly);
+        }
         /// <summary>Skips the logo and the notices with Enter, then waits for the title menu to fade in.</summary>
         public static void ToTitle() { Frames(60); Press("enter"); Frames(90); Press("enter"); Frames(240); }
 

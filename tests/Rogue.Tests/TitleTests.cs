@@ -57,7 +57,7 @@ namespace Rogue.Tests
         [Fact]
         public void SettingsRowsStepAndComeBackAtTheNextStart()
         {
-            string dir = Play.Boot();
+            Play.Boot();
             Play.ToTitle();
             Play.Button("Settings");
             var rows = new[] { ("Sound volume", "80%", "90%"), ("Music volume", "55%", "65%"), ("Screen shake", "100%", "125%"),
@@ -70,7 +70,7 @@ namespace Rogue.Tests
                 Assert.Equal(now, Value(row));
             }
             Play.Press("escape");
-            Reboot(dir);
+            Play.Reboot();
             Play.ToTitle();
             Play.Button("Settings");
             foreach (var (row, _, now) in rows) Assert.Equal(now, Value(row));
@@ -218,13 +218,6 @@ namespace Rogue.Tests
             PlayerPrefs.SetInt("tutorial.done", 1); PlayerPrefs.SetInt("town.dollars", 7); PlayerPrefs.SetString("meta.deeds", "floor2");
             PlayerPrefs.SetString("meta.stats", "runs=3;"); PlayerPrefs.SetString("town.runs", "x"); PlayerPrefs.SetString("hero", "poncho");
             PlayerPrefs.SetString("loadout.poncho", "1,0,0");
-        }
-        /// <summary>The next start on the same save folder.</summary>
-        static void Reboot(string dir)
-        {
-            PlayerLoopHost.Reset();
-            Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", dir);
-            PlayerLoopHost.Boot(typeof(World).Assembly, typeof(GameRoot).Assembly);
         }
         static Rect At(string shown) => PlayerLoopHost.VisibleTexts().First(t => t.shown == shown).rect;
         /// <summary>Clicks the row's arrow with the mouse.</summary>
