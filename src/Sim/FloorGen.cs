@@ -84,6 +84,7 @@ namespace Rogue.Sim
             int budget = RoomCount(stage);
             var needs = new List<RoomType> { RoomType.Treasure, RoomType.Treasure, RoomType.Shop };
             if (encounter) needs.Add(RoomType.Encounter);
+            if (extraChest) needs.Add(RoomType.Treasure);
             if (extraShop) needs.Add(RoomType.Shop);
             if (extraShrine) needs.Add(RoomType.Encounter);
             // Two is taken off for the start and the boss. For example, stage 1 with an encounter
