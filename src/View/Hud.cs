@@ -963,6 +963,7 @@ namespace Rogue.View
                 builtFor = map;
                 foreach (var (_, img) in mapTiles) Object.Destroy(img.gameObject);
                 foreach (var (_, img) in mapDoors) Object.Destroy(img.gameObject);
+                foreach (var (_, go) in mapMarks) Object.Destroy(go);
                 mapTiles.Clear();
                 mapDoors.Clear();
                 mapMarks.Clear();
