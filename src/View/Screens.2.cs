@@ -17,8 +17,8 @@ namespace Rogue.View
             town.SetAsLastSibling();
             var tarp = town.GetComponent<Image>();
             // The dimmed backdrop works as a button, so a click anywhere outside the card returns
-            // to the town. The card and book set raycastTarget so clicks on them are not passed
-            // through to this backdrop.
+            // to the town. The card and book carry their own inert button so clicks on them are
+            // not passed up to this backdrop.
             if (tarp != null)
             {
                 tarp.raycastTarget = true;
@@ -33,6 +33,7 @@ namespace Rogue.View
             var cardImg = UiKit.Img(town, "Card", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1240, 860), CardBg, Art.TryGet("ui_panel9"));
             cardImg.preserveAspect = false;
             cardImg.raycastTarget = true;
+            cardImg.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             if (cardImg.sprite != null) { cardImg.type = Image.Type.Sliced; cardImg.color = Color.white; }
             var card = cardImg.rectTransform;
             T(card, "The Graveyard", Art.Title, 40, Gold, new Vector2(44, -30), new Vector2(520, 52));
@@ -172,6 +173,7 @@ namespace Rogue.View
             // the Sheriff's Ledger — its plate, on the frosted plank it now stands alone on
             var book = UiKit.Img(town, "Book", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1500, 860), Color.white, Art.TryGet("ui_ledger"));
             book.raycastTarget = true;
+            book.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             var lb = book.rectTransform;
             shop = new CShop { screens = this, TL = TL, c = lb };
             // open on the raisable work, not on the town: a town is walked into, but a line is something you pay for,
