@@ -255,6 +255,7 @@ namespace Rogue.View
                         UiKit.StatGrid(ref ledgerGrid2, ledgerTip, new Vector2(0f, 1f), Vector2.zero, null, 1f, 21, 330, 165, 30);
                         ledgerDesc.rectTransform.anchoredPosition = new Vector2(22f, -128f);
                         ledgerDesc.rectTransform.sizeDelta = new Vector2(656f, 216f); // back to full width
+                        ledgerTip.sizeDelta = new Vector2(700, 400);
                         ledgerDesc.text = hit.body;
                         ledgerLock.text = "";
                         // Leaves the update early, so the position block below runs from the next
