@@ -11,6 +11,7 @@ public partial class WorldView : MonoBehaviour{
 		if(d.boss)face=BossFacing(e,face);
 		if(e.hidden){ // stealth
 			a.sr.enabled=false;a.shadow.enabled=false;a.extra.enabled=false;a.line.enabled=false;a.bar.enabled=false;a.barFill.enabled=false;
+			a.tag.enabled=false;a.tag2.enabled=false;
 			a.glow.enabled=true;a.glow.sprite=Art.Get("fx_ring");a.glow.sharedMaterial=Art.SpriteMat;
 			float u=2.2f+0.4f*Mathf.Sin(time*9f);
 			a.glow.transform.position=e.pos;a.glow.transform.rotation=Quaternion.identity;
