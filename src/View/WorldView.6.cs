@@ -688,6 +688,7 @@ namespace Rogue.View
                         // starts at p.
                         var lane = NewFx(p + ev.dir * 8, Art.White, Mathf.Max(0.3f, ev.value), GroundFx);
                         lane.stretch = new Vector2(16, 1.1f);
+                        lane.go.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(ev.dir.y, ev.dir.x) * Mathf.Rad2Deg);
                         lane.c0 = new Color(1, 0.2f, 0.1f, 0.32f);
                         lane.c1 = new Color(1, 0.2f, 0.1f, 0.12f);
                         Snd.Play("HammerCock", 0.5f, 0.7f, 0.06f);
