@@ -336,6 +336,7 @@ public partial class WorldView : MonoBehaviour
             ra.extra.enabled = false;
             ra.bar.enabled = false; ra.barFill.enabled = false;
             ra.glow.enabled = false; ra.line.enabled = false;
+            if (ra.label != null) ra.label.gameObject.SetActive(false);
             Shadow(ra, al.pos + Vector2.down * 0.4f, 2.2f, 0f);
             ra.emitT -= dt;
             // Dust appears only above speed 1 (sqrMagnitude > 1), at most every 0.04 s, kicked out
