@@ -75,6 +75,7 @@ namespace Rogue.View
             // The card catches its own taps. Without this, a tap on its empty space would fall
             // through to the shade's button and close the screen.
             card.raycastTarget = true;
+            card.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             // A nine-slice sheet keeps its own colours; the cream tint is only for the
             // plain card.
             if (card.sprite != null) { card.type = Image.Type.Sliced; card.color = Color.white; }

@@ -51,6 +51,7 @@ namespace Rogue.View
             sheet.preserveAspect = false;
             // The sheet takes the clicks that miss a stop, so they do not fall through the map.
             sheet.raycastTarget = true;
+            sheet.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             // Stops past the last stage are not on the trail yet and stay off the map.
             int last = Content.LastStage;
             // Home is column 0 and stage s column s + 1, spread over the sheet less a margin.
