@@ -236,6 +236,11 @@ namespace Rogue.Tests
             Play.Button("<");
             Play.Frames(1);
             Assert.Contains("1 / 2", Play.Screen);
+            // A click on the card's bare edge keeps the stones up; one beside the card goes back to the town.
+            ClickAt(new Vector2(350, 540));
+            Assert.Contains("The Graveyard", Play.Screen);
+            ClickAt(new Vector2(200, 540));
+            Assert.DoesNotContain("The Graveyard", Play.Screen);
         }
 
         // J18: a run that ends goes on top of the stones; the oldest fall off past sixty.
@@ -407,6 +412,13 @@ namespace Rogue.Tests
             Play.Until(() => Near(n.pos, 1.1f) && W.prompt != null && (n.talked || W.prompt.Contains(n.name)), 1800, () => Play.Path(n.pos), "beside " + n.name);
             Use();
             Assert.True(GameRoot.I.talk.Open, "no talk from " + n.name);
+        }
+
+        static void ClickAt(Vector2 at)
+        {
+            PlayerLoopHost.SetMousePosition(at);
+            PlayerLoopHost.SetMouseButton(0, true); Play.Frames(1);
+            PlayerLoopHost.SetMouseButton(0, false); Play.Frames(1);
         }
 
         static void CloseTalk()
