@@ -7,7 +7,7 @@ namespace Rogue.Tests
 {
     public class BootTests
     {
-        // J1: the engine's start makes GameRoot; splash and notices give way to the title menu.
+        // The engine's start makes GameRoot; splash and notices give way to the title menu.
         [Fact]
         public void BootReachesTheTitleMenu()
         {
@@ -20,7 +20,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J11: back from the town to the title, "Quit" ends the loop; the place in town is kept for the next start.
+        // Back from the town to the title, "Quit" ends the loop; the place in town is kept for the next start.
         [Fact]
         public void QuitEndsTheLoopAndKeepsTheTownPlace()
         {
@@ -39,7 +39,7 @@ namespace Rogue.Tests
             Assert.Equal(Place(at), Kept());
         }
 
-        // J11: a quit while in town (the window closed) keeps the place through OnApplicationQuit.
+        // A quit while in town (the window closed) keeps the place through OnApplicationQuit.
         [Fact]
         public void QuitInTownKeepsThePlace()
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Rogue.Tests
 {
-    /// <summary>Headless play: the world left to run by itself and to the bot, and Bot.Run's soak (J36).</summary>
+    /// <summary>Headless play: the world left to run by itself and to the bot, and Bot.Run's soak.</summary>
     public class BotTests
     {
         // Every biome, the tutorial and the town tick through game minutes with no input and with

@@ -9,7 +9,7 @@ namespace Rogue.Tests
     /// <summary>The end of a floor and of a run: the boss, the stable and the ride, death, victory, deeds and unlocks.</summary>
     public class EndTests
     {
-        // J27: the boss's wanted card, the fight through his phases, his fall; the beaten boss is kept.
+        // The boss's wanted card, the fight through his phases, his fall; the beaten boss is kept.
         [Fact]
         public void BossFightIsWonAndTheBeatenBossIsKept()
         {
@@ -30,7 +30,7 @@ namespace Rogue.Tests
             Assert.False(Content.Locked("twins"));
         }
 
-        // J28: E at the stable, the route (keys 1-3), the ride card, the next floor.
+        // E at the stable, the route (keys 1-3), the ride card, the next floor.
         [Fact]
         public void StableRouteAndRideLeadToTheNextFloor()
         {
@@ -55,7 +55,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J28: the route screen also takes the arrows and Enter, and a click on a note.
+        // The route screen also takes the arrows and Enter, and a click on a note.
         [Fact]
         public void RouteTakesArrowsAndEnterOrAClickOnANote()
         {
@@ -80,7 +80,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J31: death: the end screen, the run banked, R back to town.
+        // Death: the end screen, the run banked, R back to town.
         [Fact]
         public void DeathShowsTheEndBanksTheRunAndRGoesBackToTown()
         {
@@ -106,7 +106,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J32: the last stable: the sunset ride, the thanks, and out to town.
+        // The last stable: the sunset ride, the thanks, and out to town.
         [Fact]
         public void VictoryRidesIntoTheSunsetToTheThanks()
         {
@@ -131,7 +131,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J33: deeds and riders earned on the trail, and the trail's end deed, are shown on the way out; the rider can ride.
+        // Deeds and riders earned on the trail, and the trail's end deed, are shown on the way out; the rider can ride.
         [Fact]
         public void DeedsAndARiderUnlockedAreShownOnTheWayOut()
         {

@@ -8,7 +8,7 @@ namespace Rogue.Tests
 {
     public class FloorGenTests
     {
-        // J25: every room of a seeded floor is reachable from the start through its links (a
+        // Every room of a seeded floor is reachable from the start through its links (a
         // secret room through its sealed link), and the same seed builds the same floor.
         [Fact]
         public void SeededFloorIsConnectedAndRepeatable()

@@ -10,7 +10,7 @@ namespace Rogue.Tests
     /// <summary>The other ways in: touch controls and their layout editor, developer mode and its panel, scripted play.</summary>
     public class OtherWaysTests
     {
-        // J34: with the pad on (TouchPad.force: nothing but code sets it off mobile), fingers walk, aim, fire and roll.
+        // With the pad on (TouchPad.force: nothing but code sets it off mobile), fingers walk, aim, fire and roll.
         [Fact]
         public void TouchPadWalksAimsFiresAndRolls()
         {
@@ -40,7 +40,7 @@ namespace Rogue.Tests
             finally { TouchPad.force = false; }
         }
 
-        // J34: Settings > Touch controls opens the layout editor; a dragged, enlarged key is kept in touch.layout and comes back on the next start.
+        // Settings > Touch controls opens the layout editor; a dragged, enlarged key is kept in touch.layout and comes back on the next start.
         [Fact]
         public void TouchLayoutEditorKeepsTheLayout()
         {
@@ -70,7 +70,7 @@ namespace Rogue.Tests
             finally { TouchPad.force = false; }
         }
 
-        // J35: five taps on the SETTINGS heading turn developer mode on (kept in dev.mode); F10 in a run opens the panel, Esc and F10 close it.
+        // Five taps on the SETTINGS heading turn developer mode on (kept in dev.mode); F10 in a run opens the panel, Esc and F10 close it.
         [Fact]
         public void DeveloperModeFromSettingsAndTheF10Panel()
         {
@@ -98,7 +98,7 @@ namespace Rogue.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("dev.mode", 0));
         }
 
-        // J35: the panel's world actions refill, spawn, clear, drop papers, set the bounty, give, and turn on the cheats.
+        // The panel's world actions refill, spawn, clear, drop papers, set the bounty, give, and turn on the cheats.
         [Fact]
         public void PanelWorldActionsDoWhatTheyName()
         {
@@ -132,7 +132,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J35: the panel's GameRoot actions: go to a place, jump to a biome's boss, replay the title's opening.
+        // The panel's GameRoot actions: go to a place, jump to a biome's boss, replay the title's opening.
         [Fact]
         public void PanelGameRootActionsDoWhatTheyName()
         {
@@ -164,7 +164,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J35: with autoplay on, the bot fights: three spawned enemies die with no hand on the keys.
+        // With autoplay on, the bot fights: three spawned enemies die with no hand on the keys.
         [Fact]
         public void AutoplayPlaysTheFight()
         {
@@ -182,7 +182,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J36: GameRoot.testInput drives the player each tick, ahead of the keyboard; filmCam gets the camera every frame.
+        // GameRoot.testInput drives the player each tick, ahead of the keyboard; filmCam gets the camera every frame.
         [Fact]
         public void TestInputDrivesThePlayerAndFilmCamGetsEachFrame()
         {

@@ -12,7 +12,7 @@ namespace Rogue.Tests
     /// map; pause and forfeit; camp and continue) played through GameRoot with the keys, the mouse and a pad.</summary>
     public class RunTests
     {
-        // J20: WASD walks and a wall stops the walk; the mouse turns the aim; a pad's sticks walk and aim over the mouse.
+        // WASD walks and a wall stops the walk; the mouse turns the aim; a pad's sticks walk and aim over the mouse.
         [Fact]
         public void KeysMouseAndPadMoveAndAim()
         {
@@ -44,7 +44,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J21: LMB fires a round, R reloads and R again on the mark makes it perfect, the number keys and the wheel switch guns.
+        // LMB fires a round, R reloads and R again on the mark makes it perfect, the number keys and the wheel switch guns.
         [Fact]
         public void MouseAndKeysFireReloadAndSwitchGuns()
         {
@@ -74,7 +74,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J22: RMB while walking rolls, Q throws a stick of dynamite that lands and bursts, Space uses the charged item.
+        // RMB while walking rolls, Q throws a stick of dynamite that lands and bursts, Space uses the charged item.
         [Fact]
         public void RollDynamiteAndUtilityFromTheirKeys()
         {
@@ -101,7 +101,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J23: E at a chest spends the key and opens it, E takes the item it throws out, E at a ware pays for it.
+        // E at a chest spends the key and opens it, E takes the item it throws out, E at a ware pays for it.
         [Fact]
         public void EOpensAChestTakesTheItemAndBuysAWare()
         {
@@ -134,7 +134,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J24: walking into a fight locks its doors until the waves are shot down, then they open and the room counts as
+        // Walking into a fight locks its doors until the waves are shot down, then they open and the room counts as
         // cleared; dynamite thrown at a cracked wall opens the sealed secret room behind it.
         [Fact]
         public void ARoomLocksUntilClearedAndDynamiteOpensTheSecretRoom()
@@ -166,7 +166,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J26: Tab holds the map open (the sim waits under it); once the boss is down, a click on a visited room there
+        // Tab holds the map open (the sim waits under it); once the boss is down, a click on a visited room there
         // rides the player back to it.
         [Fact]
         public void TabShowsTheMapAndAfterTheBossAClickTravels()
@@ -205,7 +205,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J29: Esc pauses (the ride stands still under the menu) and Esc resumes; Forfeit, confirmed, banks the ride in the
+        // Esc pauses (the ride stands still under the menu) and Esc resumes; Forfeit, confirmed, banks the ride in the
         // log and rides back to town.
         [Fact]
         public void EscPausesAndResumesAndForfeitBanksTheRideInTown()
@@ -245,7 +245,7 @@ namespace Rogue.Tests
             Assert.EndsWith("Forfeited", PlayerPrefs.GetString("meta.log"));
         }
 
-        // J30, J3 (J25): E at the camp's tent saves the ride ("RUN SAVED", run.json); after quitting to the title, Continue
+        // E at the camp's tent saves the ride ("RUN SAVED", run.json); after quitting to the title, Continue
         // puts the rider back on that stop, on the same floor built again from the ride's seed.
         [Fact]
         public void TheTentSavesTheRideAndContinueBuildsTheSameFloor()

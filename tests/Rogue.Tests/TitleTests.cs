@@ -13,7 +13,7 @@ namespace Rogue.Tests
     /// deeds), each run from the title as a player runs it; continuing a saved ride is the camp tent's test in RunTests.</summary>
     public class TitleTests
     {
-        // J2: on a fresh save Start Game tells the tutorial's story and rides into it; once the tutorial is done it goes to town.
+        // On a fresh save Start Game tells the tutorial's story and rides into it; once the tutorial is done it goes to town.
         [Fact]
         public void StartGameRidesTheTutorialFirstThenToTown()
         {
@@ -37,7 +37,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J4: the saved ride's second row asks once; the second click banks the ride as forfeited, deletes the save and goes to town.
+        // The saved ride's second row asks once; the second click banks the ride as forfeited, deletes the save and goes to town.
         [Fact]
         public void ReturnToTownClickedTwiceGivesUpTheSave()
         {
@@ -53,7 +53,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J5: each settings row shows its value and steps with its arrow; the values are written and shown again at the next start.
+        // Each settings row shows its value and steps with its arrow; the values are written and shown again at the next start.
         [Fact]
         public void SettingsRowsStepAndComeBackAtTheNextStart()
         {
@@ -77,7 +77,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J5: kept settings are read at the start and applied where they work: volumes, window, post-effects, the zoom in a ride.
+        // Kept settings are read at the start and applied where they work: volumes, window, post-effects, the zoom in a ride.
         [Fact]
         public void KeptSettingsTakeEffectAtTheStart()
         {
@@ -94,7 +94,7 @@ namespace Rogue.Tests
             Assert.Equal(title / 2, Camera.main.orthographicSize, 3);
         }
 
-        // J6: the Language row switches to Turkish: the texts with a loc_tr line redraw at once, on the open screen and the title, and set.lang = 1 is kept.
+        // The Language row switches to Turkish: the texts with a loc_tr line redraw at once, on the open screen and the title, and set.lang = 1 is kept.
         [Fact]
         public void TurkishRedrawsTheSettingsAndTheTitle()
         {
@@ -112,7 +112,7 @@ namespace Rogue.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("set.lang"));
         }
 
-        // J7: Settings > Delete save file, confirmed: the progress keys and the run save are gone and the title is back at Start Game.
+        // Settings > Delete save file, confirmed: the progress keys and the run save are gone and the title is back at Start Game.
         [Fact]
         public void DeleteSaveFileWipesProgressAndReturnsToTheTitle()
         {
@@ -150,7 +150,7 @@ namespace Rogue.Tests
                 PlayerPrefs.GetInt("difficulty"), PlayerPrefs.GetInt("dev.mode", -1), PlayerPrefs.GetString("touch.layout")));
         }
 
-        // J8: Settings > Controls shows the controls panel with its lines; Esc closes it.
+        // Settings > Controls shows the controls panel with its lines; Esc closes it.
         [Fact]
         public void ControlsPageShowsItsLinesAndClosesWithEsc()
         {
@@ -165,7 +165,7 @@ namespace Rogue.Tests
             Assert.Contains("Start Game", Play.Screen);
         }
 
-        // J9: the Ledger's tabs: guns by their hover card (an open one named, a locked one marked), the bestiary with met and unmet enemies, the logbook; Esc closes.
+        // The Ledger's tabs: guns by their hover card (an open one named, a locked one marked), the bestiary with met and unmet enemies, the logbook; Esc closes.
         [Fact]
         public void LedgerTabsShowTheirEntriesAndEscCloses()
         {
@@ -190,7 +190,7 @@ namespace Rogue.Tests
             Assert.DoesNotContain("THE LEDGER", Play.Screen);
         }
 
-        // J10: Deeds shows "done / total" and each open deed's progress; Esc closes.
+        // Deeds shows "done / total" and each open deed's progress; Esc closes.
         [Fact]
         public void DeedsPageCountsAndShowsProgress()
         {

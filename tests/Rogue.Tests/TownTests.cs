@@ -9,12 +9,12 @@ using Xunit;
 namespace Rogue.Tests
 {
     /// <summary>
-    /// The tutorial and the town (J12–J19), played from the title: keys and buttons as the player program gives them,
+    /// The tutorial and the town, played from the title: keys and buttons as the player program gives them,
     /// the walking and aiming through GameRoot.testInput, steered at places read from the world.
     /// </summary>
     public class TownTests
     {
-        // J12: the tutorial's lessons, its boss and its stable; tutorial.done is written and the town follows.
+        // The tutorial's lessons, its boss and its stable; tutorial.done is written and the town follows.
         [Fact]
         public void TutorialRunsToItsEndAndTheTownFollows()
         {
@@ -71,7 +71,7 @@ namespace Rogue.Tests
             Assert.Empty(PlayerLoopHost.Exceptions);
         }
 
-        // J13: the wagon ride in (skipped with E), the sheriff's door, his welcome and escort, a townsman's word;
+        // The wagon ride in (skipped with E), the sheriff's door, his welcome and escort, a townsman's word;
         // what was met is kept.
         [Fact]
         public void ArrivalSheriffWelcomeDoorsAndTalk()
@@ -103,7 +103,7 @@ namespace Rogue.Tests
             Assert.Contains("sheriff", PlayerPrefs.GetString("town.met", "").Split(','));
         }
 
-        // J14: one service bought at the saloon for the next ride; the papers go down and the ride starts with it.
+        // One service bought at the saloon for the next ride; the papers go down and the ride starts with it.
         [Fact]
         public void ServiceBoughtInTownAppliesInTheNextRun()
         {
@@ -126,7 +126,7 @@ namespace Rogue.Tests
             Assert.True(W.player.st.revealMap);
         }
 
-        // J15: a poster taken at the sheriff's desk rides along as the run's bounty; his papers are paid when he falls,
+        // A poster taken at the sheriff's desk rides along as the run's bounty; his papers are paid when he falls,
         // and the town keeps them.
         [Fact]
         public void BountyTakenAtTheDeskIsPaidAfterTheBoss()
@@ -164,7 +164,7 @@ namespace Rogue.Tests
             Assert.Equal("", PlayerPrefs.GetString("town.accepted", "?"));
         }
 
-        // J16: after the first ride the sheriff opens his ledger; papers paid on a line set the carpenters to work,
+        // After the first ride the sheriff opens his ledger; papers paid on a line set the carpenters to work,
         // and the house stands once the next ride is over.
         [Fact]
         public void LedgerInvestmentRaisesABuildingAfterTheRide()
@@ -188,7 +188,7 @@ namespace Rogue.Tests
             Assert.Equal("", PlayerPrefs.GetString("town.work", "?"));
         }
 
-        // J17: with both trails ridden the sheriff draws the last stand on the map, and the town's trail map shows.
+        // With both trails ridden the sheriff draws the last stand on the map, and the town's trail map shows.
         [Fact]
         public void TownMapShowsTheTrails()
         {
@@ -209,7 +209,7 @@ namespace Rogue.Tests
             Assert.DoesNotContain("The Hollow Road", Play.Screen);
         }
 
-        // J18: the stones list the old runs as kept, newest first, nine to a page, and the pager turns.
+        // The stones list the old runs as kept, newest first, nine to a page, and the pager turns.
         [Fact]
         public void GraveyardListsOldRunsAndPages()
         {
@@ -243,7 +243,7 @@ namespace Rogue.Tests
             Assert.DoesNotContain("The Graveyard", Play.Screen);
         }
 
-        // J18: a run that ends goes on top of the stones; the oldest fall off past sixty.
+        // A run that ends goes on top of the stones; the oldest fall off past sixty.
         [Fact]
         public void AnEndedRunGoesOnTopOfTheStones()
         {
@@ -259,7 +259,7 @@ namespace Rogue.Tests
             Assert.Equal("Forfeited", runs[1].how);
         }
 
-        // J19: the trailhead opens hero select; the difficulty and the kit picked there are kept, and the ride starts on
+        // The trailhead opens hero select; the difficulty and the kit picked there are kept, and the ride starts on
         // floor 0.
         [Fact]
         public void RideOutKeepsHeroLoadoutAndDifficulty()
@@ -284,7 +284,7 @@ namespace Rogue.Tests
             Assert.Equal(2, PlayerPrefs.GetInt("difficulty", 1));
         }
 
-        // J19: a rider met in the street can be picked to ride out next; the town is rebuilt around him, and the E that
+        // A rider met in the street can be picked to ride out next; the town is rebuilt around him, and the E that
         // called him is not pressed again in the new town.
         [Fact]
         public void RiderInTownSwapsTheHero()
