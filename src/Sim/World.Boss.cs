@@ -33,11 +33,11 @@ namespace Rogue.Sim
                     // e.counter == 0 marks the first tick of the pattern. Setting it to 1 keeps
                     // the telegraph from restarting every frame.
                     if (e.counter == 0) { e.counter = 1; Tele(e, .6f, true); }
-                    // n shots, spaced one ReloadSweetStart apart after the 0.6 s wind-up. Phase
+                    // n shots, spaced 0.45 s apart after the 0.6 s wind-up. Phase
                     // raises both the shot count and the last EnemyFire argument.
-                    for (int i = 0; i < n; i++) if (AtT(.6f + i * ReloadSweetStart)) { e.telegraph = false; EnemyFire(e, aimP, 1, 0, 7 + ph, true); }
+                    for (int i = 0; i < n; i++) if (AtT(.6f + i * .45f)) { e.telegraph = false; EnemyFire(e, aimP, 1, 0, 7 + ph, true); }
                     // Ends half a second after the last shot.
-                    return e.t > .6f + n * ReloadSweetStart + .5f;
+                    return e.t > .6f + n * .45f + .5f;
                 }
                 case 115:
                     if (e.counter == 0) { e.counter = 1; Tele(e, .8f, true); }
@@ -58,7 +58,7 @@ namespace Rogue.Sim
                                 // from here. Counter 2 selects that check.
                                 e.counter = 2; e.t = 10;
                             }
-                            else if (e.t > FootLane) { e.counter = 3; e.t = 20; }
+                            else if (e.t > 2.1f) { e.counter = 3; e.t = 20; }
                         }
                         return false;
                     }
@@ -79,7 +79,7 @@ namespace Rogue.Sim
                         // Slides only between 0.35 and 0.75 s of each 0.8 s slot.
                         if (e.t > t0 + .35f && e.t < t0 + .75f) Move(ref e.pos, e.target * 8.5f * dt, e.r);
                         // Fires once at each of the two offsets inside every dodge slot.
-                        if (AtT(t0 + ReloadSweetStart) || AtT(t0 + TrapArmTime)) { e.telegraph = false; EnemyFire(e, aimP, 3, 26, 9, true); }
+                        if (AtT(t0 + .45f) || AtT(t0 + .7f)) { e.telegraph = false; EnemyFire(e, aimP, 3, 26, 9, true); }
                     }
                     // Example: reps 2 gives 2.0 s, reps 1 gives 1.2 s.
                     return e.t > .8f * reps + .4f;
@@ -92,7 +92,7 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         for (int s = -1; s <= 1; s += 2)
                             for (int i = 0; i < 4; i++)
-                                Bul(torso, Rot(aimP, s * (LongRifle + i * 6)), 7, SheriffPace, null).curve = -s * Hatchets;
+                                Bul(torso, Rot(aimP, s * (62 + i * 6)), 7, 3.6f, null).curve = -s * 58;
                         Emit(Ev.EnemyShot, torso, aimP, 8);
                     }
                     return e.t > (ph >= 2 ? 1.8f : 1.3f);
@@ -108,24 +108,24 @@ namespace Rogue.Sim
                         {
                             // Four secondary charges around the landing point, spaced by a
                             // constant with ±15 degrees of jitter, at 2.4 units out.
-                            var p = e.target + Rot(Vector2.right, PillarFire + i * BrandingIron + rng.Range(-15f, 15f)) * 2.4f;
+                            var p = e.target + Rot(Vector2.right, 45 + i * 90 + rng.Range(-15f, 15f)) * 2.4f;
                             // Points too close to the room edge are dropped, so fewer than four
                             // may spawn.
-                            if (room.Contains(p, .5f)) bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = e.target, to = p, dur = ReloadSweetStart, fuse = .55f, radius = 1.3f, dmg = 0 });
+                            if (room.Contains(p, .5f)) bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = e.target, to = p, dur = .45f, fuse = .55f, radius = 1.3f, dmg = 0 });
                         }
                     }
                     return e.t > 3;
                 }
                 case 43:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); e.target = aimP; }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); e.target = aimP; }
                     // e.t2 acts as a refire cooldown. A volley goes out whenever it has run out,
                     // which is about every 0.1 s.
-                    if (e.t > ReloadSweetStart && e.t < 2.45f && e.t2 <= 0)
+                    if (e.t > .45f && e.t < 2.45f && e.t2 <= 0)
                     {
                         e.telegraph = false; e.t2 = .1f;
                         // Two spirals turn at different rates (170 and -95 degrees per second) in
                         // opposite directions, so their gaps keep shifting.
-                        float ang = (e.t - ReloadSweetStart) * 170, ang2 = -(e.t - ReloadSweetStart) * 95;
+                        float ang = (e.t - .45f) * 170, ang2 = -(e.t - .45f) * 95;
                         // Each spiral has two arms 180 degrees apart, and the slower one is offset
                         // 90 degrees.
                         for (int i = 0; i < 2; i++) { Bul(torso, Rot(e.target, ang + i * 180), 6.2f, 4, null); Bul(torso, Rot(e.target, ang2 + 90 + i * 180), 4.6f, 4, null); }
@@ -144,12 +144,12 @@ namespace Rogue.Sim
                         for (int i = 0; i < n; i++) { var b = Bul(torso, Rot(aimP, Mathf.Lerp(-80, 80, i / (float)(n - 1))), 4.2f, 4.6f, "pellet"); b.seekT = 1.3f; }
                         Emit(Ev.EnemyShot, torso, aimP, n);
                     }
-                    return e.t > RattleRing;
+                    return e.t > 1.7f;
                 case 45:
                 {
                     if (e.counter == 0)
                     {
-                        e.counter = 1; Tele(e, EnterGrace, false);
+                        e.counter = 1; Tele(e, .3f, false);
                         var cells = new List<Vector2> { P };
                         // A plus shape of 9 cells: the player cell plus arms 1 and 2 units long.
                         for (int ring = 1; ring <= 2; ring++) { cells.Add(P + Vector2.right * ring); cells.Add(P + Vector2.left * ring); cells.Add(P + Vector2.up * ring); cells.Add(P + Vector2.down * ring); }
@@ -167,7 +167,7 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         // The safe column is clamped inward, so the gap always lies fully inside
                         // the room.
-                        float cx = Mathf.Clamp(P.x, room.rect.xMin + CampTime, room.rect.xMax - CampTime);
+                        float cx = Mathf.Clamp(P.x, room.rect.xMin + 1.5f, room.rect.xMax - 1.5f);
                         for (float wx = room.rect.xMin + .4f; wx <= room.rect.xMax - .4f; wx += .62f)
                         {
                             // Leaves a lane about 2.5 units wide around the clamped player x.
@@ -175,14 +175,14 @@ namespace Rogue.Sim
                             // Each column fires from both the top and bottom walls toward the
                             // middle.
                             Vector2 a = Inward(new Vector2(wx, room.rect.yMax - .5f), Vector2.down), b2 = Inward(new Vector2(wx, room.rect.yMin + .5f), Vector2.up);
-                            if (!SolidAt(a)) Bul(a, Vector2.down, SheriffPace, 7, null);
-                            if (!SolidAt(b2)) Bul(b2, Vector2.up, SheriffPace, 7, null);
+                            if (!SolidAt(a)) Bul(a, Vector2.down, 3.6f, 7, null);
+                            if (!SolidAt(b2)) Bul(b2, Vector2.up, 3.6f, 7, null);
                         }
                         Emit(Ev.EnemyShot, torso, Vector2.up, 10);
                     }
                     return e.t > (ph >= 2 ? 3.2f : 2.2f);
                 case 47:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Deputies! Earn your pay!");
                         var ds = room.doors;
@@ -192,18 +192,18 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.1f;
                 case 48:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, CampTime, true); e.t3 = 0; }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 1.5f, true); e.t3 = 0; }
                     // Before 1.25 s the mark follows the player and blinks a hazard every
-                    // EnterGrace. After that the target is frozen.
+                    // 0.3 s. After that the target is frozen.
                     if (e.t < 1.25f)
                     {
                         e.target = P;
                         e.t3 -= dt;
-                        if (e.t3 <= 0) { e.t3 = EnterGrace; Emit(Ev.Target, P, Vector2.zero, .35f); }
+                        if (e.t3 <= 0) { e.t3 = .3f; Emit(Ev.Target, P, Vector2.zero, .35f); }
                     }
-                    if (AtT(1.25f)) Emit(Ev.Target, e.target, Vector2.zero, ReloadSweetStart);
+                    if (AtT(1.25f)) Emit(Ev.Target, e.target, Vector2.zero, .45f);
                     for (int i = 0; i < 3; i++)
-                        if (AtT(RattleRing + i * .12f))
+                        if (AtT(1.7f + i * .12f))
                         {
                             e.telegraph = false;
                             // The aim point is lifted half a unit above the frozen mark.
@@ -215,16 +215,16 @@ namespace Rogue.Sim
                     return e.t > 2.3f;
                 case 49:
                 {
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, true); e.target = aimP; }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, true); e.target = aimP; }
                     // Phase 2 and up doubles the volley to 12 shots.
                     for (int i = 0; i < (ph >= 2 ? 12 : 6); i++)
-                        if (AtT(ReloadSweetStart + i * .1f))
+                        if (AtT(.45f + i * .1f))
                         {
                             e.telegraph = false;
-                            // The first six shots step outward. The rest use Wall - i, so the
+                            // The first six shots step outward. The rest use 11 - i, so the
                             // second half walks back over the same angles.
-                            int k = i < 6 ? i : Wall - i;
-                            Vector2 d = Rot(e.target, -40 + k * Stampede);
+                            int k = i < 6 ? i : 11 - i;
+                            Vector2 d = Rot(e.target, -40 + k * 16);
                             Bul(torso + d * .4f, d, 11.5f, 3, null);
                             Emit(Ev.EnemyShot, torso, d, 1);
                         }
@@ -243,11 +243,11 @@ namespace Rogue.Sim
                         }
                     return e.t > 1.9f;
                 case 51:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         for (int i = 0; i < 5; i++)
                         {
-                            Vector2 c = torso + Rot(aimP, -60 + i * Akimbo) * CampTime;
+                            Vector2 c = torso + Rot(aimP, -60 + i * 30) * 1.5f;
                             // Wait grows by 0.22 s per card, so they launch one after another.
                             // Adding the wait to life keeps the full flight time after launch.
                             if (!SolidAt(c)) { var b = Bul(c, aimP, 12, 4, "card"); b.wait = .55f + i * .22f; b.life += b.wait; b.reaim = true; }
@@ -255,24 +255,24 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.9f;
                 case 52:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); }
-                    if (AtT(ReloadSweetStart))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); }
+                    if (AtT(.45f))
                     {
                         e.telegraph = false;
                         // Random spread of ±55 degrees. Negative accel slows the pellets down as
                         // they travel.
-                        for (int i = 0; i < 4 + ph; i++) { var b = Bul(torso, Rot(aimP, rng.Range(-55f, 55f)), rng.Range(4.5f, 7f), 5.5f, "pellet"); b.accel = -3.2f; b.r = EnterGrace; }
+                        for (int i = 0; i < 4 + ph; i++) { var b = Bul(torso, Rot(aimP, rng.Range(-55f, 55f)), rng.Range(4.5f, 7f), 5.5f, "pellet"); b.accel = -3.2f; b.r = .3f; }
                         Emit(Ev.Throw, torso, aimP, 0, "bottle");
                     }
                     return e.t > 1.4f;
                 case 53:
                     if (e.counter == 0) { e.counter = 1; Tele(e, .5f, true); }
-                    if (e.t < ReloadSweetStart) e.aim = toP;
+                    if (e.t < .45f) e.aim = toP;
                     if (e.t > .5f && e.t < .8f) { e.telegraph = false; Move(ref e.pos, e.aim * 13 * dt, e.r); }
                     if (AtT(.85f))
                     {
                         MeleeArc(e, e.aim, 1.9f, 180);
-                        for (int i = 0; i < 8; i++) Bul(torso, Rot(Vector2.right, i * PillarFire + TripleCharge), 5.5f, 3, "pellet");
+                        for (int i = 0; i < 8; i++) Bul(torso, Rot(Vector2.right, i * 45 + 22), 5.5f, 3, "pellet");
                     }
                     return e.t > 1.6f;
                 case 54:
@@ -280,14 +280,14 @@ namespace Rogue.Sim
                     {
                         for (int i = 0; i < 12; i++)
                         {
-                            Vector2 c = torso + Rot(Vector2.right, i * Akimbo) * 2.2f;
+                            Vector2 c = torso + Rot(Vector2.right, i * 30) * 2.2f;
                             if (!SolidAt(c)) { var b = Bul(c, Vector2.right, 8.5f, 4, "gold"); b.wait = .75f + i * .06f; b.life += b.wait; b.reaim = true; }
                         }
                     }
-                    return e.t > FootLane;
+                    return e.t > 2.1f;
                 case 55:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); }
-                    if (AtT(ReloadSweetStart))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); }
+                    if (AtT(.45f))
                     {
                         e.telegraph = false;
                         Emit(Ev.Slam, e.pos);
@@ -296,7 +296,7 @@ namespace Rogue.Sim
                         for (int i = 0; i < n; i++)
                         {
                             Vector2 c = e.pos + Rot(Vector2.right, baseDir + i * 360f / n) * rng.Range(2.4f, 3.3f);
-                            if (room.Contains(c, .4f) && !SolidAt(c)) DropRock(c, TrapArmTime + i * .04f);
+                            if (room.Contains(c, .4f) && !SolidAt(c)) DropRock(c, .7f + i * .04f);
                         }
                     }
                     return e.t > 1.6f;
@@ -306,9 +306,9 @@ namespace Rogue.Sim
                     // time inside the current slot.
                     int k = Mathf.Min(3, (int)(e.t / .55f));
                     float lt = e.t - k * .55f;
-                    // counter <= k starts each slot once. Dashes alternate between Rally and -32
+                    // counter <= k starts each slot once. Dashes alternate between 32 and -32
                     // degrees off the player line.
-                    if (e.counter <= k) { e.counter = k + 1; Tele(e, .2f, true); e.aim = Rot(toP, k % 2 == 0 ? Rally : -32); }
+                    if (e.counter <= k) { e.counter = k + 1; Tele(e, .2f, true); e.aim = Rot(toP, k % 2 == 0 ? 32 : -32); }
                     // Moves only between 0.2 and 0.5 s of each slot, after its own short
                     // telegraph.
                     if (lt > .2f && lt < .5f) { e.telegraph = false; Move(ref e.pos, e.aim * 11.5f * dt, e.r); }
@@ -328,8 +328,8 @@ namespace Rogue.Sim
                             Emit(Ev.Slam, e.pos);
                             for (int i = 0; i < 4; i++)
                             {
-                                // Four lines; the second landing rotates them by PillarFire.
-                                Vector2 d = Rot(Vector2.right, i * BrandingIron + r * PillarFire);
+                                // Four lines; the second landing rotates them by 45 degrees.
+                                Vector2 d = Rot(Vector2.right, i * 90 + r * 45);
                                 for (int k = 1; k <= 7; k++)
                                 {
                                     Vector2 c = e.pos + d * k;
@@ -343,18 +343,18 @@ namespace Rogue.Sim
                         }
                     return e.t > 2.6f;
                 case 58:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); }
                     // This pattern's second throw comes from phase 1, not phase 2.
-                    if (AtT(ReloadSweetStart) || (ph >= 1 && AtT(.9f)))
+                    if (AtT(.45f) || (ph >= 1 && AtT(.9f)))
                     {
                         e.telegraph = false;
                         // Two hatchets at ±50 degrees, curving back toward the centre.
-                        for (int s = -1; s <= 1; s += 2) { var b = Bul(torso, Rot(aimP, s * 50), 8, 3, "hatchet"); b.curve = -s * LaughingGas; b.r = .26f; }
+                        for (int s = -1; s <= 1; s += 2) { var b = Bul(torso, Rot(aimP, s * 50), 8, 3, "hatchet"); b.curve = -s * 52; b.r = .26f; }
                         Emit(Ev.Throw, torso, aimP, 0, "hatchet");
                     }
-                    return e.t > CampTime;
+                    return e.t > 1.5f;
                 case 59:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f, "*a sharp whistle*", 0xFFFFC080);
                         CallIn(e, "wolf", 2, i => P + Rot(toP, i == 0 ? 90 : -90) * 3f);
@@ -367,8 +367,8 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         for (int i = 0; i < 12; i++)
                         {
-                            Vector2 c = e.target + Rot(Vector2.right, i * Akimbo) * 2.6f;
-                            if (!SolidAt(c)) { var b = Bul(c, e.target - c, 3, 2.4f, "bola"); b.root = true; b.wait = ReloadSweetStart; b.life += b.wait; }
+                            Vector2 c = e.target + Rot(Vector2.right, i * 30) * 2.6f;
+                            if (!SolidAt(c)) { var b = Bul(c, e.target - c, 3, 2.4f, "bola"); b.root = true; b.wait = .45f; b.life += b.wait; }
                         }
                         Emit(Ev.Throw, torso, aimP, 0, "net");
                     }
@@ -381,7 +381,7 @@ namespace Rogue.Sim
                     if (e.counter == 1)
                     {
                         Walk(e, P - toP * 1.6f, 8.5f, dt);
-                        if (e.t > .95f) { e.counter = 2; Emit(Ev.Target, e.pos, Vector2.zero, ReloadSweetStart); }
+                        if (e.t > .95f) { e.counter = 2; Emit(Ev.Target, e.pos, Vector2.zero, .45f); }
                     }
                     if (e.counter == 2 && e.t > 1.4f) { e.counter = 3; e.hidden = false; MeleeArc(e, toP, 2.2f, 90); }
                     // Hidden is cleared again on exit, so the boss can never leave this pattern
@@ -397,7 +397,7 @@ namespace Rogue.Sim
                     {
                         e.telegraph = false;
                         // Centre slug is faster and wider. The two flank shots sit 9 degrees out.
-                        Bul(torso + e.aim * .4f, e.aim, 19, 3, "slug").r = PurseChance;
+                        Bul(torso + e.aim * .4f, e.aim, 19, 3, "slug").r = .24f;
                         Bul(torso, Rot(e.aim, 9), 14, 3, null);
                         Bul(torso, Rot(e.aim, -9), 14, 3, null);
                         Emit(Ev.EnemyShot, torso, e.aim, 3);
@@ -415,7 +415,7 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.3f;
                 case 64:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Loose the dogs!");
                         CallIn(e, "hound", 2, i => e.pos + perp * (i == 0 ? 1.5f : -1.5f));
@@ -427,10 +427,10 @@ namespace Rogue.Sim
                         e.counter = 1; Tele(e, .4f, false); e.target = P;
                         // gap and the slot after it (wrapping with modulo) stay empty, leaving an
                         // opening in the ring.
-                        int gap = rng.Range(0, Leap);
-                        for (int i = 0; i < Leap; i++)
+                        int gap = rng.Range(0, 14);
+                        for (int i = 0; i < 14; i++)
                         {
-                            if (i == gap || i == (gap + 1) % Leap) continue;
+                            if (i == gap || i == (gap + 1) % 14) continue;
                             Vector2 c = P + Rot(Vector2.right, i * 360f / 14f) * 3f;
                             if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .8f, fire = true }); Emit(Ev.Target, c, Vector2.zero, .8f); }
                         }
@@ -460,16 +460,16 @@ namespace Rogue.Sim
                         {
                             Vector2 c = P + (i == 0 ? Vector2.zero : Rot(Vector2.right, rng.Range(0f, 360f)) * rng.Range(1.2f, 2.6f));
                             float dist = (c - torso).magnitude;
-                            // dist/7 is the flight time at speed 7, with EnterGrace as the floor.
+                            // dist/7 is the flight time at speed 7, with 0.3 as the floor.
                             // Dividing by 0.9 adds about 11 percent. Example: dist 3.5 gives
                             // 0.5/0.9 ≈ 0.56 s.
-                            Bul(torso, c - torso, 7, Mathf.Max(EnterGrace, dist / 7f) / .9f, "bottle").split = 6 + ph;
+                            Bul(torso, c - torso, 7, Mathf.Max(.3f, dist / 7f) / .9f, "bottle").split = 6 + ph;
                         }
                         Emit(Ev.Throw, torso, aimP, 0, "bottle");
                     }
                     return e.t > 1.6f;
                 case 68:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Hobbs! See this gentleman out.");
                         CallIn(e, "butler", 2, i => e.pos - toP * 1.5f + perp * (i == 0 ? 1f : -1f));
@@ -492,8 +492,8 @@ namespace Rogue.Sim
                     if (e.t < 1.1f) e.air = 0;
                     // Two rings; the second is turned 11.25 degrees so its bullets fill the gaps
                     // of the first.
-                    if (AtT(1.1f)) { RingBurst(torso, Stampede, 1, true, 5.5f, 0); Emit(Ev.EnemyShot, torso, Vector2.right, 16); }
-                    if (AtT(1.45f)) RingBurst(torso, Stampede, 1, true, 5.5f, 11.25f);
+                    if (AtT(1.1f)) { RingBurst(torso, 16, 1, true, 5.5f, 0); Emit(Ev.EnemyShot, torso, Vector2.right, 16); }
+                    if (AtT(1.45f)) RingBurst(torso, 16, 1, true, 5.5f, 11.25f);
                     return e.t > 2;
                 case 71:
                 {
@@ -512,14 +512,14 @@ namespace Rogue.Sim
                             {
                                 if (Mathf.Abs(a - gap) < .8f) continue;
                                 Vector2 c = e.target + along * a + across * side * 2.4f;
-                                if (room.Contains(c, EnterGrace) && !SolidAt(c)) { var b = Bul(c, -across * side, 3, 2.2f, "spike"); b.wait = .8f; b.life += b.wait; }
+                                if (room.Contains(c, .3f) && !SolidAt(c)) { var b = Bul(c, -across * side, 3, 2.2f, "spike"); b.wait = .8f; b.life += b.wait; }
                             }
                         }
                     }
                     return e.t > 2.3f;
                 }
                 case 72:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Gentlemen, earn your wages.");
                         CallIn(e, "pinkerton", 2, i => e.pos + Rot(toP, i == 0 ? 60 : -60) * 1.8f);
@@ -527,17 +527,17 @@ namespace Rogue.Sim
                     return e.t > 1.1f;
                 case 73:
                     if (e.counter == 0) { e.counter = 1; Tele(e, .4f, false); Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "Have some money, friend!", 0xFFFFC080); }
-                    if (AtT(.4f) || (ph >= 2 && AtT(RattleRing)))
+                    if (AtT(.4f) || (ph >= 2 && AtT(1.7f)))
                     {
                         e.telegraph = false;
                         // The gap is offset randomly from the player and then clamped inside the
                         // room.
-                        float gapX = Mathf.Clamp(P.x + rng.Range(-1.5f, CampTime), room.rect.xMin + CampTime, room.rect.xMax - CampTime);
+                        float gapX = Mathf.Clamp(P.x + rng.Range(-1.5f, 1.5f), room.rect.xMin + 1.5f, room.rect.xMax - 1.5f);
                         for (float x = room.rect.xMin + .5f; x <= room.rect.xMax - .5f; x += 1.05f)
                         {
                             if (Mathf.Abs(x - gapX) < 1.2f) continue;
                             Vector2 c = Inward(new Vector2(x, room.rect.yMax - .5f), Vector2.down);
-                            if (!SolidAt(c)) { var b = Bul(c, Vector2.down, 5, 6, "gold"); b.wait = rng.Range(.2f, TrapArmTime); b.life += b.wait; }
+                            if (!SolidAt(c)) { var b = Bul(c, Vector2.down, 5, 6, "gold"); b.wait = rng.Range(.2f, .7f); b.life += b.wait; }
                         }
                     }
                     return e.t > (ph >= 2 ? 3f : 2f);
@@ -576,13 +576,13 @@ namespace Rogue.Sim
                             }
                         }
                     }
-                    return e.t > FootLane;
+                    return e.t > 2.1f;
                 case 76:
                     if (AtT(.4f))
                     {
                         // The wid tag marks these bullets so the later pass can find them. The
                         // strong deceleration parks them around the boss.
-                        for (int i = 0; i < Stampede; i++) { var b = Bul(torso, Rot(Vector2.right, i * 22.5f), 8.5f, 5, "gold"); b.accel = -10; b.wid = "crash"; }
+                        for (int i = 0; i < 16; i++) { var b = Bul(torso, Rot(Vector2.right, i * 22.5f), 8.5f, 5, "gold"); b.accel = -10; b.wid = "crash"; }
                         Emit(Ev.EnemyShot, torso, Vector2.right, 16);
                     }
                     if (AtT(1.4f))
@@ -600,17 +600,17 @@ namespace Rogue.Sim
                             Move(ref e.pos, toP * .9f, e.r);
                             MeleeArc(e, toP, 2, 70);
                         }
-                    return e.t > RattleRing;
+                    return e.t > 1.7f;
                 case 78:
                     if (e.counter == 0)
                     {
                         e.counter = 1; Tele(e, .4f, false);
-                        int gap = rng.Range(0, Stampede);
-                        for (int i = 0; i < Stampede; i++)
+                        int gap = rng.Range(0, 16);
+                        for (int i = 0; i < 16; i++)
                         {
                             // Three slots stay empty: gap, the slot after it, and one eight slots
                             // around the ring.
-                            if (i == gap || i == (gap + 1) % Stampede || i == (gap + 8) % Stampede) continue;
+                            if (i == gap || i == (gap + 1) % 16 || i == (gap + 8) % 16) continue;
                             Vector2 c = P + Rot(Vector2.right, i * 22.5f) * 5f;
                             if (!SolidAt(c)) { var b = Bul(c, P - c, 3.2f, 2.2f, null); b.wait = .6f; b.life += b.wait; }
                         }
@@ -631,7 +631,7 @@ namespace Rogue.Sim
                         {
                             // The first impact lands on the player. The others are scattered at
                             // 1.6 to 2.8 units with jitter.
-                            Vector2 c = i == 0 ? P : P + Rot(Vector2.right, i * HiredGuns + rng.Range(-15f, 15f)) * rng.Range(1.6f, 2.8f);
+                            Vector2 c = i == 0 ? P : P + Rot(Vector2.right, i * 72 + rng.Range(-15f, 15f)) * rng.Range(1.6f, 2.8f);
                             if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .12f, ring = 4 }); Emit(Ev.Target, c, Vector2.zero, .9f + i * .12f); }
                         }
                     }
@@ -653,12 +653,12 @@ namespace Rogue.Sim
                     if (AtT(.4f))
                     {
                         e.telegraph = false;
-                        bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, from = torso, to = e.target, dur = TrapArmTime });
+                        bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, from = torso, to = e.target, dur = .7f });
                         for (int i = 0; i < 6; i++)
                         {
-                            // Six fire cells in a ring of radius RattleRing around the thrown
+                            // Six fire cells in a ring of radius 1.7 around the thrown
                             // bottle.
-                            Vector2 c = e.target + Rot(Vector2.right, i * ThrowNet) * RattleRing;
+                            Vector2 c = e.target + Rot(Vector2.right, i * 60) * 1.7f;
                             if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = 1.3f, fire = true }); Emit(Ev.Target, c, Vector2.zero, 1.3f); }
                         }
                     }
@@ -674,7 +674,7 @@ namespace Rogue.Sim
                     {
                         e.counter = 3; e.hidden = false; Emit(Ev.Slam, e.pos);
                         MeleeArc(e, toP, 1.8f, 180);
-                        for (int i = 0; i < 10; i++) Bul(torso, Rot(Vector2.right, i * 36 + FishHook), 6.5f, 3, "rock");
+                        for (int i = 0; i < 10; i++) Bul(torso, Rot(Vector2.right, i * 36 + 18), 6.5f, 3, "rock");
                     }
                     if (e.t > 2.4f) { e.hidden = false; return true; }
                     return false;
@@ -687,7 +687,7 @@ namespace Rogue.Sim
                         Emit(Ev.Slam, e.pos);
                         for (int s = -1; s <= 1; s++)
                         {
-                            Vector2 d = Rot(e.aim, s * Akimbo);
+                            Vector2 d = Rot(e.aim, s * 30);
                             for (int k = 1; k <= 9; k++)
                             {
                                 Vector2 c = e.pos + d * (k * .9f);
@@ -696,11 +696,11 @@ namespace Rogue.Sim
                             }
                         }
                     }
-                    return e.t > RattleRing;
+                    return e.t > 1.7f;
                 case 85:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, true); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, true); }
                     if (e.t < .4f) e.aim = aimP;
-                    if (AtT(ReloadSweetStart))
+                    if (AtT(.45f))
                     {
                         e.telegraph = false;
                         var b = Bul(torso, e.aim, 5.2f, 2.3f, "dynamite");
@@ -719,11 +719,11 @@ namespace Rogue.Sim
                         {
                             // A wavy trail of up to seven charges toward the player. It ends at
                             // the first point outside the room or on solid ground.
-                            Vector2 c = e.pos + toP * (1.4f + k * 1.25f) + perp * Mathf.Sin(k * 1.3f) * TrapArmTime;
+                            Vector2 c = e.pos + toP * (1.4f + k * 1.25f) + perp * Mathf.Sin(k * 1.3f) * .7f;
                             if (!room.Contains(c, .4f) || SolidAt(c)) break;
                             // Fuse grows by 0.2 per charge, so the trail goes off from near to
                             // far.
-                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = torso, to = c, dur = ReloadSweetStart, fuse = .35f + k * .2f, radius = 1.3f, dmg = 0 });
+                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = torso, to = c, dur = .45f, fuse = .35f + k * .2f, radius = 1.3f, dmg = 0 });
                         }
                     }
                     return e.t > 2.5f;
@@ -748,12 +748,12 @@ namespace Rogue.Sim
                         float baseDir = rng.Range(0f, 360f);
                         // Three charges 120 degrees apart at a random base angle, 1.8 units from
                         // the player.
-                        for (int i = 0; i < 3; i++) { Vector2 c = P + Rot(Vector2.right, baseDir + i * 120) * 1.8f; if (room.Contains(c, .4f) && !SolidAt(c)) bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = c + Vector2.up * .2f, to = c, dur = .05f, fuse = 1.25f, radius = CampTime, dmg = 0 }); }
+                        for (int i = 0; i < 3; i++) { Vector2 c = P + Rot(Vector2.right, baseDir + i * 120) * 1.8f; if (room.Contains(c, .4f) && !SolidAt(c)) bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = c + Vector2.up * .2f, to = c, dur = .05f, fuse = 1.25f, radius = 1.5f, dmg = 0 }); }
                         e.target = RandomFloorIn(room, 2f);
                     }
-                    if (e.t < CampTime) Walk(e, e.target, 9, dt);
-                    // Visible again after 1.6 s, but the pattern runs until FootLane.
-                    if (e.t > 1.6f) { e.hidden = false; return e.t > FootLane; }
+                    if (e.t < 1.5f) Walk(e, e.target, 9, dt);
+                    // Visible again after 1.6 s, but the pattern runs until 2.1 s.
+                    if (e.t > 1.6f) { e.hidden = false; return e.t > 2.1f; }
                     return false;
                 }
                 case 89:
@@ -761,14 +761,14 @@ namespace Rogue.Sim
                     {
                         e.counter = 1; e.target = e.pos;
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.4f, "Run, dearie.", 0xFFFF9070);
-                        Emit(Ev.Lane, e.target, Vector2.zero, FootLane);
-                        Emit(Ev.Target, e.target, Vector2.zero, FootLane);
+                        Emit(Ev.Lane, e.target, Vector2.zero, 2.1f);
+                        Emit(Ev.Target, e.target, Vector2.zero, 2.1f);
                         // A charge with a fuse of 99 serves as a visual marker that never goes off
                         // by itself.
                         bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = e.pos + Vector2.up * .2f, to = e.pos, dur = .05f, fuse = 99, radius = .1f, dmg = 0 });
                     }
                     if (e.t < 1.9f) Move(ref e.pos, -toP * 3.5f * dt, e.r);
-                    if (AtT(FootLane))
+                    if (AtT(2.1f))
                     {
                         // The marker is found by its landing point and its huge fuse, then removed
                         // just before the real blast.
@@ -776,16 +776,16 @@ namespace Rogue.Sim
                         Emit(Ev.Explosion, e.target, Vector2.zero, 4.2f);
                         // The damage check uses the marker position, not the boss's current
                         // position.
-                        if ((P - e.target).magnitude < SheriffPace) HurtPlayer(1, e.target);
+                        if ((P - e.target).magnitude < 3.6f) HurtPlayer(1, e.target);
                         // Loops over a snapshot of props while damaging them.
                         foreach (var p in props.ToArray())
                             if (p.destructible && p.Overlaps(e.target, 3.4f)) DamageProp(p, 999);
                     }
                     return e.t > 2.6f;
                 case 90:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, true); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, true); }
                     if (e.t < .4f) e.aim = toP;
-                    if (e.t > ReloadSweetStart && e.t < .8f)
+                    if (e.t > .45f && e.t < .8f)
                     {
                         e.telegraph = false;
                         Move(ref e.pos, e.aim * 12 * dt, e.r);
@@ -864,8 +864,8 @@ namespace Rogue.Sim
                     }
                     return e.t > 1.6f;
                 case 94:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); }
-                    if (AtT(ReloadSweetStart))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); }
+                    if (AtT(.45f))
                     {
                         e.telegraph = false;
                         for (int i = 0; i < 3 + ph; i++)
@@ -922,10 +922,10 @@ namespace Rogue.Sim
                         // indexes them modulo 4.
                         Vector2 corner = new[]
                         {
-                            new Vector2(rect.xMin + CampTime, rect.yMin + CampTime),
-                            new Vector2(rect.xMax - CampTime, rect.yMin + CampTime),
-                            new Vector2(rect.xMax - CampTime, rect.yMax - CampTime),
-                            new Vector2(rect.xMin + CampTime, rect.yMax - CampTime),
+                            new Vector2(rect.xMin + 1.5f, rect.yMin + 1.5f),
+                            new Vector2(rect.xMax - 1.5f, rect.yMin + 1.5f),
+                            new Vector2(rect.xMax - 1.5f, rect.yMax - 1.5f),
+                            new Vector2(rect.xMin + 1.5f, rect.yMax - 1.5f),
                         }[(int)e.t3 % 4];
                         // Moves on to the next corner on arrival or when blocked, so the boss
                         // never sticks.
@@ -933,7 +933,7 @@ namespace Rogue.Sim
                         if (e.t2 <= 0)
                         {
                             e.t2 = .16f;
-                            var b = Bul(e.pos + Vector2.up * EnterGrace, P - e.pos, 2.6f, 3.5f, "pellet");
+                            var b = Bul(e.pos + Vector2.up * .3f, P - e.pos, 2.6f, 3.5f, "pellet");
                             b.wait = .55f;
                             b.life += b.wait;
                             b.reaim = true;
@@ -952,15 +952,15 @@ namespace Rogue.Sim
                             if (room.Contains(c, .4f) && !SolidAt(c)) { falling.Add(new Falling { pos = c, t = .9f + i * .2f, ring = 8 }); Emit(Ev.Target, c, Vector2.zero, .9f + i * .2f); }
                         }
                     }
-                    return e.t > RattleRing;
+                    return e.t > 1.7f;
                 case 99:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); e.target = aimP; }
-                    if (e.t > ReloadSweetStart && e.t < .85f && e.t2 <= 0)
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); e.target = aimP; }
+                    if (e.t > .45f && e.t < .85f && e.t2 <= 0)
                     {
                         e.telegraph = false;
                         e.t2 = .025f;
                         // A 150-degree sweep over 0.4 s, one shot every 0.025 s.
-                        float ang = Mathf.Lerp(-75, 75, (e.t - ReloadSweetStart) / .4f);
+                        float ang = Mathf.Lerp(-75, 75, (e.t - .45f) / .4f);
                         Bul(torso, Rot(e.target, ang), 9, .55f, null);
                     }
                     if (ph >= 2 && e.t > 1 && e.t < 1.4f && e.t2 <= 0)
@@ -970,15 +970,15 @@ namespace Rogue.Sim
                         float ang = Mathf.Lerp(75, -75, (e.t - 1) / .4f);
                         Bul(torso, Rot(e.target, ang), 9, .55f, null);
                     }
-                    return e.t > (ph >= 2 ? RattleRing : 1.2f);
+                    return e.t > (ph >= 2 ? 1.7f : 1.2f);
                 case 100:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         // The centre sits up to 3 units from the boss toward the player.
                         Vector2 center = Vector2.MoveTowards(torso, Torso, 3f);
                         for (int i = 0; i < 8; i++)
                         {
-                            Vector2 d = Rot(Vector2.right, i * PillarFire);
+                            Vector2 d = Rot(Vector2.right, i * 45);
                             Vector2 c = center + d * 1.2f;
                             // Tangent velocity plus a strong curve makes the ring orbit until it
                             // is released at 1.6 s.
@@ -1000,7 +1000,7 @@ namespace Rogue.Sim
                             e.telegraph = false;
                             float x = e.from.x > 0 ? room.rect.xMin + .5f : room.rect.xMax - .5f;
                             // Each of the three waves gets a new random gap about 1.7 units wide.
-                            float gapY = rng.Range(room.rect.yMin + CampTime, room.rect.yMax - CampTime);
+                            float gapY = rng.Range(room.rect.yMin + 1.5f, room.rect.yMax - 1.5f);
                             for (float y = room.rect.yMin + .4f; y <= room.rect.yMax - .4f; y += .6f)
                             {
                                 if (Mathf.Abs(y - gapY) < .85f) continue;
@@ -1010,20 +1010,20 @@ namespace Rogue.Sim
                         }
                     return e.t > 2.6f;
                 case 104:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, true); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, true); }
                     for (int i = 0; i < 2; i++)
-                        if (AtT(ReloadSweetStart + i * .5f))
+                        if (AtT(.45f + i * .5f))
                         {
                             e.telegraph = false;
-                            // A sudden lunge of CampTime units rather than a slide.
-                            Move(ref e.pos, toP * CampTime, e.r);
+                            // A sudden lunge of 1.5 units rather than a slide.
+                            Move(ref e.pos, toP * 1.5f, e.r);
                             MeleeArc(e, toP, 3.2f, 45);
                         }
                     return e.t > 1.6f;
                 case 102:
                     if (e.counter == 0) { e.counter = 1; Tele(e, .5f, true); }
-                    if (e.t < ReloadSweetStart) e.aim = toP;
-                    if (e.t > .5f && e.t < CampTime)
+                    if (e.t < .45f) e.aim = toP;
+                    if (e.t > .5f && e.t < 1.5f)
                     {
                         e.telegraph = false;
                         bool hit = Move(ref e.pos, e.aim * 8 * dt, e.r);
@@ -1031,11 +1031,11 @@ namespace Rogue.Sim
                         {
                             e.t2 = .1f;
                             Vector2 side = new Vector2(-e.aim.y, e.aim.x);
-                            Bul(e.pos + Vector2.up * EnterGrace, side, 5, 2.5f, "pellet");
-                            Bul(e.pos + Vector2.up * EnterGrace, -side, 5, 2.5f, "pellet");
+                            Bul(e.pos + Vector2.up * .3f, side, 5, 2.5f, "pellet");
+                            Bul(e.pos + Vector2.up * .3f, -side, 5, 2.5f, "pellet");
                         }
                         // A wall hit jumps the clock to the end of the dash window.
-                        if (hit) { e.t = CampTime; Emit(Ev.Slam, e.pos); }
+                        if (hit) { e.t = 1.5f; Emit(Ev.Slam, e.pos); }
                     }
                     return e.t > 1.8f;
                 case 103:
@@ -1056,7 +1056,7 @@ namespace Rogue.Sim
                             b.split = 4;
                             Emit(Ev.Target, e.pos, Vector2.zero, .9f);
                         }
-                        if (e.t > RattleRing)
+                        if (e.t > 1.7f)
                         {
                             e.counter = 2; e.hidden = false; Emit(Ev.Slam, e.pos);
                             MeleeArc(e, toP, 2.3f, 120);
@@ -1069,12 +1069,12 @@ namespace Rogue.Sim
                     if (AtT(.6f) || (ph >= 2 && AtT(1.3f)))
                     {
                         e.telegraph = false;
-                        for (int i = 0; i < Stampede; i++) Bul(torso + e.aim * .5f, Rot(e.aim, rng.Range(-45f, 45f)), rng.Range(4f, 9f), 3, "pellet");
+                        for (int i = 0; i < 16; i++) Bul(torso + e.aim * .5f, Rot(e.aim, rng.Range(-45f, 45f)), rng.Range(4f, 9f), 3, "pellet");
                         Emit(Ev.EnemyShot, torso, e.aim, 16, "cannon");
                     }
                     return e.t > (ph >= 2 ? 1.9f : 1.3f);
                 case 106:
-                    if (AtT(EnterGrace))
+                    if (AtT(.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f, "FORM A LINE!");
                         CallIn(e, "trooper", 3, i => e.pos + perp * ((i - 1) * 1.4f));
@@ -1086,7 +1086,7 @@ namespace Rogue.Sim
                     if (e.t > .6f && e.t < 1.4f)
                     {
                         e.telegraph = false;
-                        bool hit = Move(ref e.pos, e.aim * RodeoSpeed * dt, e.r);
+                        bool hit = Move(ref e.pos, e.aim * 12.5f * dt, e.r);
                         if (e.t2 <= 0)
                         {
                             e.t2 = .09f;
@@ -1109,11 +1109,11 @@ namespace Rogue.Sim
                             {
                                 bool big = k == -2 || k == 2;
                                 var b = Bul(torso + perp * (k * .4f), aimP, 5.5f, 4, big ? "cannonball" : "pellet");
-                                if (big) b.r = EnterGrace;
+                                if (big) b.r = .3f;
                             }
                             Emit(Ev.EnemyShot, torso, aimP, 1, "cannon");
                         }
-                    return e.t > (ph >= 2 ? 2.2f : RattleRing);
+                    return e.t > (ph >= 2 ? 2.2f : 1.7f);
                 }
                 case 109:
                     for (int r = 0; r < 2; r++)
@@ -1121,9 +1121,9 @@ namespace Rogue.Sim
                         float at = r * .75f;
                         // Same first-slot trick as the sidestep pattern: counter catches the start
                         // at time 0.
-                        if (AtT(at + 1e-4f) || (r == 0 && e.counter == 0)) { e.counter = r + 1; Tele(e, ReloadSweetStart, true); }
+                        if (AtT(at + 1e-4f) || (r == 0 && e.counter == 0)) { e.counter = r + 1; Tele(e, .45f, true); }
                         if (e.t > at && e.t < at + .4f) e.aim = toP;
-                        if (e.t > at + ReloadSweetStart && e.t < at + ReloadSweetEnd) { e.telegraph = false; Move(ref e.pos, e.aim * 12 * dt, e.r); }
+                        if (e.t > at + .45f && e.t < at + .65f) { e.telegraph = false; Move(ref e.pos, e.aim * 12 * dt, e.r); }
                         if (AtT(at + .66f)) MeleeArc(e, e.aim, 2.4f, 30);
                     }
                     return e.t > 1.8f;
@@ -1134,7 +1134,7 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         for (int s = -1; s <= 1; s++)
                         {
-                            var b = Bul(torso, Rot(aimP, s * 25), 7, CampTime + (s + 1) * .2f, "dynamite");
+                            var b = Bul(torso, Rot(aimP, s * 25), 7, 1.5f + (s + 1) * .2f, "dynamite");
                             b.bounce = 2;
                             b.split = 8;
                             b.r = .2f;
@@ -1147,7 +1147,7 @@ namespace Rogue.Sim
                     {
                         Walk(e, P, 2.2f, dt);
                         for (int i = 0; i < 4; i++)
-                            if (AtT(EnterGrace + i * .55f))
+                            if (AtT(.3f + i * .55f))
                             {
                                 // Calls alternate LEFT, RIGHT, LEFT, RIGHT. The sign flips the
                                 // side the row flies toward.
@@ -1155,7 +1155,7 @@ namespace Rogue.Sim
                                 Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, .5f, f > 0 ? "LEFT!" : "RIGHT!", 0xFFFFC080);
                                 Vector2 dir = new Vector2(-toP.y, toP.x) * f;
                                 // Five bullets in a row along the player line, sent sideways.
-                                for (int k = 0; k < 5; k++) Bul(torso + toP * ((k - 2) * ReloadSweetStart), dir, 6, 3, null);
+                                for (int k = 0; k < 5; k++) Bul(torso + toP * ((k - 2) * .45f), dir, 6, 3, null);
                             }
                     }
                     return e.t > 2.6f;
@@ -1169,22 +1169,22 @@ namespace Rogue.Sim
                         if ((int)(e.t * 3) % 3 != 2)
                         {
                             e.telegraph = false;
-                            // Leads the player by EnterGrace seconds of velocity.
-                            Vector2 d = (Torso + player.vel * EnterGrace - torso).normalized;
+                            // Leads the player by 0.3 seconds of velocity.
+                            Vector2 d = (Torso + player.vel * .3f - torso).normalized;
                             Bul(torso, d, 10, 3, null);
                             Emit(Ev.EnemyShot, torso, d, 1);
                         }
                     }
                     return e.t > 2.6f;
                 case 113:
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, false); e.target = aimP; }
-                    if (e.t > ReloadSweetStart && e.t < 2.3f && e.t2 <= 0)
+                    if (e.counter == 0) { e.counter = 1; Tele(e, .45f, false); e.target = aimP; }
+                    if (e.t > .45f && e.t < 2.3f && e.t2 <= 0)
                     {
                         e.telegraph = false;
                         e.t2 = .05f;
                         // A single arm sweeping 290 degrees per second. The accelerating bullets
                         // start slow.
-                        Vector2 d = Rot(e.target, (e.t - ReloadSweetStart) * 290);
+                        Vector2 d = Rot(e.target, (e.t - .45f) * 290);
                         Bul(torso, d, 3.5f, 4, null).accel = 4;
                         Emit(Ev.EnemyShot, torso, d, 1);
                     }

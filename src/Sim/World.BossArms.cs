@@ -70,7 +70,7 @@ namespace Rogue.Sim {
 				else { if (a.hold != ArmHold.Throw && a.hold != ArmHold.Ground) continue;
 					cross = ArmMuzzle (e, a, a.hold == ArmHold.Ground ? up : dd, 1); }
 				Vector2 leg = cross - torso; float have = leg.magnitude;
-				if (have > reach + EnterGrace) cross = torso + leg / have * (reach + EnterGrace);
+				if (have > reach + .3f) cross = torso + leg / have * (reach + .3f);
 				// Consecutive enemy shot events that land within about 0.14 units of the first
 				// shown shot are dropped, so one muzzle shows one flash; i steps back after
 				// RemoveAt.
@@ -93,13 +93,13 @@ namespace Rogue.Sim {
 			// spawns.
 			n = Mathf.Min (n, 5 - CountNear (e));
 			// A blocked spot falls back to a random floor point in the boss's room.
-			for (int i = 0; i < n; i++) { Vector2 at = w (i); if (CircleBlocked (at, ReloadSweetStart, true, false)) at = RandomFloorIn (map.rooms[e.room], CampTime);
+			for (int i = 0; i < n; i++) { Vector2 at = w (i); if (CircleBlocked (at, .45f, true, false)) at = RandomFloorIn (map.rooms[e.room], 1.5f);
 				SpawnEnemy (Content.Enemy (id), at, e.room, 0.8f); }
 		}
 		Vector2 Inward (Vector2 from, Vector2 step) {
-			// Steps from outward by step until clear or Leap steps are used, and returns the last
+			// Steps from outward by step until clear or 14 steps are used, and returns the last
 			// point either way.
-			for (int n = 0; n < Leap && CircleBlocked (from, EnterGrace, false, false); from += step, n++) {}
+			for (int n = 0; n < 14 && CircleBlocked (from, .3f, false, false); from += step, n++) {}
 			return from;
 		}
 	}

@@ -51,7 +51,7 @@ namespace Rogue.Sim
                     for (int tries = 0; tries < 10; tries++)
                     {
                         var c = player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(4f, 6f);
-                        if (rm.Contains(c, CampTime) && !CircleBlocked(c, e.r, true)) { e.target = c; break; }
+                        if (rm.Contains(c, 1.5f) && !CircleBlocked(c, e.r, true)) { e.target = c; break; }
                     }
                     e.t2 = 1.6f;
                 }
@@ -96,13 +96,13 @@ namespace Rogue.Sim
             switch (e.state)
             {
                 case 0: // aimed fan
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart); }
-                    if (At(ReloadSweetStart) || At(1.0f) || At(1.55f) || (p > 0 && At(FootLane)))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.45f); }
+                    if (At(0.45f) || At(1.0f) || At(1.55f) || (p > 0 && At(2.1f)))
                     {
                         e.telegraph = false;
                         EnemyFire(e, aimV, 7 + 2 * p, 70f, 7.5f, true);
                     }
-                    // Phase 1 and above adds a fourth volley at FootLane, and the attack lasts
+                    // Phase 1 and above adds a fourth volley at 2.1, and the attack lasts
                     // 0.55 longer to fit it.
                     done = e.t > 2.2f + (p > 0 ? 0.55f : 0);
                     break;
@@ -120,23 +120,23 @@ namespace Rogue.Sim
                             Vector2 to = i == 0 ? player.pos : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(1.2f, 3f);
                             // Each bomb's flight is 0.08 longer than the one before, so they land
                             // in sequence rather than together.
-                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = tor, to = to, dur = 0.8f + i * 0.08f, fuse = TrapArmTime, radius = CampTime, dmg = 0 });
+                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = tor, to = to, dur = 0.8f + i * 0.08f, fuse = 0.7f, radius = 1.5f, dmg = 0 });
                         }
                     }
-                    done = e.t > RattleRing;
+                    done = e.t > 1.7f;
                     break;
 
                 case 2: // wind-up charge × (1,2)
                 {
                     // Counter 0/1 is the first charge and 2/3 the second; the telegraph is
                     // restarted once for each.
-                    if (e.counter == 0 || e.counter == 2) { e.counter++; Tele(e, ReloadSweetEnd, true); }
+                    if (e.counter == 0 || e.counter == 2) { e.counter++; Tele(e, 0.65f, true); }
                     if (e.counter == 1 || e.counter == 3)
                     {
                         // The second charge's window begins at 1.6, the same value e.t is reset to
                         // below.
                         float lock_t = e.counter == 1 ? 0f : 1.6f;
-                        if (e.t < lock_t + ReloadSweetEnd)
+                        if (e.t < lock_t + 0.65f)
                         {
                             // Bison stops tracking 0.33 into the wind-up, leaving the rest of it
                             // as a readable fixed aim; others track for the whole wind-up.
@@ -148,9 +148,9 @@ namespace Rogue.Sim
                             e.telegraph = false;
                             bool hit = Move(ref e.pos, e.aim * 11.5f * dt, e.r);
                             foreach (var pr in props) if (pr.destructible && pr.Overlaps(e.pos, e.r)) DamageProp(pr, 999);
-                            // The charge ends on a wall hit or after CampTime of travel; only a
+                            // The charge ends on a wall hit or after 1.5 of travel; only a
                             // wall hit produces the shockwave.
-                            if (hit || e.t > lock_t + CampTime)
+                            if (hit || e.t > lock_t + 1.5f)
                             {
                                 if (hit) { Emit(Ev.Slam, e.pos, Vector2.zero, 0); Shockwave(e.pos, 4f + p, 7f, 1.3f); }
                                 // Only phase 2 and above chains a second charge, by jumping the
@@ -164,14 +164,14 @@ namespace Rogue.Sim
                 }
 
                 case 3: // summon henchmen
-                    if (At(EnterGrace))
+                    if (At(0.3f))
                     {
                         int cap = 0;
                         foreach (var k in enemies) if (!k.dead && k != e && k.room == e.room) cap++;
                         // Caps extra enemies in the room at 5, counting other bosses too; n can go
                         // negative, in which case the loop spawns nothing and no shout plays.
                         int n = Mathf.Min(2 + p, 5 - cap);
-                        for (int i = 0; i < n; i++) SpawnEnemy(Content.Enemy(Minion(e)), RandomFloorIn(rm2, CampTime), e.room, 0.8f);
+                        for (int i = 0; i < n; i++) SpawnEnemy(Content.Enemy(Minion(e)), RandomFloorIn(rm2, 1.5f), e.room, 0.8f);
                         if (n > 0) Emit(Ev.Text, e.pos + Vector2.up * 2.6f, Vector2.zero, 1.2f,
                             e.def.brain == Brain.BossBison ? "*a bellow, and the herd answers*" :
                             e.def.brain == Brain.BossGator ? "*a hiss; the reeds start to move*" :
@@ -186,16 +186,16 @@ namespace Rogue.Sim
                     if (At(0.2f) || At(0.75f) || At(1.3f))
                     {
                         e.counter++;
-                        RingBurst(tor, FishHook + 4 * p, 1.0f, true, 6.5f, e.counter * 9);
+                        RingBurst(tor, 18 + 4 * p, 1.0f, true, 6.5f, e.counter * 9);
                         Emit(Ev.EnemyShot, tor, Vector2.right, 18);
                     }
-                    done = e.t > RattleRing;
+                    done = e.t > 1.7f;
                     break;
 
                 case 5: // spiral × (2+p)
                     // e.t2 is a refire cooldown that this code never decrements, so shot spacing
                     // relies on it being ticked elsewhere.
-                    if (e.t > EnterGrace && e.t < 2.8f && e.t2 <= 0)
+                    if (e.t > 0.3f && e.t < 2.8f && e.t2 <= 0)
                     {
                         e.t2 = 0.075f;
                         int n = 2 + p;
@@ -213,15 +213,15 @@ namespace Rogue.Sim
 
                 case 6: // bolt volleys
                     // Three shots 0.9 apart; each starts a telegraph, locks aim for 0.5, then
-                    // fires at TrapArmTime after its start.
+                    // fires at 0.7 after its start.
                     for (int i = 0; i < 3; i++)
                     {
                         float at = i * 0.9f;
                         // At(0) can never fire, hence the epsilon and the separate counter check
                         // for the first shot.
-                        if (At(at + 1e-4f) || (i == 0 && e.counter == 0)) { e.counter = 1; Tele(e, TrapArmTime, true); }
+                        if (At(at + 1e-4f) || (i == 0 && e.counter == 0)) { e.counter = 1; Tele(e, 0.7f, true); }
                         if (e.t > at && e.t < at + 0.5f) e.aim = aimV;
-                        if (At(at + TrapArmTime))
+                        if (At(at + 0.7f))
                         {
                             e.telegraph = false;
                             FireBullet(tor + e.aim * 0.4f, e.aim, 16f, 1.0f, true, 3f);
@@ -234,7 +234,7 @@ namespace Rogue.Sim
 
                 case 7: // maul swing × 2
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.5f); }
-                    if (At(0.5f)) { e.telegraph = false; EnemyFire(e, aimV, Wall, 80f, 8f, true); Emit(Ev.Swipe, e.pos, aimV, 0); }
+                    if (At(0.5f)) { e.telegraph = false; EnemyFire(e, aimV, 11, 80f, 8f, true); Emit(Ev.Swipe, e.pos, aimV, 0); }
                     if (At(0.85f)) EnemyFire(e, aimV, 9, 60f, 6f, true);
                     done = e.t > 1.4f;
                     break;
@@ -249,7 +249,7 @@ namespace Rogue.Sim
                         // Spawns at most 2 wolves and keeps the room at 4 extras or fewer; the
                         // bound is re-evaluated each pass but cap doesn't change.
                         for (int i = 0; i < Mathf.Min(2, 4 - cap); i++)
-                            SpawnEnemy(Content.Enemy("wolf"), RandomFloorIn(rm2, CampTime), e.room, 0.8f);
+                            SpawnEnemy(Content.Enemy("wolf"), RandomFloorIn(rm2, 1.5f), e.room, 0.8f);
                     }
                     done = e.t > 1.4f;
                     break;
@@ -261,8 +261,8 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         for (int i = 0; i < 3 + p; i++)
                         {
-                            Vector2 to = player.pos + (i == 0 ? Vector2.zero : Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(CampTime, 3.5f));
-                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, from = tor, to = to, dur = TrapArmTime + i * 0.1f });
+                            Vector2 to = player.pos + (i == 0 ? Vector2.zero : Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(1.5f, 3.5f));
+                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, from = tor, to = to, dur = 0.7f + i * 0.1f });
                         }
                     }
                     done = e.t > 1.4f;
@@ -283,7 +283,7 @@ namespace Rogue.Sim
                         if (p >= 2) FireBullet(tor, Rot(e.target, -base2), 8.5f, 1f, true, 5f);
                         Emit(Ev.EnemyShot, tor, Rot(e.target, base2), 1);
                     }
-                    done = e.t > SheriffPace;
+                    done = e.t > 3.6f;
                     break;
 
                 case 22: // lunge, then falling rocks
@@ -307,7 +307,7 @@ namespace Rogue.Sim
                         {
                             e.t3 = 1f;
                             Emit(Ev.Slam, e.pos, Vector2.zero, 0);
-                            for (int i = 0; i < 2 + p; i++) DropRock(i == 0 ? player.pos + player.vel * 0.4f : RandomFloorIn(rm2, CampTime), 0.75f + i * 0.16f);
+                            for (int i = 0; i < 2 + p; i++) DropRock(i == 0 ? player.pos + player.vel * 0.4f : RandomFloorIn(rm2, 1.5f), 0.75f + i * 0.16f);
                         }
                     }
                     // After the lunges the boss is left stunned; the stun shrinks with phase: 2.3,
@@ -317,16 +317,16 @@ namespace Rogue.Sim
                 }
 
                 case 23: // lunging swipes
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart); }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.45f); }
                     for (int i = 0; i < 2 + (p > 0 ? 1 : 0); i++)
                     {
                         // Swipes 0.42 apart; phase 1 and above adds a third one.
-                        float at = ReloadSweetStart + i * 0.42f;
+                        float at = 0.45f + i * 0.42f;
                         // Each swipe re-aims and steps the boss 1.3 toward the player before the
                         // arc, with no collision check on the result.
                         if (At(at)) { e.telegraph = false; e.aim = (player.pos - e.pos).normalized; Move(ref e.pos, e.aim * 1.3f, e.r); MeleeArc(e, e.aim, 2.5f, 75); }
                     }
-                    done = e.t > CampTime + (p > 0 ? 0.42f : 0);
+                    done = e.t > 1.5f + (p > 0 ? 0.42f : 0);
                     break;
 
                 case 24: // leap onto your spot
@@ -356,30 +356,30 @@ namespace Rogue.Sim
                             foreach (var pr in props.ToArray()) if (pr.destructible && pr.Overlaps(e.pos, 1.2f)) DamageProp(pr, 999);
                         }
                     }
-                    done = e.counter == 2 && e.t > CampTime;
+                    done = e.counter == 2 && e.t > 1.5f;
                     break;
 
                 case 25: // rocks dropped around you
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart); }
-                    if (At(ReloadSweetStart))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.45f); }
+                    if (At(0.45f))
                     {
                         e.telegraph = false;
                         Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                         for (int i = 0; i < 5 + 2 * p; i++)
                         {
-                            Vector2 to = i == 0 ? player.pos : i == 1 ? player.pos + player.vel * 0.8f : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(CampTime, 4.5f);
+                            Vector2 to = i == 0 ? player.pos : i == 1 ? player.pos + player.vel * 0.8f : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(1.5f, 4.5f);
                             // Targets that fall outside the room are replaced with a random floor
                             // spot, so rocks never fall off the map.
                             if (!rm2.Contains(to, 0.5f)) to = RandomFloorIn(rm2, 1f); DropRock(to, 0.8f + i * 0.17f);
                         }
                     }
-                    done = e.t > RattleRing;
+                    done = e.t > 1.7f;
                     break;
 
                 case 26: // spin slam
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.55f); Emit(Ev.Target, e.pos, Vector2.zero, 0.55f); }
-                    if (At(0.55f)) { e.telegraph = false; MeleeArc(e, e.aim, MonteShuffle, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
-                    if (p >= 2 && At(1.05f)) { MeleeArc(e, e.aim, MonteShuffle, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
+                    if (At(0.55f)) { e.telegraph = false; MeleeArc(e, e.aim, 3.1f, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
+                    if (p >= 2 && At(1.05f)) { MeleeArc(e, e.aim, 3.1f, 180); Shockwave(e.pos, 4.2f, 9f, 1.3f); }
                     done = e.t > (p >= 2 ? 1.6f : 1.2f);
                     break;
 
@@ -388,9 +388,9 @@ namespace Rogue.Sim
                     if (e.counter == 1)
                     {
                         // While hidden, the boss walks toward the player faster each phase; phase
-                        // 2 surfaces EnterGrace sooner.
+                        // 2 surfaces 0.3 sooner.
                         Walk(e, player.pos, 6.5f + p, dt);
-                        if (e.t > 1.1f + (p >= 2 ? 0 : EnterGrace)) { e.counter = 2; e.t2 = 0; e.t3 = 0.5f; Emit(Ev.Target, e.pos, Vector2.zero, 0.5f); }
+                        if (e.t > 1.1f + (p >= 2 ? 0 : 0.3f)) { e.counter = 2; e.t2 = 0; e.t3 = 0.5f; Emit(Ev.Target, e.pos, Vector2.zero, 0.5f); }
                     }
                     else if (e.counter == 2)
                     {
@@ -411,17 +411,17 @@ namespace Rogue.Sim
 
                 case 28: // fire lines ×1/3
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.55f, true); }
-                    if (e.t < ReloadSweetStart) e.aim = aimV;
+                    if (e.t < 0.45f) e.aim = aimV;
                     if (At(0.55f))
                     {
                         e.telegraph = false;
                         int lines = p >= 1 ? 3 : 1;
                         for (int l = 0; l < lines; l++)
                         {
-                            Vector2 d = Rot(e.aim, lines == 1 ? 0 : (l - 1) * TailSpin);
+                            Vector2 d = Rot(e.aim, lines == 1 ? 0 : (l - 1) * 26);
                             // Each fire line runs outward, tile by tile, 0.95 apart, stops at the
                             // first wall, and ignites one step at a time 0.06 apart.
-                            for (int i = 1; i <= Wall; i++)
+                            for (int i = 1; i <= 11; i++)
                             {
                                 Vector2 c = e.pos + d * (i * 0.95f);
                                 if (SolidAt(c)) break;
@@ -450,7 +450,7 @@ namespace Rogue.Sim
                             float close = (player.pos - e.pos).magnitude;
                             // A strike connects on touching a wall or coming near the player;
                             // otherwise the deadline at t0 + 0.8 forces the swing.
-                            if (hit || close < e.r + TrapArmTime) { e.t3 = 1; MeleeArc(e, e.aim, 2.2f, 80); }
+                            if (hit || close < e.r + 0.7f) { e.t3 = 1; MeleeArc(e, e.aim, 2.2f, 80); }
                         }
                         if (At(t0 + 0.8f) && e.t3 == 0) { e.t3 = 1; MeleeArc(e, e.aim, 2.2f, 80); }
                     }
@@ -459,14 +459,14 @@ namespace Rogue.Sim
                 }
 
                 case 30: // closing twin streams
-                    if (e.counter == 0) { e.counter = 1; Tele(e, ReloadSweetStart, true); e.target = aimV; }
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.45f, true); e.target = aimV; }
                     if (e.t < 0.4f) e.target = aimV;
-                    if (e.t > ReloadSweetStart && e.t < 2.2f && e.t2 <= 0)
+                    if (e.t > 0.45f && e.t < 2.2f && e.t2 <= 0)
                     {
                         e.telegraph = false; e.t2 = 0.085f;
                         // The two streams close in from 48 to -6 degrees either side of the aim
                         // over 1.75, crossing slightly at the end.
-                        float t = Mathf.Lerp(48, -6, (e.t - ReloadSweetStart) / 1.75f);
+                        float t = Mathf.Lerp(48, -6, (e.t - 0.45f) / 1.75f);
                         FireBullet(tor, Rot(e.target, t), 9f, 1f, true, 4f);
                         FireBullet(tor, Rot(e.target, -t), 9f, 1f, true, 4f);
                         Emit(Ev.EnemyShot, tor, e.target, 2);
@@ -487,11 +487,11 @@ namespace Rogue.Sim
                         FireBullet(tor + e.aim * 0.4f, Rot(e.aim, (i - 2.5f) * (1.2f + p)), 17f, 1f, true, 3f);
                         Emit(Ev.EnemyShot, tor, e.aim, 1);
                     }
-                    done = e.t > FootLane;
+                    done = e.t > 2.1f;
                     break;
 
                 case 32: // rally and recruits
-                    if (At(EnterGrace))
+                    if (At(0.3f))
                     {
                         Emit(Ev.Text, e.pos + Vector2.up * 2.8f, Vector2.zero, 1.2f,
                             e.def.brain == Brain.BossChief ? "*a long blast on the whistle*" :
@@ -501,7 +501,7 @@ namespace Rogue.Sim
                         // keeping 5 or fewer.
                         foreach (var k in enemies) if (!k.dead && k != e && k.room == e.room) { cap++; k.rally = 5f; k.alert = 0; }
                         for (int i = 0; i < Mathf.Min(2, 5 - cap); i++)
-                            SpawnEnemy(Content.Enemy(Minion(e)), RandomFloorIn(rm2, CampTime), e.room, 0.8f).rally = 6f;
+                            SpawnEnemy(Content.Enemy(Minion(e)), RandomFloorIn(rm2, 1.5f), e.room, 0.8f).rally = 6f;
                     }
                     done = e.t > 1.1f;
                     break;
@@ -521,7 +521,7 @@ namespace Rogue.Sim
                 case 18: // hooked shot — drags you in if you're close
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.6f, true); }
                     if (e.t < 0.5f) e.aim = aimV;
-                    if (At(0.6f) || (p >= 2 && At(CampTime)))
+                    if (At(0.6f) || (p >= 2 && At(1.5f)))
                     {
                         e.telegraph = false;
                         var h = FireBullet(tor + e.aim * 0.5f, e.aim, 13.5f, 1f, true, 1.1f);
@@ -529,8 +529,8 @@ namespace Rogue.Sim
                         Emit(Ev.Throw, tor, e.aim, 0, "hook");
                     }
                     // Once the hook has caught the player, a melee follow-up is scheduled
-                    // ReloadSweetStart later, measured in unscaled time.
-                    if (player.pullT > 0 && e.counter == 1) { e.counter = 2; e.t3 = ReloadSweetStart; }
+                    // 0.45 later, measured in unscaled time.
+                    if (player.pullT > 0 && e.counter == 1) { e.counter = 2; e.t3 = 0.45f; }
                     if (e.counter == 2)
                     {
                         e.t3 -= dt;
@@ -559,16 +559,16 @@ namespace Rogue.Sim
                             bool up = rng.Chance(0.5f);
                             Vector2 d = colX ? (up ? Vector2.right : Vector2.left) : (up ? Vector2.up : Vector2.down);
                             Vector2 at0 = colX
-                                ? new Vector2(up ? rm2.rect.xMin + 1 : rm2.rect.xMax - 1, i == 0 ? player.pos.y : rng.Range(rm2.rect.yMin + CampTime, rm2.rect.yMax - CampTime))
-                                : new Vector2(i == 1 ? player.pos.x : rng.Range(rm2.rect.xMin + CampTime, rm2.rect.xMax - CampTime), up ? rm2.rect.yMin + 1 : rm2.rect.yMax - 1);
+                                ? new Vector2(up ? rm2.rect.xMin + 1 : rm2.rect.xMax - 1, i == 0 ? player.pos.y : rng.Range(rm2.rect.yMin + 1.5f, rm2.rect.yMax - 1.5f))
+                                : new Vector2(i == 1 ? player.pos.x : rng.Range(rm2.rect.xMin + 1.5f, rm2.rect.xMax - 1.5f), up ? rm2.rect.yMin + 1 : rm2.rect.yMax - 1);
                             // A start point inside a wall is stepped along the firing direction,
-                            // up to Leap times; if it is still blocked, that shot is dropped.
-                            for (int t = 0; t < Leap && CircleBlocked(at0, 0.5f, false); t++) at0 += d;
+                            // up to 14 times; if it is still blocked, that shot is dropped.
+                            for (int t = 0; t < 14 && CircleBlocked(at0, 0.5f, false); t++) at0 += d;
                             if (!CircleBlocked(at0, 0.5f, false))
                             {
-                                cannonShots.Add(new CannonShot { at = at0, dir = d, t = TrapKeepOff + i * 0.28f });
-                                Emit(Ev.Lane, at0, d, TrapKeepOff + i * 0.28f);
-                                Emit(Ev.CannonFire, at0, d, TrapKeepOff + i * 0.28f);
+                                cannonShots.Add(new CannonShot { at = at0, dir = d, t = 1.15f + i * 0.28f });
+                                Emit(Ev.Lane, at0, d, 1.15f + i * 0.28f);
+                                Emit(Ev.CannonFire, at0, d, 1.15f + i * 0.28f);
                             }
                         }
                     }
@@ -577,14 +577,14 @@ namespace Rogue.Sim
 
                 case 20: // boomerang pickaxe
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.55f, true); }
-                    if (e.t < ReloadSweetStart) e.aim = aimV;
+                    if (e.t < 0.45f) e.aim = aimV;
                     if (At(0.55f))
                     {
                         e.telegraph = false;
                         int n = p >= 1 ? 2 : 1;
                         for (int i = 0; i < n; i++)
                         {
-                            var b = FireBullet(tor + e.aim * 0.5f, Rot(e.aim, p >= 1 ? (i == 0 ? -16 : Stampede) : 0), 9.5f, 1f, true, 2.6f);
+                            var b = FireBullet(tor + e.aim * 0.5f, Rot(e.aim, p >= 1 ? (i == 0 ? -16 : 16) : 0), 9.5f, 1f, true, 2.6f);
                             b.proj = "pickaxe"; b.special = WeaponSpecial.Boomerang; b.life0 = 1.3f; b.r = 0.34f;
                         }
                         Emit(Ev.Throw, tor, e.aim, 0, "pickaxe");
@@ -606,7 +606,7 @@ namespace Rogue.Sim
                         // Mines ring the player's predicted spot at even angles with ±20 degrees
                         // of jitter; spots outside the room or blocked are skipped without a
                         // retry.
-                        Vector2 spot = player.pos + player.vel * 0.5f + Rot(Vector2.right, i * 360f / n + rng.Range(-20f, 20f)) * rng.Range(CampTime, MonteShuffle);
+                        Vector2 spot = player.pos + player.vel * 0.5f + Rot(Vector2.right, i * 360f / n + rng.Range(-20f, 20f)) * rng.Range(1.5f, 3.1f);
                         if (rm2.Contains(spot, 0.6f) && !CircleBlocked(spot, 0.4f, true))
                         {
                             Vector2 f = tor + aimV * 0.5f;
@@ -620,8 +620,8 @@ namespace Rogue.Sim
                 }
 
                 case 11: // bullet walls with a gap
-                    if (e.counter == 0) { e.counter = 1; Tele(e, TrapArmTime); }
-                    if (At(TrapArmTime) || (p >= 2 && At(RattleRing)))
+                    if (e.counter == 0) { e.counter = 1; Tele(e, 0.7f); }
+                    if (At(0.7f) || (p >= 2 && At(1.7f)))
                     {
                         e.telegraph = false;
                         // The wall sweeps along the player's dominant axis away from the boss,
@@ -629,7 +629,7 @@ namespace Rogue.Sim
                         bool horiz = Mathf.Abs(player.pos.x - e.pos.x) > Mathf.Abs(player.pos.y - e.pos.y);
                         float lo = horiz ? rm2.rect.yMin + 0.4f : rm2.rect.xMin + 0.4f;
                         float hi = horiz ? rm2.rect.yMax - 0.4f : rm2.rect.xMax - 0.4f;
-                        float gap = Mathf.Clamp((horiz ? player.pos.y : player.pos.x) + rng.Range(-3f, 3f), lo + CampTime, hi - CampTime);
+                        float gap = Mathf.Clamp((horiz ? player.pos.y : player.pos.x) + rng.Range(-3f, 3f), lo + 1.5f, hi - 1.5f);
                         float shiftDir = horiz ? Mathf.Sign(player.pos.x - e.pos.x) : Mathf.Sign(player.pos.y - e.pos.y);
                         float edge = horiz ? (shiftDir > 0 ? rm2.rect.xMin + 0.5f : rm2.rect.xMax - 0.5f) : (shiftDir > 0 ? rm2.rect.yMin + 0.5f : rm2.rect.yMax - 0.5f);
                         for (float c = lo; c <= hi; c += 0.62f)
@@ -657,9 +657,9 @@ namespace Rogue.Sim
                         int n = 3 + 2 * p;
                         for (int i = 0; i < n; i++)
                         {
-                            Vector2 to = i == 0 ? player.pos + player.vel * 0.6f : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(CampTime, 4.5f);
+                            Vector2 to = i == 0 ? player.pos + player.vel * 0.6f : player.pos + Rot(Vector2.right, rng.Range(0, 360f)) * rng.Range(1.5f, 4.5f);
                             if (!rm2.Contains(to, 0.5f)) to = RandomFloorIn(rm2, 1f);
-                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Shell, from = tor, to = to, dur = 1.1f + i * 0.22f, fuse = 0f, radius = CampTime, dmg = 0 });
+                            bombs.Add(new Bomb { id = NewId(), kind = BombKind.Shell, from = tor, to = to, dur = 1.1f + i * 0.22f, fuse = 0f, radius = 1.5f, dmg = 0 });
                         }
                         Emit(Ev.EnemyShot, tor, Vector2.up, 6);
                     }
@@ -676,7 +676,7 @@ namespace Rogue.Sim
                             FireBullet(tor, Rot(Vector2.right, (e.t - 0.6f) * 34f + i * 360f / arms), 7.5f, 1f, true, 4f);
                         Emit(Ev.EnemyShot, tor, Vector2.right, 1);
                     }
-                    done = e.t > SheriffPace;
+                    done = e.t > 3.6f;
                     break;
 
                 case 14: // leap slam
@@ -706,14 +706,14 @@ namespace Rogue.Sim
 
                 case 15: // knife volley
                     if (e.counter == 0) { e.counter = 1; Tele(e, 0.35f); }
-                    for (int i = 0; i < 3 + p; i++) if (At(0.35f + i * PurseChance))
+                    for (int i = 0; i < 3 + p; i++) if (At(0.35f + i * 0.24f))
                     {
                         e.telegraph = false;
                         Vector2 hand = tor + aimV * 0.35f;
-                        for (int j = 0; j < 5; j++) { var kb = FireBullet(hand, Rot(aimV, (j - 2) * Wall + (i % 2) * 5.5f), 10.5f, 1f, true, 4f); kb.proj = "knife"; }
+                        for (int j = 0; j < 5; j++) { var kb = FireBullet(hand, Rot(aimV, (j - 2) * 11 + (i % 2) * 5.5f), 10.5f, 1f, true, 4f); kb.proj = "knife"; }
                         Emit(Ev.Throw, hand, aimV, 0);
                     }
-                    done = e.t > CampTime + p * PurseChance;
+                    done = e.t > 1.5f + p * 0.24f;
                     break;
 
                 case 16: // stampede
@@ -750,12 +750,12 @@ namespace Rogue.Sim
                         Vector2 from = tor + e.aim * 0.4f;
                         for (int i = -1; i <= 1; i++)
                         {
-                            var l = FireBullet(from, Rot(aimV, i * Stampede), 9f, 1f, true, 3f);
+                            var l = FireBullet(from, Rot(aimV, i * 16), 9f, 1f, true, 3f);
                             l.proj = "bola"; l.root = true; l.r = 0.22f;
                         }
                         Emit(Ev.Throw, from, aimV, 0);
                     }
-                    done = e.t > RattleRing;
+                    done = e.t > 1.7f;
                     break;
 
                 default:
@@ -767,10 +767,10 @@ namespace Rogue.Sim
 
             // Runs every frame, after the switch, so it sees whatever this frame spawned.
             ArmsAfter(e, tor, bulletsAt, bombsAt, eventsAt, armer);
-            // Back to idle with phase-scaled rest: phase 0 waits 1.3 to RattleRing, phase 1 waits
+            // Back to idle with phase-scaled rest: phase 0 waits 1.3 to 1.7, phase 1 waits
             // 0.75 to 1.05, and phase 2 usually waits 0.5 to 0.8, with a chance of 0.22. Airborne
             // and hidden flags are reset here too.
-            if (done) { e.state = -1; e.t = p == 0 ? rng.Range(1.3f, RattleRing) : p == 1 ? rng.Range(0.75f, 1.05f) : rng.Chance(ReloadSweetStart) ? 0.22f : rng.Range(0.5f, 0.8f); e.telegraph = false; e.air = 0; e.hidden = false; }
+            if (done) { e.state = -1; e.t = p == 0 ? rng.Range(1.3f, 1.7f) : p == 1 ? rng.Range(0.75f, 1.05f) : rng.Chance(0.45f) ? 0.22f : rng.Range(0.5f, 0.8f); e.telegraph = false; e.air = 0; e.hidden = false; }
         }
     }
 }

@@ -237,8 +237,8 @@ namespace Rogue.Sim
                         e.telegraph = false;
                         e.state = 2;
                         e.target = (player.pos - e.pos).normalized;
-                        // Dive length reuses TrapArmTime as its duration.
-                        e.t = TrapArmTime;
+                        // Dive length is 0.7 s.
+                        e.t = 0.7f;
                         Emit(Ev.Bite, e.pos, e.target);
                     }
                     break;
@@ -553,7 +553,7 @@ namespace Rogue.Sim
                     Walk(e, e.target, e.def.speed, dt);
                     if (e.t <= 0)
                     {
-                        StartTelegraph(e, TrapArmTime, 1, false);
+                        StartTelegraph(e, 0.7f, 1, false);
                     }
                     break;
                 case 1:

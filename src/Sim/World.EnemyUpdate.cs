@@ -75,7 +75,7 @@ namespace Rogue.Sim
                     var v = VaultLink; if (v == null || v.tiles == null) break;
                     // Vault trips grant the compass relic when missing.
                     if (!player.st.compass2) AddItem(ItemKind.Relic, "amulet_compass");
-                    dest = v.sealedShut ? Before(v) : map.rooms[map.rooms[v.b].vault ? v.b : v.a].Center + Vector2.down * CampTime; break;
+                    dest = v.sealedShut ? Before(v) : map.rooms[map.rooms[v.b].vault ? v.b : v.a].Center + Vector2.down * 1.5f; break;
                 }
                 case "lake":
                     if (boats.Count > 0) dest = boats[0].pos + Vector2.down * 2.5f;
@@ -163,8 +163,8 @@ namespace Rogue.Sim
                     pos = RandomFloorIn(r, 1.3f); pp = pos - player.pos;
                     if (pp.magnitude > 4.5f) break;
                 }
-                var sp = SpawnEnemy(def, pos, r.id, later ? CampTime : 0.9f);
-                if (later) Emit(Ev.SpawnMark, pos, default, CampTime);
+                var sp = SpawnEnemy(def, pos, r.id, later ? 1.5f : 0.9f);
+                if (later) Emit(Ev.SpawnMark, pos, default, 1.5f);
                 // Only the highest-hp spawn of this wave keeps the mark; ties keep the first one
                 // picked.
                 if (player.st.notice && (loadi == null || def.hp > loadi.def.hp)) loadi = sp;
@@ -246,9 +246,9 @@ namespace Rogue.Sim
                 e.ropeT -= dt;
                 // Still travelling, so the catch below only runs on the frame the rope lands.
                 if (e.ropeT > 0) return;
-                // Bosses are only held for the grace time and are never reeled; non-bosses get 0.9
+                // Bosses are only held for 0.3 s and are never reeled; non-bosses get 0.9
                 // of reel.
-                e.ropeHold = e.def.boss ? EnterGrace : 0.9f;
+                e.ropeHold = e.def.boss ? 0.3f : 0.9f;
                 e.stun = Mathf.Max(e.stun, e.def.boss ? 1f : 2.5f);
                 e.vel = Vector2.zero;
                 e.telegraph = false;
@@ -444,8 +444,8 @@ namespace Rogue.Sim
             Vector2 to = target - e.pos;
             float rem = to.magnitude;
             if (rem < 0.1f) return;
-            // Slow multiplies with terrain; a slow with no factor set falls back to TrapArmTime.
-            float sp = speed * (e.def.flying ? 1f : EnemySlow(e.pos)) * (e.slowT > 0 ? (e.slowK > 0 ? e.slowK : TrapArmTime) : 1f);
+            // Slow multiplies with terrain; a slow with no factor set falls back to 0.7.
+            float sp = speed * (e.def.flying ? 1f : EnemySlow(e.pos)) * (e.slowT > 0 ? (e.slowK > 0 ? e.slowK : 0.7f) : 1f);
             if (e.def.flying) { Move(ref e.pos, to / rem * sp * dt, e.r, true, true); return; }
             Vector2 dir = NavDir(e, target, 3000);
             if (dir == Vector2.zero) dir = to / rem;
@@ -479,9 +479,9 @@ namespace Rogue.Sim
             foreach (var h in hazards)
             {
                 // The first hazard in the list that matches wins; quicksand halves speed, water uses
-                // TrapArmTime.
+                // 0.7.
                 if (h.kind == HazardKind.Quicksand && (h.pos - pos).magnitude < 0.75f) return 0.5f;
-                if (h.kind == HazardKind.Water && Mathf.Abs(h.pos.x - pos.x) < 0.5f && Mathf.Abs(h.pos.y - pos.y) < 0.5f) return TrapArmTime;
+                if (h.kind == HazardKind.Water && Mathf.Abs(h.pos.x - pos.x) < 0.5f && Mathf.Abs(h.pos.y - pos.y) < 0.5f) return 0.7f;
             }
             return 1f;
         }

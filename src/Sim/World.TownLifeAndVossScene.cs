@@ -15,8 +15,8 @@ namespace Rogue.Sim
         void TownLife()
         {
             Vector2 P(float n, float cb) => new(n, cb);
-            float In(float cc) => Town.RoadX(cc) + TrapKeepOff;
-            float Back(float cg) => Town.RoadX(cg) - TrapKeepOff;
+            float In(float cc) => Town.RoadX(cc) + 1.15f;
+            float Back(float cg) => Town.RoadX(cg) - 1.15f;
 
             errands.Clear(); lifeWalks.Clear(); lifeBays.Clear();
 
@@ -51,8 +51,8 @@ namespace Rogue.Sim
                 var e = new Errand { n = npc, speed = 1.25f + i % 3 * 0.12f, where = NextCall(null) };
                 errands.Add(e);
                 // Even-numbered walkers begin indoors, each coming out 2.6 seconds after the one
-                // before; with CampTime at 10, walker 4 steps out at 15.2.
-                if (i % 2 == 0) { e.gone = true; e.inside = CampTime + i * 2.6f; }
+                // before; starting at 1.5, walker 4 steps out at 11.9.
+                if (i % 2 == 0) { e.gone = true; e.inside = 1.5f + i * 2.6f; }
                 else
                 {
                     // Mid-walk at the start, so the street isn't two long lines
@@ -134,9 +134,9 @@ namespace Rogue.Sim
             for (float y = y3 - 7; y > 7.5f; y -= 4) ride.Add(P(Back(y), y));
             ride.Add(P(Back(5.9f), 5.9f));
             ride.Add(P(39.6f, 5.9f));
-            // CartMax is passed as the stop time, so the scout waits at its bay as long as
-            // CartMax.
-            Visitor("tr_scout", ride.ToArray(), 2.5f, 26f, 50f, 17f, atScout, CartMax);
+            // 11 is passed as the stop time, so the scout waits at its bay for 11
+            // seconds.
+            Visitor("tr_scout", ride.ToArray(), 2.5f, 26f, 50f, 17f, atScout, 11f);
             lifeBays.Add(bay3);
 
             // Another wagon does a slow circuit along the bottom road.
@@ -528,8 +528,8 @@ namespace Rogue.Sim
                     // counter is reused as the ride stage here, and set back to 0 on dismount.
                     a.heroId = h.id; a.counter = 0;     // 0: riding to the door, 1: to their place
                     v.posse.Add(a);
-                    // Rider i waits ReloadSweetStart times i seconds before setting off.
-                    v.rides.Add((pause, dest, ReloadSweetStart * i));
+                    // Rider i waits 0.45 times i seconds before setting off.
+                    v.rides.Add((pause, dest, 0.45f * i));
                 }
                 v.scene = 2; v.t = 0; VossGate(true);
                 Emit(Ev.PosseRide, v.door, v.inward, 1f);
@@ -642,7 +642,7 @@ namespace Rogue.Sim
                         // Wait 0 marks stage two, walking back to the door; -1 marks stage three,
                         // heading out.
                         wait = 0; h.to = v.entry + v.inward * 1.2f;
-                        h.speed = CartMax; h.face = -v.inward;
+                        h.speed = 11f; h.face = -v.inward;
                     }
                     v.horses[i] = (h, wait);
                     continue;

@@ -8,9 +8,9 @@ namespace Rogue.Sim
         void VossChange(Enemy e, float dt)
         {
             Voss v = voss;
-            // The crate position is offset downward by CampTime, so he stops in front of the crate
+            // The crate position is offset downward by 1.5, so he stops in front of the crate
             // rather than on it.
-            var spot = vossCrate + Vector2.down * CampTime;
+            var spot = vossCrate + Vector2.down * 1.5f;
             if (v.change == 1)
             {
                 var go = spot - e.pos;
@@ -31,7 +31,7 @@ namespace Rogue.Sim
                     v.t = 0;
                     e.vel = Vector2.zero;
                     e.aim = Vector2.up;
-                    Emit(Ev.PropBreak, vossCrate + Vector2.up * EnterGrace, Vector2.up, 0, "crate");
+                    Emit(Ev.PropBreak, vossCrate + Vector2.up * .3f, Vector2.up, 0, "crate");
                 }
                 return;
             }
@@ -39,23 +39,23 @@ namespace Rogue.Sim
             e.vel = Vector2.zero;
             // Comparing t3 with the phase makes the line and the ammo reset happen once per phase
             // change. After it, t3 equals the phase.
-            if (v.t >= TrapArmTime && e.t3 < e.phase)
+            if (v.t >= .7f && e.t3 < e.phase)
             {
                 e.t3 = e.phase;
                 // The second phase starts with 7 rounds. The later phase gets 99, so the reload
                 // check is never hit again.
                 v.shots = e.phase == 1 ? 7 : 99;
-                Emit((Ev) Slam, e.pos + Vector2.up * 3, Vector2.zero, 2.4f,
+                Emit(Ev.Text, e.pos + Vector2.up * 3, Vector2.zero, 2.4f,
                      e.phase == 1 ? "Guns are tools. I brought more than one." : "No more lead. Good. I never liked doing this from a distance.",
                      0xFFFF9070u);
                 e.aim = (player.pos - e.pos).normalized;
             }
-            if (v.t >= FootLane)
+            if (v.t >= 2.1f)
             {
                 v.change = 0;
                 // Returning to idle with a roll cooldown and a cleared hit count keeps him from
                 // dodging the moment the scene ends.
-                e.transT = 0; e.state = -1; e.t = TrapArmTime; v.rollCd = CampTime; v.hitN = 0;
+                e.transT = 0; e.state = -1; e.t = .7f; v.rollCd = 1.5f; v.hitN = 0;
             }
         }
 
@@ -99,9 +99,9 @@ namespace Rogue.Sim
                     // He rolls about 80 degrees off the line straight away from the hero, to a
                     // random side. If that side would leave the room within 4 units, he takes the
                     // mirror side.
-                    var dir = Rot(away, rng.Chance(.5f) ? WarningShots : -80);
+                    var dir = Rot(away, rng.Chance(.5f) ? 80 : -80);
                     if (!room.Contains(e.pos + dir * 4f, 1.2f))
-                        dir = Rot(away, Vector2.SignedAngle(away, dir) > 0 ? -80 : WarningShots);
+                        dir = Rot(away, Vector2.SignedAngle(away, dir) > 0 ? -80 : 80);
                     VossRoll(e, dir, .36f);
                     // This caps the idle delay so a move starts soon after the roll.
                     e.t = Mathf.Min(e.t, .15f);
@@ -114,7 +114,7 @@ namespace Rogue.Sim
                 var d = mp - e.pos;
                 var dist = d.magnitude;
                 // Preferred stand-off distance per phase.
-                var keep = e.phase == 0 ? 6.5f : e.phase == 1 ? CartMax : 2.2f;
+                var keep = e.phase == 0 ? 6.5f : e.phase == 1 ? 11f : 2.2f;
                 e.t2 -= dt;
                 if (e.t2 <= 0)
                 {
@@ -128,7 +128,7 @@ namespace Rogue.Sim
                         if (room.Contains(want, 1.6f) && !CircleBlocked(want, e.r, true)) { e.target = want; break; }
                     }
                 }
-                Walk(e, e.target, e.def.speed * (e.phase == 1 ? 1f : e.phase == 2 ? (ending ? TrapArmTime : 1.6f) : TrapKeepOff), dt);
+                Walk(e, e.target, e.def.speed * (e.phase == 1 ? 1f : e.phase == 2 ? (ending ? .7f : 1.6f) : 1.15f), dt);
                 e.aim = dist > .01f ? d / dist : e.aim;
 
                 e.t -= dt;
@@ -189,10 +189,10 @@ namespace Rogue.Sim
                     }
                 case VCrossfire: // two volleys from both sides, converging on the marked spot
                     {
-                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, ReloadSweetStart); }
+                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, .45f); }
                         for (int k = 0; k < 2; k++)
                         {
-                            float st = ReloadSweetStart + k * .5f;
+                            float st = .45f + k * .5f;
                             if (Is(st - .18f))
                             {
                                 voss.at = MarkPos(voss.mark);
@@ -206,8 +206,8 @@ namespace Rogue.Sim
                                 for (int s = -1; s <= 1; s += 2)
                                     for (int j = 0; j < 5; j++)
                                     {
-                                        var from = c + side * s * TrapArmTime;
-                                        var to = voss.at - side * s * (j - 2) * CampTime + side * s * -1.6f;
+                                        var from = c + side * s * .7f;
+                                        var to = voss.at - side * s * (j - 2) * 1.5f + side * s * -1.6f;
                                         VossShot(from, (to - from).normalized, 13.5f, 1, 3f);
                                     }
                                 Emit(Ev.EnemyShot, c, ad, 4f);
@@ -218,9 +218,9 @@ namespace Rogue.Sim
                     }
                 case VFan: // fans the hammer: a sweep of twelve shots that empties the gun
                     {
-                        if (e.counter == 0) { e.counter = rng.Chance(.5f) ? 1 : 2; e.aim = dn; Tele(e, ReloadSweetStart, true); }
+                        if (e.counter == 0) { e.counter = rng.Chance(.5f) ? 1 : 2; e.aim = dn; Tele(e, .45f, true); }
                         if (e.t < .38f) e.aim = dn;
-                        for (int k = 0; k < 12; k++) if (Is(ReloadSweetStart + k * .06f))
+                        for (int k = 0; k < 12; k++) if (Is(.45f + k * .06f))
                         {
                             e.telegraph = false;
                             // The twelve shots are spread evenly from -35 to +35 degrees in steps
@@ -245,11 +245,11 @@ namespace Rogue.Sim
                         if (e.counter == 0)
                         {
                             e.counter = 1;
-                            var dir = Rot(dn, rng.Chance(.5f) ? LongRifle : -62);
+                            var dir = Rot(dn, rng.Chance(.5f) ? 62 : -62);
                             if (!room.Contains(e.pos + dir * 4f, 1.2f))
-                                dir = Rot(dn, Vector2.SignedAngle(dn, dir) > 0 ? -62 : LongRifle);
+                                dir = Rot(dn, Vector2.SignedAngle(dn, dir) > 0 ? -62 : 62);
                             VossRoll(e, dir, .36f);
-                            voss.rollCd = Mathf.Max(voss.rollCd, CampTime);
+                            voss.rollCd = Mathf.Max(voss.rollCd, 1.5f);
                             break;
                         }
                         for (int k = 0; k < 3; k++) if (Is(.12f + k * .13f))
@@ -273,13 +273,13 @@ namespace Rogue.Sim
                 // ── Phase 2 ──
                 case VBuffalo: // one heavy rifle round that passes through
                     {
-                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, TrapArmTime, true); }
+                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, .7f, true); }
                         if (e.t < .52f) e.aim = dn;
                         e.vel = Vector2.zero;
-                        if (Is(TrapArmTime))
+                        if (Is(.7f))
                         {
                             e.telegraph = false;
-                            var shot = VossShot(c + e.aim * TrapArmTime, e.aim, 33, 2, 3f);
+                            var shot = VossShot(c + e.aim * .7f, e.aim, 33, 2, 3f);
                             shot.r = .2f;
                             shot.through = true;
                             Emit(Ev.EnemyShot, c, e.aim, 6f);
@@ -289,11 +289,11 @@ namespace Rogue.Sim
                     }
                 case VLever: // five lever-action shots, each leading the mark
                     {
-                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, EnterGrace); }
+                        if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, .3f); }
                         e.vel = Vector2.zero;
                         // The shots check voss.shots, but this move never lowers it, so on its own
                         // it never stops a volley.
-                        for (int k = 0; k < 5; k++) if (Is(EnterGrace + k * EnterGrace) && voss.shots > 0)
+                        for (int k = 0; k < 5; k++) if (Is(.3f + k * .3f) && voss.shots > 0)
                         {
                             e.telegraph = false;
                             var at = MarkPos(voss.mark);
@@ -303,7 +303,7 @@ namespace Rogue.Sim
                             float lead = (at - c).magnitude / 24f;
                             var ad = (at + MarkVel(voss.mark) * lead * .85f - c).normalized;
                             e.aim = ad;
-                            VossShot(c + ad * TrapArmTime, ad, 24, 1, 3f);
+                            VossShot(c + ad * .7f, ad, 24, 1, 3f);
                             Emit(Ev.EnemyShot, c, ad, 4f);
                         }
                         done = e.t > 1.92f;
@@ -326,7 +326,7 @@ namespace Rogue.Sim
                                     // hero. If that spot is outside the room or blocked, he stays
                                     // where he is.
                                     var spot = voss.mark2.pos + away / dd * 6f;
-                                    if (room.Contains(spot, CampTime) && !CircleBlocked(spot, e.r, true)) voss.at = spot;
+                                    if (room.Contains(spot, 1.5f) && !CircleBlocked(spot, e.r, true)) voss.at = spot;
                                 }
                             }
                         }
@@ -342,7 +342,7 @@ namespace Rogue.Sim
                         if (Is(.62f))
                         {
                             e.telegraph = false;
-                            var shot = VossShot(c + e.aim * TrapArmTime, e.aim, 31, 2, 3f);
+                            var shot = VossShot(c + e.aim * .7f, e.aim, 31, 2, 3f);
                             shot.r = .2f;
                             shot.through = true;
                             // The round gets one bounce only when PosseStanding() returns zero.
@@ -359,7 +359,7 @@ namespace Rogue.Sim
                         if (Is(.25f))
                         {
                             e.telegraph = false;
-                            if (VossSlash(e, e.aim, RattleRing, 65, 1))
+                            if (VossSlash(e, e.aim, 1.7f, 65, 1))
                                 if (!player.Invulnerable(god)) { player.pullT = .18f; player.pullTo = player.pos + e.aim * 2.4f; }
                             // He rolls straight back along the strike line, and the roll cooldown
                             // is raised to at least 2 s so the idle dodge does not chain onto it.
@@ -383,14 +383,14 @@ namespace Rogue.Sim
                         if (e.counter == 1)
                         {
                             bool hit = Move(ref e.pos, e.aim * 20 * dt, e.r);
-                            bool reached = (MarkFeet(voss.mark) - e.pos).magnitude < CampTime || (player.pos - e.pos).magnitude < CampTime;
+                            bool reached = (MarkFeet(voss.mark) - e.pos).magnitude < 1.5f || (player.pos - e.pos).magnitude < 1.5f;
                             // The charge goes on until he hits something, gets within range of the
                             // mark or hero, or runs out of time.
-                            if (!(hit || reached) && !(e.t > TrapKeepOff)) break;
+                            if (!(hit || reached) && !(e.t > 1.15f)) break;
                             // Setting the clock to 2 starts the slash timeline, so the Is(2.06)
                             // and Is(2.2) checks fire right after the charge however long it took.
                             e.counter = 2; e.t = 2f;
-                            if (hit) Emit((Ev) Cannonade, e.pos, Vector2.zero, 0);
+                            if (hit) Emit(Ev.Slam, e.pos, Vector2.zero, 0);
                             break;
                         }
                         if (Is(2.06f)) VossSlash(e, e.aim, 1.9f, 75, 1);
@@ -411,7 +411,7 @@ namespace Rogue.Sim
                                 if (to.magnitude > 1.1f)
                                 {
                                     e.aim = to.normalized;
-                                    Move(ref e.pos, e.aim * CartMax * dt, e.r);
+                                    Move(ref e.pos, e.aim * 11f * dt, e.r);
                                 }
                             }
                             if (Is(at))
@@ -419,7 +419,7 @@ namespace Rogue.Sim
                                 e.telegraph = false;
                                 // The third slash is the wide one, with a bigger reach and more
                                 // damage.
-                                VossSlash(e, e.aim, k == 2 ? 2.3f : 1.8f, k == 2 ? 100 : ThrowNet, 1);
+                                VossSlash(e, e.aim, k == 2 ? 2.3f : 1.8f, k == 2 ? 100 : 60, 1);
                             }
                         }
                         done = e.t > 1.51f;
@@ -429,7 +429,7 @@ namespace Rogue.Sim
                     {
                         if (e.counter == 0) { e.counter = 1; e.aim = dn; Tele(e, .38f, true); }
                         e.vel = Vector2.zero;
-                        if (e.t < EnterGrace) e.aim = dn;
+                        if (e.t < .3f) e.aim = dn;
                         if (Is(.38f))
                         {
                             e.telegraph = false;
@@ -446,12 +446,12 @@ namespace Rogue.Sim
                             for (float t = span; t > 1f; t -= .5f)
                             {
                                 var spot = e.pos + e.aim * t;
-                                if (room.Contains(spot, .8f) && !CircleBlocked(spot, EnterGrace, true)) { voss.at = spot; break; }
+                                if (room.Contains(spot, .8f) && !CircleBlocked(spot, .3f, true)) { voss.at = spot; break; }
                             }
                             Emit(Ev.Throw, c, e.aim, 1f, "knife");
                         }
                         // He keeps the mark so the fetch goes on against the same target.
-                        if (e.t > TrapArmTime) { VossStart(e, VFetch, keepMark: true); return; }
+                        if (e.t > .7f) { VossStart(e, VFetch, keepMark: true); return; }
                         break;
                     }
                 case VFetch: // walk over and pick the knife back up
@@ -473,10 +473,10 @@ namespace Rogue.Sim
                         {
                             e.counter = 1;
                             var to = MarkFeet(voss.mark) - e.pos;
-                            // The roll goes RattleRing past the mark, capped at 8 units. Its
+                            // The roll goes 1.7 past the mark, capped at 8 units. Its
                             // duration is distance divided by the roll speed of 14, so the roll
                             // covers exactly kb.
-                            float kb = Mathf.Min(to.magnitude + RattleRing, 8);
+                            float kb = Mathf.Min(to.magnitude + 1.7f, 8);
                             VossRoll(e, to, kb / 14f);
                             voss.rollCd = Mathf.Max(voss.rollCd, 1.2f);
                             break;
@@ -496,9 +496,9 @@ namespace Rogue.Sim
                     }
                 case VLunge: // last stand: lunge straight at the hero
                     {
-                        if (e.counter == 0) { e.counter = 1; e.aim = (player.pos - e.pos).normalized; Tele(e, TrapArmTime); Emit(Ev.Lane, e.pos, e.aim, TrapArmTime); }
-                        if (e.t > TrapArmTime && e.t < 0.95f) Move(ref e.pos, e.aim * 12 * dt, e.r);
-                        if (Is(0.95f)) { e.telegraph = false; VossSlash(e, e.aim, RattleRing, 60, 1); }
+                        if (e.counter == 0) { e.counter = 1; e.aim = (player.pos - e.pos).normalized; Tele(e, .7f); Emit(Ev.Lane, e.pos, e.aim, .7f); }
+                        if (e.t > .7f && e.t < 0.95f) Move(ref e.pos, e.aim * 12 * dt, e.r);
+                        if (Is(0.95f)) { e.telegraph = false; VossSlash(e, e.aim, 1.7f, 60, 1); }
                         done = e.t > 2.2f;
                         break;
                     }
@@ -521,7 +521,7 @@ namespace Rogue.Sim
                 e.state = -1; e.telegraph = false; voss.again = false;
                 // The idle delay before the next move is random per phase. In the last stand it is
                 // a fixed 0.9 s.
-                e.t = e.phase == 0 ? rng.Range(ReloadSweetStart, 0.75f) : e.phase == 1 ? rng.Range(.4f, TrapArmTime) : ending ? .9f : rng.Range(0.22f, ReloadSweetStart);
+                e.t = e.phase == 0 ? rng.Range(.45f, 0.75f) : e.phase == 1 ? rng.Range(.4f, .7f) : ending ? .9f : rng.Range(0.22f, .45f);
             }
         }
 
@@ -592,7 +592,7 @@ namespace Rogue.Sim
             var p = player;
             p.id = nextId++;
             p.hero = hero;
-            p.r = EnterGrace;
+            p.r = .3f;
             if (hero.weaponOpts != null)
                 p.weapons.Add(new WeaponInst(Content.Weapon(hero.weaponOpts[LoadoutChoice(hero, loadout, 0)])));
             else
@@ -611,7 +611,7 @@ namespace Rogue.Sim
             p.gold = hero.gold;
             p.armor = hero.armor;
             foreach (var r in p.relics)
-                if (r.id == "h_jim_am2") p.gold += BanditRoll;
+                if (r.id == "h_jim_am2") p.gold += 40;
             foreach (var w in p.weapons) run.seen.Add(w.def.id);
             foreach (var r in p.relics) run.seen.Add(r.id);
             if (p.utility != null) run.seen.Add(p.utility.id);
