@@ -244,8 +244,8 @@ namespace Rogue.Sim
             Rounds(raney, "mug", 1.2f, At(P(7.3f, h - 3.95f), Vector2.up, 7f, "drink"),
                 At(P(w - 8.4f, h - 4.0f), new(1f, 0.55f), 6.5f, "drink"));
 
-            var toby = Folk("CH:TV52", "Billy Tate", "I can't talk and count at the same time. One, two, three. One, two, three.", P(12.2f, BoatMax), default);
-            var ada = Folk("CH:TV59", "Ada Mercer", "He has stepped on my foot nine times. I'm keeping count for the wedding.", P(12.8f, BoatMax), default);
+            var toby = Folk("CH:TV52", "Billy Tate", "I can't talk and count at the same time. One, two, three. One, two, three.", P(12.2f, 6.4f), default);
+            var ada = Folk("CH:TV59", "Ada Mercer", "He has stepped on my foot nine times. I'm keeping count for the wedding.", P(12.8f, 6.4f), default);
             toby.indoor = ada.indoor = "waltz";
             waltzes.Add(new Waltz { a = toby, b = ada, c = P(12.5f, 6.5f) });
             Folk("CH:TV48", "Gus Brauer", "I brew it, Wanda waters it, and they still ask for another. Honest work all round.", P(1.4f, 8.1f), Vector2.right).indoor = "chatdrink";
@@ -331,7 +331,7 @@ namespace Rogue.Sim
             // Stops with zero wait and default facing are waypoints that steer the route round the
             // stall rails; the pump stop picks up water (1) and the trough stop puts it down (-1).
             Rounds(rook, "carry", 1.25f, At(pitch, Vector2.left, 5.5f, "fork"),
-                At(den, default, 0f), At(P(8.1f, BoatMax), Vector2.right, 2.6f, "fork"),
+                At(den, default, 0f), At(P(8.1f, 6.4f), Vector2.right, 2.6f, "fork"),
                 At(P(4.0f, 3.7f), Vector2.left, 3.4f, "pump", 1), At(P(1.5f, back - 0.6f), Vector2.up, 2.6f, "water", -1), At(den, default, 0f));
         }
 

@@ -174,7 +174,7 @@ namespace Rogue.Sim
                             b.trailAt = b.pos;
                             var gp = b.pos + Vector2.down * .5f;
                             if (!SolidAt(gp) && !IsPit(Mathf.FloorToInt(gp.x), Mathf.FloorToInt(gp.y)) && !Wet(gp))
-                                hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Fire, pos = gp, life = CampTime, r = .4f,
+                                hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Fire, pos = gp, life = 1.5f, r = .4f,
                                     byPlayer = true, own = true });
                         }
                     }
@@ -225,7 +225,7 @@ namespace Rogue.Sim
                             b.dmg = 6 + run.floor * 3; b.golden = true;
                             // Setting hit to null lets the reflected shot strike enemies it has
                             // never met.
-                            b.life = Mathf.Max(b.life, CampTime); b.hit = null; b.seekT = 0; b.curve = 0; b.accel = 0; b.split = 0;
+                            b.life = Mathf.Max(b.life, 1.5f); b.hit = null; b.seekT = 0; b.curve = 0; b.accel = 0; b.split = 0;
                             b.root = false; b.pull = false; b.r = 0.12f;
                             Emit(Ev.Ricochet, b.pos, b.vel.normalized, 1f);
                             break;
@@ -315,7 +315,7 @@ namespace Rogue.Sim
                 { b.crit = true; dmg *= player.st.critMult; }
                 else if (wd.bossCrit >= 0f) b.crit = false;
                 // Overture: a ring goes up at the third strike, and lands big
-                if (wd.bell) { if (++e.bellHits % 3 == 0) { knock += CartMax; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .7f, "DING!", 0xFFFFE070u); } }
+                if (wd.bell) { if (++e.bellHits % 3 == 0) { knock += 11f; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .7f, "DING!", 0xFFFFE070u); } }
             }
             // Back Porch "Measured for the box": a shot that leaves a mark under a quarter of the bar ends the man
             if (wd != null && wd.executeLow && e.hp - dmg < e.maxHp * .25f)
@@ -330,7 +330,7 @@ namespace Rogue.Sim
             {
                 var bp = e.pos + b.vel.normalized * 1.2f;
                 // The spot checked is 1.2 units past the enemy along the shot's path.
-                if (SolidAt(bp) || CircleBlocked(bp, e.r, true, false)) { dmg *= CampTime; e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .8f, "Pinned!", 0xFFE0C090u); }
+                if (SolidAt(bp) || CircleBlocked(bp, e.r, true, false)) { dmg *= 1.5f; e.stun = Mathf.Max(e.stun, 1.5f); e.telegraph = false; Emit(Ev.Text, Torso(e, e.def.scale) + Vector2.up * .8f, default, .8f, "Pinned!", 0xFFE0C090u); }
             }
             HurtEnemy(e, dmg, b.vel.normalized * knock, b.crit, b);
             if (b.sureBlast && (b.special == WeaponSpecial.Boomerang || b.special == WeaponSpecial.Harpoon || b.special == WeaponSpecial.Hook || b.special == WeaponSpecial.TrapShot))
@@ -367,7 +367,7 @@ namespace Rogue.Sim
             if (b.special == WeaponSpecial.TrapShot && !e.dead)
             {
                 HurtEnemy(e, 15f, default, false, null);
-                if (!e.dead && !e.def.boss) { e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; }
+                if (!e.dead && !e.def.boss) { e.stun = Mathf.Max(e.stun, 1.5f); e.telegraph = false; }
                 Emit(Ev.Bite, e.pos, default, 0, "trap");
                 // A trap kill ends the shot here, so it can't pierce or chain from a dead target.
                 if (e.dead) { b.dead = true; return; }

@@ -239,7 +239,7 @@ namespace Rogue.Sim
             player.dynamite += player.st.floorDynamite;
             RevealRooms();
             ArmVault(false);
-            if (dog != null) { dog.pos = ClosestFree(start.Center + Vector2.right * 1.2f, EnterGrace); dog.target = null; }
+            if (dog != null) { dog.pos = ClosestFree(start.Center + Vector2.right * 1.2f, 0.3f); dog.target = null; }
             player.freeChestLeft = true;
             // Bonus propres à la contrée.
             player.dynamite += Biome.bonusDynamite;
@@ -256,7 +256,7 @@ namespace Rogue.Sim
                 player.freeChestLeft = false;
                 player.keys = Mathf.Max(1, player.keys);
                 player.dynamite = Mathf.Max(2, player.dynamite);
-                player.gold += PillarFire;
+                player.gold += 45;
             }
         }
 
@@ -359,7 +359,7 @@ namespace Rogue.Sim
                 // system sees the swapped position.
                 if (player.decoyT > 0f && !e.def.boss) { decoySwap = true; player.pos = player.decoyPos; }
                 else if (e.def.boss && e.def.brain != Brain.BossVoss && (swapNow = BossLooksAt(e)) != null) { decoySwap = true; player.pos = swapNow.pos; }
-                UpdateEnemy(e, e.grown ? edt * CampTime : edt);
+                UpdateEnemy(e, e.grown ? edt * 1.5f : edt);
                 if (decoySwap) { player.pos = realPos; decoySwap = false; }
                 acting = null; actingE = null; swapNow = null;
                 // Only entries appended during this enemy's update and not yet tagged are credited
@@ -443,7 +443,7 @@ namespace Rogue.Sim
                             // Waves are 1 plus up to 2 random extras gated by floor. One-cell
                             // rooms are capped at 2; the contract adds one; the final cap is 3 for
                             // rooms of 3 or more cells, otherwise 2.
-                            r.wavesLeft = 1 + (run.floor >= 1 && rng.Chance(ReloadSweetStart) ? 1 : 0) + (run.floor >= 3 && rng.Chance(EnterGrace) ? 1 : 0);
+                            r.wavesLeft = 1 + (run.floor >= 1 && rng.Chance(0.45f) ? 1 : 0) + (run.floor >= 3 && rng.Chance(0.3f) ? 1 : 0);
                             // Les salles d'une seule cellule : 2 vagues max.
                             if (r.cells.Count <= 1) r.wavesLeft = Mathf.Min(r.wavesLeft, 2);
                             // Tutorial rooms have fixed waves: 2 in room 2, 1 elsewhere.
@@ -517,7 +517,7 @@ namespace Rogue.Sim
             if (dog == null) return;
             Dog d = dog;
             d.biteT -= dt;
-            d.biting = d.biteT > ReloadSweetStart;
+            d.biting = d.biteT > 0.45f;
             if (d.target != null && (d.target.dead || d.target.hidden || d.target.room != curRoom)) d.target = null;
             if (d.target == null)
             {
@@ -531,7 +531,7 @@ namespace Rogue.Sim
                 }
             }
             Vector2 goal; float mv, stop;
-            if (d.target != null) { goal = d.target.pos; mv = BoatMax; stop = d.target.r + ReloadSweetStart; }
+            if (d.target != null) { goal = d.target.pos; mv = 6.4f; stop = d.target.r + 0.45f; }
             else
             {
                 // Sans cible : il se tient derrière le joueur.
@@ -539,7 +539,7 @@ namespace Rogue.Sim
                 float dd = (goal - d.pos).magnitude;
                 mv = dd > 5f ? 8f : 5.2f; stop = 0.5f;
                 // If the dog falls more than 16 units behind, it teleports next to the player.
-                if (dd > 16f) d.pos = ClosestFree(player.pos + Vector2.right, EnterGrace);   // trop loin : il revient près du joueur
+                if (dd > 16f) d.pos = ClosestFree(player.pos + Vector2.right, 0.3f);   // trop loin : il revient près du joueur
             }
             var to = goal - d.pos; float len = to.magnitude;
             d.running = len > stop;
@@ -555,8 +555,8 @@ namespace Rogue.Sim
             else if (d.target != null && d.biteT <= 0f)
             {
                 // Délai entre deux morsures.
-                d.biteT = TrapArmTime;
-                HurtEnemy(d.target, (3.5f + run.floor * CampTime) * player.st.dogBite, to.normalized * CampTime, false, null);
+                d.biteT = 0.7f;
+                HurtEnemy(d.target, (3.5f + run.floor * 1.5f) * player.st.dogBite, to.normalized * 1.5f, false, null);
                 Emit(Ev.Bite, d.target.pos, to.normalized, 0f, "dog");
             }
         }
@@ -573,12 +573,12 @@ namespace Rogue.Sim
             bool placed = false;
             foreach (float a in new[] { 40f, -40f, 80f, -80f, 0f, 120f, -120f })
             {
-                Vector2 c = ClosestFree(player.pos + Rot(to, a) * 1f, EnterGrace);
+                Vector2 c = ClosestFree(player.pos + Rot(to, a) * 1f, 0.3f);
                 // Repli dans la même salle : couloir ou vestibule coupé — jamais de l'autre côté du mur.
                 if (r != null && map.RoomAt(c) != pr) continue;
                 if ((c - player.pos).sqrMagnitude < 4f) { dst = c; placed = true; break; }
             }
-            if (!placed && r != null) dst = ClosestFree(Vector2.MoveTowards(player.pos, r.Center, CampTime), EnterGrace);
+            if (!placed && r != null) dst = ClosestFree(Vector2.MoveTowards(player.pos, r.Center, 1.5f), 0.3f);
             dog.pos = dst;
             dog.target = null; dog.biteT = 0f;
             Emit(Ev.Hit, dog.pos, Vector2.up, 3f);   // un petit nimbe d'arrivée
@@ -623,7 +623,7 @@ namespace Rogue.Sim
             // La contrée dépose parfois un petit quelque chose après un combat.
             if (r.type == RoomType.Combat && Biome.roomDropChance > 0f && rng.Chance(Biome.roomDropChance))
                 SpawnPickup(Biome.roomDrop, ClosestFree(player.pos + Rot(Vector2.right, rng.Range(0f, 360f)) * 1.4f, 0.35f), 1, true);
-            if (r.contract) { r.contract = false; int pay = Akimbo + run.floor * 12; SpawnGold(r.Center, pay); Emit(Ev.Text, player.pos + Vector2.up * 2f, default, 1.6f, "Contract paid: $" + pay, 0xFFFFD060); }
+            if (r.contract) { r.contract = false; int pay = 30 + run.floor * 12; SpawnGold(r.Center, pay); Emit(Ev.Text, player.pos + Vector2.up * 2f, default, 1.6f, "Contract paid: $" + pay, 0xFFFFD060); }
             if (r.type == RoomType.Combat && !run.tutorial && rng.Chance(0.11f + player.st.luck * 0.04f))
             {
                 // Petite dotation.

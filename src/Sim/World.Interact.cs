@@ -36,7 +36,7 @@ namespace Rogue.Sim
                     Emit(Ev.Smoke, p.pos, default, 4); break;
                 case UtilityKind.DynaBundle:
                     bombs.Add(new Bomb { id = NewId(), kind = BombKind.Dynamite, from = p.pos + Vector2.up * .5f,
-                        to = Lob(7), pos = p.pos, dur = .6f, fuse = TrapArmTime, byPlayer = true, radius = 3.5f,
+                        to = Lob(7), pos = p.pos, dur = .6f, fuse = .7f, byPlayer = true, radius = 3.5f,
                         dmg = 60 + run.floor * 10 });
                     break;
                 case UtilityKind.Lasso:
@@ -82,7 +82,7 @@ namespace Rogue.Sim
                 case UtilityKind.SnakeOil: Heal(2); break;
                 case UtilityKind.WhiskeyBarrel:
                     bombs.Add(new Bomb { id = NewId(), kind = BombKind.Bottle, keg = true, from = p.pos + Vector2.up * .5f,
-                        to = Lob(7), dur = TrapArmTime, byPlayer = true, radius = 1.8f, dmg = 0 });
+                        to = Lob(7), dur = .7f, byPlayer = true, radius = 1.8f, dmg = 0 });
                     break;
                 case UtilityKind.Telegraph: SummonDeputy(); break;
                 case UtilityKind.DecoyHat:
@@ -97,9 +97,9 @@ namespace Rogue.Sim
                     break;
                 case UtilityKind.PocketWatch: slowT = 3; Emit(Ev.SlowTime, p.pos, default, 3); break;
                 case UtilityKind.FlashPowder:
-                    // Bosses are exempt from the flash. Stun is raised to CampTime, never
+                    // Bosses are exempt from the flash. Stun is raised to 1.5 s, never
                     // shortened, and any windup telegraph is cancelled.
-                    foreach (var e in enemies) if (!e.dead && e.room == curRoom && !e.def.boss) { e.stun = Mathf.Max(e.stun, CampTime); e.telegraph = false; }
+                    foreach (var e in enemies) if (!e.dead && e.room == curRoom && !e.def.boss) { e.stun = Mathf.Max(e.stun, 1.5f); e.telegraph = false; }
                     foreach (var bb in bullets) if (bb.enemy) bb.dead = true;
                     Emit(Ev.Flash, p.pos, default); break;
                 case UtilityKind.Kerosene:
@@ -157,7 +157,7 @@ namespace Rogue.Sim
             // Does nothing while the boss is already stunned, so repeated low-health hits cannot
             // stack the mercy or the heart drops.
             if (b.stun > 0) return;
-            b.stun = 4.5f; b.state = -1; b.t = CampTime;
+            b.stun = 4.5f; b.state = -1; b.t = 1.5f;
             b.telegraph = false; b.vel = Vector2.zero;
             foreach (var x in bullets) if (x.enemy) x.dead = true;
             Emit(Ev.Text, b.pos + Vector2.up * 3, default, 2.6f, "*trips over his own spurs*", 0xFFFFE080);
@@ -343,7 +343,7 @@ namespace Rogue.Sim
                 // Prompts are built every tick; the action needs a press with the interaction
                 // cooldown at zero.
                 if (!press || p.interactCd > 0) return;
-                p.interactCd = EnterGrace;
+                p.interactCd = .3f;
                 if (open)
                 {
                     if (railroad) { p.freeChestLeft = false; if (p.st.railroadPlus) ExtraSupplies(c); }
@@ -374,13 +374,13 @@ namespace Rogue.Sim
                         // can never both swap and buy.
                         if (p.rerollPress && p.interactCd <= 0)
                         {
-                            p.interactCd = EnterGrace;
+                            p.interactCd = .3f;
                             SwapWare(k, rmS);
                             return;
                         }
                     }
                     if (!press || p.interactCd > 0) return;
-                    p.interactCd = EnterGrace;
+                    p.interactCd = .3f;
                     if (wasted) Emit(Ev.Denied, k.pos, default, 0, "You are not hurt");
                     else if (p.gold >= price)
                     {
@@ -399,7 +399,7 @@ namespace Rogue.Sim
                 {
                     prompt = k.choice > 0 && !p.bargain ? "[E] Take " + k.ItemName + "  (the other prizes are left behind)" : "[E] Take " + k.ItemName;
                     if (!press || p.interactCd > 0) return;
-                    p.interactCd = EnterGrace;
+                    p.interactCd = .3f;
                     Collect(k);
                 }
             }
@@ -415,7 +415,7 @@ namespace Rogue.Sim
                 prompt = "[E] Flip the table for cover";
                 if (press && p.interactCd <= 0)
                 {
-                    p.interactCd = EnterGrace;
+                    p.interactCd = .3f;
                     pr.flipped = true;
                     pr.blocksShots = true;
                     pr.hp = 26;

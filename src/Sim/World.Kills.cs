@@ -29,7 +29,7 @@ namespace Rogue.Sim
                 // divisor is 1 + 0.6 = 1.6, and "price on head" doubles the amount.
                 int amt = e.def.boss ? Bounty(e.def)
                     : Mathf.RoundToInt(e.def.gold * 1.3f * p.st.gold * (p.st.priceOnHead ? 2 : 1) * Biome.goldMult / (1 + 0.15f * run.floor)
-                      * rng.Range(TrapArmTime, 1.3f));
+                      * rng.Range(0.7f, 1.3f));
                 SpawnGold(e.pos, amt);
             }
             if (!e.def.boss && !run.tutorial)
@@ -43,7 +43,7 @@ namespace Rogue.Sim
                 if (rng.Chance(0.0016f))
                 {
                     SpawnPickup(PickupKind.Coin, e.pos, 100, true);
-                    Emit((Ev)Slam, e.pos + Vector2.up * 1.2f, Vector2.zero, 1.2f, "A gold bar!", 0xFFFFD040);
+                    Emit(Ev.Text, e.pos + Vector2.up * 1.2f, Vector2.zero, 1.2f, "A gold bar!", 0xFFFFD040);
                 }
                 else if (rng.Chance(0.016f)) SpawnPickup(PickupKind.Coin, e.pos, 25, true);
             }
@@ -52,7 +52,7 @@ namespace Rogue.Sim
 
             // ---- relic on-kill ----
             if (p.st.killStack) p.bounty = Mathf.Min(20, p.bounty + 1);
-            if (p.st.rateOnKill) p.killRateT = CampTime;
+            if (p.st.rateOnKill) p.killRateT = 1.5f;
             if (p.st.killRoll) p.rollCd = 0;
             // Only point-blank kills (under 3 units) refund one round, never past the magazine cap
             // and never for melee weapons.
@@ -86,7 +86,7 @@ namespace Rogue.Sim
                 {
                     // i runs -1, 0, 1, giving a straight shot and two angled ones at 40% of the
                     // source damage.
-                    var fr = FireBullet(Torso(e, e.def.scale), Rot(back, i * FireLine), 15f, src.dmg * 0.4f, false, 0.8f);
+                    var fr = FireBullet(Torso(e, e.def.scale), Rot(back, i * 28), 15f, src.dmg * 0.4f, false, 0.8f);
                     // Seeding the hit set with the dead enemy keeps the shrapnel from striking the
                     // body it came from.
                     fr.proj = "frag"; fr.hit = new HashSet<Enemy>{e};
@@ -103,7 +103,7 @@ namespace Rogue.Sim
                 // Cancels any reload in progress so the refilled rounds can be fired at once.
                 p.reloading = false; // free the newly-loaded rounds immediately
                 p.lastBulletBuff = true;
-                Emit((Ev)Slam, p.pos + Vector2.up * 1.8f, Vector2.zero, 1f, "Last bullet!", 0xFFFFD040);
+                Emit(Ev.Text, p.pos + Vector2.up * 1.8f, Vector2.zero, 1f, "Last bullet!", 0xFFFFD040);
             }
             if (p.st.judgement && src != null && src.proj != "judgement")
             {
@@ -116,11 +116,11 @@ namespace Rogue.Sim
                     // With no enemy within 12 units the shot fans out at a fixed angle step
                     // instead.
                     Enemy tgt = NearestEnemy(orig, 12f, e, i < 3 ? hit : null);
-                    Vector2 aim = tgt != null ? (Torso(tgt, tgt.def.scale) - orig).normalized : Rot(Vector2.right, i * ThrowNet);
+                    Vector2 aim = tgt != null ? (Torso(tgt, tgt.def.scale) - orig).normalized : Rot(Vector2.right, i * 60);
                     if (tgt != null) hit.Add(tgt);
                     // Each shot starts slightly ahead of the torso and gets ±6 degrees of jitter;
                     // damage grows with the floor.
-                    var sp = FireBullet(orig + aim * EnterGrace, Rot(aim, rng.Range(-6f, 6f)), 15f, 5 + run.floor * CampTime, false, 0.9f);
+                    var sp = FireBullet(orig + aim * 0.3f, Rot(aim, rng.Range(-6f, 6f)), 15f, 5 + run.floor * 1.5f, false, 0.9f);
                     // Tagging the shot "judgement" keeps its own kills from firing another volley.
                     sp.golden = true; sp.proj = "judgement"; sp.hit = new HashSet<Enemy> { e };
                 }
@@ -128,12 +128,12 @@ namespace Rogue.Sim
             if (p.st.blackHat) p.bounty = Mathf.Min(25, p.bounty + 1);
             if (p.st.ranger && ++p.rangerKills % 8 == 0) Heal(1);
             if (src != null && src.special == WeaponSpecial.Preacher)
-                Explode(e.pos + Vector2.up * EnterGrace, 1.9f, 10 + run.floor * 3, true, false);
+                Explode(e.pos + Vector2.up * 0.3f, 1.9f, 10 + run.floor * 3, true, false);
             if (src != null && src.special == WeaponSpecial.Undertaker && !CircleBlocked(e.pos, 0.4f))
                 props.Add(new Prop { id = NewId(), kind = PropKind.Tombstone, pos = e.pos, half = new Vector2(0.34f, 0.2f), hp = 30, });
             // Kamikaze deaths always blow up, whatever killed them.
             if (e.def.brain == Brain.Kamikaze)
-                Explode(e.pos + Vector2.up * EnterGrace, 1.9f, 12, false, true);
+                Explode(e.pos + Vector2.up * 0.3f, 1.9f, 12, false, true);
             // Poison only jumps while the dying enemy is still poisoned, and the target inherits
             // the jump flag, so the chain goes on as long as enemies stand within 4.5 units.
             if (e.poisonJump && e.poison > 0f)
@@ -163,7 +163,7 @@ namespace Rogue.Sim
         {
             run.bossKills++;
             VossOver();
-            Emit((Ev)Akimbo, e.pos, Vector2.zero, 0f, e.def.name, 0xFFFFFFFF);
+            Emit(Ev.BossDie, e.pos, Vector2.zero, 0f, e.def.name, 0xFFFFFFFF);
             // All enemy bullets vanish at once, not only those in the boss room.
             foreach (var b in bullets) if (b.enemy) b.dead = true;
             // Other enemies in the room are marked dead directly, not through Kill, so they give
@@ -184,7 +184,7 @@ namespace Rogue.Sim
             {
                 run.bountyDone = true; if (Town.Accepted == run.bounty) Town.Accepted = null;
                 DropPapers(e.pos, Town.Reward(e.def.id));
-                Emit((Ev)RailSpikes, e.pos, Vector2.zero, Town.Reward(e.def.id), e.def.name, 0xFFFFFFFF);
+                Emit(Ev.BountyCleared, e.pos, Vector2.zero, Town.Reward(e.def.id), e.def.name, 0xFFFFFFFF);
             }
             // no hits taken during the fight: one more paper
             if (!run.tutorial && run.hits == bossHitsAt) DropPapers(e.pos, 1);
@@ -201,7 +201,7 @@ namespace Rogue.Sim
             {   // the tutorial boss drops the coin
                 SpawnItem(new ItemRef { kind = ItemKind.Relic, id = "krell_coin", rarity = Rarity.Common },
                     e.pos + Vector2.down * 0.4f, false);
-                Emit((Ev)Slam, e.pos + Vector2.up * 2.4f, Vector2.zero, 2.4f,
+                Emit(Ev.Text, e.pos + Vector2.up * 2.4f, Vector2.zero, 2.4f,
                     "He dropped something...", 0xFFFFE080);
             }
 
@@ -221,7 +221,7 @@ namespace Rogue.Sim
             // Each paper lands at a random angle and distance and is thrown 30% faster.
             for (int i = 0; i < n; i++)
                 SpawnPickup(PickupKind.Paper,
-                        at + Rot(Vector2.right, rng.Range(0f, 360f)) * rng.Range(0.2f, TrapArmTime),
+                        at + Rot(Vector2.right, rng.Range(0f, 360f)) * rng.Range(0.2f, 0.7f),
                         1, true)
                     .vel *= 1.3f;
         }
@@ -245,12 +245,12 @@ namespace Rogue.Sim
             int n = player.st.priceOnHead ? 4 : 3;
             if (reveal.prizes)
                 for (int k = 0; k < n; k++)
-                    if (At(0.6f + k * (n > 3 ? 0.35f : ReloadSweetStart)))
+                    if (At(0.6f + k * (n > 3 ? 0.35f : 0.45f)))
                     {
                         float r = rng.Range(0f, 1f);
                         // Rolls under 3% are Legendary; the rest are split into Common and Rare
                         // by the threshold.
-                        var rare = r < 0.03f ? Rarity.Legendary : r < ReloadSweetStart ? Rarity.Common : Rarity.Rare;
+                        var rare = r < 0.03f ? Rarity.Legendary : r < 0.45f ? Rarity.Common : Rarity.Rare;
                         if (rare == Rarity.Legendary) SawUnique();
                         // Prizes are centered on the room in a row, 2.6 apart: with n = 3 the
                         // offsets are -2.6, 0 and 2.6.
@@ -272,7 +272,7 @@ namespace Rogue.Sim
                         Emit(Ev.Reveal, pos, Vector2.zero, 3f, k == 0 ? "Not a scratch on you" : null, 0xFFFFFFFF);
                     }
             // The closing step waits until after the flawless relics when they were shown.
-            if (At(reveal.flawless && reveal.prizes ? 3.4f : FootLane))
+            if (At(reveal.flawless && reveal.prizes ? 3.4f : 2.1f))
             {
                 if (!run.tutorial) SpawnPickup(PickupKind.Heart, ClosestFree(at + new Vector2(0, -2.6f), 0.35f), 1, false);
                 var tz = at + Vector2.up * 4.2f;   // prefer above the center
@@ -301,7 +301,7 @@ namespace Rogue.Sim
             int n = b.split; b.split = 0;
             var c = b.pos - b.vel.normalized * 0.15f;
             for (int i = 0; i < n; i++)
-                FireBullet(c, Rot(Vector2.right, i * 360f / n + CartMax),
+                FireBullet(c, Rot(Vector2.right, i * 360f / n + 11f),
                     5f, 1f, true, 2.6f);
             Emit(Ev.Hit, b.pos, Vector2.up, 1f, null, 0xFFFFFFFF);
         }
@@ -334,7 +334,7 @@ namespace Rogue.Sim
                                 at = player.pos + (away.sqrMagnitude > 0.0004f ? away.normalized
                                     : Rot(Vector2.right, rng.Range(0f, 360f))) * TrapKeepOff;
                             if (SolidAt(at) || IsPit(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y))
-                                || CircleBlocked(at, EnterGrace)) at = ClosestFree(at, EnterGrace);
+                                || CircleBlocked(at, 0.3f)) at = ClosestFree(at, 0.3f);
                             // A trap still under a unit from the player after being moved is
                             // dropped, but the landing effect still plays.
                             if ((at - player.pos).magnitude >= 1f)
@@ -346,9 +346,9 @@ namespace Rogue.Sim
                         {
                             b.dead = true;
                             var at = (SolidAt(b.pos) || IsPit(Mathf.FloorToInt(b.pos.x), Mathf.FloorToInt(b.pos.y)))
-                                ? ClosestFree(b.pos, EnterGrace) : b.pos;
+                                ? ClosestFree(b.pos, 0.3f) : b.pos;
                             hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Trap, pos = at,
-                                r = ReloadSweetStart, byPlayer = true, lethal = true, life = 40f });
+                                r = 0.45f, byPlayer = true, lethal = true, life = 40f });
                             Emit(Ev.Hit, at, Vector2.up, 3f, null, 0xFFFFFFFF);
                         }
                         else if (b.kind == BombKind.Bottle)
@@ -362,7 +362,7 @@ namespace Rogue.Sim
                                     if ((x.pos - b.pos).magnitude < b.radius + x.r) x.poison = Mathf.Max(x.poison, 3f);
                                 }
                                 Spill(b.pos, b.radius, false, 14f);
-                                Emit((Ev)RopeSweep, b.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
+                                Emit(Ev.Slip, b.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
                             }
                             else
                             {
@@ -373,7 +373,7 @@ namespace Rogue.Sim
                                         if (x.dead || x.spawnT > 0 || x.hidden) continue;
                                         if ((x.pos - b.pos).magnitude < b.radius + x.r) x.burn = Mathf.Max(x.burn, 2.5f);
                                     }
-                                Emit((Ev)BanditPinwheel, b.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
+                                Emit(Ev.Fire, b.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
                                 for (int gx = -1; gx <= 1; gx++)
                                 for (int gy = -1; gy <= 1; gy++)
                                 {
@@ -429,12 +429,12 @@ namespace Rogue.Sim
                         else
                         {
                             if (!h.byPlayer && !p.st.hazardImmune && !p.Rolling
-                                && (p.pos - h.pos).magnitude < ReloadSweetStart)
+                                && (p.pos - h.pos).magnitude < 0.45f)
                             {
                                 h.sprung = true; h.t = 0;
                                 HurtPlayer(1, h.pos, h.src ?? "trap");
                                 p.vel = Vector2.zero;
-                                Emit((Ev)DealCards, h.pos, Vector2.zero, 0, "trap", 0xFFFFFFFF);
+                                Emit(Ev.Bite, h.pos, Vector2.zero, 0, "trap", 0xFFFFFFFF);
                             }
                             foreach (var x in enemies)
                             {
@@ -442,16 +442,16 @@ namespace Rogue.Sim
                                 // on the same tick.
                                 if (x.dead || h.sprung || x.def.flying || x.hidden || x.spawnT > 0)
                                     continue;
-                                if ((x.pos - h.pos).magnitude < (h.lethal ? 0.55f : ReloadSweetStart) + (h.lethal ? x.r * 0.5f : 0f))
+                                if ((x.pos - h.pos).magnitude < (h.lethal ? 0.55f : 0.45f) + (h.lethal ? x.r * 0.5f : 0f))
                                 {
                                     // Normal traps ignore bosses; lethal ones catch them but only
-                                    // deal BanditRoll, and they burn out soon after springing.
+                                    // deal 40, and they burn out soon after springing.
                                     if (h.lethal || !x.def.boss)
                                     {
                                         h.sprung = true; h.t = 0;
-                                        Emit((Ev)DealCards, h.pos, Vector2.zero, 0, "trap", 0xFFFFFFFF);
-                                        if (h.lethal) { HurtEnemy(x, x.def.boss || IsMiniBoss(x) ? BanditRoll : 99999, Vector2.zero, false); h.life = TrapArmTime; }
-                                        else { HurtEnemy(x, h.bite > 0 ? h.bite : 15f, Vector2.zero, false); x.stun = CampTime; }
+                                        Emit(Ev.Bite, h.pos, Vector2.zero, 0, "trap", 0xFFFFFFFF);
+                                        if (h.lethal) { HurtEnemy(x, x.def.boss || IsMiniBoss(x) ? 40 : 99999, Vector2.zero, false); h.life = 0.7f; }
+                                        else { HurtEnemy(x, h.bite > 0 ? h.bite : 15f, Vector2.zero, false); x.stun = 1.5f; }
                                     }
                                 }
                             }
@@ -466,8 +466,8 @@ namespace Rogue.Sim
                         {
                             // The timer restarts at a random point so several rockfalls don't drop
                             // in step.
-                            h.t = rng.Range(0f, CampTime); h.sprung = false;
-                            Emit((Ev)Pounce, h.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
+                            h.t = rng.Range(0f, 1.5f); h.sprung = false;
+                            Emit(Ev.RockFall, h.pos, Vector2.zero, 0, null, 0xFFFFFFFF);
                             if ((p.pos - h.pos).magnitude < 0.85f) HurtPlayer(1, h.pos + Vector2.up, "rockfall");
                             foreach (var x in enemies)
                                 if (!x.dead && !x.def.flying && x.spawnT <= 0 && !x.def.boss
@@ -482,7 +482,7 @@ namespace Rogue.Sim
                         {
                             foreach (var x in props)
                                 if (!x.dead && x.burnT <= 0 && x.Flammable && x.Overlaps(h.pos, h.r + 0.25f))
-                                { x.burnT = rng.Range(3.5f, 5f); Emit((Ev)BanditPinwheel, x.pos, Vector2.zero, 0f, null, 0xFFFFFFFF); }
+                                { x.burnT = rng.Range(3.5f, 5f); Emit(Ev.Fire, x.pos, Vector2.zero, 0f, null, 0xFFFFFFFF); }
                         }
                         // grounded enemies in the flames keep burning a while
                         foreach (var x in enemies)
@@ -643,9 +643,9 @@ namespace Rogue.Sim
             for (int i = 0; i < n; i++)
             {
                 Vector2 spot = player.pos;
-                // Tries up to Pounce random spots 3.5–6 units away in the same room; if none is
+                // Tries up to 24 random spots 3.5–6 units away in the same room; if none is
                 // free it falls back to ClosestFree near the player.
-                for (int t = 0; t < Pounce; t++)
+                for (int t = 0; t < 24; t++)
                 {
                     var d = player.pos + Rot(Vector2.right, rng.Range(0f, 360f)) * rng.Range(3.5f, 6f);
                     if (map.RoomAt(d) == ri && !CircleBlocked(d, def.radius + 0.1f, def.flying, def.flying))

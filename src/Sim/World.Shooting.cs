@@ -235,7 +235,7 @@ namespace Rogue.Sim
             var p = player;
             var dir = p.aim;
             // The placement range can grow with range stats only up to 1.3x.
-            float range = RattleRing * Mathf.Min(1.3f, p.st.range);
+            float range = 1.7f * Mathf.Min(1.3f, p.st.range);
             float dist = 0;
             // The path is walked in 0.1 steps. dist keeps the last clear point, so it stays 0 if
             // the first step is already blocked.

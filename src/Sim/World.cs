@@ -260,7 +260,7 @@ namespace Rogue.Sim
         /// </summary>
         public static int BountyAt(int stop)
         {
-            int piece = PillarFire + 20 * stop;
+            int piece = 45 + 20 * stop;
             return piece / 2;
         }
 
