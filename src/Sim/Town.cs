@@ -72,7 +72,7 @@ namespace Rogue.Sim
         /// Only 0 or 1: a building counts as known after three papers spent there, whatever the
         /// services.
         /// </summary>
-        public static int Lvl(string id) => Spent(id) >= RidesToBeKnown ? 1 : 0;
+        public static int Lvl(string id) => Spent(id) >= 3 ? 1 : 0;
         //By which horse you ride out on
         public static string Coat(ICollection<string> services) => services == null ? "dapple" : services.Contains("h_thor") ? "thoroughbred" : services.Contains("h_appa") ? "appaloosa" : services.Contains("h_mustang") ? "chestnut" : "dapple";
         /// <summary>
@@ -89,7 +89,7 @@ namespace Rogue.Sim
             /// One effect line per level; the three-entry arrays in Buildings line up with tiers
             /// 0..2.
             /// </summary>
-            public string[] effect = new string[RidesToBeKnown];
+            public string[] effect = new string[3];
             public int[] cost = { 4, 10 };
             public Dictionary<string, string> toHero = new Dictionary<string, string>();
         }
@@ -124,7 +124,7 @@ namespace Rogue.Sim
             Papers -= s.cost;
             Bought.Add(id);
             // A building's Level grows by what was spent on its services, so Lvl turns to 1 once
-            // that sum reaches RidesToBeKnown. Example: a cost-3 service alone is enough.
+            // that sum reaches 3. Example: a cost-3 service alone is enough.
             Level[s.building] = Spent(s.building) + s.cost;
             return true;
         }
@@ -169,9 +169,9 @@ namespace Rogue.Sim
 
         public static void RollOffers(System.Random r)
         {
-            // Past offers are kept as a rolling list of at most nine names (RidesToBeKnown * 3).
+            // Past offers are kept as a rolling list of at most nine names (3 * 3).
             // The oldest are dropped first, so a boss can come back after about three rolls.
-            LastOffers.AddRange(Offers); while (LastOffers.Count > RidesToBeKnown * 3) LastOffers.RemoveAt(0);
+            LastOffers.AddRange(Offers); while (LastOffers.Count > 3 * 3) LastOffers.RemoveAt(0);
             Offers.Clear();
             List<string> pool = AllBosses().ConvertAll(x => x.Item1);
             // A boss already taken is never offered again while it is held. If recent offers and

@@ -10,7 +10,7 @@ namespace Rogue.Sim
             // A hit is ignored while the ally is dead, immortal, still spawning or inside its hit
             // cooldown; the cooldown set below is what stops one burst from landing several times.
             if (a == null || a.dead || !a.mortal || a.hitCd > 0 || a.spawnT > 0) return;
-            a.hitCd = ReloadSweetStart; a.hp -= halves; a.flash = 0.09f;
+            a.hitCd = 0.45f; a.hp -= halves; a.flash = 0.09f;
             Emit(Ev.Hit, Torso(a), (a.pos - from).normalized, halves);
             if (a.hp <= 0)
             {
@@ -114,7 +114,7 @@ namespace Rogue.Sim
                     a.arriveT += dt;
                     // An arriving ally walks to its drop point until it is close or four seconds
                     // pass, so a blocked drop point cannot hold it forever.
-                    if (left.magnitude < ReloadSweetStart || a.arriveT > 4) a.arriving = false;
+                    if (left.magnitude < 0.45f || a.arriveT > 4) a.arriving = false;
                     else { AllyWalk(a, a.walkTo, 7f, dt); continue; }
                 }
                 var off = p.pos - a.pos;
@@ -162,7 +162,7 @@ namespace Rogue.Sim
                     else if (a.fireT <= 0)
                     {
                         a.fireT = 0.75f; a.firedT = 0.25f;
-                        HurtEnemy(t, a.t2, a.aim * CampTime);
+                        HurtEnemy(t, a.t2, a.aim * 1.5f);
                         Emit(Ev.Bite, t.pos, a.aim, 0f, "dog");
                     }
                     continue;
@@ -192,7 +192,7 @@ namespace Rogue.Sim
                     // with even and odd ids circling opposite ways, and flipT reverses the strafe
                     // for a while.
                     var dir = dist < 3f ? -a.aim
-                        : Rot(a.aim, (a.id % 2 == 0 ? BrandingIron : -90) * (time < a.flipT ? -1 : 1)) * ReloadSweetStart;
+                        : Rot(a.aim, (a.id % 2 == 0 ? 90 : -90) * (time < a.flipT ? -1 : 1)) * 0.45f;
                     var was = a.pos;
                     if (Move(ref a.pos, dir * loose * dt, a.r, true))
                     {
@@ -207,7 +207,7 @@ namespace Rogue.Sim
                 if (!lane) continue;
                 // Allies only fire with a clear line and within range; friends use the longer
                 // range.
-                if (dist > (a.kind == "friends" ? Cannonade : Cross)) continue;
+                if (dist > (a.kind == "friends" ? 19 : 13)) continue;
                 var muz = Torso(a) + a.aim * 0.5f;
                 a.firedT = 0.3f;
                 if (a.gun != null)
@@ -339,7 +339,7 @@ namespace Rogue.Sim
             for (int j = -n; j <= n; j++)
                 for (int i = -n; i <= n; i++)
                 {
-                    var o = at + new Vector2(i, j) * TrapArmTime;
+                    var o = at + new Vector2(i, j) * 0.7f;
                     if ((o - at).magnitude > radius || SolidAt(o)) continue;
                     hazards.Add(new Hazard { id = NewId(), kind = HazardKind.Oil, pos = o, r = 0.5f, life = life, byPlayer = true, slick = slick });
                 }
@@ -357,7 +357,7 @@ namespace Rogue.Sim
                 if (f.kind == HazardKind.Fire && !f.dead && (f.src != "oil" && f.src != "oilskin" || f.t > 0.07f) && (f.pos - h.pos).sqrMagnitude < 0.8f)
                 { Ignite(h); return; }
             foreach (var e in enemies)
-                if (!e.dead && e.spawnT <= 0 && !e.def.flying && (e.pos - h.pos).sqrMagnitude <= EnterGrace)
+                if (!e.dead && e.spawnT <= 0 && !e.def.flying && (e.pos - h.pos).sqrMagnitude <= 0.3f)
                 {
                     if (e.burn > 0) { Ignite(h); return; }
                     // Slick oil trips an enemy at most once per 3.5 s, never bosses or
@@ -381,7 +381,7 @@ namespace Rogue.Sim
                 if (k.t > 0) { chain[i] = k; continue; }
                 chain.RemoveAt(i);
                 // Chain explosions deal 10 plus 3 per floor, for example 19 on floor 3.
-                Explode(k.p, CampTime, 10 + run.floor * 3, true);
+                Explode(k.p, 1.5f, 10 + run.floor * 3, true);
             }
         }
         /// <summary>Deals a card to each visible enemy in the room: a burn, poison,
@@ -465,7 +465,7 @@ namespace Rogue.Sim
                 e.cowerT -= dt;
                 e.aim = to.normalized;
                 if (Mathf.Abs(to.x) > 0.1f) e.facing = Mathf.Sign(to.x);
-                Walk(e, e.cowerAt, e.def.speed * RattleRing, dt);
+                Walk(e, e.cowerAt, e.def.speed * 1.7f, dt);
             }
             else
             {
@@ -508,7 +508,7 @@ namespace Rogue.Sim
                 var p = SpawnItem(l.item, l.at);
                 // Restored prizes join a new choice group per floor, so taking one removes the
                 // rest as before.
-                p.choice = VLeftRight + run.floor; p.choiceSlot = l.slot;
+                p.choice = 300 + run.floor; p.choiceSlot = l.slot;
                 Emit(Ev.Reveal, l.at, default, 1f);
             }
             Emit(Ev.Clock, glassLeft[0].at, default, 1f, "Hourglass", uint.MaxValue);

@@ -23,7 +23,7 @@ namespace Rogue.Sim
             for (int i = 0; i < guns.Count; i++)
             {
                 Pickup g = SpawnItem(guns[i], c + new Vector2(-6.6f + i * 2.6f, -0.4f), true);
-                g.choice = VCrossfire; g.choiceSlot = i;
+                g.choice = 301; g.choiceSlot = i;
             }
             Fix("riflerack", c + new Vector2(-5.3f, 2.6f));
             // The relic pair: take one.
@@ -31,7 +31,7 @@ namespace Rogue.Sim
             for (int i = 0; i < front.Count; i++)
             {
                 Pickup g = SpawnItem(front[i], c + new Vector2(4f + i * 2.6f, -0.4f), true);
-                g.choice = VFan; g.choiceSlot = i;
+                g.choice = 302; g.choiceSlot = i;
             }
             // The dynamite, by a crate.
             Fix("crate", c + new Vector2(0f, -3.6f));
@@ -97,7 +97,7 @@ namespace Rogue.Sim
             Fix("haystack", c + new Vector2(hw * 0.22f, -hh * 0.6f));
 
             // A fence along each side wall, with a gap in the middle
-            for (float ty = -hh + 3f; ty <= hh - 6f; ty += FootLane)
+            for (float ty = -hh + 3f; ty <= hh - 6f; ty += 2.1f)
             {
                 if (Mathf.Abs(ty) < 2.2f) continue;
                 Fix("fence", c + new Vector2(-hw + 1.4f, ty));

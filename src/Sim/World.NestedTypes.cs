@@ -162,12 +162,12 @@ namespace Rogue.Sim
         }
 
         /// <summary>
-        /// The up and down lanes sit TrapKeepOff either side of the road centre at that height.
+        /// The up and down lanes sit 1.15 either side of the road centre at that height.
         /// Walkers going each way therefore keep apart.
         /// </summary>
-        internal static float UpLane(float y) => Town.RoadX(y) + TrapKeepOff;
+        internal static float UpLane(float y) => Town.RoadX(y) + 1.15f;
 
-        internal static float DownLane(float y) => Town.RoadX(y) - TrapKeepOff;
+        internal static float DownLane(float y) => Town.RoadX(y) - 1.15f;
 
         /// <summary>
         /// Returns the chosen option index for a loadout slot, clamped to the options that exist. A
@@ -252,20 +252,20 @@ namespace Rogue.Sim
             }
 
             /// <summary>
-            /// Offsets 1.6 from the enemy along toP, rotated by Faint for i == 0 and by -70
+            /// Offsets 1.6 from the enemy along toP, rotated by 70 for i == 0 and by -70
             /// otherwise.
             /// </summary>
-            internal Vector2 Flank(int i) => e.pos + World.Rot(toP, i == 0 ? Faint : -70) * 1.6f;
+            internal Vector2 Flank(int i) => e.pos + World.Rot(toP, i == 0 ? 70 : -70) * 1.6f;
 
-            internal Vector2 Anywhere(int i) => world.RandomFloorIn(room, CampTime);
+            internal Vector2 Anywhere(int i) => world.RandomFloorIn(room, 1.5f);
 
             /// <summary>
             /// i == 0 picks the left wall and any other i the right wall. Top or bottom is a coin
-            /// flip, and both are inset by CampTime.
+            /// flip, and both are inset by 1.5.
             /// </summary>
             internal Vector2 Corner(int i)
-                => new Vector2(i == 0 ? room.rect.xMin + CampTime : room.rect.xMax - CampTime,
-                               world.rng.Chance(0.5f) ? room.rect.yMin + CampTime : room.rect.yMax - CampTime);
+                => new Vector2(i == 0 ? room.rect.xMin + 1.5f : room.rect.xMax - 1.5f,
+                               world.rng.Chance(0.5f) ? room.rect.yMin + 1.5f : room.rect.yMax - 1.5f);
 
             /// <summary>
             /// Places a row of three points across the line to P for i = 0, 1 and 2: offsets -1.6,
@@ -289,7 +289,7 @@ namespace Rogue.Sim
                 if (ds.Count != 0)
                     return Vector2.MoveTowards(new Vector2(ds[i % ds.Count].x + 0.5f, ds[i % ds.Count].y + 0.5f),
                                                scope.room.Center, 1.6f);
-                return scope.world.RandomFloorIn(scope.room, CampTime);
+                return scope.world.RandomFloorIn(scope.room, 1.5f);
             }
         }
 
@@ -332,7 +332,7 @@ namespace Rogue.Sim
         {
             public Chore c;
             public ChoreList list;
-            internal void Place() { list.world.Furn("n_grave", c.pts[0] + new Vector2(1.25f, -0.05f), 0.62f, EnterGrace, true, 0); }
+            internal void Place() { list.world.Furn("n_grave", c.pts[0] + new Vector2(1.25f, -0.05f), 0.62f, 0.3f, true, 0); }
         }
 
         sealed class SawJob
@@ -367,7 +367,7 @@ namespace Rogue.Sim
         {
             public Chore c;
             public ChoreList list;
-            internal void Place() { list.world.Furn("n_rugline", c.pts[0] + new Vector2(1.05f, 0.15f), TrapArmTime, 0.1f, false, 0); }
+            internal void Place() { list.world.Furn("n_rugline", c.pts[0] + new Vector2(1.05f, 0.15f), 0.7f, 0.1f, false, 0); }
         }
 
         sealed class Swing
@@ -385,9 +385,9 @@ namespace Rogue.Sim
                   return along > -0.1f && along < reach + e.r &&
                       Mathf.Abs(v.x * p.aim.y - v.y * p.aim.x) < e.r + 0.28f; }
               // Widens the arc by the angle the target's radius covers at its distance, in degrees
-              // (57.29578 per radian). The distance is floored at EnterGrace, so a near-zero
+              // (57.29578 per radian). The distance is floored at 0.3, so a near-zero
               // distance cannot blow the angle up.
-              float slack = 57.29578f * Mathf.Atan2(e.r + 0.25f, Mathf.Max(EnterGrace, v.magnitude));
+              float slack = 57.29578f * Mathf.Atan2(e.r + 0.25f, Mathf.Max(0.3f, v.magnitude));
               return v.magnitude <= reach + e.r
                   && Vector2.Angle(v, p.aim) <= half + slack; }
 
@@ -405,13 +405,13 @@ namespace Rogue.Sim
             public Player p;
 
             /// <summary>
-            /// Rerolls up to BanditRoll times until a weapon comes up. If none does, nothing is
+            /// Rerolls up to 40 times until a weapon comes up. If none does, nothing is
             /// granted and nothing is marked seen.
             /// </summary>
             internal void RareWeapon(Rarity t)
             {
                 var item = world.RandomItem(t, false);
-                for (int i = 0; i < BanditRoll && item.kind != ItemKind.Weapon; i++)
+                for (int i = 0; i < 40 && item.kind != ItemKind.Weapon; i++)
                     item = world.RandomItem(t, false);
                 if (item.kind == ItemKind.Weapon)
                 {
@@ -426,7 +426,7 @@ namespace Rogue.Sim
             internal void RareRelic(Rarity t)
             {
                 var item = world.RandomItem(t, false);
-                for (int i = 0; i < BanditRoll && item.kind != ItemKind.Relic; i++)
+                for (int i = 0; i < 40 && item.kind != ItemKind.Relic; i++)
                     item = world.RandomItem(t, false);
                 if (item.kind == ItemKind.Relic)
                 {

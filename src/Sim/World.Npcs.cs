@@ -59,7 +59,7 @@ namespace Rogue.Sim
 
                 case Interact.SaveTent:
                     player.vel = Vector2.zero;
-                    player.interactCd = RattleRing;
+                    player.interactCd = 1.7f;
                     campT = CampTime;
                     // Only a tent kit is remembered in campN; other save tents leave it null.
                     campN = n.sprite == "prop_tentkit" ? n : null;
@@ -74,7 +74,7 @@ namespace Rogue.Sim
                     // once.
                     run.boons.Add(StatBoon.HeartLoss); Recalc();
                     Emit(Ev.PlayerHurt, player.pos, Vector2.zero, 2f);
-                    Emit(Ev.Text, n.pos + Vector2.up * CampTime, default, CampTime, "A pleasure doing business.", 0xFFFF9070);
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.5f, default, 1.5f, "A pleasure doing business.", 0xFFFF9070);
                     break;
 
                 case Interact.Challenge:
@@ -111,7 +111,7 @@ namespace Rogue.Sim
                     // on the second trade.
                     if (--n.uses <= 0) n.used = true;
                     Emit(Ev.Buy, n.pos, default, 0);
-                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, CampTime, "Mind the fuses, they run short.", 0xFFF0E0C0);
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.5f, "Mind the fuses, they run short.", 0xFFF0E0C0);
                     break;
 
                 case Interact.Prospector:
@@ -143,17 +143,17 @@ namespace Rogue.Sim
                     if (rng.Chance(0.5f))
                     {
                         SpawnGold(n.pos + Vector2.down * 1.1f, ante * 2);
-                        Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, CampTime, "Ace high. The pot is yours.", 0xFFFFD080);
+                        Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.5f, "Ace high. The pot is yours.", 0xFFFFD080);
                     }
                     else
-                        Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, CampTime, "A deuce. House takes it.", 0xFFFF9070);
+                        Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.5f, "A deuce. House takes it.", 0xFFFF9070);
                     break;
 
                 case Interact.Camp:
                     if (player.hp >= player.maxHp) { Emit(Ev.Denied, n.pos, default, 0, "You are not hurt"); break; }
                     n.used = true;
                     Heal(4);
-                    Emit(Ev.Text, n.pos + Vector2.up * CampTime, default, 1.4f, "Coffee, beans and an hour's sleep.", 0xFFF0E0C0);
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.5f, default, 1.4f, "Coffee, beans and an hour's sleep.", 0xFFF0E0C0);
                     break;
 
                 case Interact.Smith:
@@ -164,7 +164,7 @@ namespace Rogue.Sim
                     n.used = true;
                     player.W.forge = 1.25f;
                     Emit(Ev.Encounter, n.pos, default, 0, "smith");
-                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, CampTime, player.W.def.name + ": +25% damage", 0xFFFFD080);
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.5f, player.W.def.name + ": +25% damage", 0xFFFFD080);
                     break;
 
                 case Interact.Gallery:
@@ -173,7 +173,7 @@ namespace Rogue.Sim
                     // State 1 starts the six-second timer that UpdateEncounters counts down.
                     room.encState = 1; room.encT = 6f;
                     for (int t = 0; t < 5; t++)
-                        AddProp("targetbottle", room.Center + new Vector2((t - 2) * TrapKeepOff, 1.75f));
+                        AddProp("targetbottle", room.Center + new Vector2((t - 2) * 1.15f, 1.75f));
                     Emit(Ev.Encounter, n.pos, default, 6f, "gallery");
                     Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.2f, "Five bottles! Six seconds!", 0xFFFFE0A0);
                     break;
@@ -197,7 +197,7 @@ namespace Rogue.Sim
                     // The clamp repeats the cap of 4 checked above.
                     player.armor = Mathf.Min(4, player.armor + 1);
                     Emit(Ev.Encounter, n.pos, default, 0, "armor");
-                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, CampTime, "+1 armor", 0xFFC0C8E0);
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.6f, default, 1.5f, "+1 armor", 0xFFC0C8E0);
                     break;
 
                 case Interact.MonteCard:
@@ -212,10 +212,10 @@ namespace Rogue.Sim
                         // lowest tier.
                         var mr = (Rarity)Mathf.Max(1, (int)RollRarity(1, false));
                         SpawnItem(RandomItem(mr), n.pos + Vector2.down * 1.1f);
-                        Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, CampTime, "The lady! Well, I'll be damned.", 0xFFB0F0A0);
+                        Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, 1.5f, "The lady! Well, I'll be damned.", 0xFFB0F0A0);
                     }
                     else
-                        Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, CampTime, "Not this time, friend.", 0xFFE08070);
+                        Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, 1.5f, "Not this time, friend.", 0xFFE08070);
                     // Resetting to 0 means a new game must be bought before the cards work again.
                     room.encState = 0;
                     break;

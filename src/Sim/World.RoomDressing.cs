@@ -81,7 +81,7 @@ namespace Rogue.Sim {
                 for (int k = 1; k < pieces; k++)
                     TryProp(r, kind,
                         at + new Vector2((k % 2 == 1 ? 1 : -1) * step * ((k + 1) / 2), (k % 2) * -0.22f),
-                        step * TrapArmTime, true);
+                        step * 0.7f, true);
             }
             // Combat rooms in some biomes get pits dug into the open middle.
             var bd = Biome;
@@ -92,12 +92,12 @@ namespace Rogue.Sim {
                     case Rogue.Sim.Biome.Canyon: pits = rng.Chance(0.45f) ? 2 : 1; break;
                 }
             for (int n = 0; n < pits; n++)
-                for (int t = 0; t < Leap; t++)
+                for (int t = 0; t < 14; t++)
                     if (DigPit(r, cc + new Vector2(rng.Range(-6.5f, 6.5f),
                         rng.Range(-4f, 4f)))) break;
             // A large bayou arena sometimes gets a lake.
             if (bd.biome == Rogue.Sim.Biome.Bayou && r.type == RoomType.Combat && !run.tutorial &&
-                r.rect.width >= Leap && r.rect.height >= 10 && rng.Chance(0.3f))
+                r.rect.width >= 14 && r.rect.height >= 10 && rng.Chance(0.3f))
                 MakeLake(r);
             // Bayou and forest get one extra pool; pools stop when the sockets run out.
             for (int n = 0; n < them.pools + (bd.biome == Rogue.Sim.Biome.Bayou || bd.biome == Rogue.Sim.Biome.Forest ? 1 : 0) && cur < cells.Count; n++) {
@@ -187,7 +187,7 @@ namespace Rogue.Sim {
                 if (!(wallN || wallS || wallW || wallE)) continue;
                 var p = new Vector2(ox + 0.5f, oy + 0.5f);
                 string kind = rng.Pick(kinds);
-                if (!FreeSpot(r, p, CampTime, true, EnterGrace) || Crowded(kind, p)) continue;
+                if (!FreeSpot(r, p, 1.5f, true, 0.3f) || Crowded(kind, p)) continue;
                 AddProp(kind, p);
                 // Some themes set a scene: a short run along the socket.
                 var along = wallN || wallS ? Vector2.right : Vector2.up;
@@ -202,7 +202,7 @@ namespace Rogue.Sim {
                     if (map.Get(kx, ky + 1) == Tile.Floor && map.Get(kx, ky - 1) == Tile.Floor &&
                         map.Get(kx - 1, ky) == Tile.Floor && map.Get(kx + 1, ky) == Tile.Floor)
                         break;                                           // left the wall
-                    if (!FreeSpot(r, q, pitch * 0.8f, true, EnterGrace) || Crowded(kind, q)) break;
+                    if (!FreeSpot(r, q, pitch * 0.8f, true, 0.3f) || Crowded(kind, q)) break;
                     AddProp(kind, q);
                 }
                 // A group counts once its first piece is down, even if the run adds nothing.
@@ -259,7 +259,7 @@ namespace Rogue.Sim {
                 // cell-grid offset between the two ends, so it lands just inside this room rather
                 // than in the corridor.
                 var mouth = new Vector2(l.tiles[1].x + 0.5f, l.tiles[1].y + 0.5f)
-                            + (Vector2)(own - other) * CampTime;
+                            + (Vector2)(own - other) * 1.5f;
                 if (!seenC.Contains(Cell(mouth))) return false;
             }
             // Reached area must cover more than 55% of the room: each 0.5 cell counts 0.25 square
@@ -306,7 +306,7 @@ namespace Rogue.Sim {
                 // t clamps the projection onto the segment, so points beyond either end are
                 // measured to the nearest endpoint.
                 float t = Mathf.Clamp01(Vector2.Dot(p - anchor, seg) / seg.sqrMagnitude);
-                if ((anchor + seg * t - p).magnitude < RattleRing) return false;
+                if ((anchor + seg * t - p).magnitude < 1.7f) return false;
             }
             return true;
         }
@@ -384,7 +384,7 @@ namespace Rogue.Sim {
                 for (int sd = -1; sd <= 1; sd += 2) {
                     // Each side tries three offsets across the mouth, widest first, and keeps the
                     // first spot that passes.
-                    foreach (float off in new[] { RattleRing, 1.3f, 1f }) {
+                    foreach (float off in new[] { 1.7f, 1.3f, 1f }) {
                         var p = door + dir * (1.1f + k * 2.2f) + perp * (sd * off);
                         int cx = Mathf.FloorToInt(p.x), cy = Mathf.FloorToInt(p.y);
                         if (map.Get(cx, cy) != Tile.Floor || IsPit(cx, cy)) continue;
@@ -586,8 +586,8 @@ namespace Rogue.Sim {
         /// </summary>
         public int Scaled(int basePrice) => Mathf.RoundToInt(basePrice * (1 + 0.15f * run.floor));
         int ItemPrice(Rarity r) => Scaled(r switch {
-            Rarity.Common => TripleCharge, Rarity.Rare => BanditSting,
-            Rarity.Epic => TheHelp, _ => Suppress });
+            Rarity.Common => 22, Rarity.Rare => 41,
+            Rarity.Epic => 68, _ => 112 });
 
         // Shared pickup spawner: keeps pickups out of deep water and folds
         // small ammo amounts into a single box.

@@ -254,9 +254,9 @@ namespace Rogue.Sim
                 {
                     new World.Theme("camp", new World.Piece[][]{S(P("campfire", 0f, 0f), P("tent", 0f, 1.6f), P("bedroll", 1.6f, -0.1f), P("crate", -1.6f, 0.2f))},
                         new string[] { "barrel", "crate" }, new string[] { "cactus", "scrub" }) { clumps = 1 },
-                    new World.Theme("boneyard", new World.Piece[][]{S(P("ribcage", 0f, 0f), P("bones", 1.6f, -0.4f), P("cowskull", -1.4f, EnterGrace)), S(P("gravecross", -1f, 0.2f), P("gravecross", 0f, 0.2f), P("gravecross", 1f, 0.2f))},
+                    new World.Theme("boneyard", new World.Piece[][]{S(P("ribcage", 0f, 0f), P("bones", 1.6f, -0.4f), P("cowskull", -1.4f, 0.3f)), S(P("gravecross", -1f, 0.2f), P("gravecross", 0f, 0.2f), P("gravecross", 1f, 0.2f))},
                         new string[] { "bones", "rock" }, new string[] { "deadtree", "scrub" }),
-                    new World.Theme("rocks", new World.Piece[][]{S(P("mesa", 0f, EnterGrace), P("boulder", 1.9f, -0.2f), P("rock", -1.7f, -0.4f))},
+                    new World.Theme("rocks", new World.Piece[][]{S(P("mesa", 0f, 0.3f), P("boulder", 1.9f, -0.2f), P("rock", -1.7f, -0.4f))},
                         new string[] { "rock", "boulder" }, new string[] { "cactus", "barrelcactus" }) { clumps = 3 },
                     new World.Theme("ruin", new World.Piece[][]{S(P("adobe", 0f, 0.6f), P("adobe", 2f, 0.6f), P("crate", 0.6f, -0.6f)), S(P("watertower", 0f, 0.6f), P("barrel", 1.3f, -0.2f), P("trough", -1.7f, -0.2f))},
                         new string[] { "rock", "crate" }, new string[] { "cactus", "scrub" }) { clumps = 1 },
@@ -268,29 +268,29 @@ namespace Rogue.Sim
                 {
                     new World.Theme("saloon", new World.Piece[][]{S(P("pokertable", -1.6f, 0f), P("pokertable", 1.6f, 0f), P("stool", 0f, -0.6f)), S(P("piano", -0.9f, 0.8f), P("pianist", -0.9f, 0.1f), P("dancer", 1.2f, 0.2f), P("dancer", 2.3f, 0.2f)), S(P("barcounter", 0f, 0.5f), P("stool", -1f, -0.3f), P("stool", 0f, -0.3f), P("stool", 1f, -0.3f))},
                         new string[] { "table", "stool" }, new string[] { "bottleshelf", "barrel" }) { clumps = 1 },
-                    new World.Theme("storeroom", new World.Piece[][]{S(P("cratestack", -0.9f, EnterGrace), P("cratestack", 0.9f, EnterGrace), P("barrelrow", 0f, 1.2f)), S(P("barrelrow", -1f, 0.2f), P("barrelrow", 1f, 0.2f), P("crate", 0f, -0.7f))},
+                    new World.Theme("storeroom", new World.Piece[][]{S(P("cratestack", -0.9f, 0.3f), P("cratestack", 0.9f, 0.3f), P("barrelrow", 0f, 1.2f)), S(P("barrelrow", -1f, 0.2f), P("barrelrow", 1f, 0.2f), P("crate", 0f, -0.7f))},
                         new string[] { "crate", "barrel" }, new string[] { "barrel", "cratestack" }) { clumps = 3 },
                     new World.Theme("lobby", new World.Piece[][]{S(P("bench", -1.9f, 0f), P("luggage", 0f, 0.1f), P("bench", 1.9f, 0f)), S(P("longtable", 0f, 0f), P("stool", -1.2f, -0.8f), P("stool", 1.2f, -0.8f))},
                         new string[] { "table", "luggage" }, new string[] { "bench", "luggage" }) { clumps = 1 },
-                    new World.Theme("bunkroom", new World.Piece[][]{S(P("cot", -1.6f, EnterGrace), P("cot", 0f, EnterGrace), P("cot", 1.6f, EnterGrace)), S(P("cot", -1f, EnterGrace), P("cot", 1f, EnterGrace), P("luggage", 0f, -0.7f))},
-                        new string[] { "crate", "table" }, new string[] { "barrel", "bench" }) { clumps = 1, open = EnterGrace },
+                    new World.Theme("bunkroom", new World.Piece[][]{S(P("cot", -1.6f, 0.3f), P("cot", 0f, 0.3f), P("cot", 1.6f, 0.3f)), S(P("cot", -1f, 0.3f), P("cot", 1f, 0.3f), P("luggage", 0f, -0.7f))},
+                        new string[] { "crate", "table" }, new string[] { "barrel", "bench" }) { clumps = 1, open = 0.3f },
                 });
             themes.Add(Rogue.Sim.Biome.Forest, new World.Theme[]
                 {
-                    new World.Theme("grove", new World.Piece[][]{S(P("pine", -1.2f, 0.5f), P("pine", 0.9f, 0.9f), P("pine", 0f, -0.6f), P("fern", 1.6f, -0.3f)), S(P("birch", -0.8f, 0.4f), P("birch", 0.6f, TrapArmTime), P("bush", 0f, -0.4f), P("fern", -1.5f, -0.4f))},
+                    new World.Theme("grove", new World.Piece[][]{S(P("pine", -1.2f, 0.5f), P("pine", 0.9f, 0.9f), P("pine", 0f, -0.6f), P("fern", 1.6f, -0.3f)), S(P("birch", -0.8f, 0.4f), P("birch", 0.6f, 0.7f), P("bush", 0f, -0.4f), P("fern", -1.5f, -0.4f))},
                         new string[] { "bush", "fern", "stump" }, new string[] { "pine", "birch" }) { clumps = 3 },
-                    new World.Theme("logging", new World.Piece[][]{S(P("fallentree", 0f, 0f), P("woodpile", 1.9f, 0.5f), P("stump", -1.8f, 0.4f), P("stump", -1.1f, -0.6f)), S(P("log", -0.8f, 0f), P("log", 0.9f, EnterGrace), P("woodpile", 0f, 1.1f))},
+                    new World.Theme("logging", new World.Piece[][]{S(P("fallentree", 0f, 0f), P("woodpile", 1.9f, 0.5f), P("stump", -1.8f, 0.4f), P("stump", -1.1f, -0.6f)), S(P("log", -0.8f, 0f), P("log", 0.9f, 0.3f), P("woodpile", 0f, 1.1f))},
                         new string[] { "stump", "log" }, new string[] { "pine", "fern" }),
-                    new World.Theme("camp", new World.Piece[][]{S(P("campfire", 0f, 0f), P("tent", 0f, 1.6f), P("log", 0f, -1.1f), P("peltrack", 2f, 0.5f)), S(P("cabin", 0f, 1f), P("woodpile", FootLane, 0.2f), P("peltrack", -2f, 0.2f))},
+                    new World.Theme("camp", new World.Piece[][]{S(P("campfire", 0f, 0f), P("tent", 0f, 1.6f), P("log", 0f, -1.1f), P("peltrack", 2f, 0.5f)), S(P("cabin", 0f, 1f), P("woodpile", 2.1f, 0.2f), P("peltrack", -2f, 0.2f))},
                         new string[] { "stump", "crate" }, new string[] { "pine", "bush" }) { clumps = 1 },
-                    new World.Theme("rocks", new World.Piece[][]{S(P("boulder", 0f, 0f), P("rock", CampTime, -0.3f), P("fern", -1.2f, EnterGrace), P("birch", 0.9f, 0.9f))},
+                    new World.Theme("rocks", new World.Piece[][]{S(P("boulder", 0f, 0f), P("rock", 1.5f, -0.3f), P("fern", -1.2f, 0.3f), P("birch", 0.9f, 0.9f))},
                         new string[] { "rock", "boulder" }, new string[] { "fern", "pine" }) { clumps = 3 },
                 });
             themes.Add(Rogue.Sim.Biome.Plantation, new World.Theme[]
                 {
-                    new World.Theme("garden", new World.Piece[][]{S(P("fountain", 0f, 0f), P("statue", -2.3f, EnterGrace), P("statue", 2.3f, EnterGrace)), S(P("hedge", -1f, 0f), P("hedge", 0f, 0f), P("hedge", 1f, 0f), P("statue", 0f, 1f))},
+                    new World.Theme("garden", new World.Piece[][]{S(P("fountain", 0f, 0f), P("statue", -2.3f, 0.3f), P("statue", 2.3f, 0.3f)), S(P("hedge", -1f, 0f), P("hedge", 0f, 0f), P("hedge", 1f, 0f), P("statue", 0f, 1f))},
                         new string[] { "hedge", "magnolia" }, new string[] { "magnolia", "column" }),
-                    new World.Theme("fields", new World.Piece[][]{S(P("cotton", -1.6f, 0.5f), P("cotton", -0.8f, 0.5f), P("cotton", 0f, 0.5f), P("cotton", 0.8f, 0.5f), P("cotton", 1.6f, 0.5f), P("cottonbale", 0f, -0.6f)), S(P("fence", -1f, 0f), P("fence", 0f, 0f), P("fence", 1f, 0f), P("cottonbale", FootLane, 0.1f))},
+                    new World.Theme("fields", new World.Piece[][]{S(P("cotton", -1.6f, 0.5f), P("cotton", -0.8f, 0.5f), P("cotton", 0f, 0.5f), P("cotton", 0.8f, 0.5f), P("cotton", 1.6f, 0.5f), P("cottonbale", 0f, -0.6f)), S(P("fence", -1f, 0f), P("fence", 0f, 0f), P("fence", 1f, 0f), P("cottonbale", 2.1f, 0.1f))},
                         new string[] { "cotton", "cottonbale" }, new string[] { "fence", "cotton" }) { clumps = 3 },
                     new World.Theme("yard", new World.Piece[][]{S(P("cart", 0f, 0f), P("haystack", 1.9f, 0.1f), P("barrel", -1.5f, -0.2f)), S(P("well", 0f, 0f), P("cottonbale", 1.6f, -0.2f), P("crate", -1.5f, -0.2f))},
                         new string[] { "hay", "crate" }, new string[] { "magnolia", "fence" }),
@@ -299,7 +299,7 @@ namespace Rogue.Sim
                 });
             themes.Add(Rogue.Sim.Biome.City, new World.Theme[]
                 {
-                    new World.Theme("railyard", new World.Piece[][]{S(P("boxcar", 0f, 0.6f), P("luggage", 2.4f, -0.2f), P("signal", -2.2f, 0.2f)), S(P("coalpile", -1f, 0.2f), P("coalpile", TrapArmTime, 0.4f), P("cratestack", 2.2f, 0.1f))},
+                    new World.Theme("railyard", new World.Piece[][]{S(P("boxcar", 0f, 0.6f), P("luggage", 2.4f, -0.2f), P("signal", -2.2f, 0.2f)), S(P("coalpile", -1f, 0.2f), P("coalpile", 0.7f, 0.4f), P("cratestack", 2.2f, 0.1f))},
                         new string[] { "crate", "barrel" }, new string[] { "signal", "lanternpost" }) { rails = true, clumps = 1 },
                     new World.Theme("street", new World.Piece[][]{S(P("newsstand", 0f, 0.2f), P("bench", 2f, 0f), P("lanternpost", -1.3f, 0.2f)), S(P("fountain", 0f, 0f), P("bench", -2f, 0f), P("bench", 2f, 0f))},
                         new string[] { "barrel", "luggage" }, new string[] { "lanternpost", "hydrant" }) { clumps = 1 },
@@ -308,20 +308,20 @@ namespace Rogue.Sim
                 });
             themes.Add(Rogue.Sim.Biome.Mine, new World.Theme[]
                 {
-                    new World.Theme("tracks", new World.Piece[][]{S(P("orepile", -1.7f, 1.3f), P("orepile", -0.8f, CampTime), P("pickrack", 1.6f, CampTime))},
+                    new World.Theme("tracks", new World.Piece[][]{S(P("orepile", -1.7f, 1.3f), P("orepile", -0.8f, 1.5f), P("pickrack", 1.6f, 1.5f))},
                         new string[] { "orepile", "rock" }, new string[] { "beam", "lanternpost" }) { rails = true, clumps = 1 },
-                    new World.Theme("cavern", new World.Piece[][]{S(P("stalagmite", -1f, EnterGrace), P("stalagmite", 0.4f, 0.6f), P("rockpile", 1.9f, 0f)), S(P("rockpile", 0f, 0f), P("stalagmite", RattleRing, -0.3f), P("rock", -1.5f, -0.4f))},
+                    new World.Theme("cavern", new World.Piece[][]{S(P("stalagmite", -1f, 0.3f), P("stalagmite", 0.4f, 0.6f), P("rockpile", 1.9f, 0f)), S(P("rockpile", 0f, 0f), P("stalagmite", 1.7f, -0.3f), P("rock", -1.5f, -0.4f))},
                         new string[] { "rock", "stalagmite" }, new string[] { "stalagmite", "rock" }) { clumps = 3 },
-                    new World.Theme("workings", new World.Piece[][]{S(P("toolbench", 0f, 0.5f), P("pickrack", 1.9f, 0.6f), P("cratestack", -1.9f, EnterGrace)), S(P("liftcage", 0f, 0.9f), P("cratestack", 1.8f, 0.1f), P("lanternpost", -1.4f, 0.2f))},
+                    new World.Theme("workings", new World.Piece[][]{S(P("toolbench", 0f, 0.5f), P("pickrack", 1.9f, 0.6f), P("cratestack", -1.9f, 0.3f)), S(P("liftcage", 0f, 0.9f), P("cratestack", 1.8f, 0.1f), P("lanternpost", -1.4f, 0.2f))},
                         new string[] { "crate", "orepile" }, new string[] { "beam", "lanternpost" }),
                     new World.Theme("magazine", new World.Piece[][]{S(P("powderkeg", -0.8f, 0.2f), P("powderkeg", 0f, 0.4f), P("powderkeg", 0.8f, 0.2f), P("cratestack", 0f, 1.3f))},
                         new string[] { "crate", "powderkeg" }, new string[] { "beam", "lanternpost" }) { clumps = 1 },
                 });
             themes.Add(Rogue.Sim.Biome.Canyon, new World.Theme[]
                 {
-                    new World.Theme("pen", new World.Piece[][]{S(P("ropefence", -1.5f, 1.2f), P("ropefence", -0.5f, 1.2f), P("ropefence", 0.5f, 1.2f), P("ropefence", CampTime, 1.2f), P("cow", -0.8f, 0.2f), P("cow", 0.9f, 0.4f)), S(P("cow", -1.2f, 0f), P("cow", 0.2f, 0.5f), P("cow", 1.4f, -0.2f), P("trough", 0f, -1.1f))},
+                    new World.Theme("pen", new World.Piece[][]{S(P("ropefence", -1.5f, 1.2f), P("ropefence", -0.5f, 1.2f), P("ropefence", 0.5f, 1.2f), P("ropefence", 1.5f, 1.2f), P("cow", -0.8f, 0.2f), P("cow", 0.9f, 0.4f)), S(P("cow", -1.2f, 0f), P("cow", 0.2f, 0.5f), P("cow", 1.4f, -0.2f), P("trough", 0f, -1.1f))},
                         new string[] { "cow", "hay" }, new string[] { "ropefence", "scrub" }),
-                    new World.Theme("camp", new World.Piece[][]{S(P("brandfire", 0f, 0f), P("tent", 0.2f, 1.6f), P("barrel", -1.5f, EnterGrace), P("bedroll", 1.6f, -0.2f))},
+                    new World.Theme("camp", new World.Piece[][]{S(P("brandfire", 0f, 0f), P("tent", 0.2f, 1.6f), P("barrel", -1.5f, 0.3f), P("bedroll", 1.6f, -0.2f))},
                         new string[] { "crate", "barrel" }, new string[] { "cactus", "scrub" }) { clumps = 1 },
                     new World.Theme("hoodoos", new World.Piece[][]{S(P("hoodoo", -0.9f, 0.5f), P("hoodoo", 0.8f, 0.2f), P("boulder", 0f, -0.7f)), S(P("rockarch", 0f, 0.6f), P("boulder", 2.3f, -0.2f), P("scrub", -2f, -0.3f))},
                         new string[] { "boulder", "rock" }, new string[] { "cactus", "scrub" }) { clumps = 3 },
@@ -329,22 +329,22 @@ namespace Rogue.Sim
                 });
             themes.Add(Rogue.Sim.Biome.Bayou, new World.Theme[]
                 {
-                    new World.Theme("swamp", new World.Piece[][]{S(P("mangrove", -1f, 0.6f), P("mangrove", 1.1f, EnterGrace), P("reeds", 0f, -0.6f)), S(P("cypress", 0f, 0.4f), P("reeds", 1.3f, -0.3f), P("reeds", -1.2f, -0.4f))},
+                    new World.Theme("swamp", new World.Piece[][]{S(P("mangrove", -1f, 0.6f), P("mangrove", 1.1f, 0.3f), P("reeds", 0f, -0.6f)), S(P("cypress", 0f, 0.4f), P("reeds", 1.3f, -0.3f), P("reeds", -1.2f, -0.4f))},
                         new string[] { "reeds", "lilypads" }, new string[] { "cypress", "reeds" }) { pools = 4, clumps = 3 },
-                    new World.Theme("fishcamp", new World.Piece[][]{S(P("shack", 0f, 0.6f), P("fishrack", FootLane, 0.2f), P("crabtrap", -1.7f, -0.2f), P("canoe", EnterGrace, -1.1f)), S(P("fishrack", -1f, EnterGrace), P("fishrack", 0.9f, EnterGrace), P("barrel", 0f, -0.6f))},
+                    new World.Theme("fishcamp", new World.Piece[][]{S(P("shack", 0f, 0.6f), P("fishrack", 2.1f, 0.2f), P("crabtrap", -1.7f, -0.2f), P("canoe", 0.3f, -1.1f)), S(P("fishrack", -1f, 0.3f), P("fishrack", 0.9f, 0.3f), P("barrel", 0f, -0.6f))},
                         new string[] { "crabtrap", "barrel" }, new string[] { "lanternpost", "reeds" }) { pools = 1, clumps = 1 },
-                    new World.Theme("moonshine", new World.Piece[][]{S(P("still", 0f, EnterGrace), P("barrelrow", 1.8f, 0.1f), P("crate", -1.5f, -0.1f), P("lanternpost", -1.2f, 0.9f))},
+                    new World.Theme("moonshine", new World.Piece[][]{S(P("still", 0f, 0.3f), P("barrelrow", 1.8f, 0.1f), P("crate", -1.5f, -0.1f), P("lanternpost", -1.2f, 0.9f))},
                         new string[] { "barrel", "crate" }, new string[] { "cypress", "lanternpost" }) { pools = 1, clumps = 1 },
-                    new World.Theme("grove", new World.Piece[][]{S(P("cypress", -1.1f, 0.5f), P("cypress", 1f, TrapArmTime), P("log", 0f, -0.5f), P("fern", RattleRing, -0.4f))},
+                    new World.Theme("grove", new World.Piece[][]{S(P("cypress", -1.1f, 0.5f), P("cypress", 1f, 0.7f), P("log", 0f, -0.5f), P("fern", 1.7f, -0.4f))},
                         new string[] { "stump", "fern" }, new string[] { "cypress", "mangrove" }) { pools = 2, clumps = 3 },
                 });
             themes.Add(Rogue.Sim.Biome.Fort, new World.Theme[]
                 {
                     new World.Theme("tents", new World.Piece[][]{S(P("tentarmy", -1.1f, 0.4f), P("tentarmy", 1.1f, 0.4f), P("flagpole", 0f, -0.8f)), S(P("tentarmy", -1.1f, 0f), P("tentarmy", 1.1f, 0f), P("campfire", 0f, -1.2f))},
                         new string[] { "crate", "barrel" }, new string[] { "riflerack", "barrel" }) { clumps = 1 },
-                    new World.Theme("battery", new World.Piece[][]{S(P("sandbags", -0.8f, 0f), P("sandbags", 0.8f, 0f), P("cannon", 0f, 1f), P("cannonballs", RattleRing, 1.1f)), S(P("cannon", -1f, 0.4f), P("cannon", 1f, 0.4f), P("cannonballs", 0f, -0.4f), P("ammocrate", 2.2f, 0.2f))},
+                    new World.Theme("battery", new World.Piece[][]{S(P("sandbags", -0.8f, 0f), P("sandbags", 0.8f, 0f), P("cannon", 0f, 1f), P("cannonballs", 1.7f, 1.1f)), S(P("cannon", -1f, 0.4f), P("cannon", 1f, 0.4f), P("cannonballs", 0f, -0.4f), P("ammocrate", 2.2f, 0.2f))},
                         new string[] { "sandbags", "cannonballs" }, new string[] { "palisade", "barrel" }),
-                    new World.Theme("drill", new World.Piece[][]{S(P("dummy", -1.4f, EnterGrace), P("dummy", 0f, EnterGrace), P("dummy", 1.4f, EnterGrace)), S(P("flagpole", 0f, 0.2f), P("riflerack", -1.7f, 0.5f), P("riflerack", RattleRing, 0.5f))},
+                    new World.Theme("drill", new World.Piece[][]{S(P("dummy", -1.4f, 0.3f), P("dummy", 0f, 0.3f), P("dummy", 1.4f, 0.3f)), S(P("flagpole", 0f, 0.2f), P("riflerack", -1.7f, 0.5f), P("riflerack", 1.7f, 0.5f))},
                         new string[] { "hay", "dummy" }, new string[] { "riflerack", "palisade" }) { clumps = 1, open = 0.4f },
                     new World.Theme("stores", new World.Piece[][]{S(P("cratestack", -0.9f, 0.2f), P("ammocrate", 0.8f, 0.1f), P("barrelrow", 0f, 1.1f)), S(P("watchtower", 0f, 0.9f), P("cratestack", 1.9f, 0.1f), P("haystack", -1.9f, 0.1f))},
                         new string[] { "crate", "ammocrate" }, new string[] { "palisade", "barrel" }) { clumps = 3 },

@@ -62,7 +62,7 @@ namespace Rogue.Sim {
 			// spots to stand at.
 			if (e.exit > 0) {
 				var to = e.exit == 1 ? e.exitA : e.exitB;
-				Move(ref e.pos, Vector2.ClampMagnitude(to - e.pos, SheriffPace * dt), e.r);
+				Move(ref e.pos, Vector2.ClampMagnitude(to - e.pos, 3.6f * dt), e.r);
 				var left = to - e.pos;
 				if (left.sqrMagnitude < 0.03f || e.t2 <= 0) {
 					// The exit runs in two legs, exitA past the counter and then exitB into the

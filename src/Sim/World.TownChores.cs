@@ -35,7 +35,7 @@ namespace Rogue.Sim
             sweep.load = new bool[2];
             sweep.sex = +1;
             Add("carry", "Flour, nails, lamp oil, coffee. Hollis orders it, I carry it, and somehow he is the one who is tired.",
-                West("store", -0.7f, -1.5f), Vector2.left, CampTime,
+                West("store", -0.7f, -1.5f), Vector2.left, 1.5f,
                 At("store", -1.5f, -0.8f), Vector2.up, 1.3f);
             var patrolA = Square;
             Add("water", "The horses drink more than the saloon does. Not by much.", patrolA + new Vector2(1, -0.8f), new Vector2(-1, 1), 2.8f,
@@ -54,7 +54,7 @@ namespace Rogue.Sim
                 At("saloon", 4.95f, -1.4f), Vector2.left);
             Add("rail", "Third time this month. One of those horses has learned to lean.", kg(103.3f, 22.6f), Vector2.right).sex = -1;
             var feed = Add("feed", "Come on, ladies. Supper. No, not you, mister.", kg(50.4f, 46.8f), default,
-                CampTime, kg(54.6f, 46.9f), default, CampTime);
+                1.5f, kg(54.6f, 46.9f), default, 1.5f);
             feed.walkAct = true; feed.speed = 0.6f;
             feed.load = new bool[2];
             feed.sex = 1;
@@ -79,7 +79,7 @@ namespace Rogue.Sim
                 // index. A lamp stop that is Nowhere drops all three.
                 for (int z = 0; z < pts.Length; z++) if (!IsNowhere(pts[z])) { kp.Add(pts[z]); kf.Add(face[z]); kw.Add(wait[z]); }
                 var chore = new Chore { id = "lamps", line = "Six lamps, one taper, and a ladder I never bring. Evening, stranger.",
-                    speed = CampTime, pts = kp.ToArray(), face = kf.ToArray(), wait = kw.ToArray(), sex = -1 };
+                    speed = 1.5f, pts = kp.ToArray(), face = kf.ToArray(), wait = kw.ToArray(), sex = -1 };
                 // Sized after filtering, so it matches the surviving stops.
                 chore.load = new bool[chore.pts.Length];
                 all.Add(chore);

@@ -40,7 +40,7 @@ namespace Rogue.Sim
                     blocksMove = true, blocksShots = true, destructible = false });
 
             RailPen(42.0f, 9.5f, 56.0f, 18.5f);
-            Beasts("prop_cow_v", 5, new Rect(44f, CartMax, 10f, 6f), 2);
+            Beasts("prop_cow_v", 5, new Rect(44f, 11f, 10f, 6f), 2);
             TownPiece("trough", lz(45.6f, 10.6f));
             TownPiece("haystack", lz(53.6f, 16.6f));
             TownPiece("hay", lz(51.4f, 17.2f));
@@ -93,7 +93,7 @@ namespace Rogue.Sim
             Beasts("pig_", 4, new Rect(103f, 62f, 5f, 3.4f), 2);
             TownPiece("trough", lz(107.4f, 65.4f));
             TownPiece("deadtree", lz(116.6f, 64f));
-            TownPiece("cactus", lz(119.4f, CartMax + 2f));
+            TownPiece("cactus", lz(119.4f, 11f + 2f));
 
             Vector2[] a = RoadPath(43f), b = RoadPath(117f);
             Put("tr_freight", a, 0, 1.9f);
@@ -198,65 +198,65 @@ namespace Rogue.Sim
             RectInt q = r.rect;
             float ox = q.xMin, oy = q.yMin, w = q.width, h = q.height;
             Vector2 at(float x, float y) => new Vector2(ox + x, oy + y);
-            Prop Hang(string art, float x) => Furn(art, at(x, h - 0.1f), EnterGrace, 0.06f, false, 0);
-            float bk = h - EnterGrace;                      // shelves against the back wall
+            Prop Hang(string art, float x) => Furn(art, at(x, h - 0.1f), 0.3f, 0.06f, false, 0);
+            float bk = h - 0.3f;                      // shelves against the back wall
             switch (r.interior)
             {
                 case "saloon":     FurnishSaloon(r); break;
                 case "store":
-                    float[] xs = { 1.4f, SheriffPace, w - SheriffPace, w - 1.4f };
-                    foreach (float x in xs) Furn("shelves", at(x, bk), 1f, EnterGrace, true, 0);
-                    Furn("shopcounter", at(w * .5f, h - 2.6f), 1.45f, EnterGrace, true, 0);
-                    Owner("store", at(w * .5f, h - CampTime));
+                    float[] xs = { 1.4f, 3.6f, w - 3.6f, w - 1.4f };
+                    foreach (float x in xs) Furn("shelves", at(x, bk), 1f, 0.3f, true, 0);
+                    Furn("shopcounter", at(w * .5f, h - 2.6f), 1.45f, 0.3f, true, 0);
+                    Owner("store", at(w * .5f, h - 1.5f));
                     Hang("wall_clock", w * .5f);
-                    Furn("displaycase", at(4.6f, BoatMax), TrapArmTime, EnterGrace, true, 0);
-                    Furn("displaycase", at(w - 4.6f, BoatMax), TrapArmTime, EnterGrace, true, 0);
+                    Furn("displaycase", at(4.6f, 6.4f), 0.7f, 0.3f, true, 0);
+                    Furn("displaycase", at(w - 4.6f, 6.4f), 0.7f, 0.3f, true, 0);
                     Furn("stove", at(w - 1.2f, 5.4f), 0.4f, 0.25f, true, 0);
-                    Furn("crackerbarrel", at(w - SheriffPace, 3.4f), 0.34f, PurseChance, true, 0);
+                    Furn("crackerbarrel", at(w - 3.6f, 3.4f), 0.34f, 0.24f, true, 0);
                     Folk("CH:TV54", "Ezekiel Marsh",
                         "Don't move that piece. I'm thinking. I've been thinking since Tuesday.",
                         at(w - 4.7f, 3.5f), Vector2.right, true);
                     Folk("CH:TV37", "Judge Orville Babb", "He's been thinking since Tuesday. I've been winning since Monday.", at(w - 2.5f, 3.5f), Vector2.left, true);
                     Furn("chair_r", at(w - 4.85f, 3.56f), 0.2f, 0.14f, false, 0);
                     Furn("chair_l", at(w - 2.35f, 3.56f), 0.2f, 0.14f, false, 0);
-                    foreach (float bx in new[] { 2.6f, 3.8f, 5f }) Furn("shopsacks", at(1.2f, bx), 0.42f, PurseChance, true, 0);
-                    Furn("shopbarrel", at(1.2f, BoatMax), EnterGrace, 0.22f, true, 0);
-                    Furn("feedsacks", at(w - 1.4f, 1.4f), 0.48f, EnterGrace, true, 0);
+                    foreach (float bx in new[] { 2.6f, 3.8f, 5f }) Furn("shopsacks", at(1.2f, bx), 0.42f, 0.24f, true, 0);
+                    Furn("shopbarrel", at(1.2f, 6.4f), 0.3f, 0.22f, true, 0);
+                    Furn("feedsacks", at(w - 1.4f, 1.4f), 0.48f, 0.3f, true, 0);
                     Furn("rug_brown", at(w * .5f, 3f), 1f, 0.75f, false, 0);
                     break;
                 case "gunsmith":
-                    Furn("gunwall", at(3.4f, bk), CampTime, 0.25f, true, 0);
-                    Furn("gunwall", at(w - 3.4f, bk), CampTime, 0.25f, true, 0);
-                    Furn("shopcounter", at(w * .5f, h - 2.6f), 1.45f, EnterGrace, true, 0);
-                    Owner("gunsmith", at(w * .5f, h - CampTime));
+                    Furn("gunwall", at(3.4f, bk), 1.5f, 0.25f, true, 0);
+                    Furn("gunwall", at(w - 3.4f, bk), 1.5f, 0.25f, true, 0);
+                    Furn("shopcounter", at(w * .5f, h - 2.6f), 1.45f, 0.3f, true, 0);
+                    Owner("gunsmith", at(w * .5f, h - 1.5f));
                     Hang("wall_lamp", w * .5f - 2f);
                     Hang("wall_lamp", w * .5f + 2f);
-                    Furn("guncase", at(w * .5f - 2f, 5.6f), TrapArmTime, EnterGrace, true, 0);
-                    Furn("guncase", at(w * .5f + 2f, 5.6f), TrapArmTime, EnterGrace, true, 0);
-                    Furn("workbench", at(2.4f, BoatMax), 1f, 0.35f, true, 0);
+                    Furn("guncase", at(w * .5f - 2f, 5.6f), 0.7f, 0.3f, true, 0);
+                    Furn("guncase", at(w * .5f + 2f, 5.6f), 0.7f, 0.3f, true, 0);
+                    Furn("workbench", at(2.4f, 6.4f), 1f, 0.35f, true, 0);
                     Furn("anvil", at(2.2f, 4.2f), 0.38f, 0.22f, true, 0);
                     TownPiece("forge", at(1.8f, 2.2f));
                     TownPiece("ammocrate", at(w - 1.6f, 2.6f));
                     TownPiece("ammocrate", at(w - 1.6f, 3.9f));
-                    TownPiece("cratestack", at(w - CampTime, 6.6f));
+                    TownPiece("cratestack", at(w - 1.5f, 6.6f));
                     Folk("CH:TV50", "Wes Harlan", "Waiting on a new mainspring. Ezra says Thursday. Ezra said Thursday last Thursday.", at(w - 4f, 4.4f), new Vector2(-1f, 1f));
                     Furn("rug_brown", at(w * .5f, 2.6f), 1f, 0.75f, false, 0);
                     break;
                 case "doctor":     FurnishDoctor(r); break;
                 case "bank":
-                    Furn("vault", at(w - 3f, bk), 1.1f, EnterGrace, true, 0);
+                    Furn("vault", at(w - 3f, bk), 1.1f, 0.3f, true, 0);
                     Furn("tellercage", at(7f, h - 3f), 2f, 0.35f, true, 0);
                     Owner("bank", at(7f, h - 1.8f));
-                    Furn("safe", at(1.4f, h - 1f), 0.5f, EnterGrace, true, 0);
+                    Furn("safe", at(1.4f, h - 1f), 0.5f, 0.3f, true, 0);
                     Hang("wall_painting", 3.8f);
-                    Furn("desk", at(w - SheriffPace, 5.4f), 0.85f, 0.32f, true, 0);
-                    Furn("chair_b", at(w - SheriffPace, 4.75f), 0.22f, 0.12f, false, 0);
-                    Folk("CH:TV53", "Horace Pym", "Every cent in this bank is accounted for. Twice, in the case of Mr. Grey's own cents.", at(w - SheriffPace, 4.97f), Vector2.up, true);
+                    Furn("desk", at(w - 3.6f, 5.4f), 0.85f, 0.32f, true, 0);
+                    Furn("chair_b", at(w - 3.6f, 4.75f), 0.22f, 0.12f, false, 0);
+                    Folk("CH:TV53", "Horace Pym", "Every cent in this bank is accounted for. Twice, in the case of Mr. Grey's own cents.", at(w - 3.6f, 4.97f), Vector2.up, true);
                     TownPiece("bench", at(3f, 3.4f));
                     Folk("CH:TV32", "Jack Moody", "Just opening an account. With cattle money. From cattle. That I bought.", at(3f, 3.5f), Vector2.down, true);
-                    Furn("plant", at(w * .5f - 2.4f, 1.4f), EnterGrace, 0.2f, true, 0);
-                    Furn("plant", at(w * .5f + 2.4f, 1.4f), EnterGrace, 0.2f, true, 0);
-                    Furn("rug_red", at(w * .5f, 4.2f), CampTime, 1f, false, 0);
+                    Furn("plant", at(w * .5f - 2.4f, 1.4f), 0.3f, 0.2f, true, 0);
+                    Furn("plant", at(w * .5f + 2.4f, 1.4f), 0.3f, 0.2f, true, 0);
+                    Furn("rug_red", at(w * .5f, 4.2f), 1.5f, 1f, false, 0);
                     break;
                 case "sheriff":
                     Furn("sheriffdesk", at(5f, h - 3.4f), 0.85f, 0.32f, true, 0);
@@ -269,7 +269,7 @@ namespace Rogue.Sim
                     Furn("cot", at(w - 3f, h - 1.2f), 0.66f, 0.2f, true, 0);
                     Folk("CH:TV38", "Otis Blum", "I'm not under arrest. I'm a guest of the county. The county serves breakfast.", at(w - 4.4f, 7.4f), default);
                     TownPiece("bench", at(3.4f, 1.6f));
-                    Furn("hatrack", at(TrapArmTime, 3.4f), EnterGrace, 0.16f, true, 0);
+                    Furn("hatrack", at(0.7f, 3.4f), 0.3f, 0.16f, true, 0);
                     TownPiece("barrel", at(w - 1.2f, 1.4f));
                     break;
                 case "church":
@@ -278,18 +278,18 @@ namespace Rogue.Sim
                     Hang("wall_window", 4.4f);
                     Hang("wall_window", w - 4.4f);
                     Hang("wall_window", w - 2.2f);
-                    Furn("altar", at(w * .5f, h - 1.4f), 1f, EnterGrace, true, 0);
+                    Furn("altar", at(w * .5f, h - 1.4f), 1f, 0.3f, true, 0);
                     Furn("candles", at(w * .5f - 1.6f, h - 1.2f), 0.16f, 0.1f, true, 0);
                     Furn("candles", at(w * .5f + 1.6f, h - 1.2f), 0.16f, 0.1f, true, 0);
-                    Furn("pulpit", at(w * .5f - 3.2f, h - 3f), 0.42f, PurseChance, true, 0);
+                    Furn("pulpit", at(w * .5f - 3.2f, h - 3f), 0.42f, 0.24f, true, 0);
                     Owner("church", at(w * .5f - 3.2f, h - 2.4f));
-                    Furn("organ", at(w - 2.2f, h - 1.6f), TrapArmTime, EnterGrace, true, 0);
-                    foreach (float y in new[] { BoatMax, 4.6f, 2.8f })
+                    Furn("organ", at(w - 2.2f, h - 1.6f), 0.7f, 0.3f, true, 0);
+                    foreach (float y in new[] { 6.4f, 4.6f, 2.8f })
                         foreach (float x in new[] { 3.4f, w - 3.4f })
-                            Furn("pew", at(x, y), 1f, EnterGrace, true, 0);
+                            Furn("pew", at(x, y), 1f, 0.3f, true, 0);
                     Folk("CH:TV58", "Widow Hatch", "Three husbands in that yard out there. I pray for each of them. The second one, I pray he stays put.", at(w - 3.4f, 4.9f), Vector2.up, true);
                     Folk("CH:TV60", "Prudence Dell", "Thirty years I have sat in this pew. The sermons got shorter. The pew never got softer.", at(3.4f, 6.7f), Vector2.up, true);
-                    Furn("rug_red", at(w * .5f, 4.6f), CampTime, 1f, false, 0);
+                    Furn("rug_red", at(w * .5f, 4.6f), 1.5f, 1f, false, 0);
                     break;
                 case "stable":      FurnishStable(r); break;
             }
@@ -304,7 +304,7 @@ namespace Rogue.Sim
             // The cooldowns stop the player from landing on the far door and warping straight
             // back.
             p.interactCd = 0.5f;
-            townWarpCd = TrapArmTime;
+            townWarpCd = 0.7f;
             // The room is looked up only after the position has been moved.
             curRoom = map.RoomAt(p.pos);
             Emit(Ev.Warp, p.pos, Vector2.zero, door.index, door.talk);
@@ -331,7 +331,7 @@ namespace Rogue.Sim
                 // doors fire when the player stands just below them, or within 0.95 while pushing
                 // down.
                 bool front = n.index == 0 ? dx < 0.85f && dy > -0.7f && dy < 0.6f && inp.move.y > 0.3f
-                                          : dx < 1.0f && dy > -1.6f && (dy < ReloadSweetStart || dy < 0.95f && inp.move.y < -0.3f);
+                                          : dx < 1.0f && dy > -1.6f && (dy < 0.45f || dy < 0.95f && inp.move.y < -0.3f);
                 if (!front) continue;
                 // Until the sheriff has been found, the other front doors stay shut.
                 if (n.index == 0 && Town.SheriffTask && n.talk != "sheriff")
@@ -478,7 +478,7 @@ namespace Rogue.Sim
             return all;
         }
 
-        private static Vector2 RoamPoint(int k) => new Vector2(80f + ((k * Cross % 7) - 3) * 0.8f, 10f + k * 37 % Locusts);
+        private static Vector2 RoamPoint(int k) => new Vector2(80f + ((k * 13 % 7) - 3) * 0.8f, 10f + k * 37 % 44);
 
         private static float WalkDy(string id)
         {
@@ -495,7 +495,7 @@ namespace Rogue.Sim
         private static float RoadSide(Town.Lot l) => l.x < 80f ? -1 : 1;
 
         /// <summary>Where a road step stands for this building: just outside its own door.</summary>
-        private static Vector2 DoorStep(Town.Lot l) => new Vector2(l.x, l.feet - ReloadSweetStart);
+        private static Vector2 DoorStep(Town.Lot l) => new Vector2(l.x, l.feet - 0.45f);
         private static float RoadTop => Town.LotOf("church").feet - 2.9f;
 
         /// <summary>The walk from one spot to another: out the door, across the road, in the door.</summary>

@@ -136,12 +136,12 @@ namespace Rogue.Sim {
             if (!Floats(sb, launch)) { sb.dead = true; props.Remove(sb); boats.Remove(sb); }
             // This places one or two stilt houses.
             int banditN = rng.Range(1, 3);
-            for (int tries = 0, n = 0; tries < BanditRoll && n < banditN; tries++) {
+            for (int tries = 0, n = 0; tries < 40 && n < banditN; tries++) {
                 var p = Home[rng.Range(0, Home.Count)];
                 var dir = (p - c).normalized;
                 if (dir == Vector2.zero) continue;
                 var q = p;
-                for (int s = 0; s < 6 && Wet(q); s++) q += dir * TrapArmTime;
+                for (int s = 0; s < 6 && Wet(q); s++) q += dir * 0.7f;
                 q += dir * 0.4f; q = new Vector2(Mathf.Round(q.x * 2) / 2f, Mathf.Round(q.y * 2) / 2f);   // a half cell past the bank, on the sprite grid
                 if (Wet(q) || !r.Contains(q, 2.2f) || NearDoor(r, q, 4) || !FreeSpot(r, q, 2.2f, false, 1.4f)) continue;
                 // Stilt houses stay at least 5 cells apart.
@@ -240,7 +240,7 @@ namespace Rogue.Sim {
             var want = mv.sqrMagnitude > 0.05f ? mv.normalized * BoatMax : Vector2.zero;
             // The boat eases toward the target speed. With no input it coasts down at 3.2 per
             // second per second.
-            b.vel = Vector2.MoveTowards(b.vel, want, (want == Vector2.zero ? 3.2f : CartMax) * dt);
+            b.vel = Vector2.MoveTowards(b.vel, want, (want == Vector2.zero ? 3.2f : 11f) * dt);
             // The facing flips only on clear sideways motion, so slow drift keeps the last facing.
             if (Mathf.Abs(b.vel.x) > 0.3f) b.axis = new Vector2(Mathf.Sign(b.vel.x), 0);
         }
@@ -266,10 +266,10 @@ namespace Rogue.Sim {
                     // speed 3.
                     var nx = b.pos + new Vector2(b.vel.x * dt, 0);
                     if (Floats(b, nx)) b.pos = nx;
-                    else { if (Mathf.Abs(b.vel.x) > 3) Emit(Ev.Cart, b.pos, new Vector2(Mathf.Sign(b.vel.x), 0), CartMax); b.vel.x = 0; }
+                    else { if (Mathf.Abs(b.vel.x) > 3) Emit(Ev.Cart, b.pos, new Vector2(Mathf.Sign(b.vel.x), 0), 11f); b.vel.x = 0; }
                     var ny = b.pos + new Vector2(0, b.vel.y * dt);
                     if (Floats(b, ny)) b.pos = ny;
-                    else { if (Mathf.Abs(b.vel.y) > 3) Emit(Ev.Cart, b.pos, new Vector2(0, Mathf.Sign(b.vel.y)), CartMax); b.vel.y = 0; }
+                    else { if (Mathf.Abs(b.vel.y) > 3) Emit(Ev.Cart, b.pos, new Vector2(0, Mathf.Sign(b.vel.y)), 11f); b.vel.y = 0; }
                 }
                 // While riding, the player's position, velocity and safe position all follow the
                 // hull.

@@ -8,8 +8,8 @@ namespace Rogue.Sim
         /// The kind an Ev.Cart event carries in its value, numbered as the emit sites write it:
         /// boarding a cart (0), a heave against something or the rail's end (2), a push that sets
         /// a cart going (3), a cart running an enemy down (4), boarding a boat (10) and a boat
-        /// bumping the shore (CartMax).
-        public enum CartEv { Board = 0, Bang = 2, Bump = 3, SpellSplit = 4, Splash = 10, SpellExplode = (int)CartMax }
+        /// bumping the shore (11).
+        public enum CartEv { Board = 0, Bang = 2, Bump = 3, SpellSplit = 4, Splash = 10, SpellExplode = 11 }
 
         /// Can a rail go here: an open floor tile, not over a pit, and clear of a door (clearing
         /// the doorway itself matters — a cart parked in it would strand the next room people walk
@@ -19,7 +19,7 @@ namespace Rogue.Sim
             // Cell centre. The index y * map.w + x is the same key used by pits and railTiles.
             Vector2 c = new Vector2(x + 0.5f, y + 0.5f);
             if (map.Get(x, y) != Tile.Floor || pits.Contains(y * map.w + x) || !r.Contains(c, 0.6f)
-                || NearDoor(r, c, RattleRing)) return false;
+                || NearDoor(r, c, 1.7f)) return false;
             if (r.type == RoomType.Start && (c - r.Center).sqrMagnitude < 2.2f) return false;
             foreach (Npc n in npcs)
             {
