@@ -140,7 +140,7 @@ namespace Rogue.View
                 float y = ((rows - 1) * .5f - row) * 178f;
                 // The item tile sits on the left; the heading, name and hint run
                 // down the right, one line each.
-                var back = UiKit.Img(cardRoot, "Card", new Vector2(.5f, .5f), new Vector2(x, y), new Vector2(580, 164), new Color(CardIn, .08f, .05f, 1), Art.TryGet("ui_card9"));
+                var back = UiKit.Img(cardRoot, "Card", new Vector2(.5f, .5f), new Vector2(x, y), new Vector2(580, 164), new Color(.13f, .08f, .05f, 1), Art.TryGet("ui_card9"));
                 back.preserveAspect = false;
                 if (back.sprite != null) { back.type = Image.Type.Sliced; back.color = Color.white; back.pixelsPerUnitMultiplier = 1.6f; }
                 else { var e = back.gameObject.AddComponent<Outline>(); e.effectColor = UiKit.Brass; e.effectDistance = new Vector2(3, 3); }

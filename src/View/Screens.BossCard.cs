@@ -113,11 +113,11 @@ namespace Rogue.View
                 float rise = titleLong ? u * u * (3 - 2 * u) : 1 - (1 - u) * (1 - u) * (1 - u);
                 // Position snaps to 3-pixel steps, so the sun climbs in chunky increments.
                 if (titleSun != null) titleSun.anchoredPosition = new Vector2(0, Mathf.Round(Mathf.Lerp(-700f, 60f, rise) / 3f) * 3f);
-                if (titleSun != null) titleSun.GetComponent<Image>().color = Color.Lerp(new Color(0.8f, 0.22f, 0.1f, 1f), new Color(0.98f, LogoOut, 0.22f, 1f), rise);
+                if (titleSun != null) titleSun.GetComponent<Image>().color = Color.Lerp(new Color(0.8f, 0.22f, 0.1f, 1f), new Color(0.98f, 0.6f, 0.22f, 1f), rise);
                 // With a short title the sky is at full dawn at once.
                 float dawn = titleLong ? Mathf.Clamp01((rise - 0.12f) / 0.70f) : 1f;
                 if (titleBack != null) titleBack.color = Color.Lerp(NightBack, DawnBack, dawn);
-                if (titleSky != null) titleSky.color = new Color(0.85f, LockLift, 0.1f, 0.8f * dawn);
+                if (titleSky != null) titleSky.color = new Color(0.85f, 0.4f, 0.1f, 0.8f * dawn);
                 // The menu fades in after the sunrise and takes no clicks until it is mostly there.
                 float show = MenuAt <= 0 ? 1f : Mathf.Clamp01((t - MenuAt) / 0.5f);
                 // Clicks and focus are enabled only past half opacity, so a faint menu cannot be
@@ -128,7 +128,7 @@ namespace Rogue.View
                 // The quadratic runs for 2.2s and lands at -723 (-1350 + 924 - 297). The looping
                 // branch also starts at 627 - 1350 = -723, so the rider does not jump when it
                 // switches over.
-                float wait = gallopT < 0 ? -1400 : gallopT < 2.2f ? -1350 + 420f * gallopT - 61.363636f * gallopT * gallopT : Mathf.Repeat(627 + (gallopT - 2.2f) * KitRow, 2700f) - 1350;
+                float wait = gallopT < 0 ? -1400 : gallopT < 2.2f ? -1350 + 420f * gallopT - 61.363636f * gallopT * gallopT : Mathf.Repeat(627 + (gallopT - 2.2f) * 150f, 2700f) - 1350;
                 titleRider.rectTransform.anchoredPosition = new Vector2(wait, 352);
                 titleRider.sprite = Art.Get("horse_ride_" + Art.Gallop(t, 25));
                 float wx = Mathf.Repeat(t * 230, 2500f) - 1250f;
@@ -139,7 +139,7 @@ namespace Rogue.View
                 Slam(titleName, k1, -5); Slam(titleName2, k2, +4);
                 // The sound fires only on the frame where k1 crosses zero, so it plays once
                 // whatever the frame rate.
-                if (k1 >= 0 && k1 - dt < 0) { Snd.Play("Gunshot", 0.75f, 1.10f, 0.04f); titleKick = LogoOut; }
+                if (k1 >= 0 && k1 - dt < 0) { Snd.Play("Gunshot", 0.75f, 1.10f, 0.04f); titleKick = 0.6f; }
                 if (k2 >= 0 && k2 - dt < 0) { Snd.Play("Gunshot", 0.90f, 0.82f, 0.04f); Snd.Play("Boom", 0.25f, 1.5f, 0.05f); titleKick = 1f; }
                 titleKick = Mathf.MoveTowards(titleKick, 0, dt * 3);
                 // The shake scales with the square of the kick, up to 18 pixels at full kick, and
@@ -193,16 +193,16 @@ namespace Rogue.View
                     // and fade as a goes from 0 to 1.
                     float a = Mathf.Repeat(rt * 1.6f + (float)i / rideDust.Count, 1f);
                     ((RectTransform)rideDust[i].transform).anchoredPosition = new Vector2(x - 120 - a * 320, rideHorseY + a * 60 + (i % 2) * 14);
-                    ((RectTransform)rideDust[i].transform).localScale = Vector3.one * (LogoOut + a * 1.6f);
+                    ((RectTransform)rideDust[i].transform).localScale = Vector3.one * (0.6f + a * 1.6f);
                     rideDust[i].color = new Color(0.92f, 0.72f, 0.5f, (1f - a) * 0.55f);
                 }
             }
             if (end.gameObject.activeSelf && endShown < endLines.Count)
             {
-                // The first stat line appears 0.5s in, then one more every LockEvery seconds.
-                int want = Mathf.Min(endLines.Count, (int)((now - endT0 - 0.5f) / LockEvery));
+                // The first stat line appears 0.5s in, then one more every 0.18 seconds.
+                int want = Mathf.Min(endLines.Count, (int)((now - endT0 - 0.5f) / 0.18f));
                 // Blank lines appear without a tick.
-                if (want > endShown) { endShown = want; endStats.text = string.Join("\n", endLines.GetRange(0, endShown)); if (endLines[endShown - 1].Length > 0) Snd.Play("TypeTick", 0.5f, endLines[endShown - 1].Contains("SCORE") ? 0.7f : NoticeMinRead); }
+                if (want > endShown) { endShown = want; endStats.text = string.Join("\n", endLines.GetRange(0, endShown)); if (endLines[endShown - 1].Length > 0) Snd.Play("TypeTick", 0.5f, endLines[endShown - 1].Contains("SCORE") ? 0.7f : 1.2f); }
                 float e = EaseOutBack((now - endT0) / 0.5f);
                 ((RectTransform)endTitle.transform).localScale = Vector3.one * Mathf.LerpUnclamped(1.15f, 1f, e);
             }
@@ -212,12 +212,12 @@ namespace Rogue.View
                 // Min keeps the ease input at 1 or below once the title has landed.
                 float e = EaseOutBack(Mathf.Min(1f, (now - endT0) / 0.5f));
                 ((RectTransform)endTitle.transform).localScale = Vector3.one * Mathf.LerpUnclamped(1.15f, 1f, e);
-                int on = Mathf.Clamp((int)((now - endT0 - 0.7f) / LockEvery), 0, endRows.Count);
+                int on = Mathf.Clamp((int)((now - endT0 - 0.7f) / 0.18f), 0, endRows.Count);
                 // Each row is switched on once with its tick; later frames skip rows already
                 // active.
-                for (int i = 0; i < on; i++) if (!endRows[i].gameObject.activeSelf) { endRows[i].gameObject.SetActive(true); Snd.Play("TypeTick", 0.5f, NoticeMinRead); }
-                // Icons come one LockEvery after the last row has appeared.
-                if (on >= endRows.Count && endIcons != null && !endIcons.gameObject.activeSelf && now - endT0 > 0.7f + LockEvery * (endRows.Count + 1))
+                for (int i = 0; i < on; i++) if (!endRows[i].gameObject.activeSelf) { endRows[i].gameObject.SetActive(true); Snd.Play("TypeTick", 0.5f, 1.2f); }
+                // Icons come 0.18s after the last row has appeared.
+                if (on >= endRows.Count && endIcons != null && !endIcons.gameObject.activeSelf && now - endT0 > 0.7f + 0.18f * (endRows.Count + 1))
                 { endIcons.gameObject.SetActive(true); Snd.Play("TypeTick", 0.5f, 0.9f); }
             }
             if (boss.gameObject.activeSelf)
@@ -226,7 +226,7 @@ namespace Rogue.View
                 float closed = bossOut < 0 ? Mathf.Clamp01((now - bossT0) / 0.25f) : 1 - Mathf.Clamp01((now - bossOut) / 0.25f);
                 bossTop.rectTransform.sizeDelta = new Vector2(4000, 170 * closed); bossBot.rectTransform.sizeDelta = new Vector2(4000, 170 * closed);
                 // the name pops in a beat after the bars
-                float mid = EaseOutBack((now - bossT0 - 0.15f) / RiseFrom);
+                float mid = EaseOutBack((now - bossT0 - 0.15f) / 0.5f);
                 // On the way out the name shrinks with the bars; Max keeps a negative ease from
                 // flipping it.
                 bossName.rectTransform.localScale = Vector3.one * Mathf.Max(0f, mid) * (bossOut < 0 ? 1f : closed);
@@ -245,7 +245,7 @@ namespace Rogue.View
                     {
                         // A tick plays on every third new character, and only while the text
                         // grows, so a backward jump stays silent.
-                        if (show > bossShown && show > 0 && show % 3 == 0) Snd.Play("TypeTick", RiseFrom, 1.1f, 0.05f);
+                        if (show > bossShown && show > 0 && show % 3 == 0) Snd.Play("TypeTick", 0.5f, 1.1f, 0.05f);
                         bossShown = show;
                         // The unshown tail is still in the string, only in a fully transparent
                         // color. The Text lays out the whole sentence from the first letter, so
@@ -323,7 +323,7 @@ namespace Rogue.View
             // Cards go three to a row. For example, col 4 lands in the second column of the second
             // row.
             var card = UiKit.Img(ledgerGrid, "Card", tl, new Vector2(4 + col % 3 * (cw + 12), y - col / 3 * (ch + 12)), new Vector2(cw, ch), new Color(0.13f, 0.08f, 0.05f, 1f));
-            var bd = card.gameObject.AddComponent<Outline>(); bd.effectColor = known ? new Color(LogoOut, 0.3f, 0.25f) : new Color(0.3f, 0.25f, LockShake); bd.effectDistance = new Vector2(2, 2);
+            var bd = card.gameObject.AddComponent<Outline>(); bd.effectColor = known ? new Color(0.6f, 0.3f, 0.25f) : new Color(0.3f, 0.25f, 0.2f); bd.effectDistance = new Vector2(2, 2);
             var cell = UiKit.Img(card.transform, "Cell", tl, new Vector2(12, -12), new Vector2(ch - 24, ch - 24), new Color(0.07f, 0.04f, 0.025f, 1f));
             UiKit.Img(cell.transform, "Icon", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(ch - 36, ch - 36), Color.white, known ? EnemyIcon(d) : Art.TryGet("ui_unknown")).preserveAspect = true;
             // col advances before the unknown check, so unseen enemies still take up a grid slot.
@@ -338,7 +338,7 @@ namespace Rogue.View
             DossierLine(d.name, Art.Title, 26, UiKit.Paper, xx, -14, w, TextAnchor.MiddleLeft, tl, card);
             // An enemy that never killed you has no entry and counts as 0.
             int kills = Content.KillsOf(d.id), deaths = Town.Deaths.TryGetValue(d.id, out int n) ? n : 0;
-            Color dark = new Color(LockEnd, 0.7f, 0.58f), num = new Color(1f, 0.86f, 0.5f);
+            Color dark = new Color(0.8f, 0.7f, 0.58f), num = new Color(1f, 0.86f, 0.5f);
             // 'Put down' counts who you gunned down, 'Killed you' how often it got you.
             DossierLine("Put down", Art.Body, 22, dark, xx, -54, w * 0.66f, TextAnchor.MiddleLeft, tl, card); DossierLine(kills.ToString(), Art.Title, 22, num, xx + w * 0.66f, -54, w * 0.34f, TextAnchor.MiddleRight, tl, card);
             DossierLine("Killed you", Art.Body, 22, dark, xx, -86, w * 0.66f, TextAnchor.MiddleLeft, tl, card); DossierLine(deaths.ToString(), Art.Title, 22, deaths > 0 ? new Color(1, .5f, .4f) : num, xx + w * 0.66f, -86, w * 0.34f, TextAnchor.MiddleRight, tl, card);

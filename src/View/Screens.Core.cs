@@ -137,8 +137,7 @@ namespace Rogue.View
         Material irisMat;
         float thanksT0;
 
-        // Sizes in canvas units (the 1920 x 1080 design) and times in seconds. Several of them
-        // double as a colour channel, a volume or a pitch where the same number reads right.
+        // Sizes in canvas units (the 1920 x 1080 design) and times in seconds.
         const float KitRow = 150f, KitCard = 124f, StripW = 1920f;
         const float EmblemTop = 400f, Horizon = -172f, NoticeTop = -170f, NoticeW = 1400f, NoticeBottom = -850f;
         const float LogoHold = 2f, LogoOut = 0.6f, RiseFrom = 0.5f, RiseTime = 1.4f, NoticeMinRead = 1.2f;
@@ -407,17 +406,17 @@ namespace Rogue.View
         {
             title = Panel("Title", new Color(0.16f, 0.07f, 0.05f));
             titleBack = title.GetComponent<Image>();
-            var sky = UiKit.Img(title, "SkyGlow", new Vector2(.5f,0), new Vector2(0,380), new Vector2(4000,760), new Color(.85f,LockLift,.10f,.8f), Art.Sky);
+            var sky = UiKit.Img(title, "SkyGlow", new Vector2(.5f,0), new Vector2(0,380), new Vector2(4000,760), new Color(.85f,.4f,.10f,.8f), Art.Sky);
             sky.preserveAspect = false;
             sky.rectTransform.pivot = new Vector2(.5f,0);
             titleSky = sky;
-            titleSun = UiKit.Img(title,"Sun",new Vector2(.5f,.5f),new Vector2(0,60),new Vector2(620,620),new Color(.98f,LogoOut,.22f,1), Art.Get("fx_disc")).rectTransform;
+            titleSun = UiKit.Img(title,"Sun",new Vector2(.5f,.5f),new Vector2(0,60),new Vector2(620,620),new Color(.98f,.6f,.22f,1), Art.Get("fx_disc")).rectTransform;
             UiKit.Img(title,"Ground",new Vector2(.5f,0),Vector2.zero,new Vector2(4000,380),new Color(.13f,.06f,.03f)).rectTransform.pivot=new Vector2(.5f,0);
             for (int i = 0; i < 7; i++) { var c=UiKit.Img(title,"Cactus",new Vector2(.5f,0),new Vector2(-860+i*290+(i%2)*60,360),new Vector2(110,165),new Color(.08f,.04f,.02f), Art.Get(i%3==0?"prop_cactus":i%3==1?"prop_deadtree":"prop_rock")); c.rectTransform.pivot=new Vector2(.5f,0); }
             titleWeed = UiKit.Img(title, "Weed", new Vector2(.5f, 0), new Vector2(0, 340), new Vector2(72, 72), new Color(.08f, .04f, .02f), Art.Get("fx_tumbleweed"));
             titleRider = UiKit.Img(title, "Rider", new Vector2(.5f, 0), new Vector2(330, 352), new Vector2(256, 192), new Color(.08f, .04f, .02f), Art.Get("horse_ride_0")); titleRider.rectTransform.pivot = new Vector2(.5f, 0);
-            titleName = UiKit.Txt(title,"Name", "DEAD MAN'S", Art.Poster, 112, new Color(.98f,.86f,LogoOut), new Vector2(0,1), new Vector2(70,-36), new Vector2(1100,140), TextAnchor.MiddleLeft);
-            titleName2 = UiKit.Txt(title, "Name2", "TRAIL", Art.Poster, 168, new Color(.98f, .86f, LogoOut), new Vector2(0, 1), new Vector2(70, -160), new Vector2(1100, 200), TextAnchor.MiddleLeft);
+            titleName = UiKit.Txt(title,"Name", "DEAD MAN'S", Art.Poster, 112, new Color(.98f,.86f,.6f), new Vector2(0,1), new Vector2(70,-36), new Vector2(1100,140), TextAnchor.MiddleLeft);
+            titleName2 = UiKit.Txt(title, "Name2", "TRAIL", Art.Poster, 168, new Color(.98f, .86f, .6f), new Vector2(0, 1), new Vector2(70, -160), new Vector2(1100, 200), TextAnchor.MiddleLeft);
             // Pivot a fifth of the way in from the left edge and halfway down, moving the line so it stays where the
             // corner pivot put it, then add the outline and the drop shadow.
             foreach (var nm in new[] { titleName, titleName2 })

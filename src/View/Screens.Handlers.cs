@@ -112,7 +112,7 @@ namespace Rogue.View
                 CShop s=shop;
                 // A failed investment plays the fail sound and returns before anything is saved or
                 // the world is told.
-                if(!Town.Invest(id)){Snd.Play("Fail",LogoOut,NoticeMinRead,0.06f,0f);return;}
+                if(!Town.Invest(id)){Snd.Play("Fail",0.6f,1.2f,0.06f,0f);return;}
                 Meta.Save();Snd.Play("Buy",0.9f,1f,0.06f,0f);
                 // The world may be absent, for example outside a ride, so it is only notified when
                 // present.

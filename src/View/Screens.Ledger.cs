@@ -143,8 +143,8 @@ namespace Rogue.View
                 // order.
                 foreach (var w in Content.Weapons.OrderBy(x => (int)x.rarity).ThenBy(x => x.name))
                     (w.starter ? starters : finds).Add((ItemKind.Weapon, w.id, w.Sprite, w.rarity, w.starter)); // starters first, then finds, each by rarity
-                Section("RIDERS' OWN", new Color(0.8f, 0.75f, 0.65f), starters, KitRow, 86);
-                Section("FOUND ON THE TRAIL", UiKit.Brass, finds, KitRow, 86);
+                Section("RIDERS' OWN", new Color(0.8f, 0.75f, 0.65f), starters, 150f, 86);
+                Section("FOUND ON THE TRAIL", UiKit.Brass, finds, 150f, 86);
             }
             else if (ledgerTab == 1)
             {
@@ -336,7 +336,7 @@ namespace Rogue.View
             heroTipName.text = nm;
             // Weapons get a stat block above the description.
             bool isWeapon = kitSlots[hit].kind == ItemKind.Weapon;
-            float statsH = UiKit.StatGrid(ref heroTipGrid, heroTip, new Vector2(0f, 1f), new Vector2(20f, -100f), isWeapon ? Content.Weapon(kitSlots[hit].id) : null, 1f, 20, 300, KitRow, 28);
+            float statsH = UiKit.StatGrid(ref heroTipGrid, heroTip, new Vector2(0f, 1f), new Vector2(20f, -100f), isWeapon ? Content.Weapon(kitSlots[hit].id) : null, 1f, 20, 300, 150f, 28);
             heroTipDesc.rectTransform.anchoredPosition = new Vector2(20f, -100f - statsH - (isWeapon ? 8 : 0));
             heroTipDesc.text = fx;
             // Cursor px -> RootCanvas (Screen Overlay) units; flip below/right of the cursor, clamped on-screen.

@@ -164,7 +164,7 @@ namespace Rogue.View
                     var cell = UiKit.Img(screens.ledgerGrid, "Slot", new Vector2(0, 1), new Vector2(gx0 + (i % cols) * (w + 10), y - (i / cols) * (h + 10)), new Vector2(w, h),
                         new Color(0.13f, 0.08f, 0.05f, 1), null);
                     cell.rectTransform.pivot = new Vector2(0, 1);
-                    var eg = cell.gameObject.AddComponent<Outline>(); eg.effectColor = lk ? new Color(0.30f, 0.25f, LockShake) : it.seen ? new Color(0.7f, 0.65f, 0.55f) : new Color(rc.r, rc.g, rc.b, 0.9f); eg.effectDistance = new Vector2(2, 2);
+                    var eg = cell.gameObject.AddComponent<Outline>(); eg.effectColor = lk ? new Color(0.30f, 0.25f, 0.2f) : it.seen ? new Color(0.7f, 0.65f, 0.55f) : new Color(rc.r, rc.g, rc.b, 0.9f); eg.effectDistance = new Vector2(2, 2);
                     var img = UiKit.Img(cell.transform, "Icon", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(w - 18, h - 18), lk ? new Color(0.12f, 0.10f, 0.09f) : Color.white, Art.TryGet(it.icon) ?? Art.Get("ui_slot"));
                     img.preserveAspect = true;
                     if (lk) { var lsp = Art.TryGet("ui_lock"); if (lsp != null) UiKit.Img(cell.transform, "Lock", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(36, 36), Color.white, lsp); }
@@ -173,7 +173,7 @@ namespace Rogue.View
                     {
                         // hold the slot's locked edge until the unlock animation opens it
                         var openEdge = eg.effectColor;
-                        eg.effectColor = new Color(0.30f, 0.25f, LockShake);
+                        eg.effectColor = new Color(0.30f, 0.25f, 0.2f);
                         screens.AddLockAnim("item:" + it.id, cell.rectTransform, img, new Color(0.12f, 0.10f, 0.09f), Color.white, 36,
                             () => { slot.fresh = false; eg.effectColor = openEdge; if (screens.ledgerHover == slot) screens.ledgerHover = null; });
                     }
@@ -206,7 +206,7 @@ namespace Rogue.View
                 if (at != screens.routeSel)
                 {
                     screens.routeSel = at;
-                    if (at >= 0) Snd.Play("UiMove", RiseFrom);
+                    if (at >= 0) Snd.Play("UiMove", 0.5f);
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace Rogue.View
             {
                 // The tick plays only when the selection changes, so entering the same card again
                 // stays silent.
-                if (route.screens.routeSel != idx) { route.screens.routeSel = idx; Snd.Play("UiMove", RiseFrom); }
+                if (route.screens.routeSel != idx) { route.screens.routeSel = idx; Snd.Play("UiMove", 0.5f); }
             }
             public void Exit()
             {
@@ -268,7 +268,7 @@ namespace Rogue.View
                 ((RectTransform)go_.transform).pivot = new Vector2(0.5f, 1);
                 go_.interactable = ok;
                 var t = go_.GetComponentInChildren<Text>();
-                if (t != null) t.color = ok ? Screens.Gold : new Color(LogoOut, 0.52f, 0.44f);
+                if (t != null) t.color = ok ? Screens.Gold : new Color(0.6f, 0.52f, 0.44f);
             }
             public void Note(string s)
             {
@@ -319,7 +319,7 @@ namespace Rogue.View
                     // h_nag on an untaken row clears the current pick and redraws instead of
                     // playing the fail sound.
                     if (sv.id == "h_nag" && row.taken == null) { row.desk.screens.townPick = null; row.desk.screens.ShowTown(row.desk.id); return; }
-                    Snd.Play("Fail", LogoOut, NoticeMinRead);
+                    Snd.Play("Fail", 0.6f, 1.2f);
                     return;
                 }
                 row.desk.screens.townPick = sv.id;
@@ -343,7 +343,7 @@ namespace Rogue.View
                     desk.screens.ShowTown(desk.id);
                 }
                 else
-                    Snd.Play("Fail", LogoOut, NoticeMinRead);
+                    Snd.Play("Fail", 0.6f, 1.2f);
             }
         }
         sealed partial class TownPanel {

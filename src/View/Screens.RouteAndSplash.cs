@@ -322,7 +322,7 @@ namespace Rogue.View
             UiKit.Txt(frame, "Gaming", "G  A  M  I  N  G", Art.Title, 40, gold, new Vector2(0.5f, 0.5f), new Vector2(0, -410), new Vector2(700, 60), TextAnchor.MiddleCenter, true);
             foreach (int side in new[] { -1, 1 })
             {
-                UiKit.Img(frame, "Rule", new Vector2(0.5f, 0.5f), new Vector2(side * 330, -410), new Vector2(KitRow, 4), gold, null);
+                UiKit.Img(frame, "Rule", new Vector2(0.5f, 0.5f), new Vector2(side * 330, -410), new Vector2(150f, 4), gold, null);
             }
             // The veil starts opaque over the logo, lifts, and comes back down
             // before the notice takes over.

@@ -83,7 +83,7 @@ public partial class Screens {
         heroMeta = UiKit.Txt(heroes, "Meta", "", Art.Body, 20, new Color(1,.86f,.55f,.9f), new Vector2(0,1), new Vector2(60,-40), new Vector2(600,26), TextAnchor.MiddleLeft);
         heroMeta.rectTransform.pivot = new Vector2(0,1);
         heroBig = UiKit.Img(heroes, "Big", new Vector2(0,1), new Vector2(90,-120), new Vector2(420,420), Color.white);
-        heroName = UiKit.Txt(heroes, "Name", "", Art.Title, 46, new Color(1,.88f,LogoOut), new Vector2(0,1), new Vector2(60,-520), new Vector2(480,60));
+        heroName = UiKit.Txt(heroes, "Name", "", Art.Title, 46, new Color(1,.88f,.6f), new Vector2(0,1), new Vector2(60,-520), new Vector2(480,60));
         heroName.resizeTextForBestFit = true; heroName.resizeTextMinSize = 28; heroName.resizeTextMaxSize = 46;
         heroHearts = UiKit.Rect(heroes, "Hearts", new Vector2(0,1), new Vector2(100,-588), new Vector2(400,40));
         heroTag = UiKit.Txt(heroes, "Tag", "", Art.Body, 24, Soft2, new Vector2(0,1), new Vector2(70,-636), new Vector2(460,84));
@@ -136,7 +136,7 @@ public partial class Screens {
         txt.text = Rogue.Sim.World.DifficultyName[d];
         txt.color = d == 2 ? new Color(1, .5f, .4f) : d == 0 ? new Color(.66f, .95f, .58f) : UiKit.Paper;
         diffText.text = "";
-        Snd.Play("UiMove", LogoOut, 1, .06f, 0);
+        Snd.Play("UiMove", .6f, 1, .06f, 0);
     }
     public void CloseHeroSelect() { if (heroes != null) heroes.gameObject.SetActive(false); }
     // a hero index given means choosing the town's hero, without the heads wall or difficulty
@@ -176,7 +176,7 @@ public partial class Screens {
         bool locked = Content.HeroLocked(h, null);
         heroName.text = h.name;
         heroTag.text = locked ? "LOCKED\n" + Content.HeroLockText(h) : h.perk;
-        heroTag.color = locked ? new Color(1, LogoOut, .45f) : Soft2;
+        heroTag.color = locked ? new Color(1, .6f, .45f) : Soft2;
         heroBig.color = locked ? new Color(.07f, .05f, .04f) : Color.white;
         heroKit.gameObject.SetActive(!locked);
         // Old hearts are cleared before a redraw. Destroy is deferred to the end of the frame, so
@@ -187,7 +187,7 @@ public partial class Screens {
         for (int k = 0; k < total; k++)
             UiKit.Img(heroHearts, "Heart", new Vector2(.5f,.5f), new Vector2((k - (total-1)*.5f)*38, 0), new Vector2(34,34), Color.white, Art.Get(k < hearts ? "ui_heart_full" : "ui_heart_armor"));
         BuildKit();
-        Snd.Play("UiMove", LogoOut, 1, .06f, 0);
+        Snd.Play("UiMove", .6f, 1, .06f, 0);
     }
     void PickKit(int slot, int index) {
         var h = Content.Heroes[heroSel];
@@ -196,7 +196,7 @@ public partial class Screens {
         heroLoadout[slot] = index;
         Meta.SetLoadout(h, heroLoadout);
         BuildKit();
-        Snd.Play("UiMove", LogoOut, NoticeMinRead, .06f, 0);
+        Snd.Play("UiMove", .6f, 1.2f, .06f, 0);
     }
     void BuildKit() {
         var h = Content.Heroes[heroSel];
@@ -219,7 +219,7 @@ public partial class Screens {
                 // Relic.
                 kitSlots.Add(((RectTransform)b.transform, slot == 0 ? ItemKind.Weapon : ItemKind.Relic, id));
                 var frame = b.GetComponent<Outline>();
-                frame.effectColor = keep ? new Color(1, .82f, .4f) : new Color(.4f, .29f, LockEvery);
+                frame.effectColor = keep ? new Color(1, .82f, .4f) : new Color(.4f, .29f, .18f);
                 frame.effectDistance = keep ? new Vector2(5, 5) : new Vector2(2, 2);
                 var pivot = new Vector2(0f, .5f);
                 var ic = UiKit.Img(b.transform, "Icon", pivot, new Vector2(14,0), slot == 0 ? new Vector2(104,56) : new Vector2(64,64), open ? Color.white : new Color(.14f,.12f,.10f), Art.TryGet(Content.ItemIcon(id)) ?? Art.Get("ui_slot")); ic.rectTransform.pivot = pivot; ic.preserveAspect = true;
@@ -231,7 +231,7 @@ public partial class Screens {
                     // Slot n is assumed to open after n + 1 boss wins. With 1 win, slot 2 shows
                     // "beat 2 more bosses".
                     int left = slot + 1 - Content.Wins(h.id);
-                    Txt("beat " + left + " more boss" + (left == 1 ? "" : "es"), Art.Body, 17, new Color(1,LogoOut,.45f), new Vector2(tx+30, -68), new Vector2(bw - 30, 28), TextAnchor.MiddleLeft, on: b.transform);
+                    Txt("beat " + left + " more boss" + (left == 1 ? "" : "es"), Art.Body, 17, new Color(1,.6f,.45f), new Vector2(tx+30, -68), new Vector2(bw - 30, 28), TextAnchor.MiddleLeft, on: b.transform);
                 }
                 else if (keep) { var tk = Art.TryGet("ui_tick"); if (tk != null) UiKit.Img(b.transform, "Tick", new Vector2(1,0), new Vector2(-10,10), new Vector2(30,30), Color.white, tk).rectTransform.pivot = new Vector2(1,0); }
             }

@@ -131,7 +131,7 @@ namespace Rogue.View
                     // under it. A comma at position 0, or no comma at all, keeps the whole text as
                     // one taller name block.
                     int comma = nice.IndexOf(", ");
-                    var nm = Txt(c, comma > 0 ? nice.Substring(0, comma) : nice, Art.Title, 20, UiKit.Paper, new Vector2(18f, Horizon), new Vector2(tw - 36f, comma > 0 ? 34f : textBlock), TextAnchor.LowerCenter);
+                    var nm = Txt(c, comma > 0 ? nice.Substring(0, comma) : nice, Art.Title, 20, UiKit.Paper, new Vector2(18f, -172f), new Vector2(tw - 36f, comma > 0 ? 34f : textBlock), TextAnchor.LowerCenter);
                     // The name is forced onto one line only when a second line follows it, so the
                     // two blocks cannot overlap.
                     if (comma > 0) { var ln = nm as LText; if (ln != null) { ln.oneLine = true; ln.Refit(); } }

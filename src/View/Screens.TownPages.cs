@@ -210,9 +210,9 @@ namespace Rogue.View
                     bool picked = id == ledgerPick;
                     float midx = LedgerX[bi];
                     var sketch = Art.TryGet("sk_" + id);
-                    // Rows are laid out from the sketch's own pixel height, with KitRow used when
+                    // Rows are laid out from the sketch's own pixel height, with 150 used when
                     // a building has no sketch.
-                    float ph = sketch != null ? sketch.rect.height : KitRow;
+                    float ph = sketch != null ? sketch.rect.height : 150f;
                     if (picked) ring(new Vector2(midx - 17, -(rowTop - ph - 12)), new Vector2(210, ph + 82), InkRed, 3);
                     if (built) img(lb, "skw_" + id, new Vector2(midx, -(rowTop - ph)), Color.white);
                     img(lb, "sk_" + id, new Vector2(midx, -(rowTop - ph)), built | growing ? Color.white : new Color(1, 1, 1, .42f));

@@ -147,7 +147,7 @@ namespace Rogue.View
                 // strip above it, so the dust drifts behind the nearest scenery.
                 d.transform.SetSiblingIndex(rideLayers[2].GetSiblingIndex()); rideDust.Add(d);
             }
-            rideHorse = UiKit.Img(ride, "Horse", new Vector2(0.5f, 0), new Vector2(-200, KitRow), new Vector2(384, 288), Color.white, Art.Get("horse_ride_0"));
+            rideHorse = UiKit.Img(ride, "Horse", new Vector2(0.5f, 0), new Vector2(-200, 150f), new Vector2(384, 288), Color.white, Art.Get("horse_ride_0"));
             rideHorse.rectTransform.pivot = new Vector2(0.5f, 0);
             rideHorse.transform.SetSiblingIndex(rideLayers[2].GetSiblingIndex()); // the foreground is in front of the rider
             rideT = UiKit.Txt(ride, "T", "", Art.Poster, 96, UiKit.Paper, new Vector2(0.5f, 1), new Vector2(0, -130), new Vector2(1800, 130), TextAnchor.MiddleCenter, false);
@@ -293,7 +293,7 @@ namespace Rogue.View
                 thanks = Panel("Thanks", new Color(0.05f, 0.02f, 0.01f, 0f));
                 thanksDim = thanks.GetComponent<Image>();
                 var t = UiKit.Txt(thanks, "T", "THANK YOU FOR PLAYING", Art.Poster, 108, new Color(1f, 0.85f, 0.4f),
-                    new Vector2(0.5f, 0.5f), new Vector2(0, KitRow), new Vector2(1700, KitRow), TextAnchor.MiddleCenter, false);
+                    new Vector2(0.5f, 0.5f), new Vector2(0, 150f), new Vector2(1700, 150f), TextAnchor.MiddleCenter, false);
                 var ol = t.gameObject.AddComponent<UnityEngine.UI.Outline>(); ol.effectColor = new Color(0.1f, 0.05f, 0.02f, 0.95f); ol.effectDistance = new Vector2(4, 4);
                 var rule = UiKit.Img(thanks, "Rule", new Vector2(0.5f, 0.5f), new Vector2(0, 62), new Vector2(520, 4), new Color(1f, 0.85f, 0.4f, 0.8f));
                 var a = UiKit.Txt(thanks, "A", "Harlan Voss is in the dirt, and Dusty Hollow sleeps sound tonight.",
@@ -347,9 +347,9 @@ namespace Rogue.View
             {
                 float a = Mathf.SmoothStep(0, 1, Mathf.Clamp01((k - start) / dur));
                 // Raycasts and interactability are written every tick from the alpha, so a part
-                // blocks clicks only once its alpha passes LogoOut and never while it is still
+                // blocks clicks only once its alpha passes 0.6 and never while it is still
                 // nearly invisible.
-                g.alpha = a; g.blocksRaycasts = g.interactable = a > LogoOut;
+                g.alpha = a; g.blocksRaycasts = g.interactable = a > 0.6f;
                 rt.anchoredPosition = at + Vector2.down * (1f - a) * 18f;
             }
         }
