@@ -30,12 +30,12 @@ namespace Rogue.View
             // Index 0 always holds the plain top; BakeChunk weights index 0 as the common pick and
             // draws the numbered variants from 1 onward.
             bkTops = PixSet("wall_top_" + look + "_", 1, 3); bkTops.Insert(0, Pix("wall_top_" + look));
-            bkFaces = PixSet("wall_face_" + look + "_", 1, 8, OutSpan, DoorLike(look));
+            bkFaces = PixSet("wall_face_" + look + "_", 1, 8, 32, DoorLike(look));
             bkFaces.Insert(0, Pix("wall_face_" + look));
             // Discarding the variants here means the face picker in BakeChunk sees a count of 1
             // and always falls back to index 0.
             if (w.run.town) bkFaces = new List<Color32[]> { bkFaces[0] };   // the town wall keeps only its plain face
-            bkDecal = PixSet("dc_" + look + "_", 0, MonteSwaps, 16);
+            bkDecal = PixSet("dc_" + look + "_", 0, 10, 16);
             // Same rule as the floors: the seventh decal is removed only when at least eight
             // exist.
             if (look == "mine" && bkDecal.Count > 7) bkDecal.RemoveAt(6);
@@ -378,16 +378,16 @@ namespace Rogue.View
                         Tone(gx, gy, out rtint, out rshim);   // ONE draw per tile
                     }
                     bool patternOk = isFloor && !shopFloor && !porch;   // not under the shop's or porch's boards
-                    for (int oy = 0; oy < OutSpan; oy++)
-                        for (int ox = 0; ox < OutSpan; ox++)
+                    for (int oy = 0; oy < 32; oy++)
+                        for (int ox = 0; ox < 32; ox++)
                         {
-                            var b = src[oy * OutSpan + ox];
+                            var b = src[oy * 32 + ox];
                             if (railPix != null)   // a rail track paints over the tile's own surface
                             {
-                                var rt = railPix[oy * OutSpan + ox];
+                                var rt = railPix[oy * 32 + ox];
                                 if (rt.a > 128) b = bkCity ? new Color32(
                                     (byte)Mathf.Min(255, rt.r * 1.3f), (byte)Mathf.Min(255, rt.g * 1.3f),
-                                    (byte)Mathf.Min(255, rt.b * MonteHide), 255) : rt;
+                                    (byte)Mathf.Min(255, rt.b * 1.25f), 255) : rt;
                             }
                             float sh = 1f;
                             // Coordinates snap to 2-pixel blocks: (ox & ~1) + 1 over 32 is the
@@ -419,7 +419,7 @@ namespace Rogue.View
                                 // Clamping at the tile edge keeps the lookup inside the 32-pixel
                                 // tile.
                                 int lx = ox > 0 ? ox - 1 : 0, ly = oy < 31 ? oy + 1 : 31;   // emboss against the upper-left neighbour pixel
-                                var nb = src[ly * OutSpan + lx];
+                                var nb = src[ly * 32 + lx];
                                 sh += Mathf.Clamp((b.r + b.g + b.b - nb.r - nb.g - nb.b) / 765f, -.25f, .25f) * 0.45f;
                             }
                             // CORNER CUT: a concave in-corner is filled by the crossing wall's face, top or floor
@@ -439,10 +439,10 @@ namespace Rogue.View
                                         {
                                             // Corners with a centre above row 16 take the face,
                                             // moved down 21 rows; lower corners take the top.
-                                            if (ry > 16) { b = face[Mathf.Clamp(oy - 21, 0, 31) * OutSpan + ox]; sh = FloorDim; }
-                                            else { b = top[oy * OutSpan + ox]; sh = 1f; }
+                                            if (ry > 16) { b = face[Mathf.Clamp(oy - 21, 0, 31) * 32 + ox]; sh = 0.8f; }
+                                            else { b = top[oy * 32 + ox]; sh = 1f; }
                                         }
-                                        else { b = Ground(floor[oy * OutSpan + ox], rtint, rshim, 1, 255); sh = 0.9f; }
+                                        else { b = Ground(floor[oy * 32 + ox], rtint, rshim, 1, 255); sh = 0.9f; }
                                     }
                                     else if (cd > 9.7f) sh *= isFloor ? 0.6f : 0.7f;   // feathered band
                                 }
@@ -454,7 +454,7 @@ namespace Rogue.View
                                 float curb = Mathf.Clamp(1f - sh, -0.3f, 0.6f) * (bkTown ? 0.42f : 0.16f);   // shade runs cool, light runs warm
                                 b = new Color32((byte)Mathf.Clamp(b.r * sh * (1 - curb * 0.5f), 0, 255), (byte)Mathf.Clamp(b.g * sh, 0, 255), (byte)Mathf.Clamp(b.b * sh * (1 + curb), 0, 255), 255);
                             }
-                            px[(ty * OutSpan + oy) * TW + tx * OutSpan + ox] = b;
+                            px[(ty * 32 + oy) * TW + tx * 32 + ox] = b;
                         }
                     if (tile == Tile.Cracked)
                     {   // a dark crack, not transparency
@@ -468,12 +468,12 @@ namespace Rogue.View
                             yy = Mathf.Clamp(yy + ((Hash(gx * 31 + tt, gy * 17) >> 3) % 3 - 1), 4, 27);
                             // Rows here are columns tt and yy is the offset within the row, so the
                             // crack runs up the tile.
-                            int pi = (ty * OutSpan + tt) * TW + tx * OutSpan;
+                            int pi = (ty * 32 + tt) * TW + tx * 32;
                             px[pi + yy] = crev; px[pi + yy + 1] = crev;
                             if (tt % 6 == 3)
                             {   // a branch
                                 int dir = ((Hash(gx + tt, gy) & 1) == 0) ? -1 : 1;
-                                for (int b = 1; b <= 4; b++) { int yb = Mathf.Clamp(yy + dir * b, 1, 30); px[(ty * OutSpan + tt + (b > 2 ? 1 : 0)) * TW + tx * OutSpan + yb] = crev; }
+                                for (int b = 1; b <= 4; b++) { int yb = Mathf.Clamp(yy + dir * b, 1, 30); px[(ty * 32 + tt + (b > 2 ? 1 : 0)) * TW + tx * 32 + yb] = crev; }
                             }
                         }
                     }
@@ -488,7 +488,7 @@ namespace Rogue.View
                         {
                             var d = dec[ty2 * 16 + tx2]; if (d.a == 0) continue;
                             d = Ground(d, rtint, rshim, 1, d.a);      // the patch reads the ROOM's ground too
-                            int pi = (ty * OutSpan + dy0 + ty2) * TW + tx * OutSpan + dx0 + tx2;
+                            int pi = (ty * 32 + dy0 + ty2) * TW + tx * 32 + dx0 + tx2;
                             // Blends by the decal's alpha and keeps the result opaque.
                             px[pi] = Color32.Lerp(px[pi], new Color32(d.r, d.g, d.b, 255), d.a / 255f);
                         }

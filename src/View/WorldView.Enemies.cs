@@ -16,7 +16,7 @@ public partial class WorldView : MonoBehaviour{
 			float u=2.2f+0.4f*Mathf.Sin(time*9f);
 			a.glow.transform.position=e.pos;a.glow.transform.rotation=Quaternion.identity;
 			a.glow.transform.localScale=new Vector3(u,u*0.6f,1);
-			a.glow.color=new Color(0.5f,0.4f,MonteDown,0.7f);a.glow.sortingOrder=-30600;
+			a.glow.color=new Color(0.5f,0.4f,0.25f,0.7f);a.glow.sortingOrder=-30600;
 			// The chance per frame is dt*20, about 20 dust puffs per second whatever the frame
 			// rate.
 			if(Random.value<dt*20f)Dust(e.pos+Random.insideUnitCircle*0.6f,1,0.8f);
@@ -52,7 +52,7 @@ public partial class WorldView : MonoBehaviour{
 			a.barFill.enabled=hp>0f;a.barFill.sprite=Art.White;
 			// Above half health the fill is green. Below half it blends from red toward the second
 			// colour as hp*2 goes from 0 to 1.
-			a.barFill.color=hp>0.5f?new Color(0.5f,0.82f,0.3f):Color.Lerp(new Color(0.88f,0.2f,0.15f),new Color(TagStepMost,0.75f,0.2f),hp*2f);
+			a.barFill.color=hp>0.5f?new Color(0.5f,0.82f,0.3f):Color.Lerp(new Color(0.88f,0.2f,0.15f),new Color(0.95f,0.75f,0.2f),hp*2f);
 			// The fill is left-anchored: its centre moves with its width. Example: hp 0.5 gives
 			// width 0.39 and centre x-0.195, so the left edge stays at x-0.39.
 			a.barFill.transform.position=new Vector3(e.pos.x-0.39f+0.78f*hp*0.5f,bY,0);
@@ -165,7 +165,7 @@ public partial class WorldView : MonoBehaviour{
 			a.lastStep=sf;}
 		// smuga biegu za szybkim
 		if(spd>7f){a.ghostT-=dt;if(a.ghostT<=0){a.ghostT=0.05f;
-			Ghost(a.sr,new Color(1,0.35f,MonteDown,0.45f),0.2f);}}
+			Ghost(a.sr,new Color(1,0.35f,0.25f,0.45f),0.2f);}}
 		// zamroczony: gwiazdy nad głową
 		if(e.stun>0f && UQ.value<dt*5f)
 			Puff(e.pos+Vector2.up*(1.3f*d.scale)+UQ.insideUnitCircle*0.3f,"fx_glint",new Color(1,1,0.6f),0.4f,Vector2.zero,1,1,24000);
@@ -179,8 +179,8 @@ public partial class WorldView : MonoBehaviour{
 		float fa=0;Color fc=Color.white;
 		if(e.transT>0){fa=0.45f+0.4f*Mathf.Sin(time*12);fc=new Color(1,0.86f,0.4f);}
 		else if(e.flash>0){fa=1f;fc=Color.white;}
-		else if(e.telegraph){fa=0.35f+0.35f*Mathf.Sin(time*40);fc=new Color(1,MonteDown,0.15f);}
-		else if(e.burn>0){fa=MonteDown+0.2f*Mathf.Sin(time*25);fc=new Color(1,0.55f,0.1f);}
+		else if(e.telegraph){fa=0.35f+0.35f*Mathf.Sin(time*40);fc=new Color(1,0.25f,0.15f);}
+		else if(e.burn>0){fa=0.25f+0.2f*Mathf.Sin(time*25);fc=new Color(1,0.55f,0.1f);}
 		SetFlash(a,fa,fc);
 		// Recoil decays at 7 per second, so 1 reaches 0 in about 0.14s. Frame 101 holds while it
 		// is above 0.7, about 0.04s. Frame 103 holds above 0.4. The "fire" gun sprite shows above
@@ -225,8 +225,8 @@ public partial class WorldView : MonoBehaviour{
 	}
 		void WhipLine(Actor a,Vector2 hand,Vector2 tip,float sag){ // rzemień z zapadnięciem
 		a.line.enabled=true;a.line.sharedMaterial=Art.SpriteMat;
-		a.line.positionCount=MonteSwaps;a.line.widthMultiplier=0.09f;a.line.startColor=new Color(0.34f,0.2f,0.12f);a.line.endColor=new Color(0.5f,0.34f,0.2f);
-		for(int i=0;i<MonteSwaps;i++){float t=i/9f;a.line.SetPosition(i,Vector2.Lerp(hand,tip,t)+Vector2.down*(Mathf.Sin(t*Mathf.PI)*sag)+Vector2.up*(Mathf.Sin(t*9)*0.04f));}
+		a.line.positionCount=10;a.line.widthMultiplier=0.09f;a.line.startColor=new Color(0.34f,0.2f,0.12f);a.line.endColor=new Color(0.5f,0.34f,0.2f);
+		for(int i=0;i<10;i++){float t=i/9f;a.line.SetPosition(i,Vector2.Lerp(hand,tip,t)+Vector2.down*(Mathf.Sin(t*Mathf.PI)*sag)+Vector2.up*(Mathf.Sin(t*9)*0.04f));}
 	}
 		void StatusIcons(Actor a,Enemy e,float time){ // ikona palenia/trucizny nad głową
 		bool bm=e.burn>0&&e.hp>0,pm=e.poison>0&&e.hp>0;a.tag2.enabled=(bm||pm)&&a.sr.sprite!=null;

@@ -56,11 +56,11 @@ namespace Rogue.View
                             {
                                 var fs = NewFx(p + ev.dir * 0.45f, smoke[0], 0.55f, 23900);
                                 fs.frames = smoke;
-                                fs.vel = ev.dir * FloorDim + Vector2.up * 0.7f;
+                                fs.vel = ev.dir * 0.8f + Vector2.up * 0.7f;
                                 fs.c0 = fs.c1 = new Color(1, 1, 1, 0.55f);
                             }
                             Flash(p + ev.dir * 0.3f, heavy || big ? 5 : 3.2f,
-                                new Color(1, FloorDim, 0.45f, FloorDim), 0.07f);
+                                new Color(1, 0.8f, 0.45f, 0.8f), 0.07f);
                             Puff(p + ev.dir * 0.4f, "fx_smoke", new Color(0.9f, 0.88f, 0.82f, 0.35f), 0.5f,
                                 ev.dir * 1.2f + Vector2.up * 0.6f, 0.5f, 1.3f, 23900);
                             Casing(w.player.pos + Vector2.up * 0.45f, ev.dir, dw.pellets > 1);
@@ -81,9 +81,9 @@ namespace Rogue.View
                         string snd = ShotSound(ev.text);
                         // A weapon-specific shot sound is used when present. Otherwise a generic
                         // gunshot, bow or swish plays, with pitch lowered for heavy and big shots.
-                        if (Snd.Has(snd)) Snd.Play(snd, snd == "Shot_gatling" ? FloorDim : ev.text == "harmonica" ? 0.36f : 0.55f, 1, 0.04f);
+                        if (Snd.Has(snd)) Snd.Play(snd, snd == "Shot_gatling" ? 0.8f : ev.text == "harmonica" ? 0.36f : 0.55f, 1, 0.04f);
                         else Snd.Play(thrown ? (Snd.Has("Bow") ? "Bow" : "KnifeSwish") : "Gunshot", thrown ? 0.5f : 0.38f,
-                            heavy ? 0.7f : big ? FloorDim : ev.text == "gatling" ? MonteHide : 1f, 0.06f);
+                            heavy ? 0.7f : big ? 0.8f : ev.text == "gatling" ? 1.25f : 1f, 0.06f);
                         if (!thrown)
                         {
                             root.Shake(big ? 0.18f : heavy ? 0.22f : 0.05f);
@@ -97,18 +97,18 @@ namespace Rogue.View
                     // the enemy tint, then return early.
                     if (ev.text == "ally")
                     {
-                        Snd.Play("Gunshot", 0.26f, 1.15f, TagGap);
+                        Snd.Play("Gunshot", 0.26f, 1.15f, 0.08f);
                         var anim = Art.SeqOpt("fx_muzzle_pistol", 4) ?? Art.Seq("fx_muzzle", 3);
                         var fx = NewFx(p, anim[0], 0.1f, Above);
                         fx.frames = anim;
                         fx.go.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(ev.dir.y, ev.dir.x) * Mathf.Rad2Deg);
-                        Flash(p, 2.2f, new Color(1, FloorDim, 0.45f, 0.5f), 0.07f);
+                        Flash(p, 2.2f, new Color(1, 0.8f, 0.45f, 0.5f), 0.07f);
                         AllyRecoil(p);
                         break;
                     }
                     root.hud.Threat(p, 1.1f);
-                    if (Snd.Has("Shot_enemy")) Snd.Play("Shot_enemy", 0.32f, 1f, TagGap, 0.04f);
-                    else Snd.Play("Gunshot", 0.22f, FloorDim, 0.06f);
+                    if (Snd.Has("Shot_enemy")) Snd.Play("Shot_enemy", 0.32f, 1f, 0.08f, 0.04f);
+                    else Snd.Play("Gunshot", 0.22f, 0.8f, 0.06f);
                     Scare(p);
                     {
                         var anim = Art.SeqOpt("fx_muzzle_pistol", 4) ?? Art.Seq("fx_muzzle", 3);
@@ -116,7 +116,7 @@ namespace Rogue.View
                         fx.frames = anim;
                         fx.go.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(ev.dir.y, ev.dir.x) * Mathf.Rad2Deg);
                         fx.c0 = fx.c1 = new Color(1, 0.7f, 0.6f);
-                        Flash(p, 2.4f, new Color(1, 0.45f, MonteDown, 0.6f), 0.07f);
+                        Flash(p, 2.4f, new Color(1, 0.45f, 0.25f, 0.6f), 0.07f);
                     }
                     EnemyRecoil(p);
                     break;
@@ -132,7 +132,7 @@ namespace Rogue.View
                         if (!shown)
                             Puff(p, "fx_spark", ev.value == 1
                                 ? new Color(1, 0.5f, 0.3f)
-                                : new Color(1, TagStepMost, 0.7f), 0.14f, Vector2.zero, 1, 1, 22000);
+                                : new Color(1, 0.95f, 0.7f), 0.14f, Vector2.zero, 1, 1, 22000);
                         // Bullet hole decals are left only on dirt hits, picking one of three
                         // variants at random.
                         if (ev.value == 0)
@@ -141,14 +141,14 @@ namespace Rogue.View
                             if (dh != null) AddDecal(dh, p, 0, Color.white, 18000, false);
                         }
                         Flash(p, 1.2f, ev.value == 1 ? new Color(1, 0.4f, 0.2f, 0.5f)
-                            : new Color(1, 0.9f, 0.6f, 0.5f), TagGap);
+                            : new Color(1, 0.9f, 0.6f, 0.5f), 0.08f);
                         for (int i = 0; i < 3; i++)
-                            Puff(p, "px", new Color(1, 0.85f, 0.5f), MonteDown, ev.dir * 3 + UnityEngine.Random.insideUnitCircle * 3, 0.5f, 0.2f, 22000, 0, 6);
+                            Puff(p, "px", new Color(1, 0.85f, 0.5f), 0.25f, ev.dir * 3 + UnityEngine.Random.insideUnitCircle * 3, 0.5f, 0.2f, 22000, 0, 6);
                         if (ev.value == 2) { Dust(p, 2, 0.6f, ev.dir); Debris(p + Vector2.down * 0.3f, "px", new Color(0.55f, 0.38f, 0.2f), 2, 2.5f); }
                         else Puff(p, "fx_dust", new Color(0.85f, 0.75f, 0.6f, 0.6f), 0.3f, ev.dir, 0.4f, 1, 22000);
                         // Value 3 is a heavy impact with a thud and big dust. On dirt, about 22%
                         // of hits play a ricochet instead.
-                        if (ev.value == 3) { root.Shake(0.35f); Snd.Play("HitThud", FloorDim, 0.6f, 0.06f); Dust(p, 6, 1.2f, ev.dir); }
+                        if (ev.value == 3) { root.Shake(0.35f); Snd.Play("HitThud", 0.8f, 0.6f, 0.06f); Dust(p, 6, 1.2f, ev.dir); }
                         else Snd.Play(ev.value == 2 ? "Hit_wood" : ev.value == 1 ? "Hit_dirt" :
                                         UnityEngine.Random.value < 0.22f ? "Ricochet" : "Hit_dirt", 0.28f, 1, 0.1f, 0.04f);
                         break;
@@ -160,7 +160,7 @@ namespace Rogue.View
                     {
                         Puff(p, "px", new Color(UnityEngine.Random.Range(0.5f, 0.72f), 0.06f, 0.05f), UnityEngine.Random.Range(0.35f, 0.65f),
                             Sim.World.Rot(ev.dir, UnityEngine.Random.Range(-38f, 38f)) * UnityEngine.Random.Range(2.5f, 6.5f),
-                            UnityEngine.Random.Range(FloorDim, 1.5f), 0.4f, 22000, 0, 9);
+                            UnityEngine.Random.Range(0.8f, 1.5f), 0.4f, 22000, 0, 9);
                     }
                     // Flip the splash when the hit travels left, so the spray follows the
                     // direction.
@@ -191,13 +191,13 @@ namespace Rogue.View
                             fl.s0 = fl.s1 = 2f;
                             fl.c1 = new Color(1, 1, 1, 0.9f);
                         }
-                        Snd.Play(Snd.Has("Hit_wood") ? "Hit_wood" : "KnifeHit", FloorDim, 0.85f, 0.06f);
+                        Snd.Play(Snd.Has("Hit_wood") ? "Hit_wood" : "KnifeHit", 0.8f, 0.85f, 0.06f);
                         Dust(p, 1, 0.5f, -ev.dir);
                         break;
                     }
                 case Sim.Ev.Arc:
                     Bolt(p, p + ev.dir);
-                    Snd.Play("Zap", 0.6f, 1, TagGap, 0.05f);
+                    Snd.Play("Zap", 0.6f, 1, 0.08f, 0.05f);
                     break;
                 case Sim.Ev.Venom:
                     for (int i = 1; i <= 9; i++)
@@ -241,20 +241,20 @@ namespace Rogue.View
                         // number and add a short hit stop.
                         bool crit = ev.text == "crit";
                         for (int i = 0; i < (crit ? 6 : 3); i++)
-                            Puff(p, "px", new Color(0.6f, TagGap, 0.06f), UnityEngine.Random.Range(0.3f, 0.5f), ev.dir * UnityEngine.Random.Range(2f, 5f) + UnityEngine.Random.insideUnitCircle * 1.5f, 0.7f, 0.4f, 22000, 0, 8);
+                            Puff(p, "px", new Color(0.6f, 0.08f, 0.06f), UnityEngine.Random.Range(0.3f, 0.5f), ev.dir * UnityEngine.Random.Range(2f, 5f) + UnityEngine.Random.insideUnitCircle * 1.5f, 0.7f, 0.4f, 22000, 0, 8);
                         Play(p, "fx_hit_blood", 5, 0.26f, 22050, 1, 0, ev.dir.x < 0);
-                        if (UnityEngine.Random.value < (crit ? FloorDim : 0.3f)) Blood(p + Vector2.down * 0.45f + ev.dir * 0.3f, 1f);
+                        if (UnityEngine.Random.value < (crit ? 0.8f : 0.3f)) Blood(p + Vector2.down * 0.45f + ev.dir * 0.3f, 1f);
                         if (Settings.damageNumbers)
                         {
                             Color c = crit ? new Color(1, 0.85f, 0.2f)
                                 : ev.text == "burn" ? new Color(1, 0.55f, 0.15f)
                                 : ev.text == "poison" ? new Color(0.55f, 1, 0.35f)
-                                : ev.text == "blast" ? new Color(1, 0.35f, MonteDown)
-                                : ev.text == "arc" ? new Color(0.5f, FloorDim, 1)
-                                : new Color(1, TagStepMost, 0.85f);
+                                : ev.text == "blast" ? new Color(1, 0.35f, 0.25f)
+                                : ev.text == "arc" ? new Color(0.5f, 0.8f, 1)
+                                : new Color(1, 0.95f, 0.85f);
                             FloatText(p + Vector2.up * 0.4f + UnityEngine.Random.insideUnitCircle * 0.2f,
                                       Mathf.CeilToInt(ev.value).ToString(), c,
-                                      crit ? 1.3f : ev.text != null ? 0.9f : FloorDim, 0.6f, 1.5f, true);
+                                      crit ? 1.3f : ev.text != null ? 0.9f : 0.8f, 0.6f, 1.5f, true);
                         }
                         Snd.Play("HitThud", 0.35f, crit ? 1f : 1.3f, 0.15f, 0.03f);
                         if (crit) Snd.Play("Crit", 0.5f, 1, 0.05f, 0.05f);
@@ -281,10 +281,10 @@ namespace Rogue.View
                     {
                         bool leg = ev.value == 3;
                         Flash(p + Vector2.up * 0.6f, leg ? 3.4f : 2.4f,
-                              leg ? new Color(1, 0.85f, 0.35f, FloorDim) : new Color(1, TagStepMost, FloorDim, .6f), 0.6f);
+                              leg ? new Color(1, 0.85f, 0.35f, 0.8f) : new Color(1, 0.95f, 0.8f, .6f), 0.6f);
                         for (int i = 0; i < (leg ? 22 : 12); i++)
                             Puff(p + new Vector2(UnityEngine.Random.Range(-0.5f, 0.5f), UnityEngine.Random.Range(0f, 1.2f)), "fx_glint",
-                                leg ? new Color(1, 0.85f, 0.3f) : new Color(1, TagStepMost, FloorDim),
+                                leg ? new Color(1, 0.85f, 0.3f) : new Color(1, 0.95f, 0.8f),
                                 UnityEngine.Random.Range(0.5f, 0.9f), new Vector2(UnityEngine.Random.Range(-1.5f, 1.5f), UnityEngine.Random.Range(1f, 3.5f)), 1, 1);
                         Dust(p, 5, 1.1f, Vector2.zero);
                         root.Shake(leg ? 0.3f : 0.15f);
@@ -338,26 +338,26 @@ namespace Rogue.View
                     // The corpse takes the death pose index from value, truncated to an int.
                     Corpse(p, ev.text, ev.dir, ev.color, (int)ev.value);
                     for (int i = 0; i < 8; i++)
-                        Puff(p + Vector2.up * 0.4f, "px", new Color(0.55f, 0.07f, 0.05f), UnityEngine.Random.Range(0.4f, 0.7f), UnityEngine.Random.insideUnitCircle * 4 + ev.dir * 2, FloorDim, 0.4f, 22000, 0, 9);
+                        Puff(p + Vector2.up * 0.4f, "px", new Color(0.55f, 0.07f, 0.05f), UnityEngine.Random.Range(0.4f, 0.7f), UnityEngine.Random.insideUnitCircle * 4 + ev.dir * 2, 0.8f, 0.4f, 22000, 0, 9);
                     root.Shake(0.14f);
                     root.HitStop(0.045f);
-                    Snd.Play("HitThud", 0.7f, FloorDim, 0.06f);
+                    Snd.Play("HitThud", 0.7f, 0.8f, 0.06f);
                     Snd.Play(ev.text != null && ev.text.StartsWith("an_") ? "Growl" : "Die", 0.4f, 1, 0.1f, 0.05f);
                     Snd.Play("Kill", 0.85f, 1, 0.07f, 0.03f);
                     break;
                 case Sim.Ev.PlayerHurt:
                     root.Shake(0.5f);
                     root.HitStop(0.13f);
-                    root.hud.ScreenFlash(new Color(FloorDim, 0.05f, 0.02f, .45f), 0.35f);
+                    root.hud.ScreenFlash(new Color(0.8f, 0.05f, 0.02f, .45f), 0.35f);
                     root.hud.Hurt();
                     for (int i = 0; i < 8; i++)
-                        Puff(p + Vector2.up * 0.5f, "px", new Color(0.7f, TagGap, 0.06f), 0.5f, UnityEngine.Random.insideUnitCircle * 4 + ev.dir * 2, FloorDim, 0.4f, 22000, 0, 9);
+                        Puff(p + Vector2.up * 0.5f, "px", new Color(0.7f, 0.08f, 0.06f), 0.5f, UnityEngine.Random.insideUnitCircle * 4 + ev.dir * 2, 0.8f, 0.4f, 22000, 0, 9);
                     Blood(p, 1);
                     if (Snd.Has("Hit_flesh")) Snd.Play("Hit_flesh", 1, 0.75f, 0.06f);
                     Snd.Play("HitThud", 0.9f, 0.6f, 0.06f);
                     break;
                 case Sim.Ev.PlayerDie:
-                    root.Shake(FloorDim);
+                    root.Shake(0.8f);
                     Snd.Play("StingLose", 1f, 1, 0.06f);
                     Blood(p, 2);
                     break;
@@ -378,9 +378,9 @@ namespace Rogue.View
                         var kind = (Sim.PickupKind)ev.value;
                         if (kind == Sim.PickupKind.Coin)
                         {
-                            if (Snd.Has("Coin")) Snd.Play("Coin", 0.5f, 1, TagGap, 0.03f);
+                            if (Snd.Has("Coin")) Snd.Play("Coin", 0.5f, 1, 0.08f, 0.03f);
                             else Snd.Play("TypeTick", 0.6f, 1.8f, 0.1f);
-                            Puff(p + Vector2.up * 0.3f, "fx_glint", new Color(1, 0.9f, 0.4f), MonteDown, Vector2.up, 1, 1, 22000);
+                            Puff(p + Vector2.up * 0.3f, "fx_glint", new Color(1, 0.9f, 0.4f), 0.25f, Vector2.up, 1, 1, 22000);
                         }
                         else
                         {
@@ -388,10 +388,10 @@ namespace Rogue.View
                                         kind == Sim.PickupKind.Ammo || kind == Sim.PickupKind.Dynamite ? "Ammo" :
                                         kind == Sim.PickupKind.Heart ? "Bottle" :
                                         kind == Sim.PickupKind.Item ? ItemSound(ev.color) : "Ui_click";
-                            if (Snd.Has(sn)) Snd.Play(sn, FloorDim, 1, 0.03f);
-                            else Snd.Play("UiConfirm", FloorDim, 1.1f, 0.06f);
-                            FloatText(p + Vector2.up * FloorDim, ev.text, Art.C(ev.color), FloorDim, 1.2f);
-                            Flash(p + Vector2.up * 0.3f, 2.5f, Art.C(ev.color) * new Color(1, 1, 1, 0.6f), MonteDown);
+                            if (Snd.Has(sn)) Snd.Play(sn, 0.8f, 1, 0.03f);
+                            else Snd.Play("UiConfirm", 0.8f, 1.1f, 0.06f);
+                            FloatText(p + Vector2.up * 0.8f, ev.text, Art.C(ev.color), 0.8f, 1.2f);
+                            Flash(p + Vector2.up * 0.3f, 2.5f, Art.C(ev.color) * new Color(1, 1, 1, 0.6f), 0.25f);
                             for (int i = 0; i < 5; i++)
                                 Puff(p + Vector2.up * 0.3f, "fx_glint", Art.C(ev.color), 0.4f, UnityEngine.Random.insideUnitCircle * 2, 1, 1, 22000, 0, 0);
                         }
@@ -415,9 +415,9 @@ namespace Rogue.View
                     }
                 case Sim.Ev.Legendary:
                     Snd.Play(Snd.Has("Item_unique") ? "Item_unique" : "StingLevel", 1f, 1, 0);
-                    root.hud.Banner("UNIQUE", ev.text, new Color(1, FloorDim, MonteDown), 2.6f);
-                    root.SlowMo(0.3f, FloorDim);
-                    Flash(p, 9, new Color(1, FloorDim, 0.3f, .9f), 0.7f);
+                    root.hud.Banner("UNIQUE", ev.text, new Color(1, 0.8f, 0.25f), 2.6f);
+                    root.SlowMo(0.3f, 0.8f);
+                    Flash(p, 9, new Color(1, 0.8f, 0.3f, .9f), 0.7f);
                     break;
                 case Sim.Ev.Cart:
                     CartEvent(ev);
@@ -435,7 +435,7 @@ namespace Rogue.View
                 case Sim.Ev.PerfectReload:
                     Snd.Play("Perfect", 0.9f, 1, 0.06f);
                     playerSpin = 0.35f;
-                    FloatText(w.player.pos + Vector2.up * 1.7f, "Perfect reload!", new Color(1, 0.85f, 0.3f), FloorDim, FloorDim);
+                    FloatText(w.player.pos + Vector2.up * 1.7f, "Perfect reload!", new Color(1, 0.85f, 0.3f), 0.8f, 0.8f);
                     Flash(w.player.pos + Vector2.up * 0.5f, 2.5f, new Color(1, 0.85f, 0.4f, .6f), 0.2f);
                     break;
                 case Sim.Ev.ReloadFail:
@@ -444,14 +444,14 @@ namespace Rogue.View
                     break;
                 case Sim.Ev.DoorsLock:
                     if (Snd.Has("Door_lock")) Snd.Play("Door_lock", 1f, 1f, 0.03f);
-                    else { Snd.Play("HammerCock", 1, 0.7f, 0.06f); Snd.Play("HitThud", FloorDim, 0.5f, 0.06f); }
+                    else { Snd.Play("HammerCock", 1, 0.7f, 0.06f); Snd.Play("HitThud", 0.8f, 0.5f, 0.06f); }
                     root.Shake(0.2f);
                     // Dust rises only at bar tiles that the world reports as locked.
                     foreach (var (c, sr) in bars)
-                        if (w.IsLockedDoor(c.x, c.y)) Dust(new Vector2(c.x + 0.5f, c.y + 0.2f), 2, FloorDim, Vector2.zero);
+                        if (w.IsLockedDoor(c.x, c.y)) Dust(new Vector2(c.x + 0.5f, c.y + 0.2f), 2, 0.8f, Vector2.zero);
                     break;
                 case Sim.Ev.DoorsOpen:
-                    Snd.Play(Snd.Has("Door_open") ? "Door_open" : "CylinderClose", FloorDim, 1, 0.03f);
+                    Snd.Play(Snd.Has("Door_open") ? "Door_open" : "CylinderClose", 0.8f, 1, 0.03f);
                     break;
                 case Sim.Ev.RoomClear:
                     root.hud.Small("Room cleared");
@@ -463,7 +463,7 @@ namespace Rogue.View
                     root.Shake(0.5f);
                     // The vault gets its own title. Any other text shows the generic secret label.
                     root.hud.Toast(ev.text == "The vault" ? "THE VAULT" : "SECRET ROOM", new Color(1, 0.85f, 0.4f));
-                    Snd.Play("StingLevel", FloorDim, 1.1f, 0.06f);
+                    Snd.Play("StingLevel", 0.8f, 1.1f, 0.06f);
                     break;
                 case Sim.Ev.BossIntro:
                     root.BossIntro(ev.text, (int)ev.value, p);
@@ -477,17 +477,17 @@ namespace Rogue.View
                     root.BiomeAudio(0.6f);
                     for (int bi = 0; bi < 5; bi++)
                         Explosion(p + UnityEngine.Random.insideUnitCircle * 1.5f, 1.5f);
-                    root.hud.ScreenFlash(new Color(1, TagStepMost, FloorDim, FloorDim), 0.6f);
+                    root.hud.ScreenFlash(new Color(1, 0.95f, 0.8f, 0.8f), 0.6f);
                     root.hud.Banner("BOUNTY COLLECTED", ev.text, new Color(1, 0.85f, 0.5f), 3f);
                     break;
                 case Sim.Ev.Telegraph:
-                    Snd.Play(Snd.Has("Alert") ? "Alert" : "HammerCock", 0.4f, 1, TagGap, 0.06f);
-                    FloatText(p + Vector2.up * 1.1f, "!", new Color(1, MonteDown, 0.15f), 1.6f, 0.45f, 0.6f);
+                    Snd.Play(Snd.Has("Alert") ? "Alert" : "HammerCock", 0.4f, 1, 0.08f, 0.06f);
+                    FloatText(p + Vector2.up * 1.1f, "!", new Color(1, 0.25f, 0.15f), 1.6f, 0.45f, 0.6f);
                     Flash(p, 1.8f, new Color(1, 0.2f, 0.1f, .5f), 0.2f);
                     break;
                 case Sim.Ev.Text:
                     if (ev.text == "DING!") Snd.Play("Bell_tiny", 0.55f, 1, 0.02f);
-                    FloatText(p, ev.text, Art.C(ev.color), ev.value > 1.5f ? 1.1f : FloorDim,
+                    FloatText(p, ev.text, Art.C(ev.color), ev.value > 1.5f ? 1.1f : 0.8f,
                               Mathf.Max(1.4f, ev.value), 0.5f);
                     break;
                 case Sim.Ev.Heal:
@@ -495,16 +495,16 @@ namespace Rogue.View
                     Snd.Play("Gulp", 0.9f, 1, 0.06f);
                     // Value is in half hearts, so 3 is shown as "+1.5 ♥" and 2 as "+1 ♥".
                     FloatText(p + Vector2.up * 1.4f, "+" + (ev.value / 2f).ToString("0.#") + " ♥",
-                              new Color(0.6f, 1, 0.6f), FloorDim, 0.9f);
+                              new Color(0.6f, 1, 0.6f), 0.8f, 0.9f);
                     for (int i = 0; i < 6; i++)
                         Puff(p + new Vector2(UnityEngine.Random.Range(-0.3f, 0.3f), UnityEngine.Random.Range(0.1f, 0.9f)),
                              "fx_glint", new Color(0.5f, 1, 0.5f), 0.6f, Vector2.up * 1.5f, 1, 1);
                     root.hud.Healed();
                     break;
                 case Sim.Ev.Flip:
-                    Snd.Play("HitThud", FloorDim, 0.9f, 0.06f);
+                    Snd.Play("HitThud", 0.8f, 0.9f, 0.06f);
                     Dust(p, 5, 1f, Vector2.zero);
-                    root.Shake(TagGap);
+                    root.Shake(0.08f);
                     break;
                 case Sim.Ev.PropBreak:
                     var pk = (Sim.PropKind)ev.value;
@@ -532,11 +532,11 @@ namespace Rogue.View
                     root.hud.HandCalled(ev.text, Art.C(ev.color));
                     break;
                 case Sim.Ev.Revive:
-                    root.hud.ScreenFlash(new Color(1, TagStepMost, 0.7f, .9f), FloorDim);
+                    root.hud.ScreenFlash(new Color(1, 0.95f, 0.7f, .9f), 0.8f);
                     root.hud.Banner("NOT TODAY", ev.text, new Color(1, 0.85f, 0.4f), 2f);
                     Snd.Play("StingLevel", 1f, 1, 0.06f);
-                    root.SlowMo(FloorDim, 0.3f);
-                    Flash(p + Vector2.up * 0.5f, 12, new Color(1, 0.9f, 0.6f, 1), FloorDim);
+                    root.SlowMo(0.8f, 0.3f);
+                    Flash(p + Vector2.up * 0.5f, 12, new Color(1, 0.9f, 0.6f, 1), 0.8f);
                     // Values of 9 and up add the large blast with three expanding rings.
                     if (ev.value >= 9)
                     {
@@ -544,21 +544,21 @@ namespace Rogue.View
                         Snd.Play("Boom", 1f, 0.7f, 0.06f);
                         Flash(p, 40, new Color(1, 1, 1, .9f), 0.5f);
                         for (int i = 0; i < 3; i++)
-                            Puff(p, "fx_ring", new Color(1, TagStepMost, 0.75f, 0.9f - i * 0.2f), 0.7f + i * 0.15f,
+                            Puff(p, "fx_ring", new Color(1, 0.95f, 0.75f, 0.9f - i * 0.2f), 0.7f + i * 0.15f,
                                  Vector2.zero, 1, 26 + i * 8, Above);
                     }
                     break;
                 case Sim.Ev.Bugle:
                     Snd.Play("Cue", 0.9f, 1, 0.06f);
-                    root.hud.Banner("CHARGE!", "The cavalry rides", new Color(FloorDim, 0.85f, 1), 1.4f);
+                    root.hud.Banner("CHARGE!", "The cavalry rides", new Color(0.8f, 0.85f, 1), 1.4f);
                     break;
                 case Sim.Ev.Flash:
-                    root.hud.ScreenFlash(new Color(1, 1, 1, TagStepMost), 0.6f);
+                    root.hud.ScreenFlash(new Color(1, 1, 1, 0.95f), 0.6f);
                     Snd.Play("Gunshot", 0.6f, 1.6f, 0.06f);
                     Flash(p, 16, Color.white, 0.5f);
                     break;
                 case Sim.Ev.SlowTime:
-                    Snd.Play("Cue", 0.7f, FloorDim, 0.06f);
+                    Snd.Play("Cue", 0.7f, 0.8f, 0.06f);
                     break;
                 case Sim.Ev.Fall:
                     // Values under 0.5 are a fall into a pit with sand and loose dirt. Otherwise
@@ -566,12 +566,12 @@ namespace Rogue.View
                     if (ev.value < 0.5f)
                     {
                         Snd.Play("Whoosh", 1f, 0.55f, 0.06f);
-                        Snd.Play("Sand", 0.7f, FloorDim, 0.06f);
+                        Snd.Play("Sand", 0.7f, 0.8f, 0.06f);
                         Dust(p, 6, 1.1f, Vector2.zero);
                         for (int i = 0; i < 9; i++)
                             Puff(p + UnityEngine.Random.insideUnitCircle * 0.5f, "px", new Color(0.45f, 0.3f, 0.2f), 0.6f,
                                  UnityEngine.Random.insideUnitCircle * 1.6f + Vector2.up * 1.2f, 1.6f, 0.4f, 22000, 0, 7);
-                        root.Shake(MonteDown);
+                        root.Shake(0.25f);
                     }
                     else
                     {
@@ -581,7 +581,7 @@ namespace Rogue.View
                     }
                     break;
                 case Sim.Ev.Spawn:
-                    Snd.Play("Sand", MonteDown, 1, 0.06f);
+                    Snd.Play("Sand", 0.25f, 1, 0.06f);
                     break;
                 case Sim.Ev.SpawnMark:
                     {
@@ -590,26 +590,26 @@ namespace Rogue.View
                         // sits on the ground layer.
                         var outer = NewFx(p, Art.Get("fx_ring"), ev.value, -30599);
                         outer.s0 = 2.6f; outer.s1 = 0.7f; outer.stretch = new Vector2(1, 0.78f);
-                        outer.c0 = new Color(1, 0.2f, 0.12f, TagStepMost); outer.c1 = new Color(1, 0.45f, 0.2f, TagStepMost);
+                        outer.c0 = new Color(1, 0.2f, 0.12f, 0.95f); outer.c1 = new Color(1, 0.45f, 0.2f, 0.95f);
                         var inner = NewFx(p, Art.Get("fx_ring"), ev.value, GroundFx);
-                        inner.s0 = FloorDim; inner.s1 = FloorDim; inner.stretch = new Vector2(1, 0.78f);
-                        inner.c0 = new Color(1, 0.15f, 0.1f, 0.55f); inner.c1 = new Color(1, 0.15f, 0.1f, FloorDim);
+                        inner.s0 = 0.8f; inner.s1 = 0.8f; inner.stretch = new Vector2(1, 0.78f);
+                        inner.c0 = new Color(1, 0.15f, 0.1f, 0.55f); inner.c1 = new Color(1, 0.15f, 0.1f, 0.8f);
                         break;
                     }
                 case Sim.Ev.Fire:
-                    Snd.Play("Whoosh", FloorDim, 0.6f, 0.06f);
-                    Flash(p, 6, new Color(1, 0.6f, 0.2f, FloorDim), 0.3f);
-                    Debris(p, "px", new Color(0.3f, 0.5f, MonteDown), 6, 4f);
+                    Snd.Play("Whoosh", 0.8f, 0.6f, 0.06f);
+                    Flash(p, 6, new Color(1, 0.6f, 0.2f, 0.8f), 0.3f);
+                    Debris(p, "px", new Color(0.3f, 0.5f, 0.25f), 6, 4f);
                     break;
                 case Sim.Ev.Blocked:
                     Snd.Play("CylinderClose", 1f, 1.4f, 0.06f);
-                    FloatText(p + Vector2.up * 1.5f, ev.text, new Color(FloorDim, 0.85f, 1), FloorDim, 1f, 1f);
-                    Flash(p + Vector2.up * 0.5f, 3, new Color(0.6f, 0.7f, 1, .7f), MonteDown);
+                    FloatText(p + Vector2.up * 1.5f, ev.text, new Color(0.8f, 0.85f, 1), 0.8f, 1f, 1f);
+                    Flash(p + Vector2.up * 0.5f, 3, new Color(0.6f, 0.7f, 1, .7f), 0.25f);
                     break;
                 case Sim.Ev.Ricochet:
                     Snd.Play("KnifeHit", 0.3f, 1.8f, 0.2f);
                     Puff(p, "fx_spark", Color.white, 0.1f, Vector2.zero, 1f, 1, 22000);
-                    Flash(p, 1f, new Color(1, 1, FloorDim, 0.5f), 0.06f);
+                    Flash(p, 1f, new Color(1, 1, 0.8f, 0.5f), 0.06f);
                     break;
                 case Sim.Ev.Dry:
                     Snd.Play(Snd.Has("Dry") ? "Dry" : "ReloadClick", 0.6f, 1, 0.05f);
@@ -631,7 +631,7 @@ namespace Rogue.View
                 case Sim.Ev.Denied:
                     Snd.Play("Fail", 0.5f, 1.2f, 0.06f);
                     if (ev.text != null)
-                        FloatText(p + Vector2.up * 1.3f, ev.text, new Color(TagStepMost, 0.6f, 0.5f), 0.7f, 0.9f, 1f);
+                        FloatText(p + Vector2.up * 1.3f, ev.text, new Color(0.95f, 0.6f, 0.5f), 0.7f, 0.9f, 1f);
                     break;
                 case Sim.Ev.Stable:
                     Snd.Play("Cue", 0.75f, 1, 0.06f);
@@ -643,12 +643,12 @@ namespace Rogue.View
                         string phase = ev.value >= 2 ? "PHASE III" : "PHASE II";
                         root.hud.Banner(phase, ev.text, new Color(1, 0.82f, 0.4f), 2.6f);
                         root.hud.ScreenFlash(new Color(1, 0.9f, 0.6f, .7f), 0.5f);
-                        root.SlowMo(0.9f, MonteDown);
+                        root.SlowMo(0.9f, 0.25f);
                         root.Shake(0.9f);
                         root.Focus(p, 2.6f);
                         // Without the phase sequence, an explosion stands in.
-                        if (!Play(p + Vector2.up * FloorDim, "fx_phase", 8, 0.7f, Above, 2))
-                            Explosion(p + Vector2.up * FloorDim, 1.5f);
+                        if (!Play(p + Vector2.up * 0.8f, "fx_phase", 8, 0.7f, Above, 2))
+                            Explosion(p + Vector2.up * 0.8f, 1.5f);
                         Flash(p + Vector2.up, 8, new Color(1, 0.85f, 0.4f, .6f), 0.6f);
                         Dust(p, 12, 2.2f, Vector2.zero);
                         Snd.Play(Snd.Has("Boss_phase") ? "Boss_phase" : "StingLevel", 1f, 1, 0);
@@ -678,8 +678,8 @@ namespace Rogue.View
                         {
                             ft.s0 = 3.2f; ft.s1 = 2.4f; ft.stretch = new Vector2(1, 0.7f);
                         }
-                        ft.c0 = new Color(1, MonteDown, 0.15f, 0.9f);
-                        ft.c1 = new Color(1, MonteDown, 0.15f, 0.9f);
+                        ft.c0 = new Color(1, 0.25f, 0.15f, 0.9f);
+                        ft.c1 = new Color(1, 0.25f, 0.15f, 0.9f);
                         break;
                     }
                 case Sim.Ev.Lane:
@@ -711,10 +711,10 @@ namespace Rogue.View
                     root.Shake(0.3f);
                     break;
                 case Sim.Ev.Graze:
-                    Snd.Play("Perfect", 1f, FloorDim, 0.06f);
-                    FloatText(w.player.pos + Vector2.up * 1.7f, "x3", new Color(1, FloorDim, 0.3f), 1.2f, FloorDim);
-                    root.SlowMo(MonteDown, 0.4f);
-                    Flash(w.player.pos + Vector2.up * 0.5f, 4, new Color(1, FloorDim, 0.3f, FloorDim), 0.3f);
+                    Snd.Play("Perfect", 1f, 0.8f, 0.06f);
+                    FloatText(w.player.pos + Vector2.up * 1.7f, "x3", new Color(1, 0.8f, 0.3f), 1.2f, 0.8f);
+                    root.SlowMo(0.25f, 0.4f);
+                    Flash(w.player.pos + Vector2.up * 0.5f, 4, new Color(1, 0.8f, 0.3f, 0.8f), 0.3f);
                     break;
                 case Sim.Ev.Mount:
                 case Sim.Ev.Overheat:
@@ -742,7 +742,7 @@ namespace Rogue.View
                         break;
                     }
                 case Sim.Ev.Rally:
-                    FloatText(p + Vector2.up * 1.6f, ev.text, new Color(1, FloorDim, 0.5f), 0.9f, 1.3f);
+                    FloatText(p + Vector2.up * 1.6f, ev.text, new Color(1, 0.8f, 0.5f), 0.9f, 1.3f);
                     Flash(p + Vector2.up * 0.5f, 5f, new Color(1f, 0.7f, 0.3f, 0.5f), 0.4f);
                     Snd.Play("Cue", 0.6f, 1.1f, 0.06f);
                     break;
@@ -753,7 +753,7 @@ namespace Rogue.View
                         // label.
                         int pip = Mathf.Clamp((int)ev.value, 1, 6);
                         FloatText(p + Vector2.up * 1.8f, "⚀⚁⚂⚃⚄⚅".Substring(pip - 1, 1) + (pip == 6 ? "  x3" : pip == 1 ? "  x0.5" : ""),
-                            pip >= 5 ? new Color(1, 0.85f, 0.3f) : pip <= 2 ? new Color(FloorDim, 0.6f, 0.55f) : Color.white, 1.1f, 0.7f, 1.2f);
+                            pip >= 5 ? new Color(1, 0.85f, 0.3f) : pip <= 2 ? new Color(0.8f, 0.6f, 0.55f) : Color.white, 1.1f, 0.7f, 1.2f);
                         break;
                     }
                 case Sim.Ev.Smoke:
@@ -770,13 +770,13 @@ namespace Rogue.View
                                 var fr = new System.Collections.Generic.List<Sprite>();
                                 for (int k = 0; k < 18; k++) fr.Add(sc[k % 6]);
                                 f.frames = fr.ToArray();
-                                f.c0 = new Color(1, 1, 1, FloorDim);
+                                f.c0 = new Color(1, 1, 1, 0.8f);
                                 f.c1 = new Color(1, 1, 1, 0);
                                 f.vel = UnityEngine.Random.insideUnitCircle * 0.3f;
                             }
-                            else Puff(sp, "fx_smoke", new Color(FloorDim, FloorDim, 0.78f, 0.6f), ev.value, UnityEngine.Random.insideUnitCircle * 0.3f, 4, 7, 23995);
+                            else Puff(sp, "fx_smoke", new Color(0.8f, 0.8f, 0.78f, 0.6f), ev.value, UnityEngine.Random.insideUnitCircle * 0.3f, 4, 7, 23995);
                         }
-                        Snd.Play("Whoosh", FloorDim, 0.6f, 0.06f);
+                        Snd.Play("Whoosh", 0.8f, 0.6f, 0.06f);
                         break;
                     }
                 case Sim.Ev.Alert:
@@ -797,11 +797,11 @@ namespace Rogue.View
                         // The outer ring grows to twice value, while the inner ring below ends 0.5
                         // smaller so the two stay visually separate.
                         rg.s0 = 1.2f; rg.s1 = ev.value * 2; rg.stretch = new Vector2(1, 0.78f);
-                        rg.c0 = new Color(1, 0.45f, 0.2f, TagStepMost); rg.c1 = new Color(1, 0.3f, 0.1f, 0.35f);
+                        rg.c0 = new Color(1, 0.45f, 0.2f, 0.95f); rg.c1 = new Color(1, 0.3f, 0.1f, 0.35f);
                         var rg2 = NewFx(p, Art.Get("fx_ring"), life, GroundFx);
                         rg2.s0 = 0.9f; rg2.s1 = ev.value * 2 - 0.5f; rg2.stretch = new Vector2(1, 0.78f);
-                        rg2.c0 = new Color(1, 0.9f, 0.6f, 0.5f); rg2.c1 = new Color(1, FloorDim, 0.4f, 0);
-                        Snd.Play("HitThud", FloorDim, 0.5f, 0.05f);
+                        rg2.c0 = new Color(1, 0.9f, 0.6f, 0.5f); rg2.c1 = new Color(1, 0.8f, 0.4f, 0);
+                        Snd.Play("HitThud", 0.8f, 0.5f, 0.05f);
                         break;
                     }
                 case Sim.Ev.Daze:
@@ -821,11 +821,11 @@ namespace Rogue.View
                         else if (!Play(p + ev.dir * (ev.value * 0.5f), "fx_slash", 4, 0.2f, Above, 3, a == 0 ? 0.001f : a))
                         {
                             for (int i = -3; i <= 3; i++)
-                                Puff(p + Sim.World.Rot(ev.dir, i * 20) * ev.value * FloorDim, "px",
-                                     new Color(1, 0.9f, FloorDim), 0.2f, Vector2.zero, 3f, 1f, Above);
+                                Puff(p + Sim.World.Rot(ev.dir, i * 20) * ev.value * 0.8f, "px",
+                                     new Color(1, 0.9f, 0.8f), 0.2f, Vector2.zero, 3f, 1f, Above);
                         }
-                        Snd.Play("Whoosh", 1f, 0.55f, TagGap);
-                        root.Shake(MonteDown);
+                        Snd.Play("Whoosh", 1f, 0.55f, 0.08f);
+                        root.Shake(0.25f);
                         break;
                     }
                 case Sim.Ev.Encounter:
@@ -834,15 +834,15 @@ namespace Rogue.View
                         Snd.Play("HammerCock", 1f, 0.6f, 0.06f);
                         Snd.Play("CylinderClose", 0.9f, 0.7f, 0.06f);
                         for (int i = 0; i < 8; i++)
-                            Puff(p + Vector2.up * 0.5f, "px", new Color(1, 0.7f, MonteDown), 0.45f, UnityEngine.Random.insideUnitCircle * 3 + Vector2.up * 2, 0.7f, 0.2f, Above, 0, 8);
+                            Puff(p + Vector2.up * 0.5f, "px", new Color(1, 0.7f, 0.25f), 0.45f, UnityEngine.Random.insideUnitCircle * 3 + Vector2.up * 2, 0.7f, 0.2f, Above, 0, 8);
                     }
-                    else if (ev.text == "pan") Snd.Play("CoinPickup", FloorDim, 1.2f, 0.1f);
+                    else if (ev.text == "pan") Snd.Play("CoinPickup", 0.8f, 1.2f, 0.1f);
                     else if (ev.text == "monte")
                     {
                         MonteStart(p);
                     }
-                    else if (ev.text == "armor") { Snd.Play(Snd.Has("MeleeClang") ? "MeleeClang" : "HammerCock", 0.7f, FloorDim, 0.06f); Snd.Play("UiConfirm", 0.6f, 1, 0.06f); }
-                    else Snd.Play("UiConfirm", FloorDim, 1, 0.06f);
+                    else if (ev.text == "armor") { Snd.Play(Snd.Has("MeleeClang") ? "MeleeClang" : "HammerCock", 0.7f, 0.8f, 0.06f); Snd.Play("UiConfirm", 0.6f, 1, 0.06f); }
+                    else Snd.Play("UiConfirm", 0.8f, 1, 0.06f);
                     break;
                 case Sim.Ev.Saved:
                     root.SaveRun();
@@ -870,7 +870,7 @@ namespace Rogue.View
                         : (wpn == "sabre" || wpn == "bowie" || wpn == "cleaver" || wpn == "machete" || wpn == "lance") ? "MeleeClang"
                         : "MeleeBonk";
                     if (Snd.Has(snd)) Snd.Play(snd, 1f, UnityEngine.Random.Range(0.92f, 1.08f), 0.06f);
-                    else Snd.Play("HitThud", 0.9f, 1f, TagGap);
+                    else Snd.Play("HitThud", 0.9f, 1f, 0.08f);
                     if (crit && Snd.Has("MeleeCrit")) Snd.Play("MeleeCrit", 0.9f, 1f, 0.06f);
                     if (wpn != "parry")
                     {
@@ -895,7 +895,7 @@ namespace Rogue.View
                     if (ev.text == "st_whip")
                     {
                         Play(p + ev.dir * ev.value, "fx_spark", 4, 0.14f, Above, 2);
-                        Puff(p + ev.dir * ev.value, "fx_smoke", new Color(1, 0.96f, 0.88f, 0.6f), MonteDown, Vector2.zero, 0.5f, 1.2f, Above);
+                        Puff(p + ev.dir * ev.value, "fx_smoke", new Color(1, 0.96f, 0.88f, 0.6f), 0.25f, Vector2.zero, 0.5f, 1.2f, Above);
                         if (Snd.Has("MeleeCrack")) Snd.Play("MeleeCrack", 1f, 1.1f, 0.04f);
                         else Snd.Play("KnifeSwish", 0.9f, 1.7f, 0.1f);
                         root.Shake(0.12f);
@@ -904,20 +904,20 @@ namespace Rogue.View
                     {
                         for (int i = 3; i <= 5; i++)
                             Puff(p + ev.dir * (ev.value * i / 5f), "px",
-                                 new Color(1, 0.97f, 0.85f, .7f), TagGap, ev.dir * 3, .9f, .3f, Above);
-                        Snd.Play("KnifeSwish", 0.9f, ev.text == "lance" ? FloorDim : MonteHide, 0.06f);
+                                 new Color(1, 0.97f, 0.85f, .7f), 0.08f, ev.dir * 3, .9f, .3f, Above);
+                        Snd.Play("KnifeSwish", 0.9f, ev.text == "lance" ? 0.8f : 1.25f, 0.06f);
                     }
                     else
                     {
-                        if (ev.text == "st_hammer") { root.Shake(0.2f); Snd.Play("HitThud", 0.7f, 0.9f, TagGap); }
+                        if (ev.text == "st_hammer") { root.Shake(0.2f); Snd.Play("HitThud", 0.7f, 0.9f, 0.08f); }
                         if (!Play(p + ev.dir * (ev.value * 0.6f), "fx_slash", 4, 0.16f, Above, 2, a == 0 ? 0.001f : a))
                         {
                             // procedural arc: 7 dots sweeping ±54°
                             for (int i = -3; i <= 3; i++)
-                                Puff(p + Sim.World.Rot(ev.dir, i * 18) * ev.value * FloorDim, "px",
+                                Puff(p + Sim.World.Rot(ev.dir, i * 18) * ev.value * 0.8f, "px",
                                      new Color(1, 1, 0.9f), 0.18f, Vector2.zero, 2f, .5f, Above);
                         }
-                        Snd.Play("Whoosh", FloorDim, 1.5f, 0.1f);
+                        Snd.Play("Whoosh", 0.8f, 1.5f, 0.1f);
                     }
                     root.hud.Fired();
                     break;
@@ -928,7 +928,7 @@ namespace Rogue.View
                     if (ev.value >= 2)
                     {
                         for (int i = 0; i < 6; i++) Dust(p + UnityEngine.Random.insideUnitCircle * 0.5f, 2, 1.1f, UnityEngine.Random.insideUnitCircle);
-                        Snd.Play("Whoosh", 0.6f, FloorDim, 0.06f);
+                        Snd.Play("Whoosh", 0.6f, 0.8f, 0.06f);
                     }
                     else if (ev.value >= 1)
                     {
@@ -940,7 +940,7 @@ namespace Rogue.View
                     }
                     else
                     {
-                        Snd.Play("Roar", FloorDim, 0.7f, 0.06f);
+                        Snd.Play("Roar", 0.8f, 0.7f, 0.06f);
                         Snd.Play("Whoosh", 1f, 0.6f, 0.06f);
                         Snd.Play("HitThud", 0.7f, 0.6f, 0.06f);
                         root.Shake(0.5f);
@@ -949,7 +949,7 @@ namespace Rogue.View
                     break;
                 case Sim.Ev.Hooked:
                     Snd.Play("Whoosh", 0.9f, 1.4f, 0.06f);
-                    Snd.Play("KnifeHit", 0.6f, FloorDim, 0.06f);
+                    Snd.Play("KnifeHit", 0.6f, 0.8f, 0.06f);
                     for (int i = 1; i <= 8; i++)
                         Puff(p + Vector2.up * 0.5f + ev.dir * (i / 10f), "px",
                              new Color(0.9f, 0.85f, 0.7f), 0.4f, Vector2.zero, 1f, 1f, Above);
@@ -962,7 +962,7 @@ namespace Rogue.View
                     break;
                 case Sim.Ev.Order:
                     FloatText(p, ev.text, new Color(1, 0.9f, 0.5f), 1.3f, Mathf.Max(1.2f, ev.value), 0.3f);
-                    Snd.Play("Cue", FloorDim, 1, 0.06f);
+                    Snd.Play("Cue", 0.8f, 1, 0.06f);
                     break;
                 case Sim.Ev.CannonFire:
                 {
@@ -992,7 +992,7 @@ namespace Rogue.View
                     break;
                 }
                 case Sim.Ev.Lasso:
-                    Snd.Play("Whoosh", FloorDim, 1.3f, 0.06f);
+                    Snd.Play("Whoosh", 0.8f, 1.3f, 0.06f);
                     // The rope trail is drawn only when value is 0 or below.
                     if (ev.value <= 0)
                         for (int i = 1; i <= 8; i++)

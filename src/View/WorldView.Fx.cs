@@ -134,7 +134,7 @@ namespace Rogue.View
             n = Mathf.Max(1, (n + 1) / 2);                                     // half as many bigger puffs
             for (int i = 0; i < n; i++)
             {
-                var v = drift * 0.6f + UnityEngine.Random.insideUnitCircle * (0.3f + size * 0.5f) + Vector2.up * MonteDown;
+                var v = drift * 0.6f + UnityEngine.Random.insideUnitCircle * (0.3f + size * 0.5f) + Vector2.up * 0.25f;
                 var pos = p + UnityEngine.Random.insideUnitCircle * 0.15f * size;
                 if (seq != null)
                 {
@@ -230,7 +230,7 @@ namespace Rogue.View
             // The resting sprite is chosen now, so the decal matches whatever variant was rolled
             // for this casing.
             f.done = (x => AddDecal(rest, x.pos, seq != null ? 0 : UnityEngine.Random.Range(0, 360),
-                new Color(0.85f, FloorDim, 0.7f), DecalOrder + 5, UnityEngine.Random.value < 0.5f));
+                new Color(0.85f, 0.8f, 0.7f), DecalOrder + 5, UnityEngine.Random.value < 0.5f));
         }
         /// <summary>Bits of flesh/bone/armour: fly out, bounce off the corpse's floor, and come to rest as a
         /// scatter (their sprite is re-used in a darker tint). Scatter stops at the drawn floor too.</summary>
@@ -249,7 +249,7 @@ namespace Rogue.View
                 // that copy.
                 var spr = sprite;
                 f.done = (x => AddDecal(Art.Get(spr), x.pos, UnityEngine.Random.Range(0, 360),
-                    new Color(c.r * FloorDim, c.g * FloorDim, c.b * FloorDim), DecalOrder + 4, false));
+                    new Color(c.r * 0.8f, c.g * 0.8f, c.b * 0.8f), DecalOrder + 4, false));
             }
         }
         /// <summary>Blast: bright flash, smoke and embers rising and drifting with the wind, a scorch decal on the floor.</summary>
@@ -263,11 +263,11 @@ namespace Rogue.View
                 var f = NewFx(p, Art.Get("fx_explosion_0"), 0.5f, 23000);
                 f.frames = Art.Seq("fx_explosion", 6); f.s0 = f.s1 = scl;
             }
-            Flash(p, radius * 5f, new Color(1f, 0.75f, 0.35f, TagStepMost), 0.28f, 23800);
+            Flash(p, radius * 5f, new Color(1f, 0.75f, 0.35f, 0.95f), 0.28f, 23800);
             if (!Play(p, "fx_shock", 6, 0.34f, GroundFx, scl))
             {
                 var rf = NewFx(p, Art.Get("fx_ring"), 0.32f, GroundFx);
-                rf.c0 = new Color(1f, 0.9f, 0.7f, FloorDim); rf.c1 = new Color(1f, 0.9f, 0.7f, 0); rf.s0 = 0.5f; rf.s1 = radius * 2.4f;
+                rf.c0 = new Color(1f, 0.9f, 0.7f, 0.8f); rf.c1 = new Color(1f, 0.9f, 0.7f, 0); rf.s0 = 0.5f; rf.s1 = radius * 2.4f;
                 rf.stretch = new Vector2(1f, 0.7f);                             // a squashed ring on the ground
             }
             var smoke = Art.SeqOpt("fx_smoke", 6);
@@ -366,7 +366,7 @@ namespace Rogue.View
             }
             var dead = person ? null : Art.TryGet(spriteKey + "_dead");
             var sprite = person
-                                            ? Art.Char(d, new Vector2(-side, SatFeet), -1)
+                                            ? Art.Char(d, new Vector2(-side, -0.2f), -1)
                                 : dead ?? Art.Get(spriteKey + "_1");
             var fx = NewFx(p + Vector2.up * lift, sprite, 0.3f, Order(p.y, 0));
             fx.c0 = fx.c1 = c; fx.sr.flipX = !person && side < 0f; fx.stretch = new Vector2(scale, scale);

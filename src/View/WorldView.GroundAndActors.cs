@@ -31,8 +31,8 @@ namespace Rogue.View
 
             for (float x = 39f; x < 121f; x += 2f)
             {
-                mudSegs.Add((new Vector2(x, 5.2f + MonteDown * Mathf.Sin(x * 0.5f)),
-                             new Vector2(x + 2f, 5.2f + MonteDown * Mathf.Sin((x + 2f) * 0.5f)),
+                mudSegs.Add((new Vector2(x, 5.2f + 0.25f * Mathf.Sin(x * 0.5f)),
+                             new Vector2(x + 2f, 5.2f + 0.25f * Mathf.Sin((x + 2f) * 0.5f)),
                              1.05f + 0.12f * Mathf.Sin(x * 1.3f), true));
             }
 
@@ -65,17 +65,17 @@ namespace Rogue.View
                 if (!Town.IsBuilt(lot.id) && !Town.Raising(lot.id)) continue;
                 float fy = lot.feet - 4.2f;
                 Vector2 from = new Vector2(RoadX(fy), fy);
-                Vector2 ctrl = new Vector2(lot.x + (80f - lot.x) * MonteDown, lot.feet - 2.6f);
+                Vector2 ctrl = new Vector2(lot.x + (80f - lot.x) * 0.25f, lot.feet - 2.6f);
                 Vector2 to = new Vector2(lot.x, lot.feet - 0.15f);
                 Vector2 last = from;
-                // t runs i/10, so the curve only reaches the lot door when MonteSwaps is 10; a
+                // t runs i/10, so the curve only reaches the lot door when the count is 10; a
                 // smaller count stops the path short of the door.
-                for (int i = 1; i <= MonteSwaps; i++)
+                for (int i = 1; i <= 10; i++)
                 {
                     float t = i / 10f;
                     float s = 1f - t;
                     // Quadratic Bezier from the road through ctrl to the lot front; ctrl leans
-                    // toward x = 80 by MonteDown.
+                    // toward x = 80 by 0.25.
                     Vector2 p = s * s * from + 2f * s * t * ctrl + t * t * to;
                     mudSegs.Add((last, p, Mathf.Lerp(1.05f, 0.75f, t), false));
                     last = p;

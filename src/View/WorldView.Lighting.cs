@@ -604,7 +604,7 @@ namespace Rogue.View
                     fog = Rgb(10, 9, 14),
                     hazeAmt = 0.96f,
                     wispAmt = 0,
-                    shade = MonteDown,
+                    shade = 0.25f,
                 };
                 case Biome.Town: return new OutLook
                 {

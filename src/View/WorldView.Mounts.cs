@@ -45,7 +45,7 @@ namespace Rogue.View
             a.sr.transform.localPosition = Vector3.zero;
             a.sr.transform.localRotation = Quaternion.Euler(0, 0,              // star spins, hat wobbles
                 badge ? -b.spin * 1300f : Mathf.Sin(b.spin * 30f) * 16f);
-            float s = badge ? MonteHide : 1.7f;
+            float s = badge ? 1.25f : 1.7f;
             a.sr.transform.localScale = badge ? new Vector3(s, s, 1)
                 : new Vector3(s * (0.86f + 0.14f * Mathf.Abs(Mathf.Cos(b.spin * 22f))), s, 1); // hat twirls
             a.sr.sortingOrder = Above;                                         // above the floor FX

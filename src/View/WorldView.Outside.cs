@@ -73,10 +73,10 @@ namespace Rogue.View
                 for (int tx = 0; tx < OutSpan; tx++)
                 {
                     int pick = Hash(tx * 7 + salt, ty * 13 + 3);
-                    // When the low 4 bits of the hash are below CornerR, or only one chunk exists,
+                    // When the low 4 bits of the hash are below 11, or only one chunk exists,
                     // shelf[0] is used. The Count == 1 test also keeps the modulo below from
                     // dividing by zero.
-                    Color32[] ch = (pick & 15) < CornerR || shelf.Count == 1
+                    Color32[] ch = (pick & 15) < 11 || shelf.Count == 1
                         ? shelf[0] : shelf[1 + (pick >> 5) % (shelf.Count - 1)];
                     // A chunk that is too small is skipped, so its tile keeps zero colour and is
                     // made opaque by the loop below.
@@ -213,9 +213,9 @@ namespace Rogue.View
                         {
                             int ch = Hash(cx * 3 + salt, cy * 5 + salt * 7 + 11);
                             float dens = OutNoise(cx / 5f, cy / 5f, salt);
-                            // The noise is stretched from MonteDown across 0.55, then eased with
+                            // The noise is stretched from 0.25 across 0.55, then eased with
                             // smoothstep, so blobs have soft edges.
-                            dens = Mathf.Clamp01((dens - MonteDown) / 0.55f);
+                            dens = Mathf.Clamp01((dens - 0.25f) / 0.55f);
                             dens = dens * dens * (3f - 2f * dens);
                             // spot can pass 1 when density is high, and then every candidate in
                             // that patch is taken.

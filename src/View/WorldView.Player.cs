@@ -379,7 +379,7 @@ namespace Rogue.View
         /// <summary>
         /// Pixel data is built once for each art name and then cached.
         /// </summary>
-        static Color32[] RailPix(string art) => railPix.TryGetValue(art, out var p) ? p : railPix[art] = Pix("dc_" + art, OutSpan);
+        static Color32[] RailPix(string art) => railPix.TryGetValue(art, out var p) ? p : railPix[art] = Pix("dc_" + art, 32);
 
         // Cart view model. Which spritesheet to use follows the cart's axis; every caller goes
         // through the helpers below.
@@ -428,7 +428,7 @@ namespace Rogue.View
                             Puff(c.pos + World.Rot(c.axis, t == 0 ? 90 : -90) * 0.19f + Vector2.down * 0.1f, "px",
                                 new Color(1f, 0.8f, 0.4f), 0.22f, -c.vel * 0.25f + Random.insideUnitCircle * 0.8f + Vector2.up * 0.8f, 0.55f, 0.2f, 22000);
                 }
-                if (sv > 4f && Random.value < dt * 14f) Dust(c.pos - c.vel.normalized * 0.5f, 1, 0.5f, -c.vel * TagGap);
+                if (sv > 4f && Random.value < dt * 14f) Dust(c.pos - c.vel.normalized * 0.5f, 1, 0.5f, -c.vel * 0.08f);
             }
             bool rail = Rogue.View.WorldView.CartAcross(c);
             string pre = "prop_" + (c.art == "minecart" ? "trackcart_mine_" : "trackcart_city_") + (rail ? "h" : "v");

@@ -29,9 +29,9 @@ namespace Rogue.View
                 // Death strip frames step every 0.11 s and hold on frame 4 from 0.44 s on.
                 var dying = Art.CharDeath(HeroSkin(p), p.aim, Mathf.Min(4, (int)(playerDeadT / 0.11f)));
                 if (dying != null) { a.sr.sprite = dying; a.sr.transform.localRotation = Quaternion.identity; a.sr.transform.localPosition = Vector3.zero; }
-                else { a.sr.sprite = Art.Char(HeroSkin(p), new Vector2(side, SatFeet), -1); a.sr.transform.localRotation = Quaternion.Euler(0f, 0f, side * 90f * k); a.sr.transform.localPosition = new Vector3(-side * 0.5f * k, Mathf.Sin(k * Mathf.PI) * 0.5f, 0f); }
+                else { a.sr.sprite = Art.Char(HeroSkin(p), new Vector2(side, -0.2f), -1); a.sr.transform.localRotation = Quaternion.Euler(0f, 0f, side * 90f * k); a.sr.transform.localPosition = new Vector3(-side * 0.5f * k, Mathf.Sin(k * Mathf.PI) * 0.5f, 0f); }
                 a.sr.color = Color.white; a.sr.sortingOrder = Order(p.pos.y, 0);
-                SetFlash(a, k < 1f ? 0.5f * (1f - k) : 0f, new Color(1f, 0.3f, MonteDown));
+                SetFlash(a, k < 1f ? 0.5f * (1f - k) : 0f, new Color(1f, 0.3f, 0.25f));
                 Shadow(a, p.pos, 1.2f + k, 0f);
                 a.extra.enabled = true; a.extra.sprite = Art.Get(p.W.def.Sprite); a.extra.color = Color.white; a.extra.flipY = false;
                 a.extra.transform.position = p.pos + new Vector2(side * (0.4f + k * 0.7f), Mathf.Sin(k * Mathf.PI) * 0.6f + 0.05f);
@@ -89,14 +89,14 @@ namespace Rogue.View
                 // The second phase (r 0.52→1) is remapped to 0→1 to pick one of 5 strip frames.
                 float dt01 = r < 0.52f ? 0f : (r - 0.52f) / 0.48f;
                 var tuck = Art.CharRoll(HeroSkin(p), p.rollDir, r < 0.52f ? 0 : 1 + Mathf.Min(4, (int)(dt01 * 5f)));
-                // The upright flip only plays when a roll strip exists and r lies between TagGap
+                // The upright flip only plays when a roll strip exists and r lies between 0.08
                 // and 0.52.
-                var upSp = tuck != null && r >= TagGap && r < 0.52f ? Art.Char(HeroSkin(p), Vector2.up, -1) : null;
+                var upSp = tuck != null && r >= 0.08f && r < 0.52f ? Art.Char(HeroSkin(p), Vector2.up, -1) : null;
                 float rise = 0f;
                 if (upSp != null)
                 {
                     // climb and rotate toward the roll direction
-                    float t = (r - TagGap) / 0.44f;
+                    float t = (r - 0.08f) / 0.44f;
                     float want = Mathf.Atan2(p.rollDir.y, p.rollDir.x) * Mathf.Rad2Deg - 90f;
                     float ang = Mathf.LerpAngle(0f, want, Mathf.Clamp01(t / 0.28f));
                     rise = 0.3f + Mathf.Sin(t * Mathf.PI) * 0.38f;
@@ -105,7 +105,7 @@ namespace Rogue.View
                         * Mathf.Lerp(0.9f, 1f, Mathf.Clamp01(t / 0.28f));
                     // Offsets the sprite so it pivots about a point 0.7·foldY along its rotated up
                     // axis, which keeps it from swinging off its base while it rotates.
-                    var off = new Vector2(0f, rise + MonteDown) - World.Rot(Vector2.up, ang) * (0.7f * foldY);
+                    var off = new Vector2(0f, rise + 0.25f) - World.Rot(Vector2.up, ang) * (0.7f * foldY);
                     a.sr.sprite = upSp;
                     a.sr.transform.localRotation = Quaternion.Euler(0f, 0f, ang);
                     a.sr.transform.localScale = new Vector3(0.94f, foldY, 1f);
@@ -303,7 +303,7 @@ namespace Rogue.View
                     hasHand ? hand : gpivot - (Vector2)(Quaternion.Euler(0f, 0f, gang) * Vector3.right) * 0.12f,
                     a.extra.sortingOrder, true);
                 if (gspecial && Random.value < dt * 20f)
-                    Puff(gpivot + p.aim * FloorDim, "fx_smoke", new Color(1f, 1f, 1f, 0.4f), 0.6f, Vector2.up * 1.2f, 0.4f, 1f, 22000); // "hot barrel" read
+                    Puff(gpivot + p.aim * 0.8f, "fx_smoke", new Color(1f, 1f, 1f, 0.4f), 0.6f, Vector2.up * 1.2f, 0.4f, 1f, 22000); // "hot barrel" read
             }
         }
 
