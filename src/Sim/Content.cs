@@ -123,7 +123,7 @@ namespace Rogue.Sim
 
         /// <summary>
         /// Utility definitions appended by AddMore. ItemsOverhaul later resets their room counts
-        /// and descriptions through jx.
+        /// and descriptions through SetUtility.
         /// </summary>
         static readonly List<UtilityDef> MoreUtilities = new List<UtilityDef> {
             new UtilityDef{id="beartrap",name="Bear Trap Kit",rarity=Rarity.Common,kind=UtilityKind.BearTrap,rooms=2,sprite="hz_trap"},
@@ -244,34 +244,34 @@ namespace Rogue.Sim
             // Overrides whatever Overhaul or the default generator set, since this pass runs last.
             Weapon("st_syringe").desc = "Poison: 7 damage a second for 3s.";
             // COMMON
-            jx("snakeoil", 4, "Heals 1 heart.", null);
-            // Each jx call resets both the recharge rooms and the description, replacing the
+            SetUtility("snakeoil", 4, "Heals 1 heart.", null);
+            // Each SetUtility call resets both the recharge rooms and the description, replacing the
             // defaults.
-            jx("beartrap", 2, "Throw one bear trap at the cursor. Whoever steps in it dies; a boss or a champion takes 40 damage instead. Flyers pass over. It never bites you.");
-            jx("smoke", 3, "Smoke fills the room: gunmen cannot aim or shoot for 4s (bomb throwers, beasts and bosses are not fooled).");
-            jx("decoyhat", 2, "Throw a hat on a stick at the cursor: for four seconds the enemies shoot at it instead of you (bosses are not fooled).");
+            SetUtility("beartrap", 2, "Throw one bear trap at the cursor. Whoever steps in it dies; a boss or a champion takes 40 damage instead. Flyers pass over. It never bites you.");
+            SetUtility("smoke", 3, "Smoke fills the room: gunmen cannot aim or shoot for 4s (bomb throwers, beasts and bosses are not fooled).");
+            SetUtility("decoyhat", 2, "Throw a hat on a stick at the cursor: for four seconds the enemies shoot at it instead of you (bosses are not fooled).");
             // RARE
-            jx("flash", 4, "Stuns every enemy in the room for 1.5s and erases their bullets. Bosses are not stunned.");
-            jx("watch", 3, "Slows enemies and their bullets to 35% speed for 3s.");
-            jx("dynabundle", 4, "Throw at the cursor: one huge blast (3.5 tiles).");
-            jx("lasso", 1, "Throws a rope at the nearest enemy and hauls it to your feet, stunned for 2.5s (bosses: 1s stun, no pull).");
+            SetUtility("flash", 4, "Stuns every enemy in the room for 1.5s and erases their bullets. Bosses are not stunned.");
+            SetUtility("watch", 3, "Slows enemies and their bullets to 35% speed for 3s.");
+            SetUtility("dynabundle", 4, "Throw at the cursor: one huge blast (3.5 tiles).");
+            SetUtility("lasso", 1, "Throws a rope at the nearest enemy and hauls it to your feet, stunned for 2.5s (bosses: 1s stun, no pull).");
             // Kept in the list so lookups by id still work, but flagged as retired.
             Utility("lasso").retired = true;
-            jx("tonic", 4, "+30% fire rate and +30% movement speed for 6s.");
-            jx("whiskeybarrel", 3, "Lob a whiskey keg at the cursor. No blast: it poisons everyone where it lands and leaves a pool of whiskey that catches fire from any flame or explosion.");
+            SetUtility("tonic", 4, "+30% fire rate and +30% movement speed for 6s.");
+            SetUtility("whiskeybarrel", 3, "Lob a whiskey keg at the cursor. No blast: it poisons everyone where it lands and leaves a pool of whiskey that catches fire from any flame or explosion.");
             // The optional last argument also renames the item.
-            jx("medwagon", 3, "The cook throws you something: whiskey, a key or a stick of dynamite; now and then a plate of armor.", "Chuckwagon");
-            jx("tinplate", 4, "Strap it on: +1 armor.");
+            SetUtility("medwagon", 3, "The cook throws you something: whiskey, a key or a stick of dynamite; now and then a plate of armor.", "Chuckwagon");
+            SetUtility("tinplate", 4, "Strap it on: +1 armor.");
             // EPIC
-            jx("kerosene", 2, "Throw at the cursor: no blast, only fire. Everyone it lands on burns, and a 3x3 patch stays alight for 6s.");
-            jx("bandolier", 5, "Refills all the ammunition of the gun in your hand, and loads it.");
-            jx("deck", 2, "Deals a card to every enemy in the room: it burns, it is poisoned, it is stunned for 2s, it is healed, or it grows: half again as fast and as dangerous.");
+            SetUtility("kerosene", 2, "Throw at the cursor: no blast, only fire. Everyone it lands on burns, and a 3x3 patch stays alight for 6s.");
+            SetUtility("bandolier", 5, "Refills all the ammunition of the gun in your hand, and loads it.");
+            SetUtility("deck", 2, "Deals a card to every enemy in the room: it burns, it is poisoned, it is stunned for 2s, it is healed, or it grows: half again as fast and as dangerous.");
             // LEGENDARY
-            jx("telegraph", 4, "Wire the sheriff: a deputy comes in through the door and fights at your side for 10s.");
-            jx("bugle", 5, "Four riders cross the room: heavy damage to everything in their path, bullets erased.");
-            jx("horn", 3, "Five seconds on a mad bull that nobody steers. It runs down every enemy in the room, one after another, and throws them aside. Nothing can hurt you while it lasts.");
+            SetUtility("telegraph", 4, "Wire the sheriff: a deputy comes in through the door and fights at your side for 10s.");
+            SetUtility("bugle", 5, "Four riders cross the room: heavy damage to everything in their path, bullets erased.");
+            SetUtility("horn", 3, "Five seconds on a mad bull that nobody steers. It runs down every enemy in the room, one after another, and throws them aside. Nothing can hurt you while it lasts.");
             // Renames the stampede item as well as retuning it.
-            jx("stampede", 5, "Your horse comes at a gallop: ride for 6s, very fast. You can shoot from the saddle, and enemies you ride into are thrown aside.", "Horse Whistle");
+            SetUtility("stampede", 5, "Your horse comes at a gallop: ride for 6s, very fast. You can shoot from the saddle, and enemies you ride into are thrown aside.", "Horse Whistle");
 
             // RELICS
             P("hat_bowler","Every dodge roll thumbs 1 round into the magazine. Single-shot guns reload 50% faster instead.");
@@ -640,7 +640,7 @@ namespace Rogue.Sim
                 new RelicDef{id="flawless_eye",name="Iron Nerve",rarity=Rarity.Legendary,slot=RelicSlot.Star,
                     desc="A boss beaten without a scratch: all your damage +10%. Stacks: every flawless boss offers it again.",hero="flawless"},
             });
-            // Added separately because jx("tinplate") in ItemsOverhaul expects it to exist.
+            // Added separately because SetUtility("tinplate") in ItemsOverhaul expects it to exist.
             Utilities.Add(new UtilityDef { id="tinplate", name="Boiler Plate",
                 rarity=Rarity.Rare, kind=UtilityKind.Plate, rooms=4, sprite="ut_tinplate" });
         }
@@ -1643,7 +1643,7 @@ namespace Rogue.Sim
         /// Resets a utility's recharge rooms and description, and renames it when a name is given.
         /// It throws if the id is absent.
         /// </summary>
-        internal static void jx(string id, int rooms, string desc, string name = null)
+        internal static void SetUtility(string id, int rooms, string desc, string name = null)
         {
             UtilityDef u = Utility(id);
             u.rooms = rooms;

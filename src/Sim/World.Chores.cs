@@ -8,7 +8,7 @@ namespace Rogue.Sim
         /// <summary>
         /// The colours a chore's cloth and soil are laid out in.
         /// </summary>
-        enum R8 { KHAKI, CREAM, TEMPER, DIRT }
+        enum ChoreColor { KHAKI, CREAM, TEMPER, DIRT }
 
         /// <summary>
         /// The list DealChores is filling. Add appends to it and Cast places props through it.
@@ -38,14 +38,6 @@ namespace Rogue.Sim
                 case "laundry": dealing.Laundry(); break;
             }
         }
-
-        static Vector2 kg(float x, float y) => TownAt(x, y);
-
-        static Vector2 lz(float x, float y) => PenAt(x, y);
-
-        static Vector2 ls(float x, float y) => RoadAt(x, y);
-
-        static Vector2[] RoadPath(float end) => RoadLoop(end);
 
         /// <summary>
         /// Like Furn, but whether it stops movement and whether it stops shots are set apart.

@@ -53,7 +53,7 @@ namespace Rogue.Sim
             public float left;
             public System.Action setup;
             public float speed = 1.3f;
-            public R8[] col;
+            public ChoreColor[] col;
         }
 
         class Reveal

@@ -324,9 +324,9 @@ namespace Rogue.Sim {
 			Town.Lot Lt(string id) { return Town.LotOf(id); }
 			// Positions next to a building named by id; nowhere when it isn't built.
 			bool Up(string id) { return Town.IsBuilt(id); }
-			Vector2 At(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? ls(k.x + dx, k.feet + dy) : Nowhere; }
-			Vector2 West(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? ls(k.x - k.hw + dx, k.feet + dy) : Nowhere; }
-			Vector2 East(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? ls(k.x + k.hw + dx, k.feet + dy) : Nowhere; }
+			Vector2 At(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? RoadAt(k.x + dx, k.feet + dy) : Nowhere; }
+			Vector2 West(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? RoadAt(k.x - k.hw + dx, k.feet + dy) : Nowhere; }
+			Vector2 East(string id, float dx, float dy) { var k = Lt(id); return Up(id) ? RoadAt(k.x + k.hw + dx, k.feet + dy) : Nowhere; }
 
 			// The whole street counts as seen and cleared.
 			foreach (var z in map.rooms) { z.visited = true; z.discovered = true; z.cleared = true; }
@@ -366,10 +366,10 @@ namespace Rogue.Sim {
 			// The lambda captures coat, so every horse after this one, wherever it is created,
 			// takes the next coat in order.
 			Horse_ = (pos, look) => TownHorse(pos, look, coats, ref coat);
-			Furn("trailsign", ls(77.1f, 3.4f), 0.3f, 0.14f, true).tag = "trailsign";
-			TownPiece("cowskull", ls(76f, 2.6f));
-			TownPiece("lanternpost", ls(75.4f, 8.2f)).variant = 0;
-			TownPiece("lanternpost", ls(84.6f, 8.2f)).variant = 0;
+			Furn("trailsign", RoadAt(77.1f, 3.4f), 0.3f, 0.14f, true).tag = "trailsign";
+			TownPiece("cowskull", RoadAt(76f, 2.6f));
+			TownPiece("lanternpost", RoadAt(75.4f, 8.2f)).variant = 0;
+			TownPiece("lanternpost", RoadAt(84.6f, 8.2f)).variant = 0;
 			// Every other rider in town roams the street.
 			var riders = TownRiders();
 			// Only even indices place a rider, so riders sit at points 3, 17, 31 and so on and are
@@ -428,10 +428,10 @@ namespace Rogue.Sim {
 			var yardW = Lt("doctor").x - 8.2f;
 			// One fence piece per unit across about eleven tiles. It is placed even if the
 			// doctor's lot is unbuilt, since Lt does not check.
-			for (float x = yardW - 0.8f; x < yardW + 10f; x++) TownPiece("fence", ls(x, yardY));
+			for (float x = yardW - 0.8f; x < yardW + 10f; x++) TownPiece("fence", RoadAt(x, yardY));
 			int gy = 0;
 			foreach (var rowZ in new[] { 1.5f, 3.4f, 5.3f })
-				foreach (var colz in new[] { 0f, 2f, 4f, 6f, 8f }) TownPiece(gy++ % 3 == 1 ? "tombstone" : "gravecross", ls(yardW + colz + gy % 2 * 0.3f, yardY + rowZ));
+				foreach (var colz in new[] { 0f, 2f, 4f, 6f, 8f }) TownPiece(gy++ % 3 == 1 ? "tombstone" : "gravecross", RoadAt(yardW + colz + gy % 2 * 0.3f, yardY + rowZ));
 			// A few more graves beside the church.
 			foreach (var ax in new[] { 6.6f, 8.6f, 10.6f }) TownPiece("gravecross", At("church", ax, 3.4f));
 			TownPiece("tombstone", At("church", 12.6f, 3.4f));

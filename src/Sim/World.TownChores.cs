@@ -13,10 +13,10 @@ namespace Rogue.Sim
             bool Up(string id) => Town.IsBuilt(id);
             // Offset from the lot's centre x and its feet line. This gives Nowhere while the lot
             // is unbuilt, and the chore filter then drops it.
-            Vector2 At(string id, float gi, float gj) { var g = Lt(id); return Up(id) ? kg(g.x + gi, g.feet + gj) : Nowhere; }
+            Vector2 At(string id, float gi, float gj) { var g = Lt(id); return Up(id) ? TownAt(g.x + gi, g.feet + gj) : Nowhere; }
             // Offset measured from the lot's west edge, x minus half width.
-            Vector2 West(string id, float gp, float ha) { var g = Lt(id); return Up(id) ? kg(g.x - g.hw + gp, g.feet + ha) : Nowhere; }
-            Vector2 East(string id, float hp, float hw) { var g = Lt(id); return Up(id) ? kg(g.x + g.hw + hp, g.feet + hw) : Nowhere; }
+            Vector2 West(string id, float gp, float ha) { var g = Lt(id); return Up(id) ? TownAt(g.x - g.hw + gp, g.feet + ha) : Nowhere; }
+            Vector2 East(string id, float hp, float hw) { var g = Lt(id); return Up(id) ? TownAt(g.x + g.hw + hp, g.feet + hw) : Nowhere; }
             float Road(float j) => Town.RoadX(j);
             chores.Clear();
             var shuffle = new System.Random();
@@ -52,9 +52,9 @@ namespace Rogue.Sim
                 At("store", -2.7f, -0.5f), Vector2.up);
             Add("groom", "Hold still, you old sinner. Not you, mister. The horse.",
                 At("saloon", 4.95f, -1.4f), Vector2.left);
-            Add("rail", "Third time this month. One of those horses has learned to lean.", kg(103.3f, 22.6f), Vector2.right).sex = -1;
-            var feed = Add("feed", "Come on, ladies. Supper. No, not you, mister.", kg(50.4f, 46.8f), default,
-                1.5f, kg(54.6f, 46.9f), default, 1.5f);
+            Add("rail", "Third time this month. One of those horses has learned to lean.", TownAt(103.3f, 22.6f), Vector2.right).sex = -1;
+            var feed = Add("feed", "Come on, ladies. Supper. No, not you, mister.", TownAt(50.4f, 46.8f), default,
+                1.5f, TownAt(54.6f, 46.9f), default, 1.5f);
             feed.walkAct = true; feed.speed = 0.6f;
             feed.load = new bool[2];
             feed.sex = 1;
@@ -63,13 +63,13 @@ namespace Rogue.Sim
                 // Feet lines of the two lots are read even when unbuilt. The road-side lamps near
                 // them stay fixed stops either way.
                 var H = Lt("bank").feet; var I = Lt("church").feet;
-                var pts = new[] { kg(76, 8), kg(84, 8),
+                var pts = new[] { TownAt(76, 8), TownAt(84, 8),
                     At("bank", -3.2f, -0.75f), At("bank", 2, -0.75f),
-                    kg(Road(H - 1.6f) + 2.6f, H - 1.6f),
-                    kg(Road(I - 3) + 2.2f, I - 3),
+                    TownAt(Road(H - 1.6f) + 2.6f, H - 1.6f),
+                    TownAt(Road(I - 3) + 2.2f, I - 3),
                     At("church", 2.7f, -1), At("church", -2.7f, -1),
-                    kg(Road(I - 3) - 2.4f, I - 3),
-                    kg(Road(10) - 2.6f, 10) };
+                    TownAt(Road(I - 3) - 2.4f, I - 3),
+                    TownAt(Road(10) - 2.6f, 10) };
                 var face = new[] { Vector2.left, Vector2.right, Vector2.right, Vector2.right,
                     default(Vector2), default(Vector2), Vector2.right, Vector2.left, default(Vector2), default(Vector2) };
                 var wait = new[] { 2.4f, 2.4f, 2.4f, 2.4f, 0, 0, 2.4f, 2.4f, 0, 0 };
@@ -87,24 +87,24 @@ namespace Rogue.Sim
             {
                 var H = Lt("doctor");
                 // The dig site sits 1.2 above the doctor's roof line and left of its centre. It is
-                // written with fixed kg coordinates, so it is never Nowhere.
+                // written with fixed TownAt coordinates, so it is never Nowhere.
                 var cy = H.feet + H.tall + 1.2f;
                 var cx = H.x - 8.2f;
                 var chore = Add("dig", "Dug every hole in this yard. I keep one open on principle. Saves time.",
-                    kg(cx + 9.25f, cy + 3.3f), Vector2.right);
+                    TownAt(cx + 9.25f, cy + 3.3f), Vector2.right);
                 chore.sex = -1; chore.setup = () => Cast(chore, "NW:spade43", "NW:pick46", "NW:wheel12", "NW:wheel03", "TN1:ax18");
             }
             { var c = Add("shoe", "Hold her head, would you? No? Then stand back. She kicks left.", At("stable", 2, -1.3f), Vector2.right); c.sex = -1; }
             Add("fiddle", "Wanda won't have me inside since the piano player complained. Out here the horses don't mind.", At("saloon", 1.9f, -0.9f), Vector2.down);
-            { var c = Add("laundry", "Hang it out clean, take it in brown. This town launders backwards.", kg(109.9f, 30.9f), Vector2.left, 2.4f, kg(112f, 30.1f), Vector2.up, 2.6f);
+            { var c = Add("laundry", "Hang it out clean, take it in brown. This town launders backwards.", TownAt(109.9f, 30.9f), Vector2.left, 2.4f, TownAt(112f, 30.1f), Vector2.up, 2.6f);
                 c.sex = +1; c.speed = 1.1f;
-                c.setup = () => { c.col = new[] { R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.CREAM, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.KHAKI, R8.TEMPER, R8.TEMPER }; Cast(c); }; }
+                c.setup = () => { c.col = new[] { ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.CREAM, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.KHAKI, ChoreColor.TEMPER, ChoreColor.TEMPER }; Cast(c); }; }
             { var c = Add("saw", "The Reverend wants a new step for the chapel. The old one went the way of the congregation.", At("church", 5.5f, -1.7f), Vector2.right); c.sex = -1;
                 c.setup = () => Cast(c, "NW:saw49", "NW:axe47", "TN1:sidelogs", "TN1:stump"); }
-            { var paintC = Add("paint", "Whitewash. Missus Finch wants the fence white. In this dust. I am paid by the coat, so God bless her.", kg(110.1f, 7.95f), Vector2.up);
+            { var paintC = Add("paint", "Whitewash. Missus Finch wants the fence white. In this dust. I am paid by the coat, so God bless her.", TownAt(110.1f, 7.95f), Vector2.up);
                 paintC.setup = () => Cast(paintC, "NW:brush54", "NW:croaker55", "TN1:stump"); }
-            { var c = Add("hoe", "Beans. I planted beans. What came up, I couldn't tell you. I hoe it anyway.", kg(50.1f, 62.5f), Vector2.right);
-                c.setup = () => { c.col = new[] { R8.TEMPER, R8.TEMPER, R8.DIRT }; Cast(c); }; }
+            { var c = Add("hoe", "Beans. I planted beans. What came up, I couldn't tell you. I hoe it anyway.", TownAt(50.1f, 62.5f), Vector2.right);
+                c.setup = () => { c.col = new[] { ChoreColor.TEMPER, ChoreColor.TEMPER, ChoreColor.DIRT }; Cast(c); }; }
             // The paper seller walks the foot lane up one side of the road and back down the other.
             var news = new Chore { id = "news", line = "Territorial Gazette! Three weeks old and still the newest thing in town! Five cents!",
                 speed = 1.15f, walkAct = true, sex = -1,
@@ -115,10 +115,10 @@ namespace Rogue.Sim
             // stops.
             news.load = new bool[news.pts.Length];
             all.Add(news);
-            var butter = Add("churn", "An hour of this for a pat of butter. The cow does less work than I do.", kg(110.3f, 54.4f), Vector2.down);
+            var butter = Add("churn", "An hour of this for a pat of butter. The cow does less work than I do.", TownAt(110.3f, 54.4f), Vector2.down);
             butter.sex = 1; butter.setup = () => Cast(butter, "NW:churn57", "NW:stool51");
             {
-                var c = Add("rug", "Twenty years of boots in this rug. I get about a year out a day.", kg(46.5f, 27f), Vector2.right);
+                var c = Add("rug", "Twenty years of boots in this rug. I get about a year out a day.", TownAt(46.5f, 27f), Vector2.right);
                 c.sex = 1; c.setup = () => Cast(c, "NW:pole55", "NW:comb53");
             }
 
@@ -142,7 +142,7 @@ namespace Rogue.Sim
                 return taken;
             }
             // FootLane offset from the road centre. side is +1 for one side and -1 for the other.
-            Vector2 Lane(float j, float side) => kg(Road(j) + side * FootLane, j);
+            Vector2 Lane(float j, float side) => TownAt(Road(j) + side * FootLane, j);
 
             // Fisher-Yates shuffle of the chore list, so each world deals a different subset when
             // more than twelve survive. Index q swaps with any w in 0..q, including itself.

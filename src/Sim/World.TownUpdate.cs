@@ -36,75 +36,75 @@ namespace Rogue.Sim
             penned.Clear(); traffic.Clear();
             foreach (Vector3 h in Town.Homes)
                 props.Add(new Prop { id = NewId(), kind = PropKind.Scenery, art = "front",
-                    tag = "home:" + (int)h.z, pos = lz(h.x, h.y + 2.5f), half = new Vector2(2.75f, 2.5f),
+                    tag = "home:" + (int)h.z, pos = PenAt(h.x, h.y + 2.5f), half = new Vector2(2.75f, 2.5f),
                     blocksMove = true, blocksShots = true, destructible = false });
 
             RailPen(42.0f, 9.5f, 56.0f, 18.5f);
             Beasts("prop_cow_v", 5, new Rect(44f, 11f, 10f, 6f), 2);
-            TownPiece("trough", lz(45.6f, 10.6f));
-            TownPiece("haystack", lz(53.6f, 16.6f));
-            TownPiece("hay", lz(51.4f, 17.2f));
-            Folk("CH:TV22", "Ned Tully", "Five head, and every one of them smarter than the man I bought them from.", lz(57.4f, 13.4f), Vector2.left);
+            TownPiece("trough", PenAt(45.6f, 10.6f));
+            TownPiece("haystack", PenAt(53.6f, 16.6f));
+            TownPiece("hay", PenAt(51.4f, 17.2f));
+            Folk("CH:TV22", "Ned Tully", "Five head, and every one of them smarter than the man I bought them from.", PenAt(57.4f, 13.4f), Vector2.left);
             RailPen(42.5f, 31f, 51.5f, 37f);
             Beasts("pig_", 6, new Rect(44f, 32f, 6f, 4f), 2);
-            TownPiece("trough", lz(48.8f, 35.8f));
-            TownPiece("barrel", lz(52.4f, 35.4f));
-            Furn("bucket", lz(52.4f, 33.6f), 0.16f, 0.12f, false, 0);
-            Folk("CH:TV07", "Silas Boone", "That black one with the belt is called Governor. He ate my hat, my lunch and part of a Bible.", lz(52.8f, 31.8f), Vector2.left);
-            TownPiece("woodpile", lz(56.6f, 25.2f));
-            TownPiece("stump", lz(56.9f, 23.4f));
-            TownPiece("wagon", lz(43.6f, 24.6f));
-            TownPiece("well", lz(52.6f, 43.4f));
-            TownPiece("fence", lz(43.2f, 41.6f));
-            TownPiece("fence", lz(44.2f, 41.6f));
-            TownPiece("fence", lz(49.8f, 41.6f));
-            TownPiece("fence", lz(50.8f, 41.6f));
-            TownPiece("deadtree", lz(41.4f, 50.4f));
-            TownPiece("deadtree", lz(58.2f, 45.6f));
-            TownPiece("cactus", lz(40.8f, 28.4f));
-            TownPiece("cactus", lz(58.4f, 65.4f));
+            TownPiece("trough", PenAt(48.8f, 35.8f));
+            TownPiece("barrel", PenAt(52.4f, 35.4f));
+            Furn("bucket", PenAt(52.4f, 33.6f), 0.16f, 0.12f, false, 0);
+            Folk("CH:TV07", "Silas Boone", "That black one with the belt is called Governor. He ate my hat, my lunch and part of a Bible.", PenAt(52.8f, 31.8f), Vector2.left);
+            TownPiece("woodpile", PenAt(56.6f, 25.2f));
+            TownPiece("stump", PenAt(56.9f, 23.4f));
+            TownPiece("wagon", PenAt(43.6f, 24.6f));
+            TownPiece("well", PenAt(52.6f, 43.4f));
+            TownPiece("fence", PenAt(43.2f, 41.6f));
+            TownPiece("fence", PenAt(44.2f, 41.6f));
+            TownPiece("fence", PenAt(49.8f, 41.6f));
+            TownPiece("fence", PenAt(50.8f, 41.6f));
+            TownPiece("deadtree", PenAt(41.4f, 50.4f));
+            TownPiece("deadtree", PenAt(58.2f, 45.6f));
+            TownPiece("cactus", PenAt(40.8f, 28.4f));
+            TownPiece("cactus", PenAt(58.4f, 65.4f));
             Beasts("cr_chicken", 4, new Rect(50f, 45.6f, 5f, 2.4f), 1);
-            Folk("CH:TV05", "Jasper Cole", "Split that whole pile this morning. Wife says it's the first useful thing I've done since the war, and I missed the war.", lz(57.6f, 22.4f), Vector2.left);
+            Folk("CH:TV05", "Jasper Cole", "Split that whole pile this morning. Wife says it's the first useful thing I've done since the war, and I missed the war.", PenAt(57.6f, 22.4f), Vector2.left);
 
-            TownPiece("bench", lz(48.8f, 59.2f));
-            TownPiece("barrel", lz(48.6f, 61.6f));
+            TownPiece("bench", PenAt(48.8f, 59.2f));
+            TownPiece("barrel", PenAt(48.6f, 61.6f));
 
             RailPen(104f, 19f, 116f, 26f);
-            Horses(lz(107f, 22.4f), 1f, "palomino");
-            Horses(lz(111.4f, 21f), -1f, "pinto");
-            Horses(lz(113.4f, 24f), -1f, "black");
-            TownPiece("trough", lz(105.8f, 24.6f));
-            TownPiece("hay", lz(114.6f, 20.2f));
-            TownPiece("haystack", lz(117.8f, 22.4f));
-            Folk("CH:TV08", "Walter Finch", "I sell insurance. In this town. You'd think one of us would have learned by now.", lz(103f, 10.4f), Vector2.right, false);
+            Horses(PenAt(107f, 22.4f), 1f, "palomino");
+            Horses(PenAt(111.4f, 21f), -1f, "pinto");
+            Horses(PenAt(113.4f, 24f), -1f, "black");
+            TownPiece("trough", PenAt(105.8f, 24.6f));
+            TownPiece("hay", PenAt(114.6f, 20.2f));
+            TownPiece("haystack", PenAt(117.8f, 22.4f));
+            Folk("CH:TV08", "Walter Finch", "I sell insurance. In this town. You'd think one of us would have learned by now.", PenAt(103f, 10.4f), Vector2.right, false);
 
-            for (float px = 108.6f; px < 112f; px += 1f) TownPiece("fence", lz(px, 8.6f));
-            TownPiece("woodpile", lz(107.6f, 34f));
-            TownPiece("cart", lz(117f, 33f));
-            TownPiece("deadtree", lz(118.4f, 40f));
-            TownPiece("cactus", lz(102.6f, 27.6f));
+            for (float px = 108.6f; px < 112f; px += 1f) TownPiece("fence", PenAt(px, 8.6f));
+            TownPiece("woodpile", PenAt(107.6f, 34f));
+            TownPiece("cart", PenAt(117f, 33f));
+            TownPiece("deadtree", PenAt(118.4f, 40f));
+            TownPiece("cactus", PenAt(102.6f, 27.6f));
             Beasts("cr_chicken", 5, new Rect(108f, 41f, 5f, 3f), 1);
 
-            TownPiece("well", lz(111f, 46f));
-            TownPiece("barrelrow", lz(101.4f, 46.4f));
-            TownPiece("stump", lz(110.5f, 50.4f));
-            TownPiece("woodpile", lz(118.4f, 55.4f));
+            TownPiece("well", PenAt(111f, 46f));
+            TownPiece("barrelrow", PenAt(101.4f, 46.4f));
+            TownPiece("stump", PenAt(110.5f, 50.4f));
+            TownPiece("woodpile", PenAt(118.4f, 55.4f));
             RailPen(101.5f, 61f, 109.5f, 66.5f);
             Beasts("pig_", 4, new Rect(103f, 62f, 5f, 3.4f), 2);
-            TownPiece("trough", lz(107.4f, 65.4f));
-            TownPiece("deadtree", lz(116.6f, 64f));
-            TownPiece("cactus", lz(119.4f, 11f + 2f));
+            TownPiece("trough", PenAt(107.4f, 65.4f));
+            TownPiece("deadtree", PenAt(116.6f, 64f));
+            TownPiece("cactus", PenAt(119.4f, 11f + 2f));
 
-            Vector2[] a = RoadPath(43f), b = RoadPath(117f);
+            Vector2[] a = RoadLoop(43f), b = RoadLoop(117f);
             Put("tr_freight", a, 0, 1.9f);
             Put("tr_rancher", a, 12, 2.5f);
             Put("tr_covered", b, 4, 1.8f);
             Put("tr_vaquero", b, 20, 2.6f);
             // This path goes out and back along x 60.4 and repeats points, so the walker turns
             // round at each end without any special case.
-            Put("tr_oldman", new[] { lz(60.4f, 6f), lz(60.4f, 30f), lz(60.4f, 56f),
-                lz(60.4f, 30f), lz(60.4f, 6f), lz(47f, 5.2f), lz(60.4f, 5.2f) }, 1, 2f);
-            Put("tr_drover", new[] { lz(99.6f, 8f), lz(99.6f, 32f), lz(99.6f, 57f), lz(99.6f, 32f) }, 2, 2.2f);
+            Put("tr_oldman", new[] { PenAt(60.4f, 6f), PenAt(60.4f, 30f), PenAt(60.4f, 56f),
+                PenAt(60.4f, 30f), PenAt(60.4f, 6f), PenAt(47f, 5.2f), PenAt(60.4f, 5.2f) }, 1, 2f);
+            Put("tr_drover", new[] { PenAt(99.6f, 8f), PenAt(99.6f, 32f), PenAt(99.6f, 57f), PenAt(99.6f, 32f) }, 2, 2.2f);
         }
 
         private void Horses(Vector2 at, float look, string coat)
