@@ -10,20 +10,20 @@ namespace Rogue.View
     /// </summary>
     public partial class Screens
     {
-        private sealed partial class br
+        private sealed partial class GravesPager
         {
             internal void PageBack()
             {
-                wn.gravesPage -= 1;
+                screens.gravesPage -= 1;
                 Snd.Play("UiMove", 0.7f, 1f, 0.06f, 0f);
-                wn.ShowTown("graveyard");
+                screens.ShowTown("graveyard");
             }
 
             internal void PageOn()
             {
-                wn.gravesPage += 1;
+                screens.gravesPage += 1;
                 Snd.Play("UiMove", 0.7f, 1f, 0.06f, 0f);
-                wn.ShowTown("graveyard");
+                screens.ShowTown("graveyard");
             }
         }
 
@@ -32,7 +32,7 @@ namespace Rogue.View
             public OldRuns.Run r;
             public Transform rt;
             public float sx;
-            public br owner;
+            public GravesPager owner;
 
             internal bool IsHero(HeroDef h)
             {
@@ -51,7 +51,7 @@ namespace Rogue.View
                 }
                 // The text moves right by 38 only when an icon was drawn. The cursor sx still
                 // advances by the full width either way.
-                owner.wq(rt, val, Art.Title, 22, UiKit.Paper,
+                owner.T(rt, val, Art.Title, 22, UiKit.Paper,
                     new Vector2(sx + (a != null ? 38 : 0), -14f), new Vector2(wdt - 42f, 34f), TextAnchor.MiddleLeft);
                 sx += wdt;
             }

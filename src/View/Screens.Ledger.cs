@@ -126,7 +126,7 @@ namespace Rogue.View
             }
 
             // A text line on the tooltip card, in card coords.
-            Text Section2(Font font, int size, Color col, float ox, float oy, float w, float h)
+            Text TipLine(Font font, int size, Color col, float ox, float oy, float w, float h)
             {
                 // Text is made on the tooltip card, so these lines move and hide with it.
                 return UiKit.Txt(ledgerTip, "TT", "", font, size, col, new Vector2(0, 1f), new Vector2(ox, oy), new Vector2(w, h), TextAnchor.UpperLeft, false);
@@ -185,10 +185,10 @@ namespace Rogue.View
             ledgerIcon = UiKit.Img(ledgerTip, "Icon", new Vector2(0f, 1f), new Vector2(22, -22), new Vector2(96, 96), Color.white, null);
             ledgerIcon.rectTransform.pivot = new Vector2(0f, 1f);
             ledgerIcon.preserveAspect = true;
-            ledgerName = Section2(Art.Title, 32, UiKit.Paper, 136, -18, 540, 44);
-            ledgerKind = Section2(Art.Body, 22, UiKit.Paper, 136, -66, 540, 28);
-            ledgerDesc = Section2(Art.Body, 22, new Color(0.94f, 0.9f, 0.82f), 22, -128, 656, 216);
-            ledgerLock = Section2(Art.Body, 22, new Color(1f, 0.6f, 0.45f), 22, -352, 656, 30);
+            ledgerName = TipLine(Art.Title, 32, UiKit.Paper, 136, -18, 540, 44);
+            ledgerKind = TipLine(Art.Body, 22, UiKit.Paper, 136, -66, 540, 28);
+            ledgerDesc = TipLine(Art.Body, 22, new Color(0.94f, 0.9f, 0.82f), 22, -128, 656, 216);
+            ledgerLock = TipLine(Art.Body, 22, new Color(1f, 0.6f, 0.45f), 22, -352, 656, 30);
             ledgerTip.gameObject.SetActive(false);
         }
 

@@ -9,7 +9,7 @@ namespace Rogue.View
 {
     public partial class Screens
     {
-        void BoardCard(EnemyDef d, BiomeDef b, float x, ref W w)
+        void BoardCard(EnemyDef d, BiomeDef b, float x, ref WikiCursor w)
         {
             var p = new Poster();
             // Posters for a boss not yet seen show the dark art and a "? ? ?" caption, with no
@@ -58,7 +58,7 @@ namespace Rogue.View
         /// </summary>
         static Text Text(string s, Font f, int size, Color c, float yy, float h, bool fit, ref Poster p)
         { var t = UiKit.Txt(p.back.transform, "T", s, f, size, c, p.TC, new Vector2(0, yy), new Vector2(268, h), TextAnchor.MiddleCenter, false); if (fit) { t.resizeTextForBestFit = true; t.resizeTextMinSize = 14; t.resizeTextMaxSize = size; } return t; }
-        void BiomeSection(BiomeDef b, float x, float w, ref W wr)
+        void BiomeSection(BiomeDef b, float x, float w, ref WikiCursor wr)
         {
             Head(Meta.HasSeen("biome:" + b.key) ? b.name : "? ? ?", x, w, ref wr);
             // A region always has its first boss, and a second one only when boss2 is set.
@@ -70,8 +70,8 @@ namespace Rogue.View
             for (int i = 0; i < bosses.Count; i++) BoardCard(Content.Enemy(bosses[i]), b, group + i * 328, ref wr);
             wr.y = top;
         }
-        void Head(string s, float x, float w, ref W wr) => ColumnHead(s, x, w, wr.TL, wr.y);
-        Text Label(string s, Font f, int size, Color c, float x, float y, float w, float h, TextAnchor a, ref WA t)
+        void Head(string s, float x, float w, ref WikiCursor wr) => ColumnHead(s, x, w, wr.TL, wr.y);
+        Text Label(string s, Font f, int size, Color c, float x, float y, float w, float h, TextAnchor a, ref SheetCursor t)
         {
             var o = UiKit.Txt(wikiSheet, "T", s, f, size, c, t.TL, new Vector2(x, y), new Vector2(w, h), a, false);
             o.rectTransform.pivot = t.TL;
@@ -81,7 +81,7 @@ namespace Rogue.View
             if (f == TrailMap.Hand) o.lineSpacing = 0.85f;
             return o;
         }
-        Image Plate(Sprite sp, float x, float y, float w, float h, Color c, ref WA t)
+        Image Plate(Sprite sp, float x, float y, float w, float h, Color c, ref SheetCursor t)
         {
             var o = UiKit.Img(wikiSheet, "I", t.TL, new Vector2(x, y), new Vector2(w, h), c, sp);
             // With no sprite the image is disabled instead of drawing a blank white box.
@@ -89,7 +89,7 @@ namespace Rogue.View
             return o;
         }
         // a figure is bound in its own box and fitted without cropping any part of the shape
-        void SheetFigure(Sprite sp, float x, float y, float w, float h, Color c, ref WA t)
+        void SheetFigure(Sprite sp, float x, float y, float w, float h, Color c, ref SheetCursor t)
         {
             var f = UiKit.Rect(wikiSheet, "Fig", t.TL, new Vector2(x, y), new Vector2(w, h), t.TL);
             // The empty box is still made without a sprite, so the figure's space stays held in
@@ -97,7 +97,7 @@ namespace Rogue.View
             if (sp == null) return;
             UiKit.FitFigure(UiKit.Img(f, "I", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(w, h), c, sp), new Vector2(w, h));
         }
-        void WikiRule(string s, float y, ref WA t)
+        void WikiRule(string s, float y, ref SheetCursor t)
         {
             Label(s, Art.Title, 20, t.red, 34, y, t.IW, 28, TextAnchor.UpperLeft, ref t);
             // The rule sits 29 below the heading, just under its 28-high box, drawn in the heading
@@ -106,7 +106,7 @@ namespace Rogue.View
             rule.rectTransform.pivot = t.TL;
         }
         // a known/unknown row: a padlock pin where the entry has not been met, plate + copy where it has
-        void Pin(Sprite icon, string name, bool open, string how, ref WA t)
+        void Pin(Sprite icon, string name, bool open, string how, ref SheetCursor t)
         {
             var lock_ = Art.TryGet("ui_lock");
             Plate(open ? icon : lock_, 36, t.y, 32, 32, open ? Color.white : new Color(0.30f, 0.22f, 0.15f, 0.90f), ref t);
@@ -124,8 +124,8 @@ namespace Rogue.View
         class Spark { public Image im; public Vector2 pos, vel; public float t, life; public bool rocket; public Color col; }
         // Cursors for the wiki pages: where a section is pinned and how far down it has come;
         // the sheet's also carry its inner width and inks. A poster is its back and top centre.
-        struct W { public Vector2 TL; public float y; }
-        struct WA { public Vector2 TL; public float y; public float IW; public Color red, ink; }
+        struct WikiCursor { public Vector2 TL; public float y; }
+        struct SheetCursor { public Vector2 TL; public float y; public float IW; public Color red, ink; }
         struct Poster { public Image back; public Vector2 TC; }
         // the ledger item grid. `y` walks the page as each section lays down;
         // total/open count every entry and the unlocked ones.

@@ -238,7 +238,7 @@ namespace Rogue.View
         // The bestiary and the stops, as the ledger grid draws them.
         void Header(string s, float x, float w, ref float y) => ColumnHead(s, x, w, new Vector2(0, 1), y);
         void Card(Rogue.Sim.EnemyDef d, string where, ref float y, ref int col, float ch, float cw, float gw, float pad) => EnemyDossier(d, where, new Vector2(0, 1), y, ref col, cw, ch);
-        void WikiStop(Rogue.Sim.BiomeDef b, float x, float w, ref float y) { var wr = new W { TL = new Vector2(0, 1), y = y }; BiomeSection(b, x, w, ref wr); }
+        void WikiStop(Rogue.Sim.BiomeDef b, float x, float w, ref float y) { var wr = new WikiCursor { TL = new Vector2(0, 1), y = y }; BiomeSection(b, x, w, ref wr); }
         Text Text(string s, Font f, int size, Color c, float x, float y, float w, float h, TextAnchor a = TextAnchor.MiddleLeft) => GridText(s, f, size, c, x, y, w, h, new Vector2(0, 1), a);
 
         private static Sprite EnemyIcon(Rogue.Sim.EnemyDef d)

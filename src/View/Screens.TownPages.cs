@@ -27,7 +27,7 @@ namespace Rogue.View
                 tarpButton.onClick.AddListener(() => ShowTown());
             }
             var TL = new Vector2(0, 1);
-            var gb = new br { wn = this, TL = TL };
+            var pager = new GravesPager { screens = this, TL = TL };
 
             // the plat, with the latest on it
             var cardImg = UiKit.Img(town, "Card", new Vector2(.5f, .5f), Vector2.zero, new Vector2(1240, 860), CardBg, Art.TryGet("ui_panel9"));
@@ -112,7 +112,7 @@ namespace Rogue.View
                     UiKit.FitFigure(UiKit.Img(kfig.transform, "Face", new Vector2(.5f, .5f), Vector2.zero, new Vector2(50, 50), Color.white, killerArt), new Vector2(52, 52));
                 }
                 float stat = 690;
-                var cs = new CStat { r = r, rt = rp, sx = stat, owner = gb };
+                var cs = new CStat { r = r, rt = rp, sx = stat, owner = pager };
                 cs.Stat("ui_skull", r.kills.ToString(), 108);
                 // A negative gold or score marks a value that was not recorded, so that stat is
                 // skipped.
@@ -124,10 +124,10 @@ namespace Rogue.View
             }
             if (pages > 1)
             {
-                var prev = UiKit.Btn(card, "<", TL, new Vector2(470, -784), new Vector2(64, 52), gb.PageBack, 28);
+                var prev = UiKit.Btn(card, "<", TL, new Vector2(470, -784), new Vector2(64, 52), pager.PageBack, 28);
                 ((RectTransform)prev.transform).pivot = TL; prev.interactable = gravesPage > 0;
                 T(card, (gravesPage + 1) + " / " + pages, Art.Title, 24, UiKit.Paper, new Vector2(550, -784), new Vector2(140, 52), TextAnchor.MiddleCenter);
-                var next = UiKit.Btn(card, ">", TL, new Vector2(706, -784), new Vector2(64, 52), gb.PageOn, 28);
+                var next = UiKit.Btn(card, ">", TL, new Vector2(706, -784), new Vector2(64, 52), pager.PageOn, 28);
                 ((RectTransform)next.transform).pivot = TL; next.interactable = gravesPage < pages - 1;
             }
         }
@@ -189,9 +189,9 @@ namespace Rogue.View
                 if (ledgerPick == null) ledgerPick = "sheriff";     // everything is built
             }
 
-            ent(lb, "Dusty Hollow", Art.Title, 38, Ink, new Vector2(64, -42), new Vector2(420, 50), TextAnchor.MiddleLeft);
-            ent(lb, "as planned by A. Reed, Sheriff", Art.Body, 20, InkSoft, new Vector2(470, -56), new Vector2(270, 30), TextAnchor.MiddleRight);
-            ent(lb, "to the trail", Art.Body, 18, InkSoft, new Vector2(52, -452), new Vector2(160, 24), TextAnchor.MiddleLeft);
+            Word(lb, "Dusty Hollow", Art.Title, 38, Ink, new Vector2(64, -42), new Vector2(420, 50), TextAnchor.MiddleLeft);
+            Word(lb, "as planned by A. Reed, Sheriff", Art.Body, 20, InkSoft, new Vector2(470, -56), new Vector2(270, 30), TextAnchor.MiddleRight);
+            Word(lb, "to the trail", Art.Body, 18, InkSoft, new Vector2(52, -452), new Vector2(160, 24), TextAnchor.MiddleLeft);
 
             for (int ri = 0; ri < 2; ri++)
             {
@@ -213,17 +213,17 @@ namespace Rogue.View
                     // Rows are laid out from the sketch's own pixel height, with 150 used when
                     // a building has no sketch.
                     float ph = sketch != null ? sketch.rect.height : 150f;
-                    if (picked) ring(new Vector2(midx - 17, -(rowTop - ph - 12)), new Vector2(210, ph + 82), InkRed, 3);
-                    if (built) img(lb, "skw_" + id, new Vector2(midx, -(rowTop - ph)), Color.white);
-                    img(lb, "sk_" + id, new Vector2(midx, -(rowTop - ph)), built | growing ? Color.white : new Color(1, 1, 1, .42f));
-                    ent(lb, b.name, Art.Body, 15, built ? Ink : InkSoft, new Vector2(midx - 16, -(rowTop + 4)), new Vector2(208, 24), TextAnchor.MiddleCenter);
+                    if (picked) Frame(new Vector2(midx - 17, -(rowTop - ph - 12)), new Vector2(210, ph + 82), InkRed, 3);
+                    if (built) Seal(lb, "skw_" + id, new Vector2(midx, -(rowTop - ph)), Color.white);
+                    Seal(lb, "sk_" + id, new Vector2(midx, -(rowTop - ph)), built | growing ? Color.white : new Color(1, 1, 1, .42f));
+                    Word(lb, b.name, Art.Body, 15, built ? Ink : InkSoft, new Vector2(midx - 16, -(rowTop + 4)), new Vector2(208, 24), TextAnchor.MiddleCenter);
                     var svcs = Town.ServicesOf(id);
                     // This strips the same id as in the plan panel below, so the row dots and the
                     // plan's lines count the same services.
                     svcs.RemoveAll(s => s.id == "h_nag");                   // the pennant, not a line you buy
                     if (growing || going)
                     {
-                        ent(lb, "Under way", Art.Body, 18, InkRed, new Vector2(midx - 12, -(rowTop + 28)), new Vector2(200, 24), TextAnchor.MiddleCenter);
+                        Word(lb, "Under way", Art.Body, 18, InkRed, new Vector2(midx - 12, -(rowTop + 28)), new Vector2(200, 24), TextAnchor.MiddleCenter);
                     }
                     else if (svcs.Count > 0)
                     {
@@ -239,7 +239,7 @@ namespace Rogue.View
                     }
                     else
                     {
-                        ent(lb, "The law", Art.Body, 18, InkSoft, new Vector2(midx - 12, -(rowTop + 28)), new Vector2(200, 24), TextAnchor.MiddleCenter);
+                        Word(lb, "The law", Art.Body, 18, InkSoft, new Vector2(midx - 12, -(rowTop + 28)), new Vector2(200, 24), TextAnchor.MiddleCenter);
                     }
                     // This is a transparent hit area over the sketch and its caption. Clicking it
                     // repicks the building and redraws the ledger.
@@ -256,14 +256,14 @@ namespace Rogue.View
             }
             string now = null;
             if (Town.Work != null) { var bb = Town.Get(Town.Work.Substring(Town.Work.IndexOf(':') + 1)); now = bb != null ? bb.name : null; }
-            ent(lb, now != null ? "The carpenters are at work. It stands when you are back from your next ride."
+            Word(lb, now != null ? "The carpenters are at work. It stands when you are back from your next ride."
                 : (Town.LedgerOpenLines ? "Pay for a line and the carpenters start today. One job at a time."
                     : "Every line is paid. Dusty Hollow is a town."), Art.Body, 22, now != null ? InkRed : InkSoft, new Vector2(64, -752), new Vector2(650, 64), TextAnchor.MiddleLeft);
 
             // Papers belong with the ledger, so its currency sits above the plan it buys.
             var papers = UiKit.Img(lb, "PaperIcon", TL, new Vector2(1036, -44), new Vector2(44, 48), Color.white, Art.TryGet("ui_paper") ?? Art.TryGet("ui_wanted"));
             papers.rectTransform.pivot = TL; papers.raycastTarget = false;
-            ent(lb, "$" + Town.Papers, Art.Title, 36, Ink, new Vector2(1090, -44), new Vector2(120, 48), TextAnchor.MiddleLeft);
+            Word(lb, "$" + Town.Papers, Art.Title, 36, Ink, new Vector2(1090, -44), new Vector2(120, 48), TextAnchor.MiddleLeft);
             var ledgerClose = UiKit.Btn(lb, "X", TL, new Vector2(1400, -42), new Vector2(52, 52), () => ShowTown(), 28);
             ((RectTransform)ledgerClose.transform).pivot = TL;
 
@@ -276,24 +276,24 @@ namespace Rogue.View
                 // This is the same taken count as in the rows above, but without the cap. That
                 // makes no difference, since only indices below the service count are tested.
                 int taken = built ? Town.TierOf(id) + 1 : 0;
-                ent(lb, b.name, Art.Title, 30, Ink, new Vector2(1036, -122), new Vector2(400, 62), TextAnchor.MiddleLeft);
-                ent(lb, b.owner, Art.Body, 22, InkSoft, new Vector2(1036, -186), new Vector2(400, 28), TextAnchor.MiddleLeft);
-                ent(lb, !built ? (Town.Raising(id) ? "Going up." : "A staked lot.") : "Stands.", Art.Body, 22, !built ? InkRed : InkGreen, new Vector2(1036, -214), new Vector2(400, 28), TextAnchor.MiddleLeft);
+                Word(lb, b.name, Art.Title, 30, Ink, new Vector2(1036, -122), new Vector2(400, 62), TextAnchor.MiddleLeft);
+                Word(lb, b.owner, Art.Body, 22, InkSoft, new Vector2(1036, -186), new Vector2(400, 28), TextAnchor.MiddleLeft);
+                Word(lb, !built ? (Town.Raising(id) ? "Going up." : "A staked lot.") : "Stands.", Art.Body, 22, !built ? InkRed : InkGreen, new Vector2(1036, -214), new Vector2(400, 28), TextAnchor.MiddleLeft);
                 var rule = UiKit.Img(lb, "Rule", TL, new Vector2(1036, -254), new Vector2(400, 2), new Color(Ink.r, Ink.g, Ink.b, .5f));
                 rule.rectTransform.pivot = TL; rule.raycastTarget = false;
                 var svcs = Town.ServicesOf(id);
                 svcs.RemoveAll(s => s.id == "h_nag");
                 float y = -272f;
-                if (svcs.Count == 0) ent(lb, "Posters, bounties and this book. Nothing here to pay for.", Art.Body, 22, InkSoft, new Vector2(1036, y), new Vector2(400, 84), TextAnchor.UpperLeft);
+                if (svcs.Count == 0) Word(lb, "Posters, bounties and this book. Nothing here to pay for.", Art.Body, 22, InkSoft, new Vector2(1036, y), new Vector2(400, 84), TextAnchor.UpperLeft);
                 for (int i = 0; i < svcs.Count && i < 3; i++)
                 {
                     // The line this plan would add is marked red while the plan is unfinished.
                     bool got = i < taken, pendingRow = pl.gives == svcs[i] && !pl.done;
                     // same plate, same ink as the box it is dealt on
-                    ring(new Vector2(1036, y - 5), new Vector2(22, 22), got ? InkGreen : pendingRow ? InkRed : InkSoft, 2);
+                    Frame(new Vector2(1036, y - 5), new Vector2(22, 22), got ? InkGreen : pendingRow ? InkRed : InkSoft, 2);
                     if (got) { var sk = UiKit.Img(lb, "Fill", TL, new Vector2(1036 + 5, y - 10), new Vector2(12, 12), InkGreen); sk.rectTransform.pivot = TL; sk.raycastTarget = false; }
-                    ent(lb, svcs[i].name, Art.Title, 22, got ? Ink : pendingRow ? InkRed : InkSoft, new Vector2(1036 + 36, y), new Vector2(364, 32), TextAnchor.MiddleLeft);
-                    ent(lb, svcs[i].desc, Art.Body, 19, got ? Ink : InkSoft, new Vector2(1036 + 36, y - 32), new Vector2(364, 50), TextAnchor.UpperLeft);
+                    Word(lb, svcs[i].name, Art.Title, 22, got ? Ink : pendingRow ? InkRed : InkSoft, new Vector2(1036 + 36, y), new Vector2(364, 32), TextAnchor.MiddleLeft);
+                    Word(lb, svcs[i].desc, Art.Body, 19, got ? Ink : InkSoft, new Vector2(1036 + 36, y - 32), new Vector2(364, 50), TextAnchor.UpperLeft);
                     y -= 96f;
                 }
                 var rule2 = UiKit.Img(lb, "Rule", TL, new Vector2(1036, -572), new Vector2(400, 2), new Color(Ink.r, Ink.g, Ink.b, .5f));
@@ -301,11 +301,11 @@ namespace Rogue.View
                 // A building with no services shows no status. The rest are checked in order:
                 // done, under way, waiting, build, then extend.
                 string status = svcs.Count == 0 ? "" : pl.done ? "Finished." : pl.underWay ? "Under way" : pl.waiting ? "See it first" : pl.build ? "Build it" : "Extend it";
-                ent(lb, status, Art.Title, 26, pl.done ? InkGreen : pl.underWay || pl.waiting ? InkRed : Ink, new Vector2(1036, -590), new Vector2(400, 40), TextAnchor.MiddleLeft);
+                Word(lb, status, Art.Title, 26, pl.done ? InkGreen : pl.underWay || pl.waiting ? InkRed : Ink, new Vector2(1036, -590), new Vector2(400, 40), TextAnchor.MiddleLeft);
                 // The pay button appears only when a plan is open to start.
                 if (svcs.Count > 0 && !pl.done && !pl.underWay && !pl.waiting)
                 {
-                    if (pl.gives != null) ent(lb, pl.gives.name, Art.Body, 22, InkSoft, new Vector2(1036, -630), new Vector2(400, 30), TextAnchor.MiddleLeft);
+                    if (pl.gives != null) Word(lb, pl.gives.name, Art.Body, 22, InkSoft, new Vector2(1036, -630), new Vector2(400, 30), TextAnchor.MiddleLeft);
                     var yes = Town.CanInvest(pl);
                     var go = UiKit.Btn(lb, "$" + pl.cost, TL, new Vector2(1036, -676), new Vector2(400, 72), () => Invest(), 32);
                     ((RectTransform)go.transform).pivot = TL; go.interactable = yes;
@@ -314,7 +314,7 @@ namespace Rogue.View
                     // the only barrier is money. The note below gives the same reason.
                     if (goTxt != null) goTxt.color = yes ? Gold : (Town.Work != null ? new Color(.62f, .55f, .46f) : new Color(1, .45f, .35f));
                     if (!yes)
-                        ent(lb, Town.Work != null ? "One job at a time." : "Not enough money", Art.Body, 20, InkRed, new Vector2(1036, -756), new Vector2(400, 28), TextAnchor.MiddleCenter);
+                        Word(lb, Town.Work != null ? "One job at a time." : "Not enough money", Art.Body, 20, InkRed, new Vector2(1036, -756), new Vector2(400, 28), TextAnchor.MiddleCenter);
                 }
             }
         }
@@ -324,17 +324,17 @@ namespace Rogue.View
         Text T(Transform parent, string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a = TextAnchor.MiddleLeft) =>
             new TownPanel { screens = this, TL = new Vector2(0, 1) }.Label(parent, text, f, size, c, pos, box, a);
         Image UiTile(Transform parent, Vector2 at, Vector2 size, Color col) => new TownPanel { screens = this, TL = new Vector2(0, 1) }.Box(parent, at, size, col);
-        Text ent(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor al) => shop.Word(parent, text, f, size, c, at, box, al);
-        Image img(Transform parent, string sprite, Vector2 at, Color col) => shop.Seal(parent, sprite, at, col);
-        void ring(Vector2 at, Vector2 size, Color col, float th) => shop.Frame(at, size, col, th);
+        Text Word(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor al) => shop.Word(parent, text, f, size, c, at, box, al);
+        Image Seal(Transform parent, string sprite, Vector2 at, Color col) => shop.Seal(parent, sprite, at, col);
+        void Frame(Vector2 at, Vector2 size, Color col, float th) => shop.Frame(at, size, col, th);
         void Invest() => new CInvest { id = ledgerPick, shop = shop }.Invest();
 
         // The graveyard's pager: the screens it turns and the corner its stats hang from.
-        private sealed partial class br
+        private sealed partial class GravesPager
         {
-            public Screens wn;
+            public Screens screens;
             public Vector2 TL;
-            internal void wq(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor a) => wn.T(parent, text, f, size, c, at, box, a);
+            internal void T(Transform parent, string text, Font f, int size, Color c, Vector2 at, Vector2 box, TextAnchor a) => screens.T(parent, text, f, size, c, at, box, a);
         }
 
         bool SettingsOpen => settings != null && settings.gameObject.activeSelf;

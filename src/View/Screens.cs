@@ -190,8 +190,8 @@ namespace Rogue.View
                 bandLine.effectColor = new Color(0.55f, 0.4f, 0.2f);
                 bandLine.effectDistance = new Vector2(2, 2);
                 var bandIcon = UiKit.Img(band.transform, "Icon", top, new Vector2(12, -8), new Vector2(36, 36), Color.white, Art.TryGet(icon)); bandIcon.preserveAspect = true;
-                hg(band.transform, name, Art.Title, 28, UiKit.Brass, new Vector2(62, -6), new Vector2(900, 40), TextAnchor.MiddleLeft, ref top);
-                hg(band.transform, in2 + " / " + deedsIn.Count, Art.Title, 24, in2 == deedsIn.Count ? locked : gold, new Vector2(1464, -6), new Vector2(300, 40), TextAnchor.MiddleRight, ref top);
+                PageLine(band.transform, name, Art.Title, 28, UiKit.Brass, new Vector2(62, -6), new Vector2(900, 40), TextAnchor.MiddleLeft, ref top);
+                PageLine(band.transform, in2 + " / " + deedsIn.Count, Art.Title, 24, in2 == deedsIn.Count ? locked : gold, new Vector2(1464, -6), new Vector2(300, 40), TextAnchor.MiddleRight, ref top);
                 y -= 64;
 
                 for (int i = 0; i < deedsIn.Count; i++)
@@ -224,11 +224,11 @@ namespace Rogue.View
                         if (lk != null) UiKit.Img(slot.transform, "Lock", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(30, 30), Color.white, lk);
                     }
 
-                    hg(row.transform, d.name, Art.Title, 24, got ? gold : UiKit.Paper, new Vector2(90, -6), new Vector2(470, 34), TextAnchor.MiddleLeft, ref top);
-                    hg(row.transform, d.desc, Art.Body, 19, new Color(0.94f, 0.9f, 0.82f, 0.85f), new Vector2(90, -47), new Vector2(470, 30), TextAnchor.MiddleLeft, ref top);
+                    PageLine(row.transform, d.name, Art.Title, 24, got ? gold : UiKit.Paper, new Vector2(90, -6), new Vector2(470, 34), TextAnchor.MiddleLeft, ref top);
+                    PageLine(row.transform, d.desc, Art.Body, 19, new Color(0.94f, 0.9f, 0.82f, 0.85f), new Vector2(90, -47), new Vector2(470, 30), TextAnchor.MiddleLeft, ref top);
                     if (got)
                     {
-                        var rw = hg(row.transform, Content.ItemName(d.reward), Art.Body, 20, locked, new Vector2(570, -26), new Vector2(240, 32), TextAnchor.MiddleRight, ref top);
+                        var rw = PageLine(row.transform, Content.ItemName(d.reward), Art.Body, 20, locked, new Vector2(570, -26), new Vector2(240, 32), TextAnchor.MiddleRight, ref top);
                         var tk = UiKit.Img(row.transform, "Tick", top, new Vector2(826, -22), new Vector2(40, 40), Color.white, Art.TryGet("ui_tick"));
                         // The lock animation plays only while the deed is still marked fresh. It
                         // fades the icon from the dim locked tint to white and then brings in the
@@ -237,7 +237,7 @@ namespace Rogue.View
                     }
                     else
                     {
-                        hg(row.transform, have + " / " + d.goal, Art.Title, 20, UiKit.Paper, new Vector2(570, -12), new Vector2(290, 30), TextAnchor.MiddleRight, ref top);
+                        PageLine(row.transform, have + " / " + d.goal, Art.Title, 20, UiKit.Paper, new Vector2(570, -12), new Vector2(290, 30), TextAnchor.MiddleRight, ref top);
                         var bar = UiKit.Img(row.transform, "Bar", top, new Vector2(570, -50), new Vector2(290, 14), new Color(0.05f, 0.03f, 0.02f), null);
                         var frame2 = bar.gameObject.AddComponent<Outline>();
                         frame2.effectColor = new Color(0.35f, 0.26f, 0.16f);
@@ -262,11 +262,11 @@ namespace Rogue.View
             // content ending at y = -1100 gives a limit of 300, and content shorter than the view
             // gives 0, which turns scrolling off.
             deedMax = Mathf.Max(0, -y - 800);
-            deedCount = hg(deeds, done + " / " + Content.Deeds.Count, Art.Title, 30, gold, new Vector2(1550, -54), new Vector2(300, 40), TextAnchor.MiddleRight, ref top);
+            deedCount = PageLine(deeds, done + " / " + Content.Deeds.Count, Art.Title, 30, gold, new Vector2(1550, -54), new Vector2(300, 40), TextAnchor.MiddleRight, ref top);
         }
 
         // One line of the page, anchored and pinned at `tl`, kept to one line.
-        Text hg(Transform parent, string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a, ref Vector2 tl) => OneLine(parent, text, f, size, c, pos, box, tl, a);
+        Text PageLine(Transform parent, string text, Font f, int size, Color c, Vector2 pos, Vector2 box, TextAnchor a, ref Vector2 tl) => OneLine(parent, text, f, size, c, pos, box, tl, a);
 
         /// <summary>Wheel scrolls the deed list on the page.</summary>
         void UpdateDeeds()
