@@ -252,7 +252,7 @@ namespace Rogue.Sim
                             {
                                 // If the player is within .1 of the boss, the pull uses straight
                                 // down so normalising a near-zero vector is avoided.
-                                var c = boss.pos; var dir = ((Vector2)p.pos - c).sqrMagnitude > .01f ? ((Vector2)p.pos - c).normalized : Vector2.down;
+                                var c = boss.pos; var dir = (p.pos - c).sqrMagnitude > .01f ? (p.pos - c).normalized : Vector2.down;
                                 p.pullT = .32f; p.pullTo = c + dir * 1.5f; p.rollT = 0; Emit(Ev.Hooked, c, p.pos - c, 1);
                             }
                             else if (b.root) { p.rootT = 1.1f; Emit(Ev.Root, p.pos); }

@@ -244,7 +244,7 @@ namespace Rogue.Sim
                     int amt = nug ? 25 : rng.Range(4, 13);
                     SpawnGold(n.pos + Vector2.down * 0.6f, amt);
                     Emit(Ev.Encounter, n.pos, default, 0, "pan");
-                    Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, 1.2f, nug ? "A nugget!" : "Colour in the pan.", (uint)(nug ? 0xFFFFD040 : 0xFFF0E0C0));
+                    Emit(Ev.Text, n.pos + Vector2.up * 1.4f, default, 1.2f, nug ? "A nugget!" : "Colour in the pan.", nug ? 0xFFFFD040 : 0xFFF0E0C0);
                     break;
             }
         }

@@ -219,7 +219,7 @@ namespace Rogue.Sim
                 if (st.homing) b.bounce++;
                 if (golden75) b.r = 0.2f;
             }
-            Emit(Ev.Shot, origin, p.aim, count, d.id, (uint)(golden75 ? 0xFFFFD040 : split ? 0xFFB0FF80 : 0xFFFFFFFF));
+            Emit(Ev.Shot, origin, p.aim, count, d.id, golden75 ? 0xFFFFD040 : split ? 0xFFB0FF80 : 0xFFFFFFFF);
             derbyFx = 0; critNow = 0;
             if (d.selfKick > 0) { p.vel -= p.aim * d.selfKick; Emit(Ev.Recoil, p.pos, -p.aim, d.selfKick); }
             // A thrown weapon starts reloading at once. Its magazine is not emptied here.
@@ -464,7 +464,7 @@ namespace Rogue.Sim
             // The cards are cleared before effects resolve, so kills during the burst start a
             // fresh hand.
             p.cards.Clear();
-            Emit(Ev.HandCalled, p.pos, Vector2.zero, power, name, (uint)(power >= 6 ? 0xFFFFC840 : 0xFFF0E0C0));
+            Emit(Ev.HandCalled, p.pos, Vector2.zero, power, name, power >= 6 ? 0xFFFFC840 : 0xFFF0E0C0);
             float d = 6 + run.floor * 2;
             switch (power)
             {

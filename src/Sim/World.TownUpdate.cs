@@ -368,7 +368,7 @@ namespace Rogue.Sim
                 n.talked = true;
                 // A roaming hero who is spoken to stops where he is for 5 seconds and turns to the
                 // player.
-                if (n.roam) { n.to = n.pos; n.waitT = 5f; n.face = ((Vector2)player.pos - n.pos).normalized; }
+                if (n.roam) { n.to = n.pos; n.waitT = 5f; n.face = (player.pos - n.pos).normalized; }
                 // Once he has had his say the rider can be picked to ride out next: the town's hero
                 // select opens on him alone.
                 Emit(Ev.TownMenu, n.pos, Vector2.zero, n.index, "hero:" + n.talk);

@@ -398,7 +398,7 @@ namespace Rogue.View
                 // This multiplies the scale already set earlier in the frame, so it assumes the
                 // base scale was reset this frame.
                 a.sr.transform.localScale *= 1.3f;
-                if (Random.value < dt * 4) Puff(e.pos + Vector2.up * Random.Range(0.3f, 1.5f) * (float)def.scale
+                if (Random.value < dt * 4) Puff(e.pos + Vector2.up * Random.Range(0.3f, 1.5f) * def.scale
                     + Vector2.right * Random.Range(-0.4f, 0.4f), "fx_glint", new Color(1f, 0.82f, 0.3f), 0.4f, Vector2.zero, 1, 1, Above);
             }
             if (w.Cowering(e))           // cowering: crouched low and wide, blue sweat drops off it
@@ -406,7 +406,7 @@ namespace Rogue.View
                 var cs = a.sr.transform.localScale;
                 a.sr.transform.localScale = new Vector3(cs.x * 1.06f, cs.y * 0.78f, cs.z);
                 a.sr.transform.localPosition += new Vector3(Mathf.Sin(time * 46 + e.id) * 0.02f, 0, 0);   // cringing shiver
-                if (Random.value < dt * 5) Puff(e.pos + Vector2.up * 1.15f * (float)def.scale + Vector2.right * Random.Range(-0.3f, 0.3f),
+                if (Random.value < dt * 5) Puff(e.pos + Vector2.up * 1.15f * def.scale + Vector2.right * Random.Range(-0.3f, 0.3f),
                     "px", new Color(0.7f, 0.85f, 1f), 0.45f, new Vector2(Random.Range(-0.6f, 0.6f), 1.2f), 0.8f, 0.3f, Above, 0, 4f);
             }
             bool angry = e.vengeT > w.time;
