@@ -98,9 +98,8 @@ namespace Rogue.View
             public string id; public CShop shop;
             internal void Pick()
             {
-                CShop s=shop;
                 // The pick is stored before the ledger is rebuilt, so the new view shows it.
-                s.screens.ledgerPick=id;Snd.Play("UiMove",0.7f,1f,0.06f,0f);s.screens.ShowTown("ledger");
+                shop.screens.ledgerPick=id;Snd.Play("UiMove",0.7f,1f,0.06f,0f);shop.screens.ShowTown("ledger");
             }
         }
     
@@ -109,7 +108,6 @@ namespace Rogue.View
             public string id; public CShop shop;
             internal void Invest()
             {
-                CShop s=shop;
                 // A failed investment plays the fail sound and returns before anything is saved or
                 // the world is told.
                 if(!Town.Invest(id)){Snd.Play("Fail",0.6f,1.2f,0.06f,0f);return;}
@@ -117,7 +115,7 @@ namespace Rogue.View
                 // The world may be absent, for example outside a ride, so it is only notified when
                 // present.
                 var w=GameRoot.I.world;if(w!=null)w.TownWorkStarted();
-                s.screens.ShowTown("ledger");
+                shop.screens.ShowTown("ledger");
             }
         }
     
