@@ -27,6 +27,8 @@ namespace Rogue.Tests
         }
         public static void Frames(int n) => PlayerLoopHost.Frames(n);
         public static void Press(string key) { PlayerLoopHost.SetKey(key, true); PlayerLoopHost.Frame(); PlayerLoopHost.SetKey(key, false); }
+        /// <summary>Holds a mouse button (0 left, 1 right) for one frame; the release is seen on the next frame.</summary>
+        public static void Click(int button) { PlayerLoopHost.SetMouseButton(button, true); Frames(1); PlayerLoopHost.SetMouseButton(button, false); }
         public static void Button(string label) => Assert.True(PlayerLoopHost.ClickButton(label), "no active button \"" + label + "\"\n" + Screen);
         public static string Screen => PlayerLoopHost.ScreenText();
         /// <summary>Prefs for a save past the tutorial, the town's arrival and the sheriff's welcome.</summary>

@@ -54,7 +54,7 @@ namespace Rogue.Tests
             Assert.Equal("Harmonica Rifle", p.W.def.name);
             Play.Frames(10);   // the swap's short hold on the trigger
             int mag = p.W.mag, shots = w.run.shotsFired;
-            Click(0);
+            Play.Click(0);
             Play.Frames(5);
             Assert.Equal((mag - 1, shots + 1), (p.W.mag, w.run.shotsFired));
             Assert.Contains(p.W.mag + " / " + p.W.ammo, Play.Screen);
@@ -82,7 +82,7 @@ namespace Rogue.Tests
             var p = w.player;
             PlayerLoopHost.SetKey("d", true);
             Play.Frames(2);
-            Click(1);
+            Play.Click(1);
             PlayerLoopHost.SetKey("d", false);
             Assert.True(p.rollT > 0, "RMB rolls");
             Play.Frames(60);
@@ -197,7 +197,7 @@ namespace Rogue.Tests
             Play.Frames(30);
             Assert.Contains("CLICK A ROOM TO GO THERE", Play.Screen);
             PlayerLoopHost.SetMousePosition(PlayerLoopHost.ScreenRect(MapTile(start.id).rectTransform).center);
-            Click(0);
+            Play.Click(0);
             PlayerLoopHost.SetKey("tab", false);
             Play.Frames(2);
             Assert.Equal(start.id, w.curRoom);
@@ -320,13 +320,6 @@ namespace Rogue.Tests
             PlayerLoopHost.SetKey(key, true);
             Play.Frames(frames);
             PlayerLoopHost.SetKey(key, false);
-        }
-
-        private static void Click(int button)
-        {
-            PlayerLoopHost.SetMouseButton(button, true);
-            Play.Frames(1);
-            PlayerLoopHost.SetMouseButton(button, false);
         }
 
         /// <summary>From the town (tutorial done, town met), down the road to the trailhead and Ride Out on a new ride.</summary>

@@ -225,7 +225,7 @@ namespace Rogue.Tests
         {
             float y = At(row).center.y;
             PlayerLoopHost.SetMousePosition(PlayerLoopHost.VisibleTexts().First(t => t.shown == arrow && Mathf.Abs(t.rect.center.y - y) < 20).rect.center);
-            PlayerLoopHost.SetMouseButton(0, true); Play.Frames(1); PlayerLoopHost.SetMouseButton(0, false); Play.Frames(1);
+            Play.Click(0); Play.Frames(1);
         }
         /// <summary>The value shown right of the row's label.</summary>
         static string Value(string row)

@@ -417,8 +417,7 @@ namespace Rogue.Tests
         static void ClickAt(Vector2 at)
         {
             PlayerLoopHost.SetMousePosition(at);
-            PlayerLoopHost.SetMouseButton(0, true); Play.Frames(1);
-            PlayerLoopHost.SetMouseButton(0, false); Play.Frames(1);
+            Play.Click(0); Play.Frames(1);
         }
 
         static void CloseTalk()
