@@ -244,7 +244,8 @@ namespace Rogue.View
                     // with fewer critters.
                     if (w.CircleBlocked(rp, 0.3f, true)) continue;
                     var seq = crk switch { CritterKind.Lizard => Art.Seq("cr_lizard", 2), CritterKind.Chicken => Art.Seq("cr_chicken", 4),
-                        CritterKind.Rat => Art.Seq("cr_rat", 2), CritterKind.Butterfly => Art.Seq($"cr_butterfly{(h >> 5) % 3}", 2), _ => Art.Seq("cr_crow", 4) };
+                        CritterKind.Rat => Art.Seq("cr_rat", 2), CritterKind.Butterfly => Art.Seq($"cr_butterfly{(h >> 5) % 3}", 2),
+                        CritterKind.Dog => Art.Seq("cr_dog", 4), CritterKind.Squirrel => Art.Seq("cr_squirrel", 2), _ => Art.Seq("cr_crow", 4) };
                     critters.Add(new Critter { sr = Make("Critter", seq[0], rp, Order(rp.y), root), frames = seq, kind = crk,
                         room = r, pos = rp, home = rp, seed = ((h >> 7) % 100) * 0.1f, stateT = 1 + ((h >> 9) % 30) * 0.1f,
                         lift = crk == CritterKind.Butterfly ? 0.6f : 0f });
